@@ -1,0 +1,5 @@
+namespace Agent.Services;
+
+public partial class ChatService
+{
+}

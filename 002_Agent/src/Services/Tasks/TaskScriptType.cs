@@ -1,0 +1,10 @@
+namespace Agent.Services.Tasks;
+
+public enum TaskScriptType
+{
+    /// <summary>
+    /// Selects the interpreter that runs the task script.
+    /// </summary>
+    Shell,
+    Python
+}
