@@ -130,7 +130,7 @@ internal sealed class AgentLoop
                                         messageEvent))
                                 .ConfigureAwait(false),
                         cancellation,
-                        cacheEnabled:
+                        cacheConversation:
                             !session.Options
                                 .DisableConversationCacheBreakpoint,
                         sessionHeader: session.SessionHeader)

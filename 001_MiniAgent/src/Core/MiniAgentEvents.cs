@@ -4,33 +4,6 @@ using System.Collections.Generic;
 namespace MiniAgent.Core;
 
 /// <summary>
-/// 映射后的事件类型 — 与 SDK 无关
-/// </summary>
-public enum MiniAgentMappedMessageType
-{
-    /// <summary>此消息应被丢弃（如空 thinking 块）</summary>
-    Drop,
-
-    /// <summary>唯一的持久化聊天行类型 — 代表模型原始发布的消息</summary>
-    Assistant,
-
-    /// <summary>用户消息 — 不持久化</summary>
-    User,
-
-    /// <summary>工具调用中流式输出</summary>
-    ToolProgress,
-
-    /// <summary>本轮使用/成本摘要</summary>
-    Result,
-
-    /// <summary>流内错误 — 持久化</summary>
-    Error,
-
-    /// <summary>SDK 系统事件（保留，通常被跳过）</summary>
-    System
-}
-
-/// <summary>
 /// 映射后的使用/成本摘要
 /// </summary>
 internal sealed record MiniAgentMappedUsage

@@ -370,7 +370,7 @@ public sealed class MiniAgentSession : IDisposable
         else if (store is not null && store.LastModel is { } last)
         {
             provider = last.Provider;
-            modelId = last.ModelId;
+            modelId = last.Model;
         }
 
         if (!thinking.HasValue && store?.LastThinkingLevel is not null &&
@@ -393,7 +393,7 @@ public sealed class MiniAgentSession : IDisposable
         if (store is not null)
         {
             if (store.LastModel is not { } last2 ||
-                last2.Provider != currentModel.Provider || last2.ModelId != currentModel.Id)
+                last2.Provider != currentModel.Provider || last2.Model != currentModel.Id)
             {
                 store.Append(new ModelChangeEntry
                 {
@@ -608,9 +608,10 @@ public sealed class MiniAgentSession : IDisposable
         store?.SessionId,
         currentModel.Provider,
         currentModel.Id,
-        loadSkills: () => SkillLoader.Load(
+        skills: null,
+        skillsProvider: () => SkillLoader.Load(
             workingDirectory, MiniAgentConfig.ResolveRoot(Options.Variables),
-            disable: Options.DisableSkills, warningSink: Options.WarningSink),
+            disabled: Options.DisableSkills, warning: Options.WarningSink),
         searchCache: searchCache,
         searchMaxParallelism: Options.SearchMaxParallelism,
         parallelBashThreads: Options.ParallelBashThreads);

@@ -108,7 +108,7 @@ public class AnthropicMessagesClient : IModelClient {
         // A stream that began but never sent message_stop counts as truncated. A stream that never
         // sent message_start is caught by the stop-reason check below.
         if (sawMessageStart && !sawMessageStop) throw new InvalidOperationException("Anthropic stream ended before message_stop");
-        if (output.StopReason == StopReason.Unknown) throw new InvalidOperationException("Anthropic stream ended without a stop reason");
+        if (output.StopReason == StopReason.Pending) throw new InvalidOperationException("Anthropic stream ended without a stop reason");
         return output;
     }
 
@@ -300,7 +300,7 @@ public class AnthropicMessagesClient : IModelClient {
         var body = new JsonObject { ["model"] = model.Id, ["messages"] = wireMessages, ["stream"] = true };
         if (!string.IsNullOrEmpty(systemPrompt)) body["system"] = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = systemPrompt, ["cache_control"] = new JsonObject { ["type"] = "ephemeral" } });
         if (tools.Count > 0) body["tools"] = ConvertTools(tools);
-        if (model.Reasoning && thinking.Level != ThinkingLevel.Off) {
+        if (model.Reasoning && thinking.Level != ModelThinkingLevel.Off) {
             // The reasoning budget is at least MinAnswerTokens and at most maxTokens minus
             // MinAnswerTokens, so room is left for the answer. Example: MaxTokens 8000 and
             // BudgetTokens 10000 give 6976; BudgetTokens 500 gives 1024. When maxTokens is 2048 or

@@ -1,4 +1,3 @@
-using Agent.Assets;
 using Agent.Data;
 using Agent.Models.Analytics;
 using Microsoft.AspNetCore.Authorization;
@@ -9,16 +8,13 @@ using static Agent.Extensions;
 
 namespace Agent.Controllers
 {
-	[ApiController]
-	[Route("api/analytics")]
-	[Authorize]
 	public partial class AnalyticsController : ControllerBase
 	{
 		/// <summary>
 		/// Totals add the normal and agentic figures of each chat.
 		/// </summary>
 		[HttpGet("costs")]
-		public async Task<ActionResult<object>> GetCostBreakdown([FromQuery] int days = 30)
+		public async Task<ActionResult<object>> GetCosts([FromQuery] int days = 30)
 		{
 			try
 			{
@@ -70,7 +66,7 @@ namespace Agent.Controllers
 				logger.LogError(ex, "Failed to fetch cost breakdown");
 				// The exception message goes back to the caller alongside the translated error
 				// text.
-				return StatusCode(500, new { error = Translate("Failed to fetch cost breakdown"), message = ex.Message });
+				return StatusCode(500, new { error = "Failed to fetch cost breakdown".Translate(), message = ex.Message });
 			}
 		}
 	}

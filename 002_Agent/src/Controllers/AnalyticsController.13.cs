@@ -12,7 +12,7 @@ public partial class AnalyticsController : ControllerBase
     /// Gets daily statistics for charting — computed via SQL aggregation, not in-memory.
     /// </summary>
     [HttpGet("stats/daily")]
-    public async Task<ActionResult<List<DailyStats>>> GetDailyStats(
+    public async Task<ActionResult<List<DailyStats>>> GetDailyStatsAggregated(
         [FromQuery] int days = 30)
     {
         try
@@ -39,7 +39,7 @@ public partial class AnalyticsController : ControllerBase
                     MessagesSent = g.Sum(c => (long?)c.MessageCount) ?? 0L,
                     ToolsUsed = g.Sum(c => (long?)c.MessageCount) ?? 0L,
                     Cost = g.Sum(c => c.TotalCost),
-                    ProcessingTimeMs = g.Sum(c => c.TotalProcessingTimeMs) ?? 0L,
+                    ProcessingTimeMs = g.Sum(c => (long?)c.TotalProcessingTimeMs) ?? 0L,
                     ActiveSessions = (long)g.Select(c => c.SessionId).Distinct().Count()
                 })
                 .OrderBy(d => d.Year).ThenBy(d => d.Month).ThenBy(d => d.Day)

@@ -9,9 +9,6 @@ using Agent.Models.Analytics;
 
 namespace Agent.Controllers;
 
-[ApiController]
-[Route("api/analytics")]
-[Authorize]
 public partial class AnalyticsController : ControllerBase
 {
     [HttpGet("heatmap")]
@@ -24,9 +21,9 @@ public partial class AnalyticsController : ControllerBase
                Year = g.Key.Year,
                Month = g.Key.Month,
                Day = g.Key.Day,
-               CacheTokens = g.Sum(c => c.TotalCacheReadTokens + c.TotalCacheWriteTokens) ?? 0,
-               InputTokens = g.Sum(c => c.TotalInputTokens) ?? 0,
-               OutputTokens = g.Sum(c => c.TotalOutputTokens) ?? 0
+               CacheTokens = g.Sum(c => c.TotalCacheReadTokens + c.TotalCacheWriteTokens),
+               InputTokens = g.Sum(c => c.TotalInputTokens),
+               OutputTokens = g.Sum(c => c.TotalOutputTokens)
            })
            .OrderBy(g => g.Year)
            .ThenBy(g => g.Month)
@@ -65,13 +62,13 @@ public partial class AnalyticsController : ControllerBase
     {
         var data = await _context.Chats
             .Where(c => c.UpdatedAt >= start && c.UpdatedAt < end)
-            .GroupBy(c => c.Agent)
+            .GroupBy(c => c.AgentId)
             .Select(g => new
             {
                 Agent = g.Key,
-                TotalCacheTokens = g.Sum(c => c.TotalCacheReadTokens + c.TotalCacheWriteTokens) ?? 0,
-                TotalInputTokens = g.Sum(c => c.TotalInputTokens) ?? 0,
-                TotalOutputTokens = g.Sum(c => c.TotalOutputTokens) ?? 0
+                TotalCacheTokens = g.Sum(c => c.TotalCacheReadTokens + c.TotalCacheWriteTokens),
+                TotalInputTokens = g.Sum(c => c.TotalInputTokens),
+                TotalOutputTokens = g.Sum(c => c.TotalOutputTokens)
             })
             .OrderByDescending(a => a.TotalCacheTokens + a.TotalInputTokens + a.TotalOutputTokens)
             .Take(10)
@@ -89,7 +86,7 @@ public partial class AnalyticsController : ControllerBase
     }
 
     [HttpGet("hourly-messages")]
-    public async Task<ActionResult<List<HourlyMessageData>>> GetHourlyMessages(string? startDate = null, string? endDate = null)
+    public async Task<ActionResult<List<HourlyMessageData>>> GetHourlyMessageTokens(string? startDate = null, string? endDate = null)
     {
         var hasCustomRange = !string.IsNullOrEmpty(startDate) && !string.IsNullOrEmpty(endDate);
 
@@ -154,7 +151,7 @@ public partial class AnalyticsController : ControllerBase
         // Build query using NHibernate Linq
         var data = await _context.Chats
             .Where(c => c.UpdatedAt >= start && c.UpdatedAt < end)
-            .Select(c => new { c.UpdatedAt.Year, c.UpdatedAt.Month, c.UpdatedAt.Day, c.UpdatedAt.Hour, Cache = (c.TotalCacheReadTokens ?? 0) + (c.TotalCacheWriteTokens ?? 0), c.TotalInputTokens, c.TotalOutputTokens })
+            .Select(c => new { c.UpdatedAt.Year, c.UpdatedAt.Month, c.UpdatedAt.Day, c.UpdatedAt.Hour, Cache = c.TotalCacheReadTokens + c.TotalCacheWriteTokens, c.TotalInputTokens, c.TotalOutputTokens })
             .ToListAsync();
 
         var grouped = data
@@ -166,8 +163,8 @@ public partial class AnalyticsController : ControllerBase
                 @group.Key.Hour,
                 MessageCount = @group.Count(),
                 TotalCache = @group.Sum(c => c.Cache),
-                TotalInput = @group.Sum(c => c.TotalInputTokens ?? 0),
-                TotalOutput = @group.Sum(c => c.TotalOutputTokens ?? 0)
+                TotalInput = @group.Sum(c => c.TotalInputTokens),
+                TotalOutput = @group.Sum(c => c.TotalOutputTokens)
             })
             .OrderBy(g => g.Year)
             .ThenBy(g => g.Month)

@@ -7,9 +7,6 @@ using NHibernate.Linq;
 
 namespace Agent.Controllers
 {
-    [ApiController]
-    [Route("api/analytics")]
-    [Authorize]
     public partial class AnalyticsController : ControllerBase
     {
         [HttpGet("messages/hourly")]
@@ -44,7 +41,7 @@ namespace Agent.Controllers
                         Day = g.Key.Day,
                         Hour = g.Key.Hour,
                         TotalMessages = g.Sum(c => (long?)c.MessageCount) ?? 0L,
-                        TotalProcessingTimeMs = g.Sum(c => c.TotalProcessingTimeMs) ?? 0L,
+                        TotalProcessingTimeMs = g.Sum(c => (long?)c.TotalProcessingTimeMs) ?? 0L,
                         MessageCount = g.Count()
                     })
                     .OrderBy(g => g.Year)

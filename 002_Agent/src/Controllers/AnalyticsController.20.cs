@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using NHibernate.Linq;
 using NHibernate;
-using MiniAgent.Services;
 
 namespace Agent.Controllers;
 

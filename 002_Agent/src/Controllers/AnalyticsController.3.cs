@@ -1,16 +1,9 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Agent.Models.Analytics;
-using Agent.Models.Chat;
-using Agent.Models.Tool;
-using Agent.Services.Chat;
-using Agent.Models.Project;
-using Agent.Models.Setting;
-using Agent.Models.User;
 using System.Security.Claims;
 using System.Text.Json;
 using Agent.Services;
-using Agent.Services.ToolResultFormatter;
 using Agent.Data.NHibernate;
 using NHibernate.Linq;
 

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Agent.Models.Analytics;
 using Agent.Data.NHibernate;
-using Agent.Common;
 using Microsoft.Extensions.Logging;
 using NHibernate.Linq;
 

@@ -274,7 +274,7 @@ public partial class AnalyticsController : ControllerBase
     [HttpPost("reassign-commits")]
     public IActionResult ReassignCommits([FromQuery] string? repo = null)
     {
-        _chatService.ReassignCommits(repo, null);
+        _ = _chatService.ReassignCommitsAsync(repo, null);
         return Ok(new { message = Extensions.Translate("Commit reassignment started", null, null) });
     }
 

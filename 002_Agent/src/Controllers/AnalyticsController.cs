@@ -211,7 +211,7 @@ public partial class AnalyticsController : ControllerBase
         var chatsQuery = _context.Chats.Where(c => c.UpdatedAt >= startUtc && c.UpdatedAt < endUtc);
         // Messages are loaded only so that their dates add to the set of active days. None of the
         // totals below read them.
-        var messagesQuery = _context.Messages.Where(m => m.Time >= startUtc && m.Time < endUtc);
+        var messagesQuery = _context.ChatMessages.Where(m => m.CreatedAt >= startUtc && m.CreatedAt < endUtc);
 
         // Execute queries
         var chats = await chatsQuery.ToListAsync();
@@ -219,7 +219,7 @@ public partial class AnalyticsController : ControllerBase
 
         // Active days - calculate from both chat and message data
         var activeDatesFromChats = chats.Select(c => c.UpdatedAt.Date);
-        var activeDatesFromMessages = messages.Select(m => m.Time.Date);
+        var activeDatesFromMessages = messages.Select(m => m.CreatedAt.Date);
         // A day counts once even if both a chat and a message fall on it.
         var activeDates = activeDatesFromChats.Concat(activeDatesFromMessages).Distinct().Count();
 
@@ -260,6 +260,11 @@ public partial class AnalyticsController : ControllerBase
         var monthsDiff = ((lastMonthStart.Year - firstMonthStart.Year) * 12) + lastMonthStart.Month - firstMonthStart.Month + 1;
 
         // Calculate totals
+        // Chat, tool and input-cost totals as the single-query overview (AnalyticsController.22.cs)
+        // counted them: tools are the range's messages that carry tool calls.
+        overview.TotalChats = chats.Count;
+        overview.TotalTools = messages.Count(m => !string.IsNullOrEmpty(m.ToolCalls));
+        overview.InputCost = chats.Sum(c => c.TotalInputCost);
         overview.TotalCost = chats.Sum(c => c.TotalCost);
         overview.OutputCost = chats.Sum(c => c.TotalOutputCost);
         overview.CacheWriteCost = chats.Sum(c => c.TotalCacheWriteCost);
@@ -301,9 +306,13 @@ public partial class AnalyticsController : ControllerBase
             overview.AverageCostPerMessage = overview.TotalMessages > 0 ? overview.TotalCost / overview.TotalMessages : 0;
 
             // Count chats by result reason
+            // Chat has no ResultReason: nothing records how a chat's run ended, so these counts
+            // stay out of the build and report 0.
+#if CHAT_RESULT_REASON
             overview.CompletedChats = chats.Count(c => c.ResultReason == "success" || c.ResultReason == "interrupted");
             overview.CompactedChats = chats.Count(c => c.ResultReason == "compactRequired");
             overview.FailedChats = chats.Count(c => c.ResultReason == "error");
+#endif
         }
 
         // Compute median and p90 in local memory if there are any chats
@@ -480,7 +489,7 @@ public partial class AnalyticsController : ControllerBase
             // exactly one point per day.
             var stat = new DailyStats
             {
-                Date = currentDate,
+                Date = currentDate.ToString("yyyy-MM-dd"),
                 Cost = dayChats.Sum(c => c.TotalCost),
                 Prompts = dayChats.Sum(c => c.Prompts),
                 Messages = dayChats.Sum(c => c.MessageCount)

@@ -152,7 +152,7 @@ public class ChatLabelsController : ControllerBase
 			await BroadcastLabelsChangedAsync(result.Value.Md5);
 
 			_logger.LogInformation("Updated label {LabelName}", name);
-			return Ok(new { labels = result.Value.File.Labels.Items, md5 = result.Value.Md5 });
+			return Ok(new { labels = result.Value.Labels.Labels.Items, md5 = result.Value.Md5 });
 		}
 		catch (InvalidOperationException ex)
 		{
@@ -182,7 +182,7 @@ public class ChatLabelsController : ControllerBase
 			await BroadcastLabelsChangedAsync(result.Value.Md5);
 
 			_logger.LogInformation("Deleted label {LabelName}, unlabeled {ChatCount} chats", name, chatsUnlabeled);
-			return Ok(new { labels = result.Value.File.Labels.Items, md5 = result.Value.Md5, chatsUnlabeled });
+			return Ok(new { labels = result.Value.Labels.Labels.Items, md5 = result.Value.Md5, chatsUnlabeled });
 		}
 		catch (InvalidOperationException ex)
 		{

@@ -244,7 +244,7 @@ public class ChatsController : ControllerBase
         {
             // The tuple is unpacked by position, so its order must match what GetDailyStats
             // returns.
-            var (inputTokens, outputTokens, cacheReadTokens, cacheWriteTokens, promptCount, totalCost) = _chatService.GetDailyStats();
+            var (promptCount, _, inputTokens, outputTokens, cacheReadTokens, cacheWriteTokens, totalCost) = _chatService.GetDailyStats();
             return Ok(new { 
                 todayInputTokens = inputTokens,
                 todayOutputTokens = outputTokens,

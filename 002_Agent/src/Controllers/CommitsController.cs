@@ -72,9 +72,9 @@ public class CommitsController : ControllerBase
     {
         try
         {
-            // Page and pageSize come back exactly as requested; total and maxPage come from the
-            // service.
-            var (commits, total, maxPage) =
+            // Page and pageSize come back exactly as requested; total comes from the service and
+            // maxPage is counted from it.
+            var (commits, total, _) =
                 await _commitService.GetCommitsByRepoAsync(repo, page, pageSize, branch, search);
 
             return Ok(new
@@ -86,7 +86,7 @@ public class CommitsController : ControllerBase
                     page,
                     pageSize,
                     total,
-                    maxPage
+                    maxPage = (total + pageSize - 1) / pageSize
                 }
             });
         }

@@ -154,7 +154,7 @@ public class RemoteApiController : ControllerBase
     [ProducesResponseType(StatusCodes.Status401Unauthorized)]
     public ActionResult<ChatStatusResponseDto> GetChatStatus(int chatId)
     {
-        var chat = _chatService.GetChatById(chatId);
+        var chat = _chatService.GetChatWithMessages(chatId);
         if (chat == null)
         {
             _logger.LogWarning("Chat {ChatId} not found", chatId);
@@ -199,7 +199,7 @@ public class RemoteApiController : ControllerBase
     [ProducesResponseType(StatusCodes.Status401Unauthorized)]
     public ActionResult<MessagesResponseDto> GetMessages(int chatId, [FromQuery] string since)
     {
-        var chat = _chatService.GetChatById(chatId);
+        var chat = _chatService.GetChatWithMessages(chatId);
         if (chat == null)
         {
             _logger.LogWarning("Chat {ChatId} not found", chatId);

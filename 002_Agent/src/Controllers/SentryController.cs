@@ -23,7 +23,8 @@ public class SentryController : ControllerBase
   private readonly HttpClient _httpClient;
   private readonly ProjectSettingsService _projectSettingsService;
   private readonly bool _errorReportingEnabled;
-  private const string ClientSentryDsn = "https://public-key-placeholder@sentry.example/3";
+  // AGENT_SENTRY_DSN points the forwarding at another Sentry server (scheme://KEY@host/PROJECT_ID).
+  private static readonly string ClientSentryDsn = BrandService.GetEnv( "SENTRY_DSN" ) is { Length: > 0 } dsn ? dsn : "https://public-key-placeholder@sentry.example/3";
 
   public SentryController(
     ILogger<SentryController> logger,
@@ -126,16 +127,16 @@ public class SentryController : ControllerBase
   /// </summary>
   private async Task SendToClientSentryAsync( ClientErrorReport error )
     {
-    // Parse DSN: https://PUBLIC_KEY@host/PROJECT_ID
+    // Parse DSN: scheme://PUBLIC_KEY@host/PROJECT_ID
     string[] dsnParts = ClientSentryDsn.Split( '@' );
-    string publicKey = dsnParts[ 0 ].Split( "https://" )[ 1 ];
+    string publicKey = dsnParts[ 0 ].Split( "://" )[ 1 ];
 
     string hostAndProject = dsnParts[ 1 ];
     string host = hostAndProject.Split( '/' )[ 0 ];
     string projectId = hostAndProject.Split( '/' )[ 1 ];
 
     // Build envelope endpoint URL
-    string endpoint = $"https://{host}/api/{projectId}/envelope/?sentry_key={publicKey}&sentry_version=7&sentry_client=sentry.javascript.browser";
+    string endpoint = $"{dsnParts[ 0 ].Split( "://" )[ 0 ]}://{host}/api/{projectId}/envelope/?sentry_key={publicKey}&sentry_version=7&sentry_client=sentry.javascript.browser";
 
     // Generate event ID
     string eventId = Guid.NewGuid().ToString();
@@ -238,13 +239,13 @@ public class SentryController : ControllerBase
   private async Task SendMessageToClientSentryAsync( ClientMessageReport message )
     {
     string[] dsnParts = ClientSentryDsn.Split( '@' );
-    string publicKey = dsnParts[ 0 ].Split( "https://" )[ 1 ];
+    string publicKey = dsnParts[ 0 ].Split( "://" )[ 1 ];
 
     string hostAndProject = dsnParts[ 1 ];
     string host = hostAndProject.Split( '/' )[ 0 ];
     string projectId = hostAndProject.Split( '/' )[ 1 ];
 
-    string endpoint = $"https://{host}/api/{projectId}/envelope/?sentry_key={publicKey}&sentry_version=7&sentry_client=sentry.javascript.browser";
+    string endpoint = $"{dsnParts[ 0 ].Split( "://" )[ 0 ]}://{host}/api/{projectId}/envelope/?sentry_key={publicKey}&sentry_version=7&sentry_client=sentry.javascript.browser";
 
     // Only known Sentry levels are accepted, anything else falls back to info
     string level = ( !string.IsNullOrEmpty( message.Level ) ? message.Level.ToLower() : "info" ) switch

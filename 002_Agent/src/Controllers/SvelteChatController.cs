@@ -97,7 +97,7 @@ namespace Agent.Controllers
                 // Both the remaining list and the count are broadcast, since clients track them
                 // separately.
                 var queueCount = await _messageQueueProcessingService.GetQueuedMessageCountAsync(queueItem.ChatId);
-                await _eventBroadcastService.BroadcastQueueStatusUpdateAsync(queueItem.ChatId, queueCount);
+                await _eventBroadcastService.BroadcastQueueStatusUpdateAsync(queueItem.ChatId, queueCount, false);
 
                 return Ok(new { success = true, message = "Queued message removed successfully".Translate() });
             }

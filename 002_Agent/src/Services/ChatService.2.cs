@@ -3,10 +3,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Agent.Data;
 using Agent.Data.NHibernate;
-using Agent.Extensions;
 using Agent.Services;
 using Agent.Services.AgentBackends;
-using Agent.Services.Shell;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -636,7 +634,7 @@ public partial class ChatService
                     var stats = GetStatsForPeriod(DateTime.UtcNow.AddHours(-5));
                     var recentStats = new Agent.DTOs.StatsPeriodDto
                     {
-                        PromptsCount = stats.PrompsCount,
+                        PromptsCount = stats.PromptsCount,
                         MessagesCount = stats.MessagesCount,
                         TotalInputTokens = stats.TotalInputTokens,
                         TotalOutputTokens = stats.TotalOutputTokens,

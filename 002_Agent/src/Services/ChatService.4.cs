@@ -9,7 +9,7 @@ namespace Agent.Services;
 
 public partial class ChatService
 {
-    public (long promptsCount, long messagesCount, long totalInputTokens, long totalOutputTokens, long totalCacheReadTokens, long totalCacheWriteTokens, decimal totalCost, long totalProcessingTimeMs) GetStatsForPeriod(
+    public (long PromptsCount, long MessagesCount, long TotalInputTokens, long TotalOutputTokens, long TotalCacheReadTokens, long TotalCacheWriteTokens, decimal TotalCost, long TotalProcessingTimeMs) GetStatsForPeriod(
         DateTime startTime)
     {
         var (context, scope) = CreateContext();
@@ -61,14 +61,14 @@ public partial class ChatService
 
         return new
         {
-            PromptsCount = tuple.promptsCount,
-            MessagesCount = tuple.messagesCount,
-            TotalInputTokens = tuple.totalInputTokens,
-            TotalOutputTokens = tuple.totalOutputTokens,
-            TotalCacheReadTokens = tuple.totalCacheReadTokens,
-            TotalCacheWriteTokens = tuple.totalCacheWriteTokens,
-            TotalCost = tuple.totalCost,
-            TotalProcessingTimeMs = tuple.totalProcessingTimeMs
+            PromptsCount = tuple.PromptsCount,
+            MessagesCount = tuple.MessagesCount,
+            TotalInputTokens = tuple.TotalInputTokens,
+            TotalOutputTokens = tuple.TotalOutputTokens,
+            TotalCacheReadTokens = tuple.TotalCacheReadTokens,
+            TotalCacheWriteTokens = tuple.TotalCacheWriteTokens,
+            TotalCost = tuple.TotalCost,
+            TotalProcessingTimeMs = tuple.TotalProcessingTimeMs
         };
     }
 

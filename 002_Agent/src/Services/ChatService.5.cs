@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
-using Agent.Configuration;
 using Agent.Data;
 using Agent.Data.NHibernate;
 using Agent.Models;
-using Microsoft.Extensions.Options;
 using NHibernate.Linq;
 
 namespace Agent.Services;
@@ -337,6 +335,7 @@ public partial class ChatService
         });
     }
 
+#if LEGACY_COMMIT_MODEL // older copy of ReassignCommitsAsync (ChatService.Maintenance.cs), written for a former Commit model; kept out of the build
     public void ReassignCommits(string? repo = null, Action<int, int, string?>? onCompleted = null)
     {
         _ = Task.Run(async () =>
@@ -431,6 +430,7 @@ public partial class ChatService
             }
         });
     }
+#endif
 
     private static string FormatTitle(string? title)
     {

@@ -229,7 +229,7 @@ public partial class ChatService
     /// <summary>
     /// Gets daily statistics (prompts, messages, tokens, cost) for messages created since midnight UTC
     /// </summary>
-    public (long PromptsCount, long MessagesCount, long TotalInputTokens, long TotalOutputTokens, long TotalCacheReadTokens, decimal TotalCost) GetDailyStats()
+    public (long PromptsCount, long MessagesCount, long TotalInputTokens, long TotalOutputTokens, long TotalCacheReadTokens, long TotalCacheWriteTokens, decimal TotalCost) GetDailyStats()
     {
         // Day boundary is midnight UTC, not local midnight, so "today" starts at a fixed hour for
         // every user.
@@ -249,6 +249,7 @@ public partial class ChatService
                     TotalInputTokens = g.Sum(m => (long?)m.InputTokens) ?? 0L,
                     TotalOutputTokens = g.Sum(m => (long?)m.OutputTokens) ?? 0L,
                     TotalCacheReadTokens = g.Sum(m => (long?)m.CacheReadTokens) ?? 0L,
+                    TotalCacheWriteTokens = g.Sum(m => (long?)m.CacheWriteTokens) ?? 0L,
                     TotalCost = g.Sum(m => (decimal?)(decimal)m.Cost) ?? 0m
                 })
                 .FirstOrDefault();
@@ -261,13 +262,14 @@ public partial class ChatService
                 TotalInputTokens = 0L,
                 TotalOutputTokens = 0L,
                 TotalCacheReadTokens = 0L,
+                TotalCacheWriteTokens = 0L,
                 TotalCost = 0m
             };
             
             _logger.LogInformation("Retrieved daily stats: prompts={Prompts}, messages={Messages}, inputTokens={Input}, outputTokens={Output}, cacheTokens={Cache}, cost={Cost}",
                 result.PromptsCount, result.MessagesCount, result.TotalInputTokens, result.TotalOutputTokens, result.TotalCacheReadTokens, result.TotalCost);
             
-            return (result.PromptsCount, result.MessagesCount, result.TotalInputTokens, result.TotalOutputTokens, result.TotalCacheReadTokens, result.TotalCost);
+            return (result.PromptsCount, result.MessagesCount, result.TotalInputTokens, result.TotalOutputTokens, result.TotalCacheReadTokens, result.TotalCacheWriteTokens, result.TotalCost);
         }
     }
     

@@ -33,7 +33,8 @@ public class CodexAuthStore {
     private readonly ILogger<CodexAuthStore> _logger;
     private readonly WorkspaceService _workspaceService;
     private const string ClientId = "YOUR_OAUTH_CLIENT_ID";
-    private const string TokenEndpoint = "https://auth.openai.com/oauth/token";
+    // AGENT_CODEX_AUTH_BASE_URL points the refresh at another host (a local stand-in); unset keeps auth.openai.com.
+    private static string TokenEndpoint => (BrandService.GetEnv("CODEX_AUTH_BASE_URL") is { Length: > 0 } setting ? setting.TrimEnd('/') : "https://auth.openai.com") + "/oauth/token";
     private readonly SemaphoreSlim _refreshLock = new(1, 1);
 
     private static readonly JsonSerializerOptions JsonOpt = new() {
@@ -135,8 +136,8 @@ public class CodexAuthStore {
 
         try {
             var json = File.ReadAllText(path);
-            // Case-insensitive options let the snake_case keys in the file bind to the model
-            // properties; a malformed file is logged and read as null rather than thrown.
+            // The snake_case keys bind through CodexAuthFile's JsonPropertyName attributes; a
+            // malformed file is logged and read as null rather than thrown.
             return JsonSerializer.Deserialize<CodexAuthFile>(json, JsonOpt);
         }
         catch (Exception ex) {

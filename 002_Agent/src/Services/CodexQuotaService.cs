@@ -27,7 +27,8 @@ public class CodexQuotaService
 
 	// chatgpt.com Codex usage endpoint.
 	// The response is cached keyed off the account id.
-	private const string UsageEndpoint = "https://chatgpt.com/backend-api/wham/usage";
+	// AGENT_CHATGPT_BASE_URL points it at another host (a local stand-in); unset keeps chatgpt.com.
+	private static string UsageEndpoint => (BrandService.GetEnv("CHATGPT_BASE_URL") is { Length: > 0 } setting ? setting.TrimEnd('/') : "https://chatgpt.com") + "/backend-api/wham/usage";
 
 	private static readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(15) };
 	/// <summary>

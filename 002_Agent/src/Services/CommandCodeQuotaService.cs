@@ -20,7 +20,8 @@ namespace Agent.Services;
 /// </summary>
 public static class CommandCodeQuotaDomains
 {
-	public const string ApiOrigin = "https://api.commandcode.ai";
+	// AGENT_COMMANDCODE_API_ORIGIN points it at another host (a local stand-in); unset keeps api.commandcode.ai.
+	public static string ApiOrigin => (BrandService.GetEnv("COMMANDCODE_API_ORIGIN") is { Length: > 0 } setting ? setting.TrimEnd('/') : "https://api.commandcode.ai");
 	public const string CliVersion = "1.39.2";
 
 	// True when the base URL points at Command Code's API.

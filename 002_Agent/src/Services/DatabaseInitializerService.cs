@@ -1,5 +1,4 @@
 using Npgsql;
-using NHibernate.Cfg;
 using Agent.Data.NHibernate;
 
 namespace Agent.Services;

@@ -21,10 +21,11 @@ public class DatabaseMigrationService
 
     /// <summary>
     /// {0} is the resolved source file path. Mode=ReadWrite fails rather than creating a missing
-    /// file, and BusyTimeout waits up to 5000 ms on a locked file.
+    /// file, and Default Timeout waits up to 5 s on a locked file (Microsoft.Data.Sqlite has no
+    /// BusyTimeout keyword; it retries a busy file until the command timeout).
     /// </summary>
     private const string SourceConnStringTemplate =
-        "Data Source={0};Cache=Shared;Mode=ReadWrite;foreign keys=true;BusyTimeout=5000";
+        "Data Source={0};Cache=Shared;Mode=ReadWrite;foreign keys=true;Default Timeout=5";
     /// <summary>
     /// Rows read and flushed per round trip. The session is also cleared after each batch, which
     /// bounds memory use.

@@ -66,6 +66,7 @@ public partial class FileWatcherService : BackgroundService
         _skillsPath = skillsService.GetSkillsPath();
 
         // Initialize repository watchers
+        _gitIgnoreLogger = serviceProvider.GetRequiredService<ILogger<GitIgnoreParser>>();
         StartRepoWatchers(serviceProvider);
 
         // Subscribe to configuration file change events

@@ -41,8 +41,8 @@ public class GitIgnoreParser
                 return false; // No .gitignore files, don't ignore anything
             }
 
-            // Normalize path separators and trim leading slash
-            var normalizedPath = filePath.Replace('\\', '/').TrimStart('/');
+            // Normalize path separators to one leading slash, which the parser's patterns expect
+            var normalizedPath = "/" + filePath.Replace('\\', '/').TrimStart('/');
             // Empty segments are dropped, so "a//b.txt" gives ["a", "b.txt"], the same as
             // "a/b.txt".
             var pathSegments = normalizedPath.Split('/', StringSplitOptions.RemoveEmptyEntries);
@@ -237,7 +237,8 @@ public class GitIgnoreParser
                 return;
             }
 
-            var (acceptRules, denyRules) = GitignoreParserNet.GitignoreParser.Parse(gitignorePath, true);
+            // Parse takes the file's text and returns the ignore patterns first, then the "!" ones.
+            var (denyRules, acceptRules) = GitignoreParserNet.GitignoreParser.Parse(File.ReadAllText(gitignorePath), true);
             
             // Store rules for this directory using GitignoreParserNet
             var acceptRegex = acceptRules.Item1 ?? new Regex("^$"); // Never matches if null

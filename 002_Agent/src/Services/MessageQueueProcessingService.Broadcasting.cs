@@ -5,7 +5,6 @@ using Agent.Hubs;
 using Agent.Services.AgentBackends;
 using NHibernate;
 using NHibernate.Linq;
-using MessageContentType = Agent.Data.MessageContentType;
 
 namespace Agent.Services;
 

@@ -6,7 +6,6 @@ using Agent.Services.AgentBackends;
 using NHibernate;
 using NHibernate.Linq;
 using System.Text.Json;
-using MessageContentType = Agent.Data.MessageContentType;
 
 namespace Agent.Services;
 

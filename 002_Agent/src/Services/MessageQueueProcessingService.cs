@@ -7,7 +7,6 @@ using NHibernate;
 using NHibernate.Linq;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using MessageContentType = Agent.Data.MessageContentType;
 
 namespace Agent.Services;
 

@@ -26,6 +26,8 @@ public class OpenCodeGoQuotaService
     private static readonly ConcurrentDictionary<string, OpenCodeGoQuotaCache> _quotaCache = new();
     private static readonly TimeSpan CacheDuration = TimeSpan.FromMinutes(5);
     private static readonly TimeSpan UrgentCacheDuration = TimeSpan.FromSeconds(15);
+    // AGENT_OPENCODE_GO_BASE_URL points it at another host (a local stand-in); unset keeps opencode.ai.
+    private static string UsageUrl => (BrandService.GetEnv("OPENCODE_GO_BASE_URL") is { Length: > 0 } setting ? setting.TrimEnd('/') : "https://opencode.ai") + "/zen/go/v1/usage";
 
     public OpenCodeGoQuotaService(Microsoft.Extensions.Logging.ILogger<OpenCodeGoQuotaService> logger)
     {
@@ -71,7 +73,7 @@ public class OpenCodeGoQuotaService
     {
         try
         {
-            var content = await FetchFromOpenCodeAsync(apiToken, "https://opencode.ai/zen/go/v1/usage");
+            var content = await FetchFromOpenCodeAsync(apiToken, UsageUrl);
             if (content == null)
                 return CachedOrNull(apiToken);
 

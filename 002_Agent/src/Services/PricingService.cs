@@ -114,7 +114,7 @@ public class PricingService
         // First try model resolved value
         if (resolvedVars != null && resolvedVars.TryGetValue(key, out var value))
         {
-            if (decimal.TryParse(value, out var decimalValue))
+            if (decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var decimalValue))
                 return decimalValue;
         }
 

@@ -464,7 +464,7 @@ public class SkillsService
             ?? throw new InvalidOperationException("Failed to paste skill");
     }
 
-    public void DeleteSkillAsync(string name)
+    public async Task DeleteSkillAsync(string name)
     {
         if (!ValidateSkillName(name))
         {

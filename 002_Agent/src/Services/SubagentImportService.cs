@@ -3,8 +3,6 @@ using System.Text;
 using System.Text.Json;
 using Agent.Data;
 using Agent.Data.NHibernate;
-using Agent.RawMessages;
-using Agent.Util;
 
 namespace Agent.Services;
 

@@ -96,7 +96,7 @@ internal sealed class Compactor
         // listeners close the pair.
         if (summary.StopReason == StopReason.Aborted)
         {
-            await session.EmitAsync(new CompactionEndEvent(Reason, true)).ConfigureAwait(false);
+            await session.EmitAsync(new CompactionEndEvent(Reason, true, null)).ConfigureAwait(false);
             return false;
         }
         if (summary.StopReason == StopReason.Error)
@@ -160,7 +160,7 @@ internal sealed class Compactor
     {
         // The summarized side goes to the model serialized (never raw: an assistant message must
         // only flow back as assistant output, per the provider contracts) - in ONE user message.
-        // callerOwned: the summarize call is its own exchange, not the parent's round.
+        // The summarize call is its own exchange, not the parent's round.
         var older = new List<AgentMessage>(cut);
         // Copies exactly the messages before the cut, index 0 to cut-1; the message at cut is the
         // first kept one.
@@ -181,7 +181,6 @@ internal sealed class Compactor
             new ThinkingContext(session.ThinkingLevel),
             null,
             cancellation,
-            callerOwned: true,
             sessionHeader: session.SessionHeader).ConfigureAwait(false);
     }
 

@@ -11,7 +11,22 @@ namespace Agent.Data.NHibernate
     {
         public override object Generate(ISessionImplementor session, object obj)
         {
-            var value = base.Generate(session, obj);
+            // SQLite gives the generator the session's own connection, and Microsoft.Data.Sqlite
+            // has no nested transactions: inside an open transaction the work joins it.
+            object value;
+            if (session.ConnectionManager.IsInActiveTransaction)
+            {
+                using var command = session.Connection.CreateCommand();
+                session.ConnectionManager.Transaction.Enlist(command);
+                lock (this)
+                {
+                    value = DoWorkInCurrentTransaction(session, session.Connection, command.Transaction);
+                }
+            }
+            else
+            {
+                value = base.Generate(session, obj);
+            }
 
             // Convert Int64 to Int32 if needed
             if (value is long longValue)

@@ -4,6 +4,7 @@ using ILoggerNh = NHibernate.INHibernateLogger;
 using ILoggerFactoryNh = NHibernate.INHibernateLoggerFactory;
 using LogLevelNh = NHibernate.NHibernateLogLevel;
 using LogLevel = Microsoft.Extensions.Logging.LogLevel;
+using ILoggerFactory = Microsoft.Extensions.Logging.ILoggerFactory;
 
 namespace Agent.Data.NHibernate;
 

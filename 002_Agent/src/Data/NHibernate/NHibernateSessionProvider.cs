@@ -26,6 +26,15 @@ public class NHibernateSessionProvider : ISessionProvider, IDisposable
 
     private ISessionFactory BuildSessionFactory()
     {
+        return CreateConfiguration(_connectionString, _usePostgres).BuildSessionFactory();
+    }
+
+    /// <summary>
+    /// The configuration of the runtime session factory; SchemaUpdateHelper builds the schema from
+    /// the same one.
+    /// </summary>
+    internal static Configuration CreateConfiguration(string _connectionString, bool _usePostgres)
+    {
         var cfg = new Configuration();
 
         cfg.DataBaseIntegration(x =>
@@ -52,7 +61,8 @@ public class NHibernateSessionProvider : ISessionProvider, IDisposable
             cfg.SetProperty("hbm2ddl.keywords", "none");
         }
 
-        cfg.SetProperty("cache.provider_class", "NHibernate.Caches.CoreMemoryCache.CoreMemoryCacheProvider, NHibernate.Caches.CoreMemoryCache");
+        // The in-box cache provider (NHibernate.Caches.CoreMemoryCache is not served by NuGet).
+        cfg.SetProperty("cache.provider_class", "NHibernate.Cache.HashtableCacheProvider, NHibernate");
         cfg.SetProperty("cache.use_second_level_cache", "true");
         cfg.SetProperty("cache.use_query_cache", "true");
         cfg.SetProperty("cache.query_cache_factory", "NHibernate.Cache.StandardQueryCacheFactory, NHibernate");
@@ -79,7 +89,7 @@ public class NHibernateSessionProvider : ISessionProvider, IDisposable
 
         cfg.AddMapping(hbm);
 
-        return cfg.BuildSessionFactory();
+        return cfg;
     }
 
     public ISession OpenSession()
@@ -117,7 +127,7 @@ public class NHibernateSessionProvider : ISessionProvider, IDisposable
         _sessionFactory?.Dispose();
     }
 
-    private void TransformSequenceToTableGenerator(global::NHibernate.Cfg.MappingSchema.HbmMapping mapping)
+    private static void TransformSequenceToTableGenerator(global::NHibernate.Cfg.MappingSchema.HbmMapping mapping)
     {
         if (mapping.RootClasses == null) return;
 

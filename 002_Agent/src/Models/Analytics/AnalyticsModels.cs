@@ -41,14 +41,55 @@ public class AnalyticsOverview
     public long TotalProcessingTimeMs { get; set; }
     public long TotalPrompts { get; set; }
     public long TotalCommits { get; set; }
+    public DateTime StartDate { get; set; }
+    public DateTime EndDate { get; set; }
+    public int DaysCount { get; set; }
+    public int WeeksCount { get; set; }
+    public int MonthsCount { get; set; }
+    public double AveragePromptsOverall { get; set; }
+    public double AverageCostOverall { get; set; }
+    public double AveragePrompts { get; set; }
+    public double AverageMessages { get; set; }
+    public double AverageCostPerChat { get; set; }
+    public double AverageMessagesPerChat { get; set; }
+    public double AverageProcessingTimeMs { get; set; }
+    public double AverageCostPerMessage { get; set; }
+    public int CompletedChats { get; set; }
+    public int CompactedChats { get; set; }
+    public int FailedChats { get; set; }
+    public double MedianCostPerChat { get; set; }
+    public double P90CostPerChat { get; set; }
+    public double MedianMessagesPerChat { get; set; }
+    public double P90MessagesPerChat { get; set; }
+    public double MedianProcessingTimeMsPerChat { get; set; }
+    public double P90ProcessingTimeMsPerChat { get; set; }
+    public double MedianTokensPerChat { get; set; }
+    public double P90TokensPerChat { get; set; }
+    public List<BreakdownItem> ProjectBreakdown { get; set; } = new();
+    public List<BreakdownItem> SkillBreakdown { get; set; } = new();
+    public List<BreakdownItem> ModelBreakdown { get; set; } = new();
+}
+
+/// <summary>
+/// One group of the overview's project, skill and model breakdowns: totals of the range's chats in
+/// that group.
+/// </summary>
+public class BreakdownItem
+{
+    public string Name { get; set; } = string.Empty;
+    public long Chats { get; set; }
+    public double Cost { get; set; }
+    public long Prompts { get; set; }
+    public long Messages { get; set; }
+    public long Tokens { get; set; }
 }
 
 public class ActivityDataPoint
 {
     /// <summary>
-    /// Date is a string, not a DateTime, so its format is set by whoever builds the point.
+    /// Date is the start of the point's bucket (hour, day, week or month).
     /// </summary>
-    public string Date { get; set; } = string.Empty;
+    public DateTime Date { get; set; }
     public long Chats { get; set; }
     public long Messages { get; set; }
     public long Tools { get; set; }
@@ -56,6 +97,9 @@ public class ActivityDataPoint
     public long InputTokens { get; set; }
     public long OutputTokens { get; set; }
     public long CacheTokens { get; set; }
+    public long Prompts { get; set; }
+    public long Commits { get; set; }
+    public long ProcessingTimeMs { get; set; }
 }
 
 public class DailyStats
@@ -67,6 +111,10 @@ public class DailyStats
     public double Cost { get; set; }
     public long ProcessingTimeMs { get; set; }
     public long ActiveSessions { get; set; }
+    public long Prompts { get; set; }
+    public long Messages { get; set; }
+    public double AveragePrompts { get; set; }
+    public double AverageCost { get; set; }
 }
 
 public class HourlyTokenData
@@ -84,6 +132,13 @@ public class HourlyTokenData
     public double TokensPerSecond => TotalProcessingTimeMs > 0 
         ? TotalOutputTokens * 1000d / TotalProcessingTimeMs
         : 0;
+    public DateTime Date { get; set; }
+    public double AverageTotalTokens { get; set; }
+    public double AverageInputTokens { get; set; }
+    public double AverageCachedInputTokens { get; set; }
+    public double AverageOutputTokens { get; set; }
+    public double AverageCacheWriteTokens { get; set; }
+    public int ChatCount { get; set; }
 }
 
 public class HourlyCostData
@@ -139,6 +194,9 @@ public class HourlyMessageData
     /// computed.
     /// </summary>
     public double MessagesPerSecond { get; set; }
+    public long CacheTokens { get; set; }
+    public long InputTokens { get; set; }
+    public long OutputTokens { get; set; }
 }
 
 public class HourOfDayMessageData
@@ -180,6 +238,23 @@ public class TotalTokensByGranularityData
     public long OutputTokens { get; set; }
 }
 
+public class CostBreakdownItem
+{
+    public string Label { get; set; } = string.Empty;
+    public string Description { get; set; } = string.Empty;
+    public double Cost { get; set; }
+    public double Percentage { get; set; }
+    public string Color { get; set; } = string.Empty;
+}
+
+public class TopAgentsData
+{
+    public string Agent { get; set; } = string.Empty;
+    public long CacheTokens { get; set; }
+    public long InputTokens { get; set; }
+    public long OutputTokens { get; set; }
+}
+
 public class SourceCodeLanguageStats
 {
     /// <summary>
@@ -202,4 +277,25 @@ public class SourceCodeStats
     public string? ClocVersion { get; set; }
     public double DurationSeconds { get; set; }
     public DateTime GeneratedAt { get; set; }
+}
+
+/// <summary>
+/// Error body of a rejected analytics request: { "error": "..." }, as the other routes answer.
+/// </summary>
+public class ErrorResponse
+{
+    public string Error { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// Response envelope built from an error message; Data stays empty.
+/// </summary>
+public class ApiResponse<T> : ErrorResponse
+{
+    public ApiResponse(string error)
+    {
+        Error = error;
+    }
+
+    public T? Data { get; set; }
 }

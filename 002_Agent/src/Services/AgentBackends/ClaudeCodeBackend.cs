@@ -403,7 +403,7 @@ public class ClaudeCodeBackend : AgentBackendBase
             candidates.Add("claude.cmd");
         }
         candidates.Add("claude");
-        return BackendBinaryLocator.TryFind(Helpers.BrandService.GetEnv("CLAUDE_PATH"), candidates, out path);
+        return BackendBinaryLocator.TryFind(BrandService.GetEnv("CLAUDE_PATH"), candidates, out path);
     }
 
     protected override string GetExecutablePath()
@@ -545,7 +545,7 @@ public class ClaudeCodeBackend : AgentBackendBase
                 }
 
                 // Get PROXY_TYPE to determine if proxy should be used
-                var proxyTypeKey = Helpers.BrandService.GetEnv("PROXY_TYPE");
+                var proxyTypeKey = BrandService.GetEnv("PROXY_TYPE");
                 resolved.TryGetValue(proxyTypeKey, out var proxyTypeResolved);
                 if (!string.IsNullOrEmpty(proxyTypeResolved))
                 {

@@ -195,7 +195,7 @@ public class KimiCodeBackend : AgentBackendBase
     /// </summary>
     private string? WriteSkillAgentFile()
     {
-        var instruction = BuildSkillInstructionLine(_chatService.GetChatById(_chatId)?.Skill, stripKimiCwdClause: true);
+        var instruction = BuildSkillInstructionLine(_chatService.GetChatById(_chatId)?.Skill, includeSkillsFolderPointer: false);
         if (instruction.Length == 0)
             return null;
 

@@ -370,7 +370,7 @@ public class MiniAgentBackend : AgentBackendBase, IResumableFromMessage
         }
 
         // Regenerate keeps the anchor turn in the replay, continue drops it.
-        var fork = SessionFork.Fork(sessionFile, plan.AnchorUserText, plan.AnchorOccurrence, keepAnchor: !plan.Regenerate,
+        var fork = SessionFork.Fork(sessionFile, plan.AnchorUserText, plan.AnchorOccurrence, keepTargetTurn: !plan.Regenerate,
             warning => _logger.LogWarning("[Chat {ChatId}] Session fork: {Warning}", _chatId, warning));
 
         // The next SendMessageAsync respawns onto the forked file via EnsureSession.

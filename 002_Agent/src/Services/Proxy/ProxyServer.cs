@@ -9,7 +9,6 @@ using Agent.Services.Proxy.Models;
 using System.Diagnostics;
 using Agent.Services.Proxy.Converters;
 using Agent.Data;
-using Agent.Components.Chat;
 using Agent.Services;
 using System.Net;
 

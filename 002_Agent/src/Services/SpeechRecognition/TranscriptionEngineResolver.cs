@@ -1,4 +1,3 @@
-using Agent.Extensions;
 
 namespace Agent.Services.SpeechRecognition;
 

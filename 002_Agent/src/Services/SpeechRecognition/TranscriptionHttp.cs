@@ -1,4 +1,3 @@
-using Agent.Extensions;
 using System.Net;
 using System.Text.Json;
 

@@ -518,8 +518,9 @@ public partial class TelegramService : IHostedService, IDisposable
         var text = BuildQuestionText(questions);
         var keyboard = BuildQuestionKeyboard(pending);
 
-        // The first attempt uses HTML. A rate limit (429) waits 2000 ms and retries once. Any
-        // other failure resends the plain-text version with the same keyboard.
+        // The first attempt uses HTML. A rate limit (429) waits 2000 ms and retries once, and
+        // any other failure resends at once; both resend the plain-text version with the same
+        // keyboard.
         Message sent;
         try
         {
@@ -538,7 +539,7 @@ public partial class TelegramService : IHostedService, IDisposable
             {
                 sent = await _botClient!.SendMessage(
                     chatId: telegramChatId,
-                    text: TelegramMarkdownConverter.ToTelegramHtml(text),
+                    text: BuildQuestionTextPlain(questions),
                     parseMode: ParseMode.None,
                     replyMarkup: keyboard);
                 pending.TelegramMessageId = sent.MessageId;

@@ -13,7 +13,6 @@ using File = System.IO.File;
 using Task = System.Threading.Tasks.Task;
 using Agent.Models;
 using Agent.Data;
-using Agent.AgentMiddleware;
 using Agent.Services.AgentBackends;
 
 namespace Agent.Services.Telegram
@@ -674,7 +673,7 @@ namespace Agent.Services.Telegram
             }
 
             // Split into message-sized chunks
-            await SendLongMessageAsync(_botClient!, telegramChatId, htmlText, parseMode: ParseMode.Html, replyToMessageId: replyToMessageId);
+            await SendLongMessageAsync(_botClient!, telegramChatId, htmlText, parseMode: ParseMode.Html, cancellationToken: CancellationToken.None, replyToMessageId: replyToMessageId);
         }
     }
 }

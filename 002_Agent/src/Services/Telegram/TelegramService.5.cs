@@ -297,7 +297,7 @@ public partial class TelegramService : IHostedService, IDisposable
             var settingsService = scope.ServiceProvider.GetRequiredService<SettingsService>();
             var maxTitleLength = await settingsService.GetMaxChatTitleLengthAsync();
 
-            var newChat = new Chat
+            var newChat = new Data.Chat
             {
                 SessionId = sourceChat.SessionId,
                 Title = button.Prompt.Length > maxTitleLength
@@ -315,7 +315,7 @@ public partial class TelegramService : IHostedService, IDisposable
             var mapping = new TelegramChatMapping
             {
                 TelegramChatId = telegramChatId,
-                XedantChatId = newChatId
+                CyririoChatId = newChatId
             };
             // The Telegram chat is repointed at the new chat, so later messages from this Telegram
             // chat go there instead of the source chat.

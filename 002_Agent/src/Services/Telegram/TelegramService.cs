@@ -6,8 +6,6 @@ using Agent.Data;
 using Agent.Helpers;
 using Agent.Models;
 using MiniAgent;
-using MiniAgent.Eventing;
-using MiniAgent.Models;
 using Newtonsoft.Json;
 using Telegram.Bot;
 using Telegram.Bot.Polling;
@@ -44,7 +42,7 @@ public partial class TelegramService : IHostedService, IDisposable
     private readonly ConcurrentDictionary<int, HashSet<int>> _sentMessageIds = new();
     private readonly ConcurrentDictionary<int, PendingAskUserQuestion> _pendingQuestions = new();
     private readonly ConcurrentDictionary<long, List<string>> _pendingFilePaths = new();
-    private readonly ConcurrentDictionary<int, (long ChatId, int MessageId, List<AgentButton> Buttons)> _agentButtonMessages = new();
+    private readonly ConcurrentDictionary<int, (long TelegramChatId, int TelegramMessageId, List<AgentButton> Buttons)> _agentButtonMessages = new();
     private readonly System.Threading.Lock _lifecycleLock = new();
 
     private bool _isRunning;
@@ -240,7 +238,10 @@ public partial class TelegramService : IHostedService, IDisposable
             try
             {
                 _httpClient = CreateHttpClientWithProxy();
-                _botClient = new TelegramBotClient(config.BotToken!, httpClient: _httpClient, cancellationToken: cancellationToken);
+                // AGENT_TELEGRAM_API_URL points the client at another Bot API server (such as the
+                // loopback stand-in); unset, the library's https://api.telegram.org is used.
+                var apiUrl = BrandService.GetEnv("TELEGRAM_API_URL");
+                _botClient = new TelegramBotClient(new TelegramBotClientOptions(config.BotToken!, string.IsNullOrEmpty(apiUrl) ? null : apiUrl), httpClient: _httpClient, cancellationToken: cancellationToken);
                 var me = await _botClient.GetMe(cancellationToken: cancellationToken);
                 _botUsername = me.Username;
                 _botUserId = me.Id;
@@ -412,51 +413,6 @@ public partial class TelegramService : IHostedService, IDisposable
     }
 
     // ========== Authorization ==========
-
-    private async Task HandleUpdateAsync(ITelegramBotClient bot, Update update, CancellationToken cancellationToken)
-    {
-        // Authorization runs before anything else, including callback queries; updates that are
-        // not allowed are dropped without any reply.
-        if (CheckAuthorization(update) != AuthResult.Allowed)
-        {
-            return;
-        }
-
-        if (update.CallbackQuery is { } callbackQuery)
-        {
-            try
-            {
-                await HandleCallbackQueryAsync(bot, callbackQuery, cancellationToken);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Error handling callback query for update {UpdateId}", update.Id);
-            }
-            return;
-        }
-
-        var chatId = (update.Message ?? update.ChannelPost)?.Chat?.Id;
-        if (chatId == null)
-        {
-            return;
-        }
-
-        // One queue per chat keeps messages from a single chat handled in arrival order while
-        // different chats proceed independently. The chat id is cast to int, so distinct long ids
-        // that share their low 32 bits land on the same queue.
-        var queue = _updateQueues.GetOrAdd((int)chatId.Value, _ => new TelegramUpdateQueue((int)chatId.Value));
-        queue.Enqueue(async () =>
-        {
-            try
-            {
-                await HandleMessageAsync(bot, (update.Message ?? update.ChannelPost)!, cancellationToken);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Error handling update {UpdateId}", update.Id);
-            }
-        });
-    }
 
     private AuthResult CheckAuthorization(Update update)
     {

@@ -500,7 +500,7 @@ public class DeepSeekHarnessBackend : AgentBackendBase, IResumableFromMessage
         };
 
         var skillInstruction = AgentBackendBase.BuildSkillInstructionLine(
-            _chatService.GetChatById(_chatId)?.Skill, hasInstructionChannel: true);
+            _chatService.GetChatById(_chatId)?.Skill, includeSkillsFolderPointer: true);
         if (!string.IsNullOrEmpty(skillInstruction))
         {
             // The system prompt is overridden only when the chat's skill yields an instruction

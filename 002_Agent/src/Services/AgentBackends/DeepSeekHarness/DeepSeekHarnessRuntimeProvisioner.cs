@@ -162,7 +162,7 @@ public static class DeepSeekHarnessRuntimeProvisioner
     {
         const string toolName = "node";
         string nodeBin = OperatingSystem.IsWindows() ? toolName + ".exe" : toolName;
-        if (!BackendBinaryLocator.TryFind(overridePath: null, nodeBin, out string nodePath))
+        if (!BackendBinaryLocator.TryFind(overrideValue: null, nodeBin, out string nodePath))
         {
             string notFound = $"Node.js is required for the DeepSeek Harness backend ({RequiredNodeRange}) but was not found on PATH. Install Node.js first.";
             onOutput?.Invoke(notFound);
