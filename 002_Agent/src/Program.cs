@@ -4,6 +4,9 @@ using Agent.Hubs;
 using Agent.Middleware;
 using Agent.Services;
 using Agent.Services.License;
+using Agent.Services.Proxy;
+using Agent.Services.SpeechRecognition;
+using Agent.Services.YandexDisk;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.IdentityModel.Tokens;
@@ -79,18 +82,115 @@ Hosted<DatabaseInitializerService>();
 // area: chat
 
 // area: backends-1
+services.AddSingleton<Agent.Services.AgentBackends.BackendInstaller>();
+services.AddSingleton<ClaudeAuthStore>();
+services.AddSingleton<CodexAuthStore>();
+services.AddSingleton<ClaudeLoginService>();
+services.AddSingleton<CodexLoginService>();
+services.AddSingleton<ClaudeLocalSettingsService>();
+services.AddSingleton<ModelQuotaResolver>();
+services.AddSingleton<ZaiQuotaService>();
+services.AddSingleton<CodexQuotaService>();
+services.AddSingleton<OpenCodeGoQuotaService>();
+services.AddSingleton<CommandCodeQuotaService>();
 
 // area: backends-2
 
 // area: analytics
+var clickHouseSettings = builder.Configuration.GetSection("ClickHouse").Get<Agent.Settings.ClickHouseSettings>() ?? new Agent.Settings.ClickHouseSettings();
+if (string.IsNullOrEmpty(clickHouseSettings.ConnectionString))
+{
+    services.AddSingleton<IClickHouseAnalyticsService, NullClickHouseAnalyticsService>();
+}
+else
+{
+    services.AddSingleton(clickHouseSettings);
+    services.AddSingleton<IClickHouseAnalyticsService>(sp =>
+    {
+        var clickHouse = ActivatorUtilities.CreateInstance<ClickHouseAnalyticsService>(sp);
+        // Creates the analytics database and table before the first push; a failure is logged by
+        // the service and the pushes report it.
+        try { clickHouse.InitializeDatabaseAsync().GetAwaiter().GetResult(); } catch { }
+        return clickHouse;
+    });
+}
+services.AddSingleton<PricingService>();
+services.AddSingleton<SubagentImportService>();
+services.AddSingleton<DatabaseMigrationService>();
+services.AddSingleton<SourceCodeStatsService>();
+Hosted<SubagentFileWatcherService>();
+Hosted<ChatLogStatsWatcherService>();
+Hosted<ServerMemoryMonitor>();
+Hosted<ClientDebugLogService>();
 
 // area: workspace
 
 // area: tasks
+services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.BuildYmlValidator>();
+services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.DeployYmlValidator>();
+services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.ProjectYmlValidator>();
+services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.HooksYmlValidator>();
+services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.McpYmlValidator>();
+services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.SkillsYmlValidator>();
+services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.ModelsYmlValidator>();
+services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.ProvidersYmlValidator>();
+services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.TelegramYmlValidator>();
+services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.TasksYmlValidator>();
+services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.BotsYmlValidator>();
+services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.MiniAgentYmlValidator>();
+services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.ParserValidator>();
+services.AddSingleton<Agent.Services.Build.ConfigValidationService>();
+services.AddSingleton<Agent.Services.Build.BuildSettingsService>();
+services.AddSingleton<Agent.Services.Build.BuildParser>();
+services.AddSingleton<Agent.Services.Build.BuildSignalRService>();
+services.AddSingleton<Agent.Services.Build.ChatBuildService>();
+services.AddSingleton<Agent.Services.Build.BuildService>();
+Hosted<Agent.Services.Build.ChatBuildWatcher>();
+services.AddSingleton<Agent.Services.Deploy.DeploySettingsService>();
+services.AddSingleton<Agent.Services.Deploy.DeployStateStore>();
+services.AddSingleton<Agent.Services.Deploy.DeployService>();
+services.AddSingleton<Agent.Services.Deploy.DeploySignalRService>();
+services.AddSingleton<Agent.Services.Tasks.TasksSettingsService>();
+services.AddSingleton<Agent.Services.Tasks.TaskScriptRunner>();
+services.AddSingleton<Agent.Services.Tasks.TaskRunLogStore>();
+services.AddSingleton<Agent.Services.Tasks.TaskExecutionService>();
+Hosted<Agent.Services.Tasks.TaskSchedulerService>();
+Hosted<AutoFixService>();
+services.AddSingleton<SslService>();
+// AGENT_SSL=auto: a self-signed certificate for every https:// URL Kestrel listens on (--urls / ASPNETCORE_URLS).
+var selfSignedSsl = new SelfSignedCertificateService(LoggerFactory.Create(b => b.AddConsole()).CreateLogger<SelfSignedCertificateService>());
+services.AddSingleton(selfSignedSsl);
+if (SelfSignedCertificateService.IsAutoEnabled())
+{
+    var certificate = selfSignedSsl.ProvisionCertificate();
+    selfSignedSsl.HttpsPort = (builder.Configuration["urls"] ?? "").Split(';', StringSplitOptions.TrimEntries)
+        .Where(u => u.StartsWith("https://")).Select(u => (int?)int.Parse(u.Split(':')[^1].TrimEnd('/'))).FirstOrDefault();
+    builder.WebHost.ConfigureKestrel(o => o.ConfigureHttpsDefaults(h => h.ServerCertificate = certificate));
+}
 
 // area: telegram
+services.AddSingleton<Agent.Services.Telegram.TelegramTranscriptService>();
+Hosted<Agent.Services.Telegram.TelegramService>();
+Hosted<Agent.Services.TelegramBots.TelegramBotsService>();
+services.AddSingleton<Agent.Services.Tasks.IBotsNotifier>(sp => sp.GetRequiredService<Agent.Services.TelegramBots.TelegramBotsService>());
 
 // area: integrations
+services.AddHttpClient(TranscriptionHttp.HttpClientName);
+services.AddHttpClient("ProxyClient");
+services.AddHttpClient<YandexDiskService>();
+services.AddSingleton<SpeechRecognitionService>();
+services.AddSingleton<FfmpegAudioConverter>();
+services.AddSingleton<FasterWhisperTranscriber>();
+services.AddSingleton<SpeechStreamService>();
+services.AddSingleton<OpenAiCompatibleTranscriptionEngine>();
+services.AddSingleton<DeepgramTranscriptionEngine>();
+services.AddSingleton<ElevenLabsTranscriptionEngine>();
+services.AddSingleton<TranscriptionEngineResolver>();
+services.AddSingleton<ProxyDatabase>();
+services.AddSingleton<IProxyStatsService, ProxyStatsService>();
+Hosted<ProxyServer>();
+services.AddSingleton<IProxyPortProvider>(sp => sp.GetRequiredService<ProxyServer>());
+Hosted<YandexDiskMonitorService>();
 
 var app = builder.Build();
 

@@ -6,7 +6,7 @@ with streamed SSE, the way MiniAgent's clients parse it. Replies are computed fr
   * the last user text has lines "run: <command>"  -> one bash tool call per line
   * ... or lines "call: <tool> <json arguments>"     -> that tool call (e.g. call: read {"path":"a.txt"})
   * tool results after the last user text            -> a text answer quoting them
-  * otherwise                                        -> a text answer to the prompt
+  * otherwise                                        -> a text answer naming the prompt and the history size
   * "fail: <status> <times>" in the prompt           -> that HTTP error for the first <times> requests
   * "slow: <seconds>" in the prompt                  -> the reply text streams over that many seconds
 Thinking (Anthropic "thinking" enabled / OpenAI "reasoning_effort") adds a thinking block first.
@@ -83,10 +83,12 @@ def plan(body, anthropic):
     calls = [("bash", {"command": c.strip()}) for c in re.findall(r"^run:\s*(.+)$", prompt, re.M)]
     for name, args in re.findall(r"^call:\s*(\S+)\s*(.*)$", prompt, re.M):
         calls.append((name, json.loads(args) if args.strip() else {}))
-    if calls:
+    # Like a real model, it calls tools only when the request offers some.
+    if calls and body.get("tools"):
         return thinking, "Running %d tool call(s)." % len(calls), calls, None, seconds
-    words = len(prompt.split())
-    return thinking, "You wrote %d words. Answer: %s" % (words, prompt.strip()), [], None, seconds
+    earlier = len([m for m in body.get("messages", []) if m.get("role") != "system"]) - 1
+    return thinking, 'You asked: "%s" (%d words, after %d earlier messages).' % (
+        prompt.strip(), len(prompt.split()), earlier), [], None, seconds
 
 
 class Handler(BaseHTTPRequestHandler):

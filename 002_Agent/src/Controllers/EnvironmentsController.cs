@@ -1,3 +1,4 @@
+using Agent.DTOs;
 using Agent.Hubs;
 using Agent.Models;
 using Agent.Services;
@@ -12,12 +13,13 @@ namespace Agent.Controllers;
 [Authorize]
 public class EnvironmentsController : ControllerBase
 {
-    private readonly EnvironmentService _environmentService;
+    // Environments are models under their name before the rename (see ConfigFilesMigrationService).
+    private readonly ModelService _environmentService;
     private readonly IHubContext<SvelteChatHub> _hubContext;
     private readonly SettingsService _settingsService;
     private readonly ProvidersService _providersService;
 
-    public EnvironmentsController(EnvironmentService environmentService, IHubContext<SvelteChatHub> hubContext, SettingsService settingsService, ProvidersService providersService)
+    public EnvironmentsController(ModelService environmentService, IHubContext<SvelteChatHub> hubContext, SettingsService settingsService, ProvidersService providersService)
     {
         _environmentService = environmentService;
         _hubContext = hubContext;
@@ -29,9 +31,9 @@ public class EnvironmentsController : ControllerBase
     /// Gets all environments
     /// </summary>
     [HttpGet]
-    public ActionResult<List<EnvironmentDto>> GetAllEnvironments()
+    public ActionResult<List<ModelDto>> GetAllEnvironments()
     {
-        var environments = _environmentService.GetAllEnvironments();
+        var environments = _environmentService.GetAllModels();
         return Ok(environments);
     }
 
@@ -41,16 +43,16 @@ public class EnvironmentsController : ControllerBase
     [HttpGet("has-environments")]
     public ActionResult<bool> HasEnvironments()
     {
-        return Ok(_environmentService.HasEnvironments());
+        return Ok(_environmentService.HasModels());
     }
 
     /// <summary>
     /// Gets a specific environment by name
     /// </summary>
     [HttpGet("{name}")]
-    public ActionResult<EnvironmentDto> GetEnvironment(string name)
+    public ActionResult<ModelDto> GetEnvironment(string name)
     {
-        var environment = _environmentService.GetEnvironment(name);
+        var environment = _environmentService.GetModel(name);
         if (environment == null)
         {
             return NotFound();
@@ -71,14 +73,14 @@ public class EnvironmentsController : ControllerBase
 
         // A missing variable list is stored as an empty set, so a body without Variables still
         // creates the environment.
-        _environmentService.CreateOrUpdateEnvironment(name, request.Variables ?? new List<string>());
+        _environmentService.CreateOrUpdateModel(name, request.Variables ?? new List<string>(), null);
         // Clients are told to reload before the context length is sent, and both happen before the
         // response, so the caller's own client sees the change first.
         await _hubContext.Clients.All.SendAsync("environmentUpdated");
         await BroadcastContextLengthAsync();
         // The environment is read again after the write so the response shows the stored form, not
         // the request body.
-        var environment = _environmentService.GetEnvironment(name);
+        var environment = _environmentService.GetModel(name);
         return CreatedAtAction(nameof(GetEnvironment), new { name }, environment);
     }
 
@@ -86,7 +88,7 @@ public class EnvironmentsController : ControllerBase
     /// Updates an existing environment
     /// </summary>
     [HttpPut("{name}")]
-    public async Task<ActionResult<EnvironmentDto>> UpdateEnvironment(string name, [FromBody] UpdateEnvironmentRequest request)
+    public async Task<ActionResult<ModelDto>> UpdateEnvironment(string name, [FromBody] UpdateEnvironmentRequest request)
     {
         if (string.IsNullOrWhiteSpace(name))
         {
@@ -95,10 +97,10 @@ public class EnvironmentsController : ControllerBase
 
         // Update shares the create path, so a PUT to a name that does not exist creates it rather
         // than returning 404.
-        _environmentService.CreateOrUpdateEnvironment(name, request.Variables ?? new List<string>());
+        _environmentService.CreateOrUpdateModel(name, request.Variables ?? new List<string>(), null);
         await _hubContext.Clients.All.SendAsync("environmentUpdated");
         await BroadcastContextLengthAsync();
-        var environment = _environmentService.GetEnvironment(name);
+        var environment = _environmentService.GetModel(name);
         return Ok(environment);
     }
 
@@ -111,7 +113,7 @@ public class EnvironmentsController : ControllerBase
         // Only KeyNotFoundException becomes 404; any other error from the delete propagates.
         try
         {
-            _environmentService.DeleteEnvironment(name);
+            _environmentService.DeleteModel(name);
             await _hubContext.Clients.All.SendAsync("environmentUpdated");
             await BroadcastContextLengthAsync();
             return NoContent();
@@ -186,7 +188,7 @@ public class EnvironmentsController : ControllerBase
         // Provider variables are flattened to "Name=Value" strings, the same form the create and
         // update requests carry.
         var variables = env.Variables.Select(v => $"{v.Name}={v.Value}").ToList();
-        _environmentService.CreateOrUpdateEnvironment(envName, variables);
+        _environmentService.CreateOrUpdateModel(envName, variables, null);
         await _hubContext.Clients.All.SendAsync("environmentUpdated");
         await BroadcastContextLengthAsync();
         return Ok(new { name = envName });
@@ -201,7 +203,7 @@ public class EnvironmentsController : ControllerBase
     {
         try
         {
-            var selectedEnv = await _settingsService.GetSettingAsync("selectedEnvironment");
+            var selectedEnv = await _settingsService.GetSettingAsync("selectedModel");
             var envName = selectedEnv?.ToString();
             if (string.IsNullOrEmpty(envName))
             {

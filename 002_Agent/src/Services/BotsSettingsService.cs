@@ -1,4 +1,3 @@
-using Agent.Interfaces;
 using Agent.Models;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;

@@ -1189,4 +1189,49 @@ public class EventBroadcastService : IDisposable
             _logger.LogWarning(ex, "Failed to broadcast proxy request log for chat {ChatId}", chatId);
         }
     }
+
+    /// <summary>
+    /// Broadcast a new kanban card
+    /// </summary>
+    public async Task BroadcastKanbanCardCreatedAsync(int cardId, int columnId, string columnName, int boardId)
+    {
+        try
+        {
+            await _svelteChatHub.Clients.All.SendAsync("kanbanCardCreated", new { cardId, columnId, columnName, boardId });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to broadcast kanban card {CardId} created", cardId);
+        }
+    }
+
+    /// <summary>
+    /// Broadcast a kanban card change (its chat link)
+    /// </summary>
+    public async Task BroadcastKanbanCardUpdatedAsync(int cardId, int columnId, string columnName, int boardId, int? chatId)
+    {
+        try
+        {
+            await _svelteChatHub.Clients.All.SendAsync("kanbanCardUpdated", new { cardId, columnId, columnName, boardId, chatId });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to broadcast kanban card {CardId} updated", cardId);
+        }
+    }
+
+    /// <summary>
+    /// Broadcast a kanban card moved to another column
+    /// </summary>
+    public async Task BroadcastKanbanCardMovedAsync(int cardId, int oldColumnId, string oldColumnName, int newColumnId, string newColumnName, int boardId)
+    {
+        try
+        {
+            await _svelteChatHub.Clients.All.SendAsync("kanbanCardMoved", new { cardId, oldColumnId, oldColumnName, newColumnId, newColumnName, boardId });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to broadcast kanban card {CardId} moved", cardId);
+        }
+    }
 }

@@ -67,6 +67,8 @@ public class ProjectSettingsService : IHostedService
                 return;
 
             var yaml = $"project:\n  name: \"{projectName}\"\n";
+            // On a first start the config folder does not exist yet.
+            Directory.CreateDirectory(Path.GetDirectoryName(_projectYmlPath)!);
             File.WriteAllText(_projectYmlPath, yaml, Encoding.UTF8);
             _logger.LogInformation("Created project.yml with name '{ProjectName}' at {Path}", projectName, _projectYmlPath);
         }

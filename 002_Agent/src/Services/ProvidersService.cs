@@ -133,6 +133,70 @@ namespace Agent.Services
         }
 
         /// <summary>
+        /// Pre-v2 API: the envIndex-th ready-made entry of a provider. In v2 these are the
+        /// provider's models: the provider's variables, field defaults, the model value under
+        /// modelEnv and the model's own sets. A provider without models has one entry (index 0).
+        /// Null for an unknown provider or an index out of range.
+        /// </summary>
+        public ProviderEnvironment? GetProviderEnvironment(string providerName, int envIndex)
+        {
+            var provider = GetProvidersYml().Providers
+                .FirstOrDefault(p => p.Name.Equals(providerName, StringComparison.OrdinalIgnoreCase));
+            var models = provider?.Models ?? new List<ModelOption>();
+            if (provider == null || envIndex < 0 || envIndex >= Math.Max(models.Count, 1))
+            {
+                return null;
+            }
+
+            var variables = new Dictionary<string, string>(provider.Variables ?? new Dictionary<string, string>());
+            foreach (var field in provider.Fields ?? new List<FieldDefinition>())
+            {
+                if (!string.IsNullOrEmpty(field.Env) && !string.IsNullOrEmpty(field.Default))
+                    variables[field.Env] = field.Default;
+            }
+
+            var name = string.IsNullOrEmpty(provider.DisplayName) ? provider.Name : provider.DisplayName;
+            if (models.Count > 0)
+            {
+                var model = models[envIndex];
+                if (!string.IsNullOrEmpty(provider.ModelEnv))
+                    variables[provider.ModelEnv] = model.Value;
+                foreach (var (key, value) in model.Sets ?? new Dictionary<string, string>())
+                    variables[key] = value;
+                name = string.IsNullOrEmpty(model.Label) ? model.Value : model.Label;
+            }
+
+            return new ProviderEnvironment
+            {
+                Name = name,
+                Variables = variables.Select(v => new ProviderVariable { Name = v.Key, Value = v.Value }).ToList()
+            };
+        }
+
+        /// <summary>
+        /// The name itself when models.yml has no entry of that name, else the first free
+        /// "name-2", "name-3", ...
+        /// </summary>
+        public string GetAvailableEnvironmentName(string baseName)
+        {
+            var existing = new HashSet<string>();
+            var modelsYmlPath = Path.Combine(Path.GetDirectoryName(_providersYmlPath)!, "models.yml");
+            if (File.Exists(modelsYmlPath))
+            {
+                var root = new DeserializerBuilder().Build().Deserialize<Dictionary<string, object>>(File.ReadAllText(modelsYmlPath));
+                if (root != null && root.TryGetValue("models", out var models) && models is Dictionary<object, object> entries)
+                    existing.UnionWith(entries.Keys.Select(k => k.ToString()!));
+            }
+
+            var name = baseName;
+            for (var n = 2; existing.Contains(name); n++)
+            {
+                name = $"{baseName}-{n}";
+            }
+            return name;
+        }
+
+        /// <summary>
         /// Gets providers.yml, using cache if file hasn't been modified since last read
         /// </summary>
         private ProvidersYmlV2 GetProvidersYml()

@@ -450,8 +450,8 @@ public class SpeechRecognitionService
             // host.
             var magic = BitConverter.ToUInt32(header, 0);
             
-            // Check for the "GGUF" signature
-            if (magic != 0x46554747)
+            // Check for whisper.cpp's "ggml" signature, the header its model loader requires
+            if (magic != 0x67676d6c)
             {
                 return false;
             }

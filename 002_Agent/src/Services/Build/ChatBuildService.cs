@@ -116,9 +116,10 @@ public class ChatBuildService
             _claudeCodeInstanceManager.OnProcessingStateChanged += OnProcessingStateChangedHandler;
             try
             {
-                // Timeout is in seconds. Cancelling the linked token faults the delay task, which
-                // makes WhenAny return it and is then treated the same as a timeout.
-                var timeoutTask = Task.Delay(config.Timeout * 1000, linkedCts.Token);
+                // Timeout is in seconds; an unset timeout (0) waits without limit. Cancelling the
+                // linked token faults the delay task, which makes WhenAny return it and is then
+                // treated the same as a timeout.
+                var timeoutTask = Task.Delay(config.Timeout > 0 ? config.Timeout * 1000 : Timeout.Infinite, linkedCts.Token);
                 var completedTask = await Task.WhenAny(completionTcs.Task, timeoutTask);
                 
                 if (completedTask == timeoutTask)

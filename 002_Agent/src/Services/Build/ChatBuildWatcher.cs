@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 /// <summary>
 /// Service that watches for idle state and triggers chat builds when clean.
 /// </summary>
-public class ChatBuildWatcher : IDisposable
+public class ChatBuildWatcher : IDisposable, Microsoft.Extensions.Hosting.IHostedService
 {
     private readonly BuildService _buildService;
     private readonly ChatService _chatService;
@@ -55,6 +55,13 @@ public class ChatBuildWatcher : IDisposable
         // Subscribe to AgentBackendManager's processing state changes
         _claudeCodeInstanceManager.OnProcessingStateChanged += OnProcessingStateChanged;
     }
+
+    /// <summary>
+    /// Hosted only so that it is constructed at startup: the constructor subscribes to chat completions.
+    /// </summary>
+    public Task StartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 
     /// <summary>
     /// Stops the timer before unsubscribing. A tick already in flight may still finish and trigger

@@ -334,7 +334,7 @@ public class YandexDiskService
         }
     }
 
-    public async Task<bool> DeleteResourceAsync(string diskPath, bool force = false)
+    public async Task<bool> DeleteResourceAsync(string diskPath, bool permanently = false)
     {
         if (!_isEnabled)
             return false;
@@ -342,7 +342,7 @@ public class YandexDiskService
         try
         {
             var request = new HttpRequestMessage(HttpMethod.Delete,
-                $"{BaseUrl}/resources?path={Uri.EscapeDataString(diskPath)}&force={force.ToString().ToLower()}");
+                $"{BaseUrl}/resources?path={Uri.EscapeDataString(diskPath)}&permanently={permanently.ToString().ToLower()}");
 
             var response = await SendWithRetryAsync(request);
 

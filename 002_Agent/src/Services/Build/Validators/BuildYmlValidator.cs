@@ -24,7 +24,7 @@ public class BuildYmlValidator : YamlConfigValidator
                 {
                     Entries = new SchemaNode
                     {
-                        AllowedKeys = new(StringComparer.OrdinalIgnoreCase) { "path", "command", "delay", "timeout", "watch", "errors", "warnings", "commandoutput", "ignore", "replacements", "stopstrings", "prompt", "chattitle", "outputfile", "display", "autofix" },
+                        AllowedKeys = new(StringComparer.OrdinalIgnoreCase) { "path", "command", "delay", "timeout", "watch", "errors", "warnings", "commandoutput", "ignore", "replacements", "stopstrings", "prompt", "chattitle", "outputfile", "display", "autofix", "startsound", "endsound", "errorsound", "warningsound", "successsound", "soundvolume" },
                         RequiresOneOf = new(StringComparer.OrdinalIgnoreCase) { "command", "prompt" },
                     },
                 },

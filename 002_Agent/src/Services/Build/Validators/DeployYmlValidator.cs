@@ -65,7 +65,7 @@ public class DeployYmlValidator : YamlConfigValidator
                             // Local
                             "localsourcepath",
                             "remoteworkdir",
-                            "excludedpaths",
+                            "excludepaths",
 
                             // URL
                             "url",
@@ -73,6 +73,11 @@ public class DeployYmlValidator : YamlConfigValidator
                             // Generic outputs for validation/deployment
                             "errors",
                             "warnings",
+
+                            // Sounds
+                            "startsound",
+                            "endsound",
+                            "soundvolume",
                         },
                         Properties = new(StringComparer.OrdinalIgnoreCase)
                         {

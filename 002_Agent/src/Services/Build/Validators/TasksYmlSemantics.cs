@@ -102,9 +102,10 @@ public static class TasksYmlSemantics
             }
         }
 
-        // An unknown timezone is a warning, not an error, since the runtime falls back to UTC.
+        // An unknown timezone is a warning, not an error, since the runtime falls back to the
+        // host's local timezone.
         if (!string.IsNullOrWhiteSpace(task.Timezone) && !TimezoneExists(task.Timezone))
-            warnings.Add($"Warning: {fileName} - '{prefix}.timezone' value '{task.Timezone}' is not a known timezone id, UTC will be used at runtime (see {docsRef})");
+            warnings.Add($"Warning: {fileName} - '{prefix}.timezone' value '{task.Timezone}' is not a known timezone id, the host's local timezone will be used at runtime (see {docsRef})");
 
         if (!string.IsNullOrWhiteSpace(task.Skill) && !SkillExists(projectRoot, task.Skill))
             warnings.Add($"Warning: {fileName} - '{prefix}.skill' value '{task.Skill}' is not present in .claude/skills (see {docsRef})");

@@ -144,7 +144,7 @@ public class DockerDeployMethod : DeployMethod
 			_logger.LogInformation("Executing docker deploy for {Name}", _name);
 
 			// Use image directly instead of building
-			string imageToUse = _config.Image;
+			string imageToUse = _config.ImageName;
 
 			var sshParts = new List<string>();
 			if (_config.SshPort != 22)
@@ -161,10 +161,10 @@ public class DockerDeployMethod : DeployMethod
 			var stopCommand = $"{sshCommand} \"docker stop {_config.ContainerName} 2>/dev/null || true && docker rm {_config.ContainerName} 2>/dev/null || true\"";
 
 			// Run the new container
-			var portMappingStr = string.Join(" ", _config.PortMapping);
-			var environmentStr = string.Join(" ", _config.Environment.Select(e => $"-e {e.Key}=\"{e.Value}\""));
-			var volumeStr = !string.IsNullOrEmpty(_config.VolumeMapping) ? $"-v {_config.VolumeMapping}" : "";
-			var networkStr = !string.IsNullOrEmpty(_config.Network) ? $"--network {_config.Network}" : "";
+			var portMappingStr = string.Join(" ", _config.PortMappings.Select(p => $"-p {p.Value}:{p.Key}"));
+			var environmentStr = string.Join(" ", _config.EnvironmentVariables.Select(e => $"-e {e.Key}=\"{e.Value}\""));
+			var volumeStr = string.Join(" ", _config.VolumeMappings.Select(v => $"-v {v.Key}:{v.Value}"));
+			var networkStr = string.Join(" ", _config.Networks.Select(n => $"--network {n}"));
 			var restartPolicy = !string.IsNullOrEmpty(_config.RestartPolicy) ? $"--restart {_config.RestartPolicy}" : "";
 
 			var runCommand = $"{sshCommand} \"docker run -d --name {_config.ContainerName} {portMappingStr} {environmentStr} {volumeStr} {networkStr} {restartPolicy} {imageToUse}\"";
@@ -184,7 +184,7 @@ public class DockerDeployMethod : DeployMethod
 					FileName = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "cmd.exe" : "/bin/bash",
 					Arguments = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) 
 						? $"/c \"{command}\"" 
-						: $"-c \"{command}\"",
+						: $"-c \"{command.Replace("\"", "\\\"")}\"",
 					WorkingDirectory = _projectRoot,
 					RedirectStandardOutput = true,
 					RedirectStandardError = true,
@@ -271,6 +271,7 @@ public class DockerDeployMethod : DeployMethod
 			IssueTracker.Save(force: true);
 
 			_logger.LogInformation("Docker deploy {Name} completed", _name);
+			_onStatusUpdated?.Invoke(_name, this, "deployCompleted");
 		}
 		catch (Exception ex)
 		{
@@ -318,10 +319,13 @@ public class DockerDeployMethod : DeployMethod
 			}
 			
 			IssueTracker.Save(force: true);
+			IsRunning = false;
+			_onStatusUpdated?.Invoke(_name, this, "deployFailed");
 		}
 		finally
 		{
-			IsRunning = false;
+			// IsRunning stays true after a successful run: the container keeps running until
+			// StopDeploy, which needs it to stop the container.
 			LastTrigger = DateTime.UtcNow;
 		}
 	}
@@ -366,7 +370,7 @@ public class DockerDeployMethod : DeployMethod
 				FileName = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "cmd.exe" : "/bin/bash",
 				Arguments = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) 
 					? $"/c \"{healthCheckCommand}\"" 
-					: $"-c \"{healthCheckCommand}\"",
+					: $"-c \"{healthCheckCommand.Replace("\"", "\\\"")}\"",
 				WorkingDirectory = _projectRoot,
 				RedirectStandardOutput = true,
 				RedirectStandardError = true,
@@ -456,7 +460,7 @@ public class DockerDeployMethod : DeployMethod
 						FileName = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "cmd.exe" : "/bin/bash",
 						Arguments = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) 
 							? $"/c \"{stopCommand}\"" 
-							: $"-c \"{stopCommand}\"",
+							: $"-c \"{stopCommand.Replace("\"", "\\\"")}\"",
 						RedirectStandardOutput = true,
 						RedirectStandardError = true,
 						UseShellExecute = false,

@@ -18,8 +18,8 @@ public interface IProtocolConverter
     /// </summary>
     /// <param name="requestBody">JSON request body in normalized format</param>
     /// <param name="model">Model name</param>
-    /// <returns>Tuple of (converted request body, resolved model name)</returns>
-    (string requestBody, string resolvedModel) ConvertRequest(string requestBody, string model);
+    /// <returns>Tuple of (converted request body, conversion log)</returns>
+    (string body, string conversionLog) ConvertRequest(string requestBody, string model);
 
     /// <summary>
     /// Process a streaming response chunk, accumulating token usage.
@@ -27,14 +27,14 @@ public interface IProtocolConverter
     /// <param name="chunk">Raw SSE chunk string</param>
     /// <param name="model">Model name for token calculation fallback</param>
     /// <returns>Tuple of (processed chunk, accumulated token usage)</returns>
-    (string processedChunk, TokenUsage accumulatedUsage) ProcessStreamChunk(string chunk, string model);
+    (string chunk, TokenUsage? usage) ProcessStreamChunk(string chunk, string model);
 
     /// <summary>
     /// Extract token usage from a complete non-streaming response body.
     /// </summary>
     /// <param name="responseBody">JSON response body</param>
     /// <returns>Extracted token usage</returns>
-    TokenUsage ExtractUsage(string responseBody);
+    TokenUsage? ExtractUsage(string responseBody);
 
     /// <summary>
     /// Build the upstream URL for this provider's API.

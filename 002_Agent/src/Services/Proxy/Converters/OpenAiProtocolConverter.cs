@@ -23,7 +23,7 @@ public class OpenAiProtocolConverter : IProtocolConverter
     /// </summary>
     public ProviderType ProviderType => ProviderType.OpenAi;
 
-    public (string convertedBody, string conversionInfo) ConvertRequest(string requestBody, string model)
+    public (string body, string conversionLog) ConvertRequest(string requestBody, string model)
     {
         // Inject stream_options.include_usage when streaming is requested.
         // OpenAI requires this for token usage data in SSE streams.

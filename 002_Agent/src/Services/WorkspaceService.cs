@@ -1,0 +1,21 @@
+namespace Agent.Services;
+
+/// <summary>
+/// The folder the agents work in: the project folder (AGENT_PROJECT_PATH).
+/// </summary>
+public class WorkspaceService
+{
+    private readonly ProjectSettingsService _projectSettingsService;
+
+    public WorkspaceService(ProjectSettingsService projectSettingsService)
+    {
+        _projectSettingsService = projectSettingsService;
+    }
+
+    /// <summary>
+    /// Synchronous despite the name: callers use the value directly in paths.
+    /// </summary>
+    public string GetWorkspacePathAsync() => _projectSettingsService.GetProjectRoot();
+
+    public string GetCurrentDirectory() => _projectSettingsService.GetProjectRoot();
+}
