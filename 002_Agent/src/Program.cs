@@ -80,6 +80,36 @@ services.AddHttpClient();
 Hosted<DatabaseInitializerService>();
 
 // area: chat
+services.AddSingleton<EventBroadcastService>();
+services.AddSingleton<ITotalTimeTracker, TotalTimeTracker>();
+services.AddSingleton<WorkspaceService>();
+services.AddSingleton<ModelService>();
+services.AddSingleton<MiniAgentSettingsService>();
+services.AddSingleton<ChatService>();
+services.AddSingleton<Agent.Services.AgentBackends.AgentBackendManager>();
+services.AddSingleton<AgentButtonAutoclickService>();
+services.AddSingleton<AgentButtonExecutionService>();
+services.AddSingleton<AgentButtonAutocommitService>();
+services.AddSingleton<ChatLabelsService>();
+services.AddSingleton<ChatAutoLabelService>();
+services.AddSingleton<TagService>();
+services.AddSingleton<CommitService>();
+services.AddSingleton<PermissionService>();
+services.AddSingleton<KanbanService>();
+Hosted<PromptsDispatchService>();
+Hosted<HooksService>();
+services.AddSingleton<MessageQueueProcessingService>();
+// Once the host has started (database ready): ChatService moves legacy transcripts, and KanbanService,
+// which nothing injects, is built so its queue monitor runs.
+services.AddHostedService(sp =>
+{
+    sp.GetRequiredService<IHostApplicationLifetime>().ApplicationStarted.Register(() =>
+    {
+        sp.GetRequiredService<ChatService>().Initialize();
+        sp.GetRequiredService<KanbanService>();
+    });
+    return sp.GetRequiredService<MessageQueueProcessingService>();
+});
 
 // area: backends-1
 services.AddSingleton<Agent.Services.AgentBackends.BackendInstaller>();
@@ -124,6 +154,31 @@ Hosted<ServerMemoryMonitor>();
 Hosted<ClientDebugLogService>();
 
 // area: workspace
+builder.Configuration["ProjectRoot"] = BrandService.GetEnv("PROJECT_PATH");
+services.AddSingleton<SettingsService>();
+services.AddSingleton<GitService>();
+services.AddSingleton<GitIgnoreService>();
+services.AddSingleton<IFilesService, FilesService>();
+services.AddSingleton<ITokenCounterService, TokenCounterService>();
+services.AddSingleton<SkillsService>();
+services.AddSingleton<SkillsSettingsService>();
+services.AddSingleton<ProvidersService>();
+services.AddSingleton<BotsSettingsService>();
+services.AddSingleton<IconsService>();
+services.AddSingleton<ConfigFilesMigrationService>();
+// The config folder's .gitignore and bundled defaults are put in place first, then the one-time
+// config migrations run (before any reader of models.yml starts).
+services.AddHostedService(sp =>
+{
+    var gitIgnore = sp.GetRequiredService<GitIgnoreService>();
+    gitIgnore.EnsureGitIgnoreExists();
+    gitIgnore.EnsureClaudeWorktreesIgnored();
+    DefaultParsersService.EnsureDefaultParsers(BrandService.GetConfigDirectory(BrandService.GetEnv("PROJECT_PATH")),
+        sp.GetRequiredService<ILoggerFactory>().CreateLogger(typeof(DefaultParsersService)));
+    return sp.GetRequiredService<ConfigFilesMigrationService>();
+});
+Hosted<McpService>();
+Hosted<FileWatcherService>();
 
 // area: tasks
 services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.BuildYmlValidator>();

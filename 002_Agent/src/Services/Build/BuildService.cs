@@ -230,7 +230,7 @@ public class BuildService : IDisposable
         try
         {
             var deployService = _serviceProvider.GetService<DeployService>();
-            foreach (var deploy in deployService?.GetDeployManagers().Values ?? Enumerable.Empty<Methods.DeployMethod>())
+            foreach (var deploy in deployService?.GetDeployManagers().Values.ToList() ?? new())
             {
                 deploy.OnBuildCompleted(name, eventType);
             }
