@@ -219,7 +219,7 @@ if (SelfSignedCertificateService.IsAutoEnabled())
 {
     var certificate = selfSignedSsl.ProvisionCertificate();
     selfSignedSsl.HttpsPort = (builder.Configuration["urls"] ?? "").Split(';', StringSplitOptions.TrimEntries)
-        .Where(u => u.StartsWith("https://")).Select(u => (int?)int.Parse(u.Split(':')[^1].TrimEnd('/'))).FirstOrDefault();
+        .Where(u => u.StartsWith("https://")).Select(u => (int?)new Uri(u.Replace("://*", "://localhost").Replace("://+", "://localhost")).Port).FirstOrDefault();
     builder.WebHost.ConfigureKestrel(o => o.ConfigureHttpsDefaults(h => h.ServerCertificate = certificate));
 }
 
@@ -263,6 +263,8 @@ app.UseAuthorization();
 app.UseMiddleware<AnalyticsLoggingMiddleware>();
 app.MapControllers();
 app.MapHub<SvelteChatHub>("/svelteChatHub");
+app.MapGet("/.well-known/acme-challenge/{token}", (string token, SslService ssl) =>
+    ssl.GetChallengeResponse(token) is { } answer ? Results.Text(answer) : Results.NotFound());
 app.MapFallback((HttpContext context, IndexHtmlBasePathService index) =>
     Results.Content(index.GetHtml(context.Request.PathBase), "text/html; charset=utf-8"));
 

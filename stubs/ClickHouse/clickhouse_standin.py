@@ -6,7 +6,8 @@ analytics push uses. It keeps databases, CREATE TABLE column lists and inserted 
 WHERE col = 'x' / 1=0, system.columns, EXISTS TABLE. Output is RowBinaryWithNamesAndTypes when the
 client asks for it (default_format), else TabSeparated, so `curl` can read it too.
 
-    python3 clickhouse_standin.py [port]      (default 8123; needs the zstd CLI)
+    python3 clickhouse_standin.py [port]      (default 8123, 0 = any free port; needs the zstd CLI)
+    prints "listening http://127.0.0.1:<port>" once it accepts connections.
     curl 'http://127.0.0.1:8123/?database=agent_analytics' -d 'SELECT count() FROM chat_analytics'
 """
 import datetime, gzip, re, struct, subprocess, sys, urllib.parse
@@ -202,5 +203,6 @@ class Handler(BaseHTTPRequestHandler):
 
 
 if __name__ == "__main__":
-    port = int(sys.argv[1]) if len(sys.argv) > 1 else 8123
-    ThreadingHTTPServer(("127.0.0.1", port), Handler).serve_forever()
+    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1]) if len(sys.argv) > 1 else 8123), Handler)
+    print(f"listening http://127.0.0.1:{server.server_address[1]}", flush=True)
+    server.serve_forever()

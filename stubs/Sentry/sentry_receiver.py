@@ -4,7 +4,8 @@
 the envelope's three lines (header, item header, item), keeps the items and answers {"id": event_id}
 as Sentry does. GET /api/<project>/events lists the kept items of that project, newest last.
 
-    python3 sentry_receiver.py [port] [key]    (defaults 9000, public-key-placeholder)
+    python3 sentry_receiver.py [port] [key]    (defaults 9000, public-key-placeholder; port 0 = any)
+    prints "listening http://127.0.0.1:<port>" once it accepts connections.
     AGENT_SENTRY_DSN=http://<key>@127.0.0.1:<port>/3   points the server's forwarding here.
 """
 import json, re, sys, urllib.parse
@@ -48,4 +49,6 @@ class Handler(BaseHTTPRequestHandler):
 
 
 if __name__ == "__main__":
-    ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1]) if len(sys.argv) > 1 else 9000), Handler).serve_forever()
+    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1]) if len(sys.argv) > 1 else 9000), Handler)
+    print(f"listening http://127.0.0.1:{server.server_address[1]}", flush=True)
+    server.serve_forever()

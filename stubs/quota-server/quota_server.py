@@ -100,21 +100,23 @@ class Handler(BaseHTTPRequestHandler):
             key = self.bearer()
             if not key or key.startswith("revoked"):
                 return self.send(401, {"error": "unauthorized"})
-            seen = record("commandcode:" + key)
+            checks = calls.setdefault("commandcode:" + key, [])
+            if path == "/alpha/billing/credits":
+                checks.append(time.time())  # each credits call is one quota check, billed half a credit
             who = hashlib.sha256(key.encode()).hexdigest()[:8]
-            spent = round(len(seen) * 0.5, 2)
+            spent = len(checks) * 0.5
             if path == "/alpha/whoami":
                 return self.send(200, {"org": {"id": "org_" + who, "login": "team-" + who}, "user": {"userName": "user-" + who}})
             if path == "/alpha/billing/credits":
-                ms = int(seen[0] * 1000)
+                ms = int(checks[0] * 1000)
                 return self.send(200, {"credits": {"monthlyCredits": max(0, 30 - spent), "purchasedCredits": 5, "freeCredits": 0, "planId": "individual-pro"},
-                                       "windowLimits": {"fiveHour": {"used": len(seen), "cap": 50, "resetAt": ms + 5 * 3600 * 1000},
-                                                        "weekly": {"used": len(seen), "cap": 500, "resetAt": ms + 7 * 86400 * 1000}}})
+                                       "windowLimits": {"fiveHour": {"used": len(checks), "cap": 50, "resetAt": ms + 5 * 3600 * 1000},
+                                                        "weekly": {"used": len(checks), "cap": 500, "resetAt": ms + 7 * 86400 * 1000}}})
             if path == "/alpha/billing/subscriptions":
                 return self.send(200, {"data": {"status": "active", "planId": "individual-pro",
                                                 "currentPeriodStart": iso(STARTED), "currentPeriodEnd": iso(STARTED + 30 * 86400)}})
             if path == "/alpha/usage/summary":
-                return self.send(200, {"totalCost": spent, "totalCount": len(seen)})
+                return self.send(200, {"totalCost": spent, "totalCount": len(checks)})
         if path.startswith("/api/monitor/usage/"):
             token = self.headers.get("Authorization", "")
             if not token or token.startswith("revoked"):

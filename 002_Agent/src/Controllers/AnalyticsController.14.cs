@@ -23,6 +23,9 @@ public partial class AnalyticsController : ControllerBase
         [FromQuery] DateTime start,
         [FromQuery] DateTime end)
     {
+        // Query-string dates bind with an unspecified kind; the stored times are UTC.
+        start = DateTime.SpecifyKind(start, DateTimeKind.Utc);
+        end = DateTime.SpecifyKind(end, DateTimeKind.Utc);
         // 1) Only bucket by date parts (no time) to avoid over-grouping
         var raw = await _context.Chats
             .Where(c => c.UpdatedAt >= start

@@ -14,6 +14,9 @@ public partial class AnalyticsController : ControllerBase
     [HttpGet("heatmap")]
     public async Task<ActionResult<List<TotalTokensByGranularityData>>> GetHeatmapData(DateTime start, DateTime end)
     {
+        // Query-string dates bind with an unspecified kind; the stored times are UTC.
+        start = DateTime.SpecifyKind(start, DateTimeKind.Utc);
+        end = DateTime.SpecifyKind(end, DateTimeKind.Utc);
         var data = _context.Chats
            .Where(c => c.UpdatedAt >= start && c.UpdatedAt < end)
            .GroupBy(c => new { c.UpdatedAt.Year, c.UpdatedAt.Month, c.UpdatedAt.Day })
@@ -60,6 +63,9 @@ public partial class AnalyticsController : ControllerBase
     [HttpGet("top-agents")]
     public async Task<ActionResult<List<TopAgentsData>>> GetTopAgentsData(DateTime start, DateTime end)
     {
+        // Query-string dates bind with an unspecified kind; the stored times are UTC.
+        start = DateTime.SpecifyKind(start, DateTimeKind.Utc);
+        end = DateTime.SpecifyKind(end, DateTimeKind.Utc);
         var data = await _context.Chats
             .Where(c => c.UpdatedAt >= start && c.UpdatedAt < end)
             .GroupBy(c => c.AgentId)

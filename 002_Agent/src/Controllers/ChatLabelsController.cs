@@ -156,6 +156,9 @@ public class ChatLabelsController : ControllerBase
 		}
 		catch (InvalidOperationException ex)
 		{
+			// The refused edit was made on the service's cached copy; dropping it makes the reload
+			// read the file as it stands.
+			_chatLabelsService.ClearCache();
 			return Conflict(new { error = ex.Message, should_reload = true });
 		}
 		catch (Exception ex)
@@ -186,6 +189,9 @@ public class ChatLabelsController : ControllerBase
 		}
 		catch (InvalidOperationException ex)
 		{
+			// The refused edit was made on the service's cached copy; dropping it makes the reload
+			// read the file as it stands.
+			_chatLabelsService.ClearCache();
 			return Conflict(new { error = ex.Message, should_reload = true });
 		}
 		catch (Exception ex)

@@ -322,7 +322,7 @@ namespace Agent.Controllers
             {
                 // The stream from the service is handed to File(), which disposes it after the
                 // response is written, so it must not be disposed here.
-                var (fileStream, contentType, fileName) = await _filesService.DownloadFileAsync(path, repo);
+                var (fileStream, fileName, contentType) = await _filesService.DownloadFileAsync(path, repo);
                 return File(fileStream, contentType, fileName);
             }
             catch (FileNotFoundException ex)
@@ -399,7 +399,7 @@ namespace Agent.Controllers
                     return BadRequest(new { error = Extensions.Translate("Path is required") });
                 }
 
-                var (fileStream, contentType, fileName) = await _filesService.DownloadFolderAsync(path, repo);
+                var (fileStream, fileName, contentType) = await _filesService.DownloadFolderAsync(path, repo);
                 return File(fileStream, contentType, fileName);
             }
             catch (DirectoryNotFoundException ex)

@@ -197,7 +197,7 @@ public class RemoteApiController : ControllerBase
     [ProducesResponseType(typeof(MessagesResponseDto), StatusCodes.Status200OK)]
     [ProducesResponseType(StatusCodes.Status404NotFound)]
     [ProducesResponseType(StatusCodes.Status401Unauthorized)]
-    public ActionResult<MessagesResponseDto> GetMessages(int chatId, [FromQuery] string since)
+    public ActionResult<MessagesResponseDto> GetMessages(int chatId, [FromQuery] string? since)
     {
         var chat = _chatService.GetChatWithMessages(chatId);
         if (chat == null)

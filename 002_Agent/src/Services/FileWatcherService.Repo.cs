@@ -73,7 +73,7 @@ public partial class FileWatcherService
 
     private void BroadcastRepoStatus(RepoWatcher repoWatcher, string relativePath)
     {
-        CancellationTokenSource delay;
+        CancellationToken delay;
         lock (_repoBroadcastLock)
         {
             // Same debounce as the skills broadcast: each change supersedes the pending send.
@@ -82,15 +82,17 @@ public partial class FileWatcherService
                 previous.Cancel();
                 previous.Dispose();
             }
-            delay = new CancellationTokenSource();
-            _repoBroadcastDelays[repoWatcher.RepoName] = delay;
+            var source = new CancellationTokenSource();
+            _repoBroadcastDelays[repoWatcher.RepoName] = source;
+            // Taken under the lock: a later change may dispose the source before the task runs.
+            delay = source.Token;
         }
 
         _ = Task.Run(async () =>
         {
             try
             {
-                await Task.Delay(500, delay.Token);
+                await Task.Delay(500, delay);
                 await repoWatcher.GitService.InvalidateCacheForDirectoryAsync(repoWatcher.RootPath);
                 var status = await repoWatcher.GitService.GetStatusForDirectoryAsync(repoWatcher.RootPath);
                 await _hubContext.Clients.All.SendAsync("gitStatusUpdated", new

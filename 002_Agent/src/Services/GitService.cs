@@ -294,7 +294,8 @@ public class GitService
                 Hash = fields[0],
                 Author = fields[1],
                 Date = DateTimeOffset.TryParse(fields[2], out var date) ? date.UtcDateTime : default,
-                BranchName = string.IsNullOrEmpty(fields[3]) ? null : fields[3].Replace("refs/heads/", ""),
+                // %S names the ref a commit was reached through only when --source is given.
+                BranchName = !selection.Contains("--source") || string.IsNullOrEmpty(fields[3]) ? null : fields[3].Replace("refs/heads/", ""),
                 Message = fields[4]
             };
             if (lines.Length > 1) ParseShortStat(lines[1], commit);

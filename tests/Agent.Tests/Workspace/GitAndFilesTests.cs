@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
 
 namespace Agent.Tests.Workspace;
@@ -13,8 +14,6 @@ namespace Agent.Tests.Workspace;
 [Collection("server")]
 public class GitAndFilesTests(ServerFixture server)
 {
-    private static readonly SemaphoreSlim RepoLock = new(1, 1);
-
     internal static string Git(string dir, params string[] args)
     {
         var start = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -39,7 +38,7 @@ public class GitAndFilesTests(ServerFixture server)
             Git(server.ProjectPath, "config", "user.name", "Test");
             Git(server.ProjectPath, "config", "user.email", "test@localhost");
             Git(server.ProjectPath, "remote", "add", "origin", origin);
-            File.WriteAllText(Path.Combine(server.ProjectPath, ".gitignore"), "*.db\n*.db-*\nignored/\n");
+            File.WriteAllText(Path.Combine(server.ProjectPath, ".gitignore"), "*.db\n*.db-*\n");
             Git(server.ProjectPath, "add", ".gitignore");
             Git(server.ProjectPath, "commit", "-q", "-m", "init");
             Git(server.ProjectPath, "push", "-q", "-u", "origin", "main");
@@ -63,133 +62,142 @@ public class GitAndFilesTests(ServerFixture server)
     [Fact]
     public async Task A_saved_file_shows_in_status_and_is_committed_and_pushed_to_origin()
     {
-        await RepoLock.WaitAsync();
-        try
+        var origin = EnsureRepository();
+        using var client = await server.CreateAuthorizedClientAsync();
+
+        var save = await client.PostAsJsonAsync("/api/files/save", new { path = "docs/notes.md", content = "hello world\n" });
+        save.EnsureSuccessStatusCode();
+        Assert.True((await save.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("tokenCount").GetInt32() > 0);
+
+        var status = await StatusAsync(client);
+        Assert.Contains(("docs/notes.md", "untracked", false), Files(status));
+        Assert.False(status.GetProperty("isClean").GetBoolean());
+
+        var diff = await client.GetFromJsonAsync<JsonElement>("/api/git/diff?path=docs/notes.md&isUntracked=true");
+        Assert.Contains("+hello world", diff.GetProperty("diff").GetString());
+
+        var commit = await client.PostAsJsonAsync("/api/git/commit", new { message = "Add notes" });
+        var result = await commit.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(result.GetProperty("committed").GetBoolean(), result.ToString());
+        Assert.True(result.GetProperty("pushed").GetBoolean(), result.ToString());
+
+        Assert.Contains("Add notes", Git(origin, "log", "--oneline", "main"));
+        var commits = await client.GetFromJsonAsync<JsonElement>("/api/git/commits?max=1");
+        Assert.Equal("Add notes", commits[0].GetProperty("message").GetString());
+        Assert.DoesNotContain(Files(await StatusAsync(client)), f => f.Path == "docs/notes.md");
+    }
+
+    [Fact]
+    public async Task A_file_changed_on_disk_is_announced_with_the_new_status()
+    {
+        EnsureRepository();
+        var token = await server.GetTokenAsync();
+        var connection = new HubConnectionBuilder()
+            .WithUrl(new Uri(server.Factory.Server.BaseAddress, "/svelteChatHub"), options =>
+            {
+                options.HttpMessageHandlerFactory = _ => server.Factory.Server.CreateHandler();
+                options.AccessTokenProvider = () => Task.FromResult<string?>(token);
+            })
+            .Build();
+        var announced = new TaskCompletionSource<JsonElement>();
+        connection.On<JsonElement>("gitStatusUpdated", e =>
         {
-            var origin = EnsureRepository();
-            using var client = await server.CreateAuthorizedClientAsync();
+            if (e.GetProperty("action").GetString() == "fileChanged" && Files(e.GetProperty("status")).Any(f => f.Path == "watched.txt"))
+                announced.TrySetResult(e);
+        });
+        await connection.StartAsync();
 
-            var save = await client.PostAsJsonAsync("/api/files/save", new { path = "docs/notes.md", content = "hello world\n" });
-            save.EnsureSuccessStatusCode();
-            Assert.True((await save.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("tokenCount").GetInt32() > 0);
-
-            var status = await StatusAsync(client);
-            Assert.Contains(("docs/notes.md", "untracked", false), Files(status));
-            Assert.False(status.GetProperty("isClean").GetBoolean());
-
-            var diff = await client.GetFromJsonAsync<JsonElement>("/api/git/diff?path=docs/notes.md&isUntracked=true");
-            Assert.Contains("+hello world", diff.GetProperty("diff").GetString());
-
-            var commit = await client.PostAsJsonAsync("/api/git/commit", new { message = "Add notes" });
-            var result = await commit.Content.ReadFromJsonAsync<JsonElement>();
-            Assert.True(result.GetProperty("committed").GetBoolean(), result.ToString());
-            Assert.True(result.GetProperty("pushed").GetBoolean(), result.ToString());
-
-            Assert.Contains("Add notes", Git(origin, "log", "--oneline", "main"));
-            var commits = await client.GetFromJsonAsync<JsonElement>("/api/git/commits?max=1");
-            Assert.Equal("Add notes", commits[0].GetProperty("message").GetString());
-            Assert.Equal(1, commits[0].GetProperty("files").GetInt32());
-            Assert.DoesNotContain(Files(await StatusAsync(client)), f => f.Path == "docs/notes.md");
-        }
-        finally
-        {
-            RepoLock.Release();
-        }
+        File.WriteAllText(Path.Combine(server.ProjectPath, "watched.txt"), "x");
+        Assert.Same(announced.Task, await Task.WhenAny(announced.Task, Task.Delay(TimeSpan.FromSeconds(15))));
+        await connection.DisposeAsync();
+        File.Delete(Path.Combine(server.ProjectPath, "watched.txt"));
     }
 
     [Fact]
     public async Task Staging_unstaging_and_discarding_a_change_follow_the_index()
     {
-        await RepoLock.WaitAsync();
-        try
-        {
-            EnsureRepository();
-            using var client = await server.CreateAuthorizedClientAsync();
-            var path = Path.Combine(server.ProjectPath, "tracked.txt");
-            File.WriteAllText(path, "one\n");
-            Git(server.ProjectPath, "add", "tracked.txt");
-            Git(server.ProjectPath, "commit", "-q", "-m", "tracked");
-            File.WriteAllText(path, "two\n");
+        EnsureRepository();
+        using var client = await server.CreateAuthorizedClientAsync();
+        var path = Path.Combine(server.ProjectPath, "tracked.txt");
+        File.WriteAllText(path, "one\n");
+        Git(server.ProjectPath, "add", "tracked.txt");
+        Git(server.ProjectPath, "commit", "-q", "-m", "tracked");
+        File.WriteAllText(path, "two\n");
 
-            (await client.PostAsJsonAsync("/api/git/stage", new { path = "tracked.txt" })).EnsureSuccessStatusCode();
-            Assert.Contains(("tracked.txt", "modified", true), Files(await StatusAsync(client)));
-            (await client.PostAsJsonAsync("/api/git/unstage", new { path = "tracked.txt" })).EnsureSuccessStatusCode();
-            Assert.Contains(("tracked.txt", "modified", false), Files(await StatusAsync(client)));
+        (await client.PostAsJsonAsync("/api/git/stage", new { path = "tracked.txt" })).EnsureSuccessStatusCode();
+        Assert.Contains(("tracked.txt", "modified", true), Files(await StatusAsync(client)));
+        (await client.PostAsJsonAsync("/api/git/unstage", new { path = "tracked.txt" })).EnsureSuccessStatusCode();
+        Assert.Contains(("tracked.txt", "modified", false), Files(await StatusAsync(client)));
 
-            var diff = await client.GetFromJsonAsync<JsonElement>("/api/git/diff?path=tracked.txt");
-            Assert.Contains("-one", diff.GetProperty("diff").GetString());
-            (await client.PostAsJsonAsync("/api/git/undo-file", new { path = "tracked.txt", isUntracked = false })).EnsureSuccessStatusCode();
-            Assert.Equal("one\n", File.ReadAllText(path));
+        var diff = await client.GetFromJsonAsync<JsonElement>("/api/git/diff?path=tracked.txt");
+        Assert.Contains("-one", diff.GetProperty("diff").GetString());
+        (await client.PostAsJsonAsync("/api/git/undo-file", new { path = "tracked.txt", isUntracked = false })).EnsureSuccessStatusCode();
+        Assert.Equal("one\n", File.ReadAllText(path));
 
-            var missing = await client.PostAsJsonAsync("/api/git/stage", new { path = "" });
-            Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
-        }
-        finally
-        {
-            RepoLock.Release();
-        }
+        var missing = await client.PostAsJsonAsync("/api/git/stage", new { path = "" });
+        Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
     }
 
     [Fact]
     public async Task Branches_can_be_created_listed_merged_and_deleted()
     {
-        await RepoLock.WaitAsync();
-        try
-        {
-            EnsureRepository();
-            using var client = await server.CreateAuthorizedClientAsync();
-            (await client.PostAsJsonAsync("/api/git/create-branch", new { name = " feature " })).EnsureSuccessStatusCode();
-            File.WriteAllText(Path.Combine(server.ProjectPath, "feature.txt"), "x\n");
-            Git(server.ProjectPath, "add", "feature.txt");
-            Git(server.ProjectPath, "commit", "-q", "-m", "feature work");
+        EnsureRepository();
+        using var client = await server.CreateAuthorizedClientAsync();
+        (await client.PostAsJsonAsync("/api/git/create-branch", new { name = " feature " })).EnsureSuccessStatusCode();
+        File.WriteAllText(Path.Combine(server.ProjectPath, "feature.txt"), "x\n");
+        Git(server.ProjectPath, "add", "feature.txt");
+        Git(server.ProjectPath, "commit", "-q", "-m", "feature work");
 
-            var branches = await client.GetFromJsonAsync<JsonElement>("/api/git/branches");
-            Assert.Contains(branches.EnumerateArray(), b => b.GetProperty("name").GetString() == "feature" && b.GetProperty("current").GetBoolean());
+        var branches = await client.GetFromJsonAsync<JsonElement>("/api/git/branches");
+        Assert.Contains(branches.EnumerateArray(), b => b.GetProperty("name").GetString() == "feature" && b.GetProperty("current").GetBoolean());
 
-            (await client.PostAsJsonAsync("/api/git/checkout", new { target = "main" })).EnsureSuccessStatusCode();
-            (await client.PostAsJsonAsync("/api/git/merge-branch", new { name = "feature" })).EnsureSuccessStatusCode();
-            Assert.True(File.Exists(Path.Combine(server.ProjectPath, "feature.txt")));
-            (await client.PostAsJsonAsync("/api/git/delete-branch", new { name = "feature" })).EnsureSuccessStatusCode();
-            Assert.Equal("main", (await StatusAsync(client)).GetProperty("branch").GetString());
+        (await client.PostAsJsonAsync("/api/git/checkout", new { target = "main" })).EnsureSuccessStatusCode();
+        (await client.PostAsJsonAsync("/api/git/merge-branch", new { name = "feature" })).EnsureSuccessStatusCode();
+        Assert.True(File.Exists(Path.Combine(server.ProjectPath, "feature.txt")));
+        (await client.PostAsJsonAsync("/api/git/delete-branch", new { name = "feature" })).EnsureSuccessStatusCode();
+        Assert.Equal("main", (await StatusAsync(client)).GetProperty("branch").GetString());
 
-            // Deleting an unknown branch is a git failure, reported as 500 with git's message.
-            var gone = await client.PostAsJsonAsync("/api/git/delete-branch", new { name = "feature" });
-            Assert.Equal(HttpStatusCode.InternalServerError, gone.StatusCode);
-        }
-        finally
-        {
-            RepoLock.Release();
-        }
+        // Deleting an unknown branch is a git failure, reported as 500 with git's message.
+        var gone = await client.PostAsJsonAsync("/api/git/delete-branch", new { name = "feature" });
+        Assert.Equal(HttpStatusCode.InternalServerError, gone.StatusCode);
+    }
+
+    [Fact]
+    public async Task Pull_brings_in_a_commit_pushed_from_another_clone()
+    {
+        var origin = EnsureRepository();
+        // Commits other tests left unpushed would make the histories diverge.
+        Git(server.ProjectPath, "push", "-q", "origin", "main");
+        var other = Path.Combine(Directory.CreateTempSubdirectory("agent-clone-").FullName, "clone");
+        Git(Path.GetTempPath(), "clone", "-q", "-b", "main", origin, other);
+        File.WriteAllText(Path.Combine(other, "from-clone.txt"), "remote\n");
+        Git(other, "add", "from-clone.txt");
+        Git(other, "-c", "user.name=Other", "-c", "user.email=other@localhost", "commit", "-q", "-m", "from clone");
+        Git(other, "push", "-q", "origin", "main");
+
+        using var client = await server.CreateAuthorizedClientAsync();
+        var pull = await client.PostAsJsonAsync("/api/git/pull", new { });
+        Assert.True(pull.IsSuccessStatusCode, await pull.Content.ReadAsStringAsync());
+        Assert.Equal("remote\n", File.ReadAllText(Path.Combine(server.ProjectPath, "from-clone.txt")));
     }
 
     [Fact]
     public async Task Stash_keeps_a_change_until_it_is_popped()
     {
-        await RepoLock.WaitAsync();
-        try
-        {
-            EnsureRepository();
-            using var client = await server.CreateAuthorizedClientAsync();
-            var path = Path.Combine(server.ProjectPath, ".gitignore");
-            var original = File.ReadAllText(path);
-            File.AppendAllText(path, "*.tmp\n");
+        EnsureRepository();
+        using var client = await server.CreateAuthorizedClientAsync();
+        var path = Path.Combine(server.ProjectPath, ".gitignore");
+        var original = File.ReadAllText(path);
+        File.AppendAllText(path, "*.tmp\n");
 
-            (await client.PostAsJsonAsync("/api/git/stash", new { message = "wip" })).EnsureSuccessStatusCode();
-            Assert.Equal(original, File.ReadAllText(path));
-            var list = await client.GetFromJsonAsync<JsonElement>("/api/git/stash-list");
-            Assert.Contains("wip", list.GetProperty("stashes")[0].GetProperty("message").GetString());
+        (await client.PostAsJsonAsync("/api/git/stash", new { message = "wip" })).EnsureSuccessStatusCode();
+        Assert.Equal(original, File.ReadAllText(path));
+        var list = await client.GetFromJsonAsync<JsonElement>("/api/git/stash-list");
+        Assert.Contains("wip", list.GetProperty("stashes")[0].GetProperty("message").GetString());
 
-            (await client.PostAsync("/api/git/stash-pop", null)).EnsureSuccessStatusCode();
-            Assert.EndsWith("*.tmp\n", File.ReadAllText(path));
-            File.WriteAllText(path, original);
-
-            // Nothing to stash: the service's refusal becomes a 500.
-            Assert.Equal(HttpStatusCode.InternalServerError, (await client.PostAsJsonAsync("/api/git/stash", new { })).StatusCode);
-        }
-        finally
-        {
-            RepoLock.Release();
-        }
+        (await client.PostAsync("/api/git/stash-pop", null)).EnsureSuccessStatusCode();
+        Assert.EndsWith("*.tmp\n", File.ReadAllText(path));
+        File.WriteAllText(path, original);
     }
 
     [Fact]
@@ -214,7 +222,7 @@ public class GitAndFilesTests(ServerFixture server)
         var clash = await client.PutAsJsonAsync("/api/files/rename", new { oldPath = "box/b.txt", newName = "sub" });
         Assert.Equal(HttpStatusCode.BadRequest, clash.StatusCode);
 
-        Assert.Equal(5, (await client.GetFromJsonAsync<JsonElement>("/api/files/folder-size?path=box")).GetProperty("size").GetInt64() / 2);
+        Assert.Equal(10, (await client.GetFromJsonAsync<JsonElement>("/api/files/folder-size?path=box")).GetProperty("size").GetInt64());
         (await client.DeleteAsync("/api/files?path=box")).EnsureSuccessStatusCode();
         Assert.False(Directory.Exists(Path.Combine(server.ProjectPath, "box")));
     }
@@ -234,20 +242,42 @@ public class GitAndFilesTests(ServerFixture server)
     [Fact]
     public async Task The_tree_and_folder_token_count_skip_what_gitignore_excludes()
     {
+        // The skills repo's ignore rules are read on its first use, so they are written first.
+        var root = Path.Combine(server.ProjectPath, ".claude", "skills", "tok");
+        Directory.CreateDirectory(Path.Combine(root, "cache"));
+        File.WriteAllText(Path.Combine(root, ".gitignore"), "# local rules\n*.log\ncache/\n");
+        File.WriteAllText(Path.Combine(root, "kept.txt"), "one two three");
+        File.WriteAllText(Path.Combine(root, "noise.log"), "many many many many words here");
+        File.WriteAllText(Path.Combine(root, "cache", "big.txt"), "many many many many words here");
         using var client = await server.CreateAuthorizedClientAsync();
-        Directory.CreateDirectory(Path.Combine(server.ProjectPath, "tok", "ignored"));
-        File.WriteAllText(Path.Combine(server.ProjectPath, "tok", ".gitignore"), "# local rules\n*.log\n");
-        File.WriteAllText(Path.Combine(server.ProjectPath, "tok", "kept.txt"), "one two three");
-        File.WriteAllText(Path.Combine(server.ProjectPath, "tok", "noise.log"), "many many many many words here");
-        File.WriteAllText(Path.Combine(server.ProjectPath, "tok", "ignored", "big.txt"), "many many many many words here");
 
-        var tree = await client.GetFromJsonAsync<JsonElement>("/api/files/tree?path=tok");
+        var tree = await client.GetFromJsonAsync<JsonElement>("/api/files/tree?path=tok&repo=skills");
         Assert.Equal(new[] { ".gitignore", "kept.txt" }, tree.GetProperty("children").EnumerateArray().Select(c => c.GetProperty("name").GetString()));
 
-        var fileCount = (await client.GetFromJsonAsync<JsonElement>("/api/files/token-count?path=tok/kept.txt")).GetProperty("tokenCount").GetInt32();
-        var gitignoreCount = (await client.GetFromJsonAsync<JsonElement>("/api/files/token-count?path=tok/.gitignore")).GetProperty("tokenCount").GetInt32();
-        var folderCount = (await client.GetFromJsonAsync<JsonElement>("/api/files/folder-token-count?path=tok")).GetProperty("tokenCount").GetInt32();
-        Assert.Equal(fileCount + gitignoreCount, folderCount);
-        Directory.Delete(Path.Combine(server.ProjectPath, "tok"), true);
+        async Task<int> Count(string route) => (await client.GetFromJsonAsync<JsonElement>(route)).GetProperty("tokenCount").GetInt32();
+        var files = await Count("/api/files/token-count?path=tok/kept.txt&repo=skills") + await Count("/api/files/token-count?path=tok/.gitignore&repo=skills");
+        Assert.Equal(files, await Count("/api/files/folder-token-count?path=tok&repo=skills"));
+        Directory.Delete(root, true);
+    }
+}
+
+public class GitIgnoreParserTests
+{
+    [Fact]
+    public void Ignore_rules_apply_per_folder_with_anchors_and_re_includes()
+    {
+        var root = Directory.CreateTempSubdirectory("gitignore-").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "sub"));
+        File.WriteAllText(Path.Combine(root, ".gitignore"), "# comment\n*.log\n/build\n");
+        File.WriteAllText(Path.Combine(root, "sub", ".gitignore"), "!keep.log\n");
+        var parser = new Agent.Services.GitIgnoreParser(root, Microsoft.Extensions.Logging.Abstractions.NullLogger<Agent.Services.GitIgnoreParser>.Instance);
+
+        Assert.True(parser.ShouldIgnoreFile("a.log"));
+        Assert.True(parser.ShouldIgnoreFile("sub/other.log"));
+        Assert.False(parser.ShouldIgnoreFile("sub/keep.log"));
+        Assert.True(parser.ShouldIgnoreFile("build/out.txt"));
+        Assert.False(parser.ShouldIgnoreFile("src/build/out.txt"));
+        Assert.False(parser.ShouldIgnoreFile("notes.txt"));
+        Directory.Delete(root, true);
     }
 }

@@ -545,7 +545,7 @@ public class ClaudeCodeBackend : AgentBackendBase
                 }
 
                 // Get PROXY_TYPE to determine if proxy should be used
-                var proxyTypeKey = BrandService.GetEnv("PROXY_TYPE");
+                var proxyTypeKey = "AGENT_PROXY_TYPE";
                 resolved.TryGetValue(proxyTypeKey, out var proxyTypeResolved);
                 if (!string.IsNullOrEmpty(proxyTypeResolved))
                 {

@@ -168,7 +168,6 @@ public class BuildManager : IDisposable
         };
         startInfo.ArgumentList.Add("-c");
         startInfo.ArgumentList.Add(config.Command);
-        Extensions.ForceEnglishOutput(startInfo);
 
         var output = new StringBuilder();
         using var process = new Process { StartInfo = startInfo };

@@ -118,9 +118,10 @@ public class ProxyServer : IHostedService, IProxyPortProvider
             if (modelService is null) return null;
 
             var variables = modelService.ResolveVariables(modelName);
-            // Defaults to Anthropic when the model sets no provider type or an empty one.
+            // Defaults to Anthropic when the model sets no provider type (its AGENT_PROXY_TYPE
+            // variable) or an empty one.
             var providerType = "anthropic";
-            if (variables.TryGetValue(BrandService.GetEnv("PROXY_TYPE"), out var pt) && !string.IsNullOrEmpty(pt))
+            if (variables.TryGetValue("AGENT_PROXY_TYPE", out var pt) && !string.IsNullOrEmpty(pt))
                 providerType = pt.ToLowerInvariant();
 
             if (!variables.TryGetValue("ANTHROPIC_BASE_URL", out var urlStr) || string.IsNullOrEmpty(urlStr))

@@ -11,7 +11,10 @@ public class YandexDiskService
     private readonly ILogger<YandexDiskService> _logger;
     private readonly bool _isEnabled;
 
-    private const string BaseUrl = "https://cloud-api.yandex.net/v1/disk";
+    // AGENT_YANDEX_DISK_API_URL points the service at another host (e.g. a local stand-in).
+    private readonly string BaseUrl = BrandService.GetEnv("YANDEX_DISK_API_URL") is { Length: > 0 } apiUrl
+        ? apiUrl.TrimEnd('/')
+        : "https://cloud-api.yandex.net/v1/disk";
 
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
@@ -173,7 +176,7 @@ public class YandexDiskService
         try
         {
             var request = new HttpRequestMessage(HttpMethod.Get,
-                $"https://cloud-api.yandex.net/v1/disk/resources/download?path={Uri.EscapeDataString(diskPath)}");
+                $"{BaseUrl}/resources/download?path={Uri.EscapeDataString(diskPath)}");
 
             var response = await SendWithRetryAsync(request);
 
@@ -209,7 +212,7 @@ public class YandexDiskService
         try
         {
             var uploadRequest = new HttpRequestMessage(HttpMethod.Get,
-                $"https://cloud-api.yandex.net/v1/disk/resources/upload?path={Uri.EscapeDataString(diskPath)}&overwrite=true");
+                $"{BaseUrl}/resources/upload?path={Uri.EscapeDataString(diskPath)}&overwrite=true");
 
             var uploadResponse = await SendWithRetryAsync(uploadRequest);
 
@@ -291,7 +294,7 @@ public class YandexDiskService
     private async Task<bool> CreateSingleFolderAsync(string diskPath)
     {
         var request = new HttpRequestMessage(HttpMethod.Put,
-            $"https://cloud-api.yandex.net/v1/disk/resources?path={Uri.EscapeDataString(diskPath)}");
+            $"{BaseUrl}/resources?path={Uri.EscapeDataString(diskPath)}");
 
         var response = await SendWithRetryAsync(request);
 
@@ -322,7 +325,7 @@ public class YandexDiskService
         try
         {
             var request = new HttpRequestMessage(HttpMethod.Get,
-                $"https://cloud-api.yandex.net/v1/disk/resources?path={Uri.EscapeDataString(diskPath)}");
+                $"{BaseUrl}/resources?path={Uri.EscapeDataString(diskPath)}");
 
             var response = await SendWithRetryAsync(request);
             return response is not null && response.IsSuccessStatusCode;

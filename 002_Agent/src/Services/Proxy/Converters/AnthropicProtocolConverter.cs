@@ -34,7 +34,8 @@ public class AnthropicProtocolConverter : IProtocolConverter
             using var doc = JsonDocument.Parse(chunk.Substring(6));
             var root = doc.RootElement;
             // message_start carries the usage inside the message; message_delta at the top level.
-            if (root.TryGetProperty("message", out var message) && message.TryGetProperty("usage", out var startUsage))
+            if (root.TryGetProperty("message", out var message) && message.ValueKind == JsonValueKind.Object &&
+                message.TryGetProperty("usage", out var startUsage))
                 return (chunk, Accumulate(startUsage));
             if (root.TryGetProperty("usage", out var deltaUsage) && deltaUsage.ValueKind == JsonValueKind.Object)
                 return (chunk, Accumulate(deltaUsage));

@@ -66,7 +66,8 @@ public class ProxyEndpoint
     public string AuthType { get; set; } = "Bearer";
     public string ApiKey { get; set; } = string.Empty;
     public string? Settings { get; set; }
-    public string ChatEndpoint { get; set; } = "chat/completions";
+    /// <summary>Empty: each DeepSeek path takes its own default (chat/completions or v1/messages).</summary>
+    public string ChatEndpoint { get; set; } = string.Empty;
 }
 
 public class ProxyResult

@@ -1,0 +1,125 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Agent.Data;
+using Agent.Services;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Agent.Tests.Backends1;
+
+/// <summary>
+/// The stand-ins of this area (stubs/claude, stubs/codex, stubs/opencode, stubs/quota-server) and the
+/// chats and models the tests run them through.
+/// </summary>
+public static class StandIns
+{
+    public static readonly string StubsDir = FindStubsDir();
+
+    private static string FindStubsDir()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+        {
+            if (File.Exists(Path.Combine(dir.FullName, "stubs", "claude", "claude"))) return Path.Combine(dir.FullName, "stubs");
+        }
+        throw new DirectoryNotFoundException("stubs/ not found above " + AppContext.BaseDirectory);
+    }
+
+    /// <summary>Points the backends and the login services at the fake CLIs.</summary>
+    public static void UseFakeClis()
+    {
+        Environment.SetEnvironmentVariable("AGENT_CLAUDE_PATH", Path.Combine(StubsDir, "claude", "claude"));
+        Environment.SetEnvironmentVariable("CODEX_PATH", Path.Combine(StubsDir, "codex", "codex"));
+        Environment.SetEnvironmentVariable("OPENCODE_PATH", Path.Combine(StubsDir, "opencode", "opencode"));
+        var codexDir = Path.Combine(StubsDir, "codex");
+        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!path.StartsWith(codexDir)) Environment.SetEnvironmentVariable("PATH", codexDir + Path.PathSeparator + path);
+    }
+
+    /// <summary>A models.yml model with these variables and a new chat on it.</summary>
+    public static int NewChat(ServerFixture server, params string[] variables)
+    {
+        var name = "be1-" + Guid.NewGuid().ToString("N")[..8];
+        server.Factory.Services.GetRequiredService<ModelService>().CreateOrUpdateModel(name, variables.ToList(), null);
+        return server.Factory.Services.GetRequiredService<ChatService>().CreateChat(new Chat { Title = name, Model = name });
+    }
+
+    public static string NewModel(ServerFixture server, params string[] variables)
+    {
+        var name = "be1-" + Guid.NewGuid().ToString("N")[..8];
+        server.Factory.Services.GetRequiredService<ModelService>().CreateOrUpdateModel(name, variables.ToList(), null);
+        return name;
+    }
+
+    public static async Task<bool> WaitUntilAsync(Func<bool> condition, int seconds = 20)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < deadline)
+        {
+            if (condition()) return true;
+            await Task.Delay(100);
+        }
+        return condition();
+    }
+}
+
+/// <summary>The rows a chat's hub group receives as messageUpdate events.</summary>
+public sealed class HubRows : IAsyncDisposable
+{
+    private readonly HubConnection _connection;
+    private readonly List<JsonElement> _rows = new();
+
+    private HubRows(HubConnection connection) => _connection = connection;
+
+    public static async Task<HubRows> JoinAsync(ServerFixture server, int chatId)
+    {
+        var token = await server.GetTokenAsync();
+        var connection = new HubConnectionBuilder()
+            .WithUrl(new Uri(server.Factory.Server.BaseAddress, "/svelteChatHub"), options =>
+            {
+                options.HttpMessageHandlerFactory = _ => server.Factory.Server.CreateHandler();
+                options.AccessTokenProvider = () => Task.FromResult<string?>(token);
+            })
+            .Build();
+        var rows = new HubRows(connection);
+        connection.On<JsonElement>("messageUpdate", update =>
+        {
+            lock (rows._rows) rows._rows.Add(update.GetProperty("message"));
+        });
+        await connection.StartAsync();
+        await connection.InvokeAsync("JoinChat", chatId);
+        return rows;
+    }
+
+    public List<JsonElement> Of(string messageType)
+    {
+        lock (_rows) return _rows.Where(r => r.GetProperty("messageType").GetString() == messageType).ToList();
+    }
+
+    public ValueTask DisposeAsync() => _connection.DisposeAsync();
+}
+
+/// <summary>stubs/quota-server on a free loopback port, with the four base-URL settings pointing at it.</summary>
+public sealed class QuotaServer : IDisposable
+{
+    private readonly Process _process;
+    public string BaseUrl { get; }
+
+    public QuotaServer()
+    {
+        var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
+        psi.ArgumentList.Add(Path.Combine(StandIns.StubsDir, "quota-server", "quota_server.py"));
+        psi.ArgumentList.Add("--port");
+        psi.ArgumentList.Add("0");
+        _process = Process.Start(psi)!;
+        BaseUrl = _process.StandardOutput.ReadLine()!.Split(' ').Last();
+        foreach (var setting in new[] { "AGENT_CHATGPT_BASE_URL", "AGENT_CODEX_AUTH_BASE_URL", "AGENT_OPENCODE_GO_BASE_URL", "AGENT_COMMANDCODE_API_ORIGIN" })
+            Environment.SetEnvironmentVariable(setting, BaseUrl);
+    }
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.Dispose();
+    }
+}

@@ -1,0 +1,93 @@
+using System.Text.Json;
+using Agent.Data;
+using Agent.Services;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Agent.Tests.Backends2;
+
+/// <summary>
+/// The fake CLIs of this area (stubs/kimi, stubs/cmd, stubs/reasonix, stubs/pi with its omp link, and the
+/// DeepSeek Harness runtime stubs/dsh-jsonrpc-agent) and the chats the tests run them on.
+/// </summary>
+public static class Stand
+{
+    public static readonly string StubsDir = FindStubsDir();
+
+    private static string FindStubsDir()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+        {
+            if (File.Exists(Path.Combine(dir.FullName, "stubs", "pi", "pi"))) return Path.Combine(dir.FullName, "stubs");
+        }
+        throw new DirectoryNotFoundException("stubs/ not found above " + AppContext.BaseDirectory);
+    }
+
+    /// <summary>Points the backends at the fake CLIs and the ready-made runtime directory.</summary>
+    public static void UseFakeClis()
+    {
+        Environment.SetEnvironmentVariable("KIMI_CODE_PATH", Path.Combine(StubsDir, "kimi", "kimi"));
+        Environment.SetEnvironmentVariable("COMMAND_CODE_PATH", Path.Combine(StubsDir, "cmd", "cmd"));
+        Environment.SetEnvironmentVariable("REASONIX_PATH", Path.Combine(StubsDir, "reasonix", "reasonix"));
+        Environment.SetEnvironmentVariable("PI_PATH", Path.Combine(StubsDir, "pi", "pi"));
+        Environment.SetEnvironmentVariable("OMP_PATH", Path.Combine(StubsDir, "pi", "omp"));
+        Environment.SetEnvironmentVariable("DSH_RUNTIME_DIR", Path.Combine(StubsDir, "dsh-jsonrpc-agent", "runtime"));
+    }
+
+    /// <summary>A new chat on a models.yml model that selects <paramref name="backend"/>.</summary>
+    public static int NewChat(ServerFixture server, string backend)
+    {
+        UseFakeClis();
+        var name = "be2-" + Guid.NewGuid().ToString("N")[..8];
+        server.Factory.Services.GetRequiredService<ModelService>().CreateOrUpdateModel(name,
+            new List<string> { "AGENT_BACKEND=" + backend, "MODEL=stub/model", "DEEPSEEK_API_KEY=stub-key" }, null);
+        return server.Factory.Services.GetRequiredService<ChatService>().CreateChat(new Chat { Title = name, Model = name });
+    }
+
+    public static async Task<bool> WaitUntilAsync(Func<bool> condition, int seconds = 20)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < deadline)
+        {
+            if (condition()) return true;
+            await Task.Delay(100);
+        }
+        return condition();
+    }
+}
+
+/// <summary>The rows a chat's hub group receives as messageUpdate events.</summary>
+public sealed class HubRows : IAsyncDisposable
+{
+    private readonly HubConnection _connection;
+    private readonly List<JsonElement> _rows = new();
+
+    private HubRows(HubConnection connection) => _connection = connection;
+
+    public static async Task<HubRows> JoinAsync(ServerFixture server, int chatId)
+    {
+        var token = await server.GetTokenAsync();
+        var connection = new HubConnectionBuilder()
+            .WithUrl(new Uri(server.Factory.Server.BaseAddress, "/svelteChatHub"), options =>
+            {
+                options.HttpMessageHandlerFactory = _ => server.Factory.Server.CreateHandler();
+                options.AccessTokenProvider = () => Task.FromResult<string?>(token);
+            })
+            .Build();
+        var rows = new HubRows(connection);
+        connection.On<JsonElement>("messageUpdate", update =>
+        {
+            lock (rows._rows) rows._rows.Add(update.GetProperty("message"));
+        });
+        await connection.StartAsync();
+        await connection.InvokeAsync("JoinChat", chatId);
+        return rows;
+    }
+
+    public List<JsonElement> Of(string messageType)
+    {
+        lock (_rows) return _rows.Where(r => r.GetProperty("messageType").GetString() == messageType).ToList();
+    }
+
+    public ValueTask DisposeAsync() => _connection.DisposeAsync();
+}
