@@ -211,8 +211,15 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(body)
 
     def params(self):
-        length = int(self.headers.get("Content-Length") or 0)
-        data = self.rfile.read(length) if length else b""
+        if self.headers.get("Transfer-Encoding", "").lower() == "chunked":
+            data = b""
+            while (size := int(self.rfile.readline().split(b";")[0], 16)) > 0:
+                data += self.rfile.read(size)
+                self.rfile.readline()
+            self.rfile.readline()
+        else:
+            length = int(self.headers.get("Content-Length") or 0)
+            data = self.rfile.read(length) if length else b""
         ctype = self.headers.get("Content-Type") or ""
         if ctype.startswith("application/json"):
             return json.loads(data or b"{}")

@@ -57,7 +57,7 @@ public class ChatTurnTests(ServerFixture server)
     public async Task A_cli_that_fails_before_speaking_the_protocol_leaves_its_stderr_as_an_error_row()
     {
         var failing = Path.Combine(Directory.CreateTempSubdirectory("be1-fail-").FullName, "claude");
-        File.WriteAllText(failing, "#!/bin/sh\necho 'Invalid API key · Please run /login' >&2\nexit 1\n");
+        File.WriteAllText(failing, "#!/bin/sh\ncat >/dev/null\nsleep 0.2\necho 'Invalid API key · Please run /login' >&2\nexit 1\n");
         File.SetUnixFileMode(failing, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         StandIns.UseFakeClis();
         Environment.SetEnvironmentVariable("AGENT_CLAUDE_PATH", failing);

@@ -43,7 +43,7 @@ public class LoginTests(ServerFixture server)
         var mirror = Path.Combine(server.ProjectPath, ".cyririo", "claude", ".credentials.json");
         Directory.CreateDirectory(Path.GetDirectoryName(mirror)!);
         File.WriteAllText(mirror, "{\"claudeAiOauth\":{\"accessToken\":\"from-mirror\"}}");
-        File.Delete(homeFile);
+        if (File.Exists(homeFile)) File.Delete(homeFile);
         using var client = await server.CreateAuthorizedClientAsync();
 
         Assert.True((await client.GetFromJsonAsync<JsonElement>("/api/claude-auth/status")).GetProperty("available").GetBoolean());

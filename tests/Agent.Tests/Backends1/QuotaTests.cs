@@ -27,7 +27,8 @@ public class QuotaTests(ServerFixture server, QuotaServer quotaServer) : IClassF
         {
             tokens = new { access_token = accessToken, refresh_token = refreshToken, account_id = accountId }
         }));
-        File.Delete(Path.Combine(server.ProjectPath, ".cyririo", "codex", "auth.json"));
+        var mirror = Path.Combine(server.ProjectPath, ".cyririo", "codex", "auth.json");
+        if (File.Exists(mirror)) File.Delete(mirror);
     }
 
     private async Task<JsonElement> Get(string url)

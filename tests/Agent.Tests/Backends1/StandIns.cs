@@ -20,7 +20,7 @@ public static class StandIns
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
         {
-            if (File.Exists(Path.Combine(dir.FullName, "stubs", "claude", "claude"))) return Path.Combine(dir.FullName, "stubs");
+            if (File.Exists(Path.Combine(dir.FullName, "stubs", "quota-server", "quota-server.js"))) return Path.Combine(dir.FullName, "stubs");
         }
         throw new DirectoryNotFoundException("stubs/ not found above " + AppContext.BaseDirectory);
     }
@@ -107,10 +107,8 @@ public sealed class QuotaServer : IDisposable
 
     public QuotaServer()
     {
-        var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
-        psi.ArgumentList.Add(Path.Combine(StandIns.StubsDir, "quota-server", "quota_server.py"));
-        psi.ArgumentList.Add("--port");
-        psi.ArgumentList.Add("0");
+        var psi = new ProcessStartInfo("node") { RedirectStandardOutput = true, UseShellExecute = false };
+        psi.ArgumentList.Add(Path.Combine(StandIns.StubsDir, "quota-server", "quota-server.js"));
         _process = Process.Start(psi)!;
         BaseUrl = _process.StandardOutput.ReadLine()!.Split(' ').Last();
         foreach (var setting in new[] { "AGENT_CHATGPT_BASE_URL", "AGENT_CODEX_AUTH_BASE_URL", "AGENT_OPENCODE_GO_BASE_URL", "AGENT_COMMANDCODE_API_ORIGIN" })

@@ -72,6 +72,8 @@ public class ChatTests(ServerFixture server)
         Assert.True(await WaitUntilAsync(async () => (await RowsAsync(client, chatId)).LastOrDefault().Type == "error-message", 10));
         var status = await client.GetFromJsonAsync<JsonElement>($"/api/chat/{chatId}/status");
         Assert.False(status.GetProperty("isActive").GetBoolean());
+        // The error row gives the chat the "error" label (labels.yml), cleared again by the next turn.
+        Assert.True(await WaitUntilAsync(async () => (await client.GetFromJsonAsync<JsonElement>($"/api/chat/{chatId}")).GetProperty("label").GetString() == "error", 10));
     }
 
     [Fact]

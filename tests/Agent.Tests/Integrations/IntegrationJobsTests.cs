@@ -46,14 +46,27 @@ public class IntegrationJobsTests(ServerFixture server)
         var status = await client.GetFromJsonAsync<JsonElement>("/api/proxy/status");
         Assert.True(status.GetProperty("enabled").GetBoolean());
 
-        var created = await client.PostAsJsonAsync("/api/remote/chats", new { title = "Proxy turn", model = StandIns.ModelName, prompt = "Count these four words" });
-        var chatId = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("chatId").GetInt32();
+        // The remote API starts the turn; it is on only while an API key is configured.
+        var apiKey = Environment.GetEnvironmentVariable("AGENT_API_KEY");
+        Environment.SetEnvironmentVariable("AGENT_API_KEY", ServerFixture.Sha256("remote-key"));
+        int chatId;
+        try
+        {
+            using var remote = server.Factory.CreateClient();
+            remote.DefaultRequestHeaders.Add("X-API-Key", "remote-key");
+            var created = await remote.PostAsJsonAsync("/api/remote/chats", new { title = "Proxy turn", model = StandIns.ModelName, prompt = "Count these four words" });
+            chatId = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("chatId").GetInt32();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("AGENT_API_KEY", apiKey);
+        }
 
-        var log = await StandIns.WaitForAsync(async () =>
+        var log = (await StandIns.WaitForAsync(async () =>
         {
             var logs = await client.GetFromJsonAsync<JsonElement>("/api/proxy/logs?chatId=" + chatId);
             return logs.GetArrayLength() > 0 ? (JsonElement?)logs[0] : null;
-        }, what: "the proxy log");
+        }, what: "the proxy log")).Value;
         Assert.Equal("anthropic", log.GetProperty("providerType").GetString());
         Assert.Equal(200, log.GetProperty("statusCode").GetInt32());
         Assert.True(log.GetProperty("isStreaming").GetBoolean());
@@ -99,10 +112,10 @@ public class IntegrationJobsTests(ServerFixture server)
         Assert.False(missingKey.GetProperty("success").GetBoolean());
         Assert.Contains("API key is not configured", missingKey.GetProperty("errorMessage").GetString());
 
-        await UseSpeechEngineAsync("custom", StandIns.SpeechApiUrl + "/nowhere", "speech-key");
-        var upstream = await TranscribeAsync(client, wav);
+        await UseSpeechEngineAsync("custom", StandIns.SpeechApiUrl + "/v1", "speech-key");
+        var upstream = await TranscribeAsync(client, "not audio"u8.ToArray());
         Assert.False(upstream.GetProperty("success").GetBoolean());
-        Assert.Contains("(HTTP 404)", upstream.GetProperty("errorMessage").GetString());
+        Assert.Contains("(HTTP 400)", upstream.GetProperty("errorMessage").GetString());
     }
 
     [Fact]

@@ -22,8 +22,8 @@ public class YandexDiskQueueTests(ServerFixture server)
         var before = ChatFolders();
 
         File.WriteAllText(Path.Combine(StandIns.DiskFolder, "10-blank.txt"), "  \n");
-        File.WriteAllText(Path.Combine(StandIns.DiskFolder, "12-later.txt"), "Later prompt");
         File.WriteAllText(Path.Combine(StandIns.DiskFolder, "11-first.txt"), "First prompt\nwith a body");
+        File.WriteAllText(Path.Combine(StandIns.DiskFolder, "12-later.txt"), "Later prompt");
 
         var first = await StandIns.WaitForAsync(() => Task.FromResult(NewFolders(before).SingleOrDefault()), what: "the first chat");
         Assert.True(File.Exists(Path.Combine(first, "first.txt")));

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Net.Http.Json;
 using System.Text.Json;
 
@@ -15,7 +16,7 @@ public sealed class TelegramFixture : IDisposable
 
     public TelegramFixture()
     {
-        var stubs = FindStubs(AppContext.BaseDirectory);
+        var stubs = Stubs();
         BotApiUrl = Start(Path.Combine(stubs, "TelegramBotApi", "telegram_bot_api.py"));
         ModelUrl = Start(Path.Combine(stubs, "ModelServer", "model_server.py"));
         Environment.SetEnvironmentVariable("AGENT_TELEGRAM_API_URL", BotApiUrl);
@@ -24,8 +25,8 @@ public sealed class TelegramFixture : IDisposable
     public string BotApiUrl { get; }
     public string ModelUrl { get; }
 
-    private static string FindStubs(string dir) =>
-        Directory.Exists(Path.Combine(dir, "stubs", "TelegramBotApi")) ? Path.Combine(dir, "stubs") : FindStubs(Path.GetDirectoryName(dir.TrimEnd('/'))!);
+    private static string Stubs([CallerFilePath] string source = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "..", "stubs"));
 
     private string Start(string script)
     {

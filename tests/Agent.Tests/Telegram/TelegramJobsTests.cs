@@ -164,7 +164,7 @@ public class TelegramJobsTests(ServerFixture server, TelegramFixture tg) : IClas
         var question = await tg.WaitFor(token, since, c => Method(c) == "sendMessage" && Text(c).Contains("<b>Color</b>"));
         var rows = question.GetProperty("params").GetProperty("reply_markup").GetProperty("inline_keyboard");
         Assert.Equal("q:0:1", rows[0][1].GetProperty("callback_data").GetString());
-        var cont = rows[^1][0].GetProperty("callback_data").GetString()!;
+        var cont = rows[rows.GetArrayLength() - 1][0].GetProperty("callback_data").GetString()!;
         Assert.StartsWith("c:", cont);
         var telegramId = MessageId(question);
 

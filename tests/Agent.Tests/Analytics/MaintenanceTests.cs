@@ -1,0 +1,71 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Agent.Data;
+using Xunit;
+using static Agent.Tests.Analytics.AnalyticsStand;
+
+namespace Agent.Tests.Analytics;
+
+/// <summary>The maintenance operations of the analytics page, each polled through its status route.</summary>
+[Collection("server")]
+public class MaintenanceTests(ServerFixture server)
+{
+    [Fact]
+    public async Task Recalculate_stats_rebuilds_totals_from_the_messages()
+    {
+        var chat = NewChat(new DateTime(2020, 5, 1, 12, 0, 0, DateTimeKind.Utc), 9.0, 900, 90, messages: 7);
+        await AddAsync(server, chat);
+        using var client = await server.CreateAuthorizedClientAsync();
+
+        var started = await client.PostAsync("/api/analytics/recalculate-stats", null);
+        Assert.Equal(HttpStatusCode.OK, started.StatusCode);
+        JsonElement status = default;
+        await WaitForAsync(async () => !(status = await client.GetJsonAsync("recalculate-stats-status")).GetProperty("running").GetBoolean());
+
+        Assert.Equal(JsonValueKind.Null, status.GetProperty("error").ValueKind);
+        Assert.True(status.GetProperty("chatsFixed").GetInt32() >= 1);
+        var stored = Query(server, db => db.ChatsNoCache.Single(c => c.Id == chat.Id));
+        Assert.Equal((0.0, 0L, 0), (stored.TotalCost, stored.TotalInputTokens, stored.MessageCount));
+    }
+
+    [Fact]
+    public async Task Skill_backfill_resolves_blank_skills_and_commit_reassignment_starts()
+    {
+        var chat = NewChat(new DateTime(2020, 5, 2, 12, 0, 0, DateTimeKind.Utc), 1.0, 10, 1, skill: "  ");
+        await AddAsync(server, chat);
+        using var client = await server.CreateAuthorizedClientAsync();
+
+        var skills = await (await client.PostAsync("/api/analytics/skills-backfill", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(skills.GetProperty("chatsProcessed").GetInt32() >= 1);
+        Assert.True(skills.GetProperty("chatsUpdated").GetInt32() >= 1);
+        Assert.Equal("none", Query(server, db => db.ChatsNoCache.Where(c => c.Id == chat.Id).Select(c => c.Skill).Single()));
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/analytics/reassign-commits", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/analytics/recalculate-commits?repo=project", null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Without_ClickHouse_the_push_is_not_found_and_metadata_says_so()
+    {
+        using var client = await server.CreateAuthorizedClientAsync();
+        Assert.False((await client.GetJsonAsync("metadata")).GetProperty("isClickHouseConfigured").GetBoolean());
+        Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("/api/analytics/push-to-clickhouse", null)).StatusCode);
+    }
+
+    [Theory]
+    [InlineData("{}")]
+    [InlineData("{\"sqlitePath\":\"missing/none.db\"}")]
+    [InlineData("{\"sqlitePath\":\"SELF\"}")]
+    public async Task A_migration_without_a_usable_other_SQLite_file_is_refused(string body)
+    {
+        using var client = await server.CreateAuthorizedClientAsync();
+        var info = await client.GetJsonAsync("migrate-from-sqlite/info");
+        Assert.Equal("sqlite", info.GetProperty("currentDbType").GetString());
+        body = body.Replace("SELF", info.GetProperty("currentSqlitePath").GetString());
+
+        var response = await client.PostAsync("/api/analytics/migrate-from-sqlite", new StringContent(body, System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.False((await client.GetJsonAsync("migrate-from-sqlite-status")).GetProperty("running").GetBoolean());
+    }
+}
