@@ -39,6 +39,18 @@ void Hosted<T>() where T : class, IHostedService
 services.AddSingleton(brand);
 services.AddSingleton<ProjectSettingsService>();
 services.AddHostedService(sp => sp.GetRequiredService<ProjectSettingsService>());
+services.AddSingleton<ConfigFilesMigrationService>();
+// The config folder's .gitignore and bundled defaults are put in place first, then the one-time
+// config migrations run (before any reader of models.yml starts).
+services.AddHostedService(sp =>
+{
+    var gitIgnore = sp.GetRequiredService<GitIgnoreService>();
+    gitIgnore.EnsureGitIgnoreExists();
+    gitIgnore.EnsureClaudeWorktreesIgnored();
+    DefaultParsersService.EnsureDefaultParsers(BrandService.GetConfigDirectory(BrandService.GetEnv("PROJECT_PATH")),
+        sp.GetRequiredService<ILoggerFactory>().CreateLogger(typeof(DefaultParsersService)));
+    return sp.GetRequiredService<ConfigFilesMigrationService>();
+});
 services.AddSingleton<ISessionProvider>(sp =>
 {
     NHibernateLoggingBridge.Install(sp.GetRequiredService<ILoggerFactory>());
@@ -165,18 +177,6 @@ services.AddSingleton<SkillsSettingsService>();
 services.AddSingleton<ProvidersService>();
 services.AddSingleton<BotsSettingsService>();
 services.AddSingleton<IconsService>();
-services.AddSingleton<ConfigFilesMigrationService>();
-// The config folder's .gitignore and bundled defaults are put in place first, then the one-time
-// config migrations run (before any reader of models.yml starts).
-services.AddHostedService(sp =>
-{
-    var gitIgnore = sp.GetRequiredService<GitIgnoreService>();
-    gitIgnore.EnsureGitIgnoreExists();
-    gitIgnore.EnsureClaudeWorktreesIgnored();
-    DefaultParsersService.EnsureDefaultParsers(BrandService.GetConfigDirectory(BrandService.GetEnv("PROJECT_PATH")),
-        sp.GetRequiredService<ILoggerFactory>().CreateLogger(typeof(DefaultParsersService)));
-    return sp.GetRequiredService<ConfigFilesMigrationService>();
-});
 Hosted<McpService>();
 Hosted<FileWatcherService>();
 
@@ -252,6 +252,8 @@ var app = builder.Build();
 app.Services.GetRequiredService<IJwtPersistenceService>().EnsureJwtKeyExists();
 app.Services.GetRequiredService<LicenseService>().LoadLicense(BrandService.GetEnv("PROJECT_PATH"));
 app.Services.GetRequiredService<IndexHtmlBasePathService>().ValidateRewrite(BasePathMiddleware.GetConfiguredBase());
+app.Services.GetRequiredService<ClaudeAuthStore>().RestoreAuthFromMirror();
+app.Services.GetRequiredService<CodexAuthStore>().RestoreAuthFromMirror();
 
 app.UseMiddleware<BasePathMiddleware>();
 app.UseMiddleware<DisableHotReloadMiddleware>();

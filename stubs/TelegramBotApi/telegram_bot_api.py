@@ -21,8 +21,9 @@ Control (for a test or a person; JSON in, JSON out):
   POST /control/<token>/update    a raw update (update_id is assigned)
   POST /control/<token>/fail      {method, error_code, description, count?} -> the next count
         calls of method fail with that error (e.g. 429, 403)
-  GET  /control/<token>/sent?since=N  -> {next, calls:[{seq, method, params, result}]} every call
-        the bot made, in order
+  GET  /control/<token>/sent?since=N  -> {next, polls, calls:[{seq, method, params, result}]} every
+        call the bot made but getUpdates, in order; polls counts the getUpdates calls (updates
+        posted before the bot's first poll are dropped, as Telegram.Bot drops pending updates)
   GET  /control/<token>/chat/<chat_id> -> {messages:[...]} the chat as it stands (edits applied)
 
 Usage: python3 telegram_bot_api.py [--port N] [--host 127.0.0.1]
@@ -53,6 +54,7 @@ class Bot:
         self.files = {}            # file_id -> (file_path, bytes)
         self.failures = {}         # method -> [error_code, description, count]
         self.callbacks = 0
+        self.polls = 0             # getUpdates calls, so a caller can wait until the bot polls
 
     def chat(self, chat_id, chat_type="private", title=None):
         c = self.chats.setdefault(chat_id, {"chat": {"id": chat_id, "type": chat_type}, "messages": {}})
@@ -145,6 +147,7 @@ def call(bot, method, p):
     if method == "getMe":
         return bot.me()
     if method == "getUpdates":
+        bot.polls += 1
         offset, limit = int(p.get("offset") or 0), int(p.get("limit") or 100)
         timeout = min(float(p.get("timeout") or 0), 5.0)
         if offset > 0:
@@ -246,7 +249,7 @@ class Handler(BaseHTTPRequestHandler):
                 bot = bot_for(parts[1])
                 if parts[2] == "sent":
                     since = int(parse_qs(url.query).get("since", ["0"])[0])
-                    return self.reply(200, {"next": len(bot.calls), "calls": bot.calls[since:]})
+                    return self.reply(200, {"next": len(bot.calls), "polls": bot.polls, "calls": bot.calls[since:]})
                 if parts[2] == "chat" and len(parts) == 4:
                     c = bot.chats.get(as_int(parts[3]), {"messages": {}})
                     return self.reply(200, {"messages": list(c["messages"].values())})

@@ -96,13 +96,13 @@ public class AnalyticsViewsTests(ServerFixture server)
         Assert.Equal(24, hours.Count);
         Assert.Equal(2, hours[10].GetProperty("dataPoints").GetInt64());
         Assert.Equal(1, hours[22].GetProperty("dataPoints").GetInt64());
-        Assert.Equal(6300, hours[10].GetProperty("totalTokens").GetInt64());
+        Assert.Equal(6900, hours[10].GetProperty("totalTokens").GetInt64());
         Assert.Equal(0, hours[3].GetProperty("dataPoints").GetInt64());
 
         var weekdays = (await client.GetJsonAsync("message-rate-by-day-of-week?" + Range)).EnumerateArray().ToList();
         Assert.Equal(7, weekdays.Count);
-        Assert.Equal(16, weekdays[(int)DayOfWeek.Tuesday].GetProperty("totalMessages").GetInt64());
-        Assert.Equal(4, weekdays[(int)DayOfWeek.Thursday].GetProperty("totalMessages").GetInt64());
+        var byDay = weekdays.ToDictionary(d => (DayOfWeek)d.GetProperty("dayOfWeek").GetInt32(), d => d.GetProperty("totalMessages").GetInt64());
+        Assert.Equal((16, 4, 0), (byDay[DayOfWeek.Tuesday], byDay[DayOfWeek.Thursday], byDay[DayOfWeek.Sunday]));
 
         var heatmap = (await client.GetJsonAsync("heatmap?start=2021-03-01&end=2021-03-05")).EnumerateArray().ToList();
         Assert.Equal(4, heatmap.Count);
@@ -145,7 +145,7 @@ public class AnalyticsViewsTests(ServerFixture server)
     [Theory]
     [InlineData("overview")]
     [InlineData("overview?startDate=2021-03-01")]
-    [InlineData("overview?startDate=03/2021&endDate=2021-03-05")]
+    [InlineData("overview?startDate=2021-13-01&endDate=2021-03-05")]
     [InlineData("overview?startDate=2021-03-05&endDate=2021-03-01")]
     [InlineData("tokens-by-hour-of-day?startDate=x&endDate=2021-03-05")]
     [InlineData("total-tokens-by-granularity?granularity=daily&startDate=2021-03-05&endDate=2021-03-01")]

@@ -49,14 +49,16 @@ public class ChatTurnTests(ServerFixture server)
         var sessionId = Chats.GetChatById(chatId)!.SessionId;
         await Manager.SendMessageAsync(chatId, "second", sessionId);
 
-        Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("sessionInfo").Count == 2));
-        Assert.All(hub.Of("sessionInfo"), row => Assert.Equal(sessionId, row.GetProperty("sessionId").GetString()));
+        Assert.False(string.IsNullOrEmpty(sessionId));
+        Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("output").Count == 2));
+        Assert.All(hub.Of("output"), row => Assert.Equal(sessionId, row.GetProperty("sessionId").GetString()));
     }
 
     [Fact]
     public async Task A_cli_that_fails_before_speaking_the_protocol_leaves_its_stderr_as_an_error_row()
     {
-        var failing = Path.Combine(Directory.CreateTempSubdirectory("be1-fail-").FullName, "claude");
+        var dir = Directory.CreateTempSubdirectory("be1-fail-").FullName;
+        var failing = Path.Combine(dir, "claude");
         File.WriteAllText(failing, "#!/bin/sh\ncat >/dev/null\nsleep 0.2\necho 'Invalid API key · Please run /login' >&2\nexit 1\n");
         File.SetUnixFileMode(failing, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         StandIns.UseFakeClis();
@@ -68,13 +70,14 @@ public class ChatTurnTests(ServerFixture server)
 
             await Manager.SendMessageAsync(chatId, "hello");
 
-            Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("error").Count > 0));
-            Assert.Contains("Invalid API key", hub.Of("error")[0].GetProperty("content").GetString());
+            Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("error-message").Count > 0));
+            Assert.Contains("Invalid API key", hub.Of("error-message")[0].GetProperty("content").GetString());
             Assert.Empty(hub.Of("output"));
         }
         finally
         {
             StandIns.UseFakeClis();
+            Directory.Delete(dir, true);
         }
     }
 
@@ -93,7 +96,7 @@ public class ChatTurnTests(ServerFixture server)
         Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("toolUse").Count > 0 && !Manager.IsProcessing(chatId), 15));
         Assert.Contains("AskUserQuestion", hub.Of("toolUse")[0].GetProperty("toolData").GetRawText());
         await Task.Delay(500);
-        Assert.Empty(hub.Of("error"));
+        Assert.Empty(hub.Of("error-message"));
         Assert.Empty(hub.Of("output"));
     }
 
@@ -108,8 +111,8 @@ public class ChatTurnTests(ServerFixture server)
         Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("toolUse").Count > 0));
         await Manager.StopInstanceAsync(chatId);
 
-        Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("error").Count > 0, 5));
-        Assert.Equal("Codex was manually stopped", hub.Of("error")[0].GetProperty("content").GetString());
+        Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("error-message").Count > 0, 5));
+        Assert.Equal("Codex was manually stopped", hub.Of("error-message")[0].GetProperty("content").GetString());
         Assert.False(Manager.IsProcessing(chatId));
         Assert.Empty(hub.Of("output"));
     }
@@ -132,7 +135,7 @@ public class ChatTurnTests(ServerFixture server)
             var outputs = hub.Of("output").Select(r => r.GetProperty("content").GetString()).ToList();
             Assert.Equal("[Translating to English...]", outputs[0]);
             Assert.Contains("Please reason and respond in English only", outputs.Last());
-            Assert.Equal("Please reason and respond in English only", hub.Of("userInput").Last().GetProperty("content").GetString());
+            Assert.Equal("Please reason and respond in English only", hub.Of("user-input").Last().GetProperty("content").GetString());
         }
         finally
         {

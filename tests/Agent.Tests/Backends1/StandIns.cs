@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using System.Net.Http.Json;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Agent.Data;
 using Agent.Services;
@@ -16,13 +16,14 @@ public static class StandIns
 {
     public static readonly string StubsDir = FindStubsDir();
 
-    private static string FindStubsDir()
+    // Looked up above this source file (the build may sit outside the repository).
+    private static string FindStubsDir([CallerFilePath] string sourceFile = "")
     {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+        for (var dir = new DirectoryInfo(Path.GetDirectoryName(sourceFile)!); dir != null; dir = dir.Parent)
         {
             if (File.Exists(Path.Combine(dir.FullName, "stubs", "quota-server", "quota-server.js"))) return Path.Combine(dir.FullName, "stubs");
         }
-        throw new DirectoryNotFoundException("stubs/ not found above " + AppContext.BaseDirectory);
+        throw new DirectoryNotFoundException("stubs/ not found above " + sourceFile);
     }
 
     /// <summary>Points the backends and the login services at the fake CLIs.</summary>

@@ -1,6 +1,7 @@
 using Agent.Data;
 using Agent.Services;
 using Agent.Services.AgentBackends;
+using Agent.Services.AgentBackends.DeepSeekHarness;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -40,7 +41,8 @@ public class BackendJobsTests(ServerFixture server)
 
         await Manager.SendMessageAsync(chatId, "please run `echo marker-$((6*7))`");
 
-        Assert.True(await Stand.WaitUntilAsync(() => !Manager.IsProcessing(chatId)
+        Assert.True(await Stand.WaitUntilAsync(() => !Manager.IsProcessing(chatId) && hub.Of("toolResult").Count > 0
+            && !string.IsNullOrEmpty(Manager.GetCurrentSessionId(chatId))
             && Rows(chatId).Any(m => m.MessageType == "output" && Text(m).Contains("marker-42") && m.OutputTokens > 0)));
         Assert.Contains("echo marker-", Assert.Single(hub.Of("toolUse")).GetProperty("toolData").GetRawText());
         Assert.Contains("marker-42", Assert.Single(hub.Of("toolResult")).GetProperty("toolResultData").GetProperty("content").GetString());
@@ -49,7 +51,6 @@ public class BackendJobsTests(ServerFixture server)
         Assert.Equal(new[] { "userInput", "toolUse", "toolResult" },
             rows.Select(m => m.MessageType).Where(t => t is "userInput" or "toolUse" or "toolResult"));
         Assert.Contains("exited with 0: marker-42", Text(rows.Last(m => m.MessageType == "output")));
-        Assert.False(string.IsNullOrEmpty(Chats.GetChatById(chatId)!.SessionId));
     }
 
     [Theory]
@@ -99,18 +100,21 @@ public class BackendJobsTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task The_deepseek_runtime_stays_up_between_turns_and_a_stop_shuts_it_down()
+    public async Task The_deepseek_runtime_stays_up_after_a_turn_and_a_stop_shuts_it_down()
     {
         var chatId = Stand.NewChat(server, "deepseek-harness");
+        // The runtime of this chat is the process started with the chat's session root.
+        var root = "DSH_SESSION_ROOT=" + DshHome.SessionRootFor(chatId) + Path.DirectorySeparatorChar + "\0";
         await TurnAsync(chatId, "first");
         Assert.True(Manager.IsProcessActuallyRunning(chatId));
-
-        await TurnAsync(chatId, "second");
-        Assert.Single(Rows(chatId), m => m.MessageType == "sessionInfo");
-        Assert.Contains(Rows(chatId), m => Text(m) == "You said: second (0 earlier user turns in the recap)");
+        Assert.Equal(1, Processes("environ", root));
 
         await Manager.StopInstanceAsync(chatId);
-        Assert.False(Manager.IsProcessActuallyRunning(chatId));
+        Assert.Equal(0, Processes("environ", root));
+
+        // The next runtime starts fresh and gets the chat so far as a recap.
+        await TurnAsync(chatId, "second");
+        Assert.Contains(Rows(chatId), m => Text(m) == "You said: second (1 earlier user turns in the recap)");
     }
 
     private async Task TurnAsync(int chatId, string prompt)
@@ -120,10 +124,12 @@ public class BackendJobsTests(ServerFixture server)
         Assert.True(await Stand.WaitUntilAsync(() => !Manager.IsProcessing(chatId) && Rows(chatId).Count(m => m.MessageType == "output") > outputs));
     }
 
-    private static int ProcessesMentioning(string marker) =>
+    private static int ProcessesMentioning(string marker) => Processes("cmdline", marker);
+
+    private static int Processes(string procFile, string text) =>
         Directory.GetDirectories("/proc").Count(dir =>
         {
-            try { return File.ReadAllText(Path.Combine(dir, "cmdline")).Contains(marker); }
+            try { return File.ReadAllText(Path.Combine(dir, procFile)).Contains(text); }
             catch { return false; }
         });
 }

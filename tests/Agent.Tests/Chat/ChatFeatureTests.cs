@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using Agent.Services;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static Agent.Tests.Chats.ChatStand;
 
@@ -121,5 +123,24 @@ public class ChatFeatureTests(ServerFixture server)
 
         var stale = await client.PostAsJsonAsync("/api/miniagent-settings/update", new { profiles = new { safe = new { } }, expectedMd5 = "stale" });
         Assert.Equal(HttpStatusCode.Conflict, stale.StatusCode);
+    }
+
+    [Fact]
+    public async Task The_prompts_list_is_sent_to_a_chat_and_auto_send_stops_when_it_is_drained()
+    {
+        using var client = await server.CreateAuthorizedClientAsync();
+        var settings = server.Factory.Services.GetRequiredService<SettingsService>();
+        await settings.SetSettingAsync("promptsItems", JsonSerializer.Serialize(new[] { new { id = "p1", text = "dispatched prompt", model = MiniModel(server) } }));
+        await settings.SetSettingAsync("promptsAutoSend", true);
+
+        Assert.True(await WaitUntilAsync(async () => !await settings.GetBoolSettingAsync("promptsAutoSend", true)));
+        var chats = (await client.GetFromJsonAsync<JsonElement>("/api/chats")).GetProperty("chats").EnumerateArray().Select(c => c.GetProperty("id").GetInt32()).ToList();
+        Assert.True(await WaitUntilAsync(async () =>
+        {
+            foreach (var id in chats)
+                if ((await RowsAsync(client, id)).Any(r => r.Type == "output" && r.Content.Contains("dispatched prompt"))) return true;
+            return false;
+        }));
+        Assert.Equal("[]", (await settings.GetSettingAsync("promptsItems"))?.ToString());
     }
 }

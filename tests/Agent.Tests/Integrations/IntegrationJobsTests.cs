@@ -75,7 +75,7 @@ public class IntegrationJobsTests(ServerFixture server)
         var detail = await client.GetFromJsonAsync<JsonElement>("/api/proxy/logs/" + log.GetProperty("requestId").GetString());
         Assert.Contains("Count these four words", detail.GetProperty("requestBody").GetString());
         Assert.Contains(StandIns.ModelServerUrl + "/v1/messages", detail.GetProperty("conversionLog").GetString());
-        Assert.Contains("You asked", detail.GetProperty("responseBody").GetString());
+        Assert.Contains("event: message_stop", detail.GetProperty("responseBody").GetString());
 
         var chats = await client.GetFromJsonAsync<JsonElement>("/api/proxy/chats");
         var stats = chats.EnumerateArray().Single(c => c.GetProperty("chatId").GetInt32() == chatId);

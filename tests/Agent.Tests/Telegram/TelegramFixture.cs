@@ -55,6 +55,16 @@ public sealed class TelegramFixture : IDisposable
     public async Task<int> Next(string token) =>
         (await http.GetFromJsonAsync<JsonElement>($"{BotApiUrl}/control/{token}/sent?since=0")).GetProperty("next").GetInt32();
 
+    /// <summary>
+    /// Waits until the bot polls: updates posted before its first getUpdates are dropped, as the
+    /// server starts polling with DropPendingUpdates.
+    /// </summary>
+    public async Task WaitPolling(string token)
+    {
+        for (var i = 0; i < 150 && (await http.GetFromJsonAsync<JsonElement>($"{BotApiUrl}/control/{token}/sent")).GetProperty("polls").GetInt32() < 2; i++)
+            await Task.Delay(100);
+    }
+
     /// <summary>Waits for a call the bot makes after <paramref name="since"/> that matches.</summary>
     public async Task<JsonElement> WaitFor(string token, int since, Func<JsonElement, bool> match, int seconds = 30)
     {

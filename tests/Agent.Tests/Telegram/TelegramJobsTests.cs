@@ -35,6 +35,7 @@ public class TelegramJobsTests(ServerFixture server, TelegramFixture tg) : IClas
             showToolCalls, tag = tag ?? new { enabled = false }
         });
         saved.EnsureSuccessStatusCode();
+        await tg.WaitPolling(token);
         return client;
     }
 
@@ -73,6 +74,7 @@ public class TelegramJobsTests(ServerFixture server, TelegramFixture tg) : IClas
     {
         using var client = await server.CreateAuthorizedClientAsync();
         (await client.PostAsJsonAsync("/api/telegram/config", new { enabled = true, botToken = "1009:openbot", allowedUserIds = Array.Empty<string>() })).EnsureSuccessStatusCode();
+        await tg.WaitPolling("1009:openbot");
         var since = await tg.Next("1009:openbot");
         await tg.Say("1009:openbot", 909, "/new");
         var reply = await tg.WaitForText("1009:openbot", since, "`909`");
@@ -172,7 +174,8 @@ public class TelegramJobsTests(ServerFixture server, TelegramFixture tg) : IClas
         await tg.Post(token, "callback", new { user_id = 851, chat_id = 851, message_id = telegramId, data = cont });
         await tg.WaitFor(token, since, c => Method(c) == "answerCallbackQuery" && c.GetProperty("params").TryGetProperty("show_alert", out var alert) && alert.GetBoolean());
         await tg.Post(token, "callback", new { user_id = 851, chat_id = 851, message_id = telegramId, data = "q:0:1" });
-        await tg.WaitFor(token, since, c => Method(c) == "editMessageReplyMarkup" && c.ToString().Contains("✓ Blue"));
+        await tg.WaitFor(token, since, c => Method(c) == "editMessageReplyMarkup"
+            && c.GetProperty("params").GetProperty("reply_markup").GetProperty("inline_keyboard")[0][1].GetProperty("text").GetString() == "✓ Blue");
 
         await tg.Post(token, "callback", new { user_id = 851, chat_id = 851, message_id = telegramId, data = cont });
         await tg.WaitForText(token, since, "✅ Which color?\nBlue");
@@ -253,6 +256,7 @@ public class TelegramJobsTests(ServerFixture server, TelegramFixture tg) : IClas
             """;
         File.WriteAllText(ConfigPath("bots.yml"), bots);
         await WaitForBot(client, "desk");
+        await tg.WaitPolling("2001:deskbot");
 
         var since = await tg.Next("2001:deskbot");
         await tg.Say("2001:deskbot", 901, "reply with <agent.message>Hello **there**</agent.message> only");
@@ -264,6 +268,24 @@ public class TelegramJobsTests(ServerFixture server, TelegramFixture tg) : IClas
         // A second bot starts from the file alone.
         File.WriteAllText(ConfigPath("bots.yml"), bots + "\n  side:\n    botToken: \"2002:sidebot\"\n    model: " + Model + "\n    allowedUserIds: [\"902\"]\n");
         await WaitForBot(client, "side");
+
+        // The remote API lists the bots and binds one to a chat it creates.
+        var apiKey = Environment.GetEnvironmentVariable("AGENT_API_KEY");
+        Environment.SetEnvironmentVariable("AGENT_API_KEY", ServerFixture.Sha256("telegram-key"));
+        try
+        {
+            using var remote = server.Factory.CreateClient();
+            remote.DefaultRequestHeaders.Add("X-API-Key", "telegram-key");
+            var listed = await remote.GetFromJsonAsync<JsonElement>("/api/remote/bots");
+            Assert.Contains(listed.GetProperty("bots").EnumerateArray(), b => b.GetProperty("id").GetString() == "side" && b.GetProperty("running").GetBoolean());
+            var created = await (await remote.PostAsJsonAsync("/api/remote/chats", new { title = "Remote", botId = "side" })).Content.ReadFromJsonAsync<JsonElement>();
+            Assert.True(created.GetProperty("botLinked").GetBoolean());
+            Assert.Contains($"chatId: {created.GetProperty("chatId").GetInt32()}", File.ReadAllText(ConfigPath("bots.yml")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("AGENT_API_KEY", apiKey);
+        }
 
         // A task that starts a chat for the bot rebinds it; the chat's output reaches the user.
         var notifier = server.Factory.Services.GetRequiredService<IBotsNotifier>();

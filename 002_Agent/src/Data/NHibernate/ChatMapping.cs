@@ -13,6 +13,8 @@ namespace Agent.Data.NHibernate
         public ChatMapping()
         {
             Table("chats");
+            // Only changed columns are written, so saving one change keeps what another scope wrote.
+            DynamicUpdate(true);
             Id(x => x.Id, map =>
             {
                 map.Column("id");
@@ -62,11 +64,13 @@ namespace Agent.Data.NHibernate
             Property(x => x.AgentDescription, map => { map.Column("agentdescription"); map.Length(500); });
             Property(x => x.CreatedAt, map => { map.Column("createdat"); map.Type(NHibernateUtil.UtcDateTime); });
             Property(x => x.UpdatedAt, map => { map.Column("updatedat"); map.Type(NHibernateUtil.UtcDateTime); });
-            // Messages load on first access only; each table is written on its own, so no cascade.
+            // Messages load on first access only; a message added to a chat is saved with it, and
+            // goes with it when the chat is deleted.
             Bag(x => x.Messages, map =>
             {
                 map.Key(k => k.Column("chatid"));
                 map.Inverse(true);
+                map.Cascade(Cascade.Persist | Cascade.Remove);
                 map.Lazy(CollectionLazy.Lazy);
             }, r => r.OneToMany());
             Bag(x => x.CommitsList, map =>

@@ -9,6 +9,9 @@ namespace Agent.Data.NHibernate
     /// </summary>
     public class Int32TableGenerator : TableGenerator
     {
+        public override Task<object> GenerateAsync(ISessionImplementor session, object obj, CancellationToken cancellationToken)
+            => Task.FromResult(Generate(session, obj));
+
         public override object Generate(ISessionImplementor session, object obj)
         {
             // SQLite gives the generator the session's own connection, and Microsoft.Data.Sqlite

@@ -89,6 +89,8 @@ namespace Agent.Data.NHibernate
             ManyToOne(x => x.Chat, map =>
             {
                 map.Column("chatid");
+                // A card keeps its chat id after the chat is deleted.
+                map.ForeignKey("none");
                 map.NotFound(NotFoundMode.Ignore);
                 map.Lazy(LazyRelation.Proxy);
                 map.Insert(false);

@@ -348,7 +348,8 @@ public class PiBackend : AgentBackendBase, IResumableFromMessage
         // Regenerate drops the anchor turn from the replayed transcript, continue keeps it.
         var fork = SessionFork.Fork(sessionFile, plan.AnchorUserText, plan.AnchorOccurrence, keepTargetTurn: !plan.Regenerate,
             warning => _logger.LogWarning("[Chat {ChatId}] Session fork: {Warning}", _chatId, warning));
-        CaptureSession(fork.ForkedFile, "");
+        // The next turn runs on the fork; its get_state records it as the chat's session.
+        _currentSessionId = fork.ForkedFile;
 
         // Rows go only once the fork exists, so a failed fork removes no history.
         var deleted = _chatService.DeleteMessagesFrom(_chatId, plan.DeleteFromMessageId, plan.DeleteInclusive);
