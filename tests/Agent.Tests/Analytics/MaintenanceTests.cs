@@ -30,16 +30,19 @@ public class MaintenanceTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Skill_backfill_resolves_blank_skills_and_commit_reassignment_starts()
+    public async Task Skill_backfill_attributes_a_chat_to_its_first_loaded_skill_and_commit_reassignment_starts()
     {
         var chat = NewChat(new DateTime(2020, 5, 2, 12, 0, 0, DateTimeKind.Utc), 1.0, 10, 1, skill: "  ");
         await AddAsync(server, chat);
+        var load = new ChatMessage { ChatId = chat.Id, Role = "assistant", MessageType = "toolUse" };
+        load.Content = new ToolUseContent { Name = "Skill", Input = new() { ["skill"] = "reviewer" }, ToolUseId = "t1" };
+        await AddAsync(server, load);
         using var client = await server.CreateAuthorizedClientAsync();
 
         var skills = await (await client.PostAsync("/api/analytics/skills-backfill", null)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(skills.GetProperty("chatsProcessed").GetInt32() >= 1);
         Assert.True(skills.GetProperty("chatsUpdated").GetInt32() >= 1);
-        Assert.Equal("none", Query(server, db => db.ChatsNoCache.Where(c => c.Id == chat.Id).Select(c => c.Skill).Single()));
+        Assert.Equal("reviewer", Query(server, db => db.ChatsNoCache.Where(c => c.Id == chat.Id).Select(c => c.Skill).Single()));
 
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/analytics/reassign-commits", null)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/analytics/recalculate-commits?repo=project", null)).StatusCode);

@@ -59,6 +59,15 @@ public class StartTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task A_setting_changed_through_the_api_is_stored_typed()
+    {
+        using var client = await server.CreateAuthorizedClientAsync();
+        Assert.True((await client.PutAsJsonAsync("/api/settings/testCounter", 42)).IsSuccessStatusCode);
+        var settings = await client.GetFromJsonAsync<JsonElement>("/api/settings");
+        Assert.Equal(42, settings.GetProperty("testCounter").GetInt32());
+    }
+
+    [Fact]
     public void The_database_is_created_with_its_tables()
     {
         using var connection = new SqliteConnection("Data Source=" + Path.Combine(server.ProjectPath, ".cyririo", "project.db"));

@@ -1,4 +1,5 @@
 using System.Data.Common;
+using System.Text.Json;
 using Agent.Helpers;
 using Microsoft.Data.Sqlite;
 using NHibernate.Cfg;
@@ -81,36 +82,63 @@ public static class SchemaUpdateHelper
     }
 
     /// <summary>
-    /// Rewrites every chat's skill in its resolved form (a blank skill becomes "none"), as the
-    /// analytics group chats by skill.
+    /// Attributes each chat to the skill its messages first loaded through the Skill tool, the
+    /// rule ChatService applies as messages arrive, re-derived over every stored message.
     /// </summary>
     public static async Task<(int chatsProcessed, int chatsUpdated, int chatsAffected, int insertedRelations, int deletedRelations)>
         BackfillChatSkillsFromScratchAsync(string databasePath, ILogger logger)
     {
         await using var connection = OpenConnection(databasePath);
-        var chats = new List<(int Id, string? Skill)>();
+        var skills = new Dictionary<int, string?>();
         await using (var select = connection.CreateCommand())
         {
             select.CommandText = "SELECT id, skill FROM chats";
             await using var reader = await select.ExecuteReaderAsync();
             while (await reader.ReadAsync())
-                chats.Add((reader.GetInt32(0), reader.IsDBNull(1) ? null : reader.GetString(1)));
+                skills[reader.GetInt32(0)] = reader.IsDBNull(1) ? null : reader.GetString(1);
+        }
+
+        var firstLoaded = new Dictionary<int, string>();
+        await using (var select = connection.CreateCommand())
+        {
+            select.CommandText = "SELECT chatid, contentjson FROM chatmessages WHERE contentjson LIKE @pattern ORDER BY chatid, id";
+            AddParameter(select, "@pattern", "%\"$type\":\"toolUse\"%");
+            await using var reader = await select.ExecuteReaderAsync();
+            while (await reader.ReadAsync())
+            {
+                var chatId = reader.GetInt32(0);
+                if (firstLoaded.ContainsKey(chatId)) continue;
+                var skill = SkillOfToolCall(reader.GetString(1));
+                if (skill != null) firstLoaded[chatId] = skill;
+            }
         }
 
         var updated = 0;
-        foreach (var (id, skill) in chats)
+        foreach (var (chatId, skill) in firstLoaded)
         {
-            var resolved = ChatSkills.Resolve(skill);
-            if (resolved == skill) continue;
+            if (!skills.TryGetValue(chatId, out var stored) || stored == skill) continue;
             await using var update = connection.CreateCommand();
             update.CommandText = "UPDATE chats SET skill = @skill WHERE id = @id";
-            AddParameter(update, "@skill", resolved);
-            AddParameter(update, "@id", id);
+            AddParameter(update, "@skill", skill);
+            AddParameter(update, "@id", chatId);
             updated += await update.ExecuteNonQueryAsync();
         }
 
-        logger.LogInformation("Chat skills backfill: {Processed} chats, {Updated} updated", chats.Count, updated);
-        return (chats.Count, updated, updated, 0, 0);
+        logger.LogInformation("Chat skills backfill: {Processed} chats, {Affected} with a loaded skill, {Updated} updated",
+            skills.Count, firstLoaded.Count, updated);
+        return (skills.Count, updated, firstLoaded.Count, 0, 0);
+    }
+
+    private static string? SkillOfToolCall(string contentJson)
+    {
+        using var document = JsonDocument.Parse(contentJson);
+        var root = document.RootElement;
+        if (!root.TryGetProperty("name", out var name) || !string.Equals(name.GetString(), "Skill", StringComparison.OrdinalIgnoreCase) ||
+            !root.TryGetProperty("input", out var input) || !input.TryGetProperty("skill", out var value) || value.ValueKind != JsonValueKind.String)
+            return null;
+        var skill = ChatSkills.Resolve(value.GetString());
+        if (skill == ChatSkills.None) return null;
+        return skill.Length > 255 ? skill[..255] : skill;
     }
 
     private static void AddParameter(DbCommand command, string name, object value)

@@ -254,8 +254,8 @@ public abstract class AgentBackendBase : IAgentBackend, IDisposable
         {
             try
             {
-                // Use UTF8 encoding for stdin to support Unicode characters.
-                var utf8Writer = new System.IO.StreamWriter(_process.StandardInput.BaseStream, System.Text.Encoding.UTF8);
+                // UTF-8 without a byte order mark, which would otherwise start the prompt.
+                var utf8Writer = new System.IO.StreamWriter(_process.StandardInput.BaseStream, new System.Text.UTF8Encoding(false));
                 await utf8Writer.WriteLineAsync(message);
                 await utf8Writer.FlushAsync();
                 await _process.StandardInput.DisposeAsync();
