@@ -62,9 +62,9 @@ public class StartTests(ServerFixture server)
     public async Task A_setting_changed_through_the_api_is_stored_typed()
     {
         using var client = await server.CreateAuthorizedClientAsync();
-        Assert.True((await client.PutAsJsonAsync("/api/settings/testCounter", 42)).IsSuccessStatusCode);
+        Assert.True((await client.PutAsJsonAsync("/api/settings/commitSoundVolume", 0.25)).IsSuccessStatusCode);
         var settings = await client.GetFromJsonAsync<JsonElement>("/api/settings");
-        Assert.Equal(42, settings.GetProperty("testCounter").GetInt32());
+        Assert.Equal(0.25, settings.GetProperty("commitSoundVolume").GetDouble());
     }
 
     [Fact]
