@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using Agent.Data;
-using Agent.Helpers;
 using Agent.Models;
 using Agent.Services.Proxy;
 using MiniAgent.Providers;
