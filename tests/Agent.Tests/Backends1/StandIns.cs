@@ -92,9 +92,12 @@ public sealed class HubRows : IAsyncDisposable
         return rows;
     }
 
+    /// <summary>The rows of one type, each in its latest form (a row is sent again when its usage arrives).</summary>
     public List<JsonElement> Of(string messageType)
     {
-        lock (_rows) return _rows.Where(r => r.GetProperty("messageType").GetString() == messageType).ToList();
+        lock (_rows)
+            return _rows.Where(r => r.GetProperty("messageType").GetString() == messageType)
+                .GroupBy(r => r.GetProperty("id").GetInt32()).Select(g => g.Last()).ToList();
     }
 
     public ValueTask DisposeAsync() => _connection.DisposeAsync();
