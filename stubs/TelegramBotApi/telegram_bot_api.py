@@ -211,7 +211,10 @@ class Handler(BaseHTTPRequestHandler):
         self.send_header("Content-Type", ctype)
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()
-        self.wfile.write(body)
+        try:
+            self.wfile.write(body)
+        except (BrokenPipeError, ConnectionResetError):
+            pass  # the client gave up waiting, e.g. a long poll cancelled when a bot stops
 
     def params(self):
         if self.headers.get("Transfer-Encoding", "").lower() == "chunked":
