@@ -20,7 +20,7 @@ namespace Agent.Data.NHibernate
             if (session.ConnectionManager.IsInActiveTransaction)
             {
                 using var command = session.Connection.CreateCommand();
-                session.ConnectionManager.Transaction.Enlist(command);
+                session.ConnectionManager.CurrentTransaction.Enlist(command);
                 lock (this)
                 {
                     value = DoWorkInCurrentTransaction(session, session.Connection, command.Transaction);
