@@ -91,14 +91,17 @@ public class TelegramJobsTests(ServerFixture server, TelegramFixture tg) : IClas
         await NewChat(token, 601);
 
         var since = await tg.Next(token);
-        await tg.Say(token, 601, "run: echo telegram-$((20+22))");
+        // "slow: 1" makes each model reply take a second, so the turn does not end while its tool
+        // call is still being relayed.
+        await tg.Say(token, 601, "run: echo telegram-$((20+22))\nslow: 1");
         var answer = await tg.WaitFor(token, since, c => Method(c) == "sendMessage" && Text(c).Contains("telegram-42"));
         Assert.Equal("Html", answer.GetProperty("params").GetProperty("parse_mode").GetString(), ignoreCase: true);
 
-        Assert.Contains(await tg.Sent(token, since), c => Method(c) == "sendChatAction");
-        // The tool checklist; the relays run unordered, so on a turn this fast it may come after
-        // the answer and miss its final edit.
-        await tg.WaitForText(token, since, "Bash echo telegram-$((20+22))");
+        var calls = await tg.Sent(token, since);
+        Assert.Contains(calls, c => Method(c) == "sendChatAction");
+        // The tool checklist comes first (its edits as tools finish depend on the order in which
+        // the relays run).
+        Assert.Contains(calls.TakeWhile(c => !Text(c).Contains("telegram-42")), c => Method(c) == "sendMessage" && Text(c) == "⏳ Bash echo telegram-$((20+22))");
     }
 
     [Fact]
