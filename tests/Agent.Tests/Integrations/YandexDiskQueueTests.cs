@@ -26,7 +26,7 @@ public class YandexDiskQueueTests(ServerFixture server)
         File.WriteAllText(Path.Combine(StandIns.DiskFolder, "12-later.txt"), "Later prompt");
 
         var first = await StandIns.WaitForAsync(() => Task.FromResult(NewFolders(before).SingleOrDefault()), what: "the first chat");
-        Assert.True(File.Exists(Path.Combine(first, "first.txt")));
+        await StandIns.WaitForAsync(() => Task.FromResult(File.Exists(Path.Combine(first, "first.txt"))), what: "the prompt in its folder");
         await StandIns.WaitForAsync(() => Task.FromResult(Transcript(first, "first.md")), what: "the first transcript");
         Assert.False(File.Exists(Path.Combine(StandIns.DiskFolder, "10-blank.txt")));
         Assert.Contains(Directory.GetFiles(Path.Combine(StandIns.DiskRoot, ".trash")), f => f.EndsWith("-10-blank.txt"));
@@ -37,7 +37,7 @@ public class YandexDiskQueueTests(ServerFixture server)
         File.WriteAllText(Path.Combine(first, "stop"), "");
 
         var later = await StandIns.WaitForAsync(() => Task.FromResult(NewFolders(before).SingleOrDefault(f => f != first)), what: "the second chat");
-        Assert.True(File.Exists(Path.Combine(later, "later.txt")));
+        await StandIns.WaitForAsync(() => Task.FromResult(File.Exists(Path.Combine(later, "later.txt"))), what: "the prompt in its folder");
         Assert.False(File.Exists(Path.Combine(first, "stop")));
         Assert.True(int.Parse(Path.GetFileName(later)) > int.Parse(Path.GetFileName(first)));
     }

@@ -88,6 +88,7 @@ namespace Agent.Data.NHibernate
         public ChatMessageMapping()
         {
             Table("chatmessages");
+            DynamicUpdate(true);
             Id(x => x.Id, map =>
             {
                 map.Column("id");

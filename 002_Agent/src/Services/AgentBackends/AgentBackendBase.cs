@@ -395,7 +395,7 @@ public abstract class AgentBackendBase : IAgentBackend, IDisposable
                 _logger.LogException(ex, "Unexpected error while checking process exit status for chat {ChatId}", _chatId);
             }
 
-            _process.Dispose();
+            _process?.Dispose();
             _process = null;
         }
 
