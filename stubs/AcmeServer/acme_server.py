@@ -50,6 +50,8 @@ def sign_csr(csr_der, domain):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
     def url(self, path):
         return f"http://{self.headers['Host']}{path}"
 

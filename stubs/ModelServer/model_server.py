@@ -92,7 +92,7 @@ def plan(body, anthropic):
 
 
 class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.0"
+    protocol_version = "HTTP/1.1"
 
     def log_message(self, *args):
         pass
@@ -122,6 +122,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(200)
         self.send_header("Content-Type", "text/event-stream")
         self.send_header("Cache-Control", "no-cache")
+        self.send_header("Connection", "close")  # the stream ends when the connection does
         self.end_headers()
         pieces = re.findall(r"\S*\s*", text)[:-1] or [text]
         delay = seconds / max(1, len(pieces))

@@ -22,7 +22,7 @@ from urllib.parse import parse_qs, quote, urlparse
 
 
 class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.0"
+    protocol_version = "HTTP/1.1"
 
     def log_message(self, *args):
         pass
