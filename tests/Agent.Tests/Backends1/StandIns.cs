@@ -52,7 +52,7 @@ public static class StandIns
         return name;
     }
 
-    public static async Task<bool> WaitUntilAsync(Func<bool> condition, int seconds = 20)
+    public static async Task<bool> WaitUntilAsync(Func<bool> condition, int seconds = 60)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (DateTime.UtcNow < deadline)

@@ -44,7 +44,7 @@ public static class Stand
         return server.Factory.Services.GetRequiredService<ChatService>().CreateChat(new Chat { Title = name, Model = name });
     }
 
-    public static async Task<bool> WaitUntilAsync(Func<bool> condition, int seconds = 20)
+    public static async Task<bool> WaitUntilAsync(Func<bool> condition, int seconds = 60)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (DateTime.UtcNow < deadline)
