@@ -1,3 +1,4 @@
+using Agent.Data;
 using Agent.Services;
 using Agent.Services.AgentBackends;
 using Microsoft.Extensions.DependencyInjection;
@@ -26,7 +27,8 @@ public class ChatTurnTests(ServerFixture server)
 
         await Manager.SendMessageAsync(chatId, "please run `echo marker-$((6*7))`");
 
-        Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("output").Count > 0 && !Manager.IsProcessing(chatId)));
+        Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("output").Count > 0 && hub.Of("toolUse").Count > 0
+            && hub.Of("toolResult").Count > 0 && !Manager.IsProcessing(chatId)));
         var toolUse = Assert.Single(hub.Of("toolUse"));
         Assert.Contains("echo marker-", toolUse.GetProperty("toolData").GetRawText());
         Assert.Contains("marker-42", Assert.Single(hub.Of("toolResult")).GetProperty("toolResultData").GetProperty("content").GetString());
@@ -73,6 +75,33 @@ public class ChatTurnTests(ServerFixture server)
             Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("error-message").Count > 0));
             Assert.Contains("Invalid API key", hub.Of("error-message")[0].GetProperty("content").GetString());
             Assert.Empty(hub.Of("output"));
+        }
+        finally
+        {
+            StandIns.UseFakeClis();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public async Task A_cli_that_exits_before_its_output_is_read_still_gets_its_last_reply_saved()
+    {
+        // Forty tool rows to save, then the reply, all printed at once: the exit comes long before
+        // the reply line is read.
+        var dir = Directory.CreateTempSubdirectory("be1-burst-").FullName;
+        var burst = Path.Combine(dir, "opencode");
+        File.WriteAllText(burst, "#!/bin/sh\nfor i in $(seq 20); do echo '{\"type\":\"tool_use\",\"sessionID\":\"ses_burst\",\"part\":{\"tool\":\"bash\",\"callID\":\"call_'$i'\",\"state\":{\"status\":\"completed\",\"input\":{\"command\":\"true\"},\"output\":\"\"}}}'; done\n"
+            + "echo '{\"type\":\"text\",\"sessionID\":\"ses_burst\",\"part\":{\"id\":\"prt_1\",\"type\":\"text\",\"text\":\"burst done\"}}'\n");
+        File.SetUnixFileMode(burst, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        StandIns.UseFakeClis();
+        Environment.SetEnvironmentVariable("OPENCODE_PATH", burst);
+        try
+        {
+            var chatId = StandIns.NewChat(server, "AGENT_BACKEND=opencode", "MODEL=stub/echo");
+            await Manager.SendMessageAsync(chatId, "hello");
+
+            Assert.True(await StandIns.WaitUntilAsync(() => Chats.GetChatWithMessages(chatId)!.Messages
+                .Any(m => m.Content is AssistantMessageContent { Content: "burst done" }), 15));
         }
         finally
         {

@@ -41,7 +41,7 @@ public class BackendJobsTests(ServerFixture server)
 
         await Manager.SendMessageAsync(chatId, "please run `echo marker-$((6*7))`");
 
-        Assert.True(await Stand.WaitUntilAsync(() => !Manager.IsProcessing(chatId) && hub.Of("toolResult").Count > 0
+        Assert.True(await Stand.WaitUntilAsync(() => !Manager.IsProcessing(chatId) && hub.Of("toolUse").Count > 0 && hub.Of("toolResult").Count > 0
             && !string.IsNullOrEmpty(Chats.GetChatById(chatId)!.SessionId)
             && Rows(chatId).Any(m => m.MessageType == "output" && Text(m).Contains("marker-42") && m.OutputTokens > 0)));
         Assert.Contains("echo marker-", Assert.Single(hub.Of("toolUse")).GetProperty("toolData").GetRawText());

@@ -316,6 +316,12 @@ public abstract class AgentBackendBase : IAgentBackend, IDisposable
             return;
         }
 
+        // Exited is raised before the redirected output has been read to its end: the turn ends
+        // after its last lines are handled, waiting a bounded time since a child left running can
+        // hold the pipe open.
+        try { exitedProcess?.WaitForExitAsync().Wait(TimeSpan.FromSeconds(5)); }
+        catch (Exception ex) { _logger.LogDebug(ex, "Waiting for the output of chat {ChatId} failed", _chatId); }
+
         // Processing is cleared first so the UI unblocks even if the later steps throw.
         SetProcessing(false);
 
