@@ -117,7 +117,12 @@ public class ProxyConversionTests(ServerFixture server)
         var response = await proxy.SendAsync(request);
         var text = await response.Content.ReadAsStringAsync();
 
-        var logs = await client.GetFromJsonAsync<JsonElement>("/api/proxy/logs?chatId=" + chatId);
+        // The log row is written once the reply has gone out.
+        var logs = (await StandIns.WaitForAsync(async () =>
+        {
+            var rows = await client.GetFromJsonAsync<JsonElement>("/api/proxy/logs?chatId=" + chatId);
+            return rows.GetArrayLength() > 0 ? rows : (JsonElement?)null;
+        }, 10, "the proxy log row")).Value;
         Assert.Equal(1, logs.GetArrayLength());
         var detail = await client.GetFromJsonAsync<JsonElement>("/api/proxy/logs/" + logs[0].GetProperty("requestId").GetString());
         return ((response.StatusCode, text), detail);

@@ -228,7 +228,9 @@ public abstract class AgentBackendBase : IAgentBackend, IDisposable
                 // early output is missed.
                 process.OutputDataReceived += (sender, e) => OnOutputDataReceived(e.Data);
                 process.ErrorDataReceived += (sender, e) => OnErrorDataReceived(e.Data);
-                process.Exited += OnProcessExited;
+                // Exited is raised on the thread that first sees the exit, which can be a caller of
+                // HasExited holding a lock the output handlers need: the handler runs on its own.
+                process.Exited += (sender, e) => Task.Run(() => OnProcessExited(sender, e));
 
                 process.Start();
                 process.BeginOutputReadLine();
