@@ -472,6 +472,9 @@ public class DshJsonRpcClient : IDisposable
             if (!ReferenceEquals(process, _process))
                 return; // not the current child
 
+            // Exited is raised before the pipes are read to their end: the stderr tail is taken
+            // once they are, waiting a bounded time since a child left running can hold them open.
+            process.WaitForExitAsync().Wait(TimeSpan.FromSeconds(5));
             var exitCode = TryGetExitCode(process);
             var closed = new DshTransportClosedException(exitCode, GetStderrTailSnapshot());
             // TrySetException leaves already-completed requests untouched; the entries themselves
