@@ -3,9 +3,15 @@ using Agent.Data.NHibernate;
 using Agent.Hubs;
 using Agent.Middleware;
 using Agent.Services;
+using Agent.Services.Build;
+using Agent.Services.Build.Validators;
+using Agent.Services.Deploy;
 using Agent.Services.License;
 using Agent.Services.Proxy;
 using Agent.Services.SpeechRecognition;
+using Agent.Services.Tasks;
+using Agent.Services.Telegram;
+using Agent.Services.TelegramBots;
 using Agent.Services.YandexDisk;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.DataProtection;
@@ -35,7 +41,6 @@ void Hosted<T>() where T : class, IHostedService
     services.AddHostedService(sp => sp.GetRequiredService<T>());
 }
 
-// area: core
 services.AddSingleton(brand);
 services.AddSingleton<ProjectSettingsService>();
 services.AddHostedService(sp => sp.GetRequiredService<ProjectSettingsService>());
@@ -91,7 +96,6 @@ services.AddSignalR();
 services.AddHttpClient();
 Hosted<DatabaseInitializerService>();
 
-// area: chat
 services.AddSingleton<EventBroadcastService>();
 services.AddSingleton<ITotalTimeTracker, TotalTimeTracker>();
 services.AddSingleton<WorkspaceService>();
@@ -123,7 +127,6 @@ services.AddHostedService(sp =>
     return sp.GetRequiredService<MessageQueueProcessingService>();
 });
 
-// area: backends-1
 services.AddSingleton<Agent.Services.AgentBackends.BackendInstaller>();
 services.AddSingleton<ClaudeAuthStore>();
 services.AddSingleton<CodexAuthStore>();
@@ -136,9 +139,6 @@ services.AddSingleton<CodexQuotaService>();
 services.AddSingleton<OpenCodeGoQuotaService>();
 services.AddSingleton<CommandCodeQuotaService>();
 
-// area: backends-2
-
-// area: analytics
 var clickHouseSettings = builder.Configuration.GetSection("ClickHouse").Get<Agent.Settings.ClickHouseSettings>() ?? new Agent.Settings.ClickHouseSettings();
 if (string.IsNullOrEmpty(clickHouseSettings.ConnectionString))
 {
@@ -165,7 +165,6 @@ Hosted<ChatLogStatsWatcherService>();
 Hosted<ServerMemoryMonitor>();
 Hosted<ClientDebugLogService>();
 
-// area: workspace
 builder.Configuration["ProjectRoot"] = BrandService.GetEnv("PROJECT_PATH");
 services.AddSingleton<SettingsService>();
 services.AddSingleton<GitService>();
@@ -180,36 +179,35 @@ services.AddSingleton<IconsService>();
 Hosted<McpService>();
 Hosted<FileWatcherService>();
 
-// area: tasks
-services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.BuildYmlValidator>();
-services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.DeployYmlValidator>();
-services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.ProjectYmlValidator>();
-services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.HooksYmlValidator>();
-services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.McpYmlValidator>();
-services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.SkillsYmlValidator>();
-services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.ModelsYmlValidator>();
-services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.ProvidersYmlValidator>();
-services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.TelegramYmlValidator>();
-services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.TasksYmlValidator>();
-services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.BotsYmlValidator>();
-services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.MiniAgentYmlValidator>();
-services.AddSingleton<Agent.Services.Build.IConfigValidator, Agent.Services.Build.Validators.ParserValidator>();
-services.AddSingleton<Agent.Services.Build.ConfigValidationService>();
-services.AddSingleton<Agent.Services.Build.BuildSettingsService>();
-services.AddSingleton<Agent.Services.Build.BuildParser>();
-services.AddSingleton<Agent.Services.Build.BuildSignalRService>();
-services.AddSingleton<Agent.Services.Build.ChatBuildService>();
-services.AddSingleton<Agent.Services.Build.BuildService>();
-Hosted<Agent.Services.Build.ChatBuildWatcher>();
-services.AddSingleton<Agent.Services.Deploy.DeploySettingsService>();
-services.AddSingleton<Agent.Services.Deploy.DeployStateStore>();
-services.AddSingleton<Agent.Services.Deploy.DeployService>();
-services.AddSingleton<Agent.Services.Deploy.DeploySignalRService>();
-services.AddSingleton<Agent.Services.Tasks.TasksSettingsService>();
-services.AddSingleton<Agent.Services.Tasks.TaskScriptRunner>();
-services.AddSingleton<Agent.Services.Tasks.TaskRunLogStore>();
-services.AddSingleton<Agent.Services.Tasks.TaskExecutionService>();
-Hosted<Agent.Services.Tasks.TaskSchedulerService>();
+services.AddSingleton<IConfigValidator, BuildYmlValidator>();
+services.AddSingleton<IConfigValidator, DeployYmlValidator>();
+services.AddSingleton<IConfigValidator, ProjectYmlValidator>();
+services.AddSingleton<IConfigValidator, HooksYmlValidator>();
+services.AddSingleton<IConfigValidator, McpYmlValidator>();
+services.AddSingleton<IConfigValidator, SkillsYmlValidator>();
+services.AddSingleton<IConfigValidator, ModelsYmlValidator>();
+services.AddSingleton<IConfigValidator, Agent.Services.Build.Validators.ProvidersYmlValidator>();
+services.AddSingleton<IConfigValidator, TelegramYmlValidator>();
+services.AddSingleton<IConfigValidator, TasksYmlValidator>();
+services.AddSingleton<IConfigValidator, BotsYmlValidator>();
+services.AddSingleton<IConfigValidator, MiniAgentYmlValidator>();
+services.AddSingleton<IConfigValidator, ParserValidator>();
+services.AddSingleton<ConfigValidationService>();
+services.AddSingleton<BuildSettingsService>();
+services.AddSingleton<BuildParser>();
+services.AddSingleton<BuildSignalRService>();
+services.AddSingleton<ChatBuildService>();
+services.AddSingleton<BuildService>();
+Hosted<ChatBuildWatcher>();
+services.AddSingleton<DeploySettingsService>();
+services.AddSingleton<DeployStateStore>();
+services.AddSingleton<DeployService>();
+services.AddSingleton<DeploySignalRService>();
+services.AddSingleton<TasksSettingsService>();
+services.AddSingleton<TaskScriptRunner>();
+services.AddSingleton<TaskRunLogStore>();
+services.AddSingleton<TaskExecutionService>();
+Hosted<TaskSchedulerService>();
 Hosted<AutoFixService>();
 services.AddSingleton<SslService>();
 // AGENT_SSL=auto: a self-signed certificate for every https:// URL Kestrel listens on (--urls / ASPNETCORE_URLS).
@@ -223,13 +221,11 @@ if (SelfSignedCertificateService.IsAutoEnabled())
     builder.WebHost.ConfigureKestrel(o => o.ConfigureHttpsDefaults(h => h.ServerCertificate = certificate));
 }
 
-// area: telegram
-services.AddSingleton<Agent.Services.Telegram.TelegramTranscriptService>();
-Hosted<Agent.Services.Telegram.TelegramService>();
-Hosted<Agent.Services.TelegramBots.TelegramBotsService>();
-services.AddSingleton<Agent.Services.Tasks.IBotsNotifier>(sp => sp.GetRequiredService<Agent.Services.TelegramBots.TelegramBotsService>());
+services.AddSingleton<TelegramTranscriptService>();
+Hosted<TelegramService>();
+Hosted<TelegramBotsService>();
+services.AddSingleton<IBotsNotifier>(sp => sp.GetRequiredService<TelegramBotsService>());
 
-// area: integrations
 services.AddHttpClient(TranscriptionHttp.HttpClientName);
 services.AddHttpClient("ProxyClient");
 services.AddHttpClient<YandexDiskService>();

@@ -503,7 +503,7 @@ public class ClientErrorReport
   /// <summary>
   /// Context may be null; every use of it in the controller goes through ?.
   /// </summary>
-  public ErrorContext Context { get; set; }
+  public ErrorContext? Context { get; set; }
   }
 
 public class ErrorContext

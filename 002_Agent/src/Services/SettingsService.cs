@@ -217,10 +217,8 @@ public class SettingsService
 
         using (_cacheLock.EnterScope())
         {
-            // The null-forgiving access relies on the cache having been loaded just above; if
-            // InvalidateCache runs between that call and this lock, _cachedSettings is null here
-            // and this throws NullReferenceException, unlike GetAllSettings, which reloads.
-            if (_cachedSettings!.TryGetValue(key, out var value))
+            _cachedSettings ??= LoadSettingsFromDatabase();
+            if (_cachedSettings.TryGetValue(key, out var value))
                 return Task.FromResult(value);
         }
 
@@ -482,9 +480,8 @@ public class SettingsService
         string? rawValue;
         using (_cacheLock.EnterScope())
         {
-            // Same window as GetSettingAsync: an invalidation between EnsureCacheInitialized and
-            // this lock leaves the cache null, and the null-forgiving access then throws.
-            rawValue = _cachedSettings!.TryGetValue("maxChatTitleLength", out var cachedValue)
+            _cachedSettings ??= LoadSettingsFromDatabase();
+            rawValue = _cachedSettings.TryGetValue("maxChatTitleLength", out var cachedValue)
                 ? cachedValue?.ToString()
                 : null;
         }

@@ -26,10 +26,11 @@ public class ReportsTests(ServerFixture server)
             Assert.Equal(HttpStatusCode.OK, error.StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/sentry/client-message", new { message = "saved", level = "bogus" })).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/sentry/client-error", new { message = "" })).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/sentry/client-error", new { type = "Error", message = "no context" })).StatusCode);
 
             using var receiver = new HttpClient();
             var events = (await receiver.GetFromJsonAsync<JsonElement>(url + "/api/3/events")).EnumerateArray().ToList();
-            Assert.Equal(2, events.Count);
+            Assert.Equal(3, events.Count);
             var exception = events[0].GetProperty("exception")[0];
             Assert.Equal("x is undefined", exception.GetProperty("value").GetString());
             Assert.Equal(10, exception.GetProperty("stacktrace").GetProperty("frames")[0].GetProperty("lineno").GetInt32());

@@ -160,7 +160,13 @@ public class QuotaTests(ServerFixture server, QuotaServer quotaServer) : IClassF
         }
         finally
         {
-            if (before == null) File.Delete(providersYml); else File.WriteAllText(providersYml, before);
+            if (before == null) File.Delete(providersYml);
+            else
+            {
+                File.WriteAllText(providersYml, before);
+                // The providers cache reloads only a file written after its last read; file times are coarser than its clock.
+                File.SetLastWriteTime(providersYml, DateTime.Now.AddSeconds(2));
+            }
         }
     }
 }

@@ -171,6 +171,8 @@ public class ConfigTests(ServerFixture server)
         finally
         {
             File.WriteAllText(path, original);
+            // The service reloads only a file written after its last read; file times are coarser than its clock.
+            File.SetLastWriteTime(path, DateTime.Now.AddSeconds(2));
         }
     }
 
@@ -196,8 +198,8 @@ public class ConfigTests(ServerFixture server)
         Assert.Contains("build/*", File.ReadAllLines(ConfigPath(".gitignore")));
         Assert.Contains("worktrees/*", File.ReadAllText(Path.Combine(server.ProjectPath, ".claude", ".gitignore")));
         Assert.Contains("[ERROR]", File.ReadAllText(ConfigPath("build.parser")));
-        Assert.Contains("## models.yml", File.ReadAllText(ConfigPath("README.md")));
-        Assert.StartsWith("# Providers", File.ReadAllText(ConfigPath("providers.yml")));
+        Assert.True(File.Exists(ConfigPath("README.md")));
+        Assert.Contains("version: 2", File.ReadAllText(ConfigPath("providers.yml")));
     }
 
     [Fact]

@@ -194,13 +194,13 @@ public class ChatBuildService
     {
         try
         {
-            var chat = _chatService.GetChatById(chatId);
+            var chat = _chatService.GetChatWithMessages(chatId);
             if (chat?.Messages == null || chat.Messages.Count == 0)
                 return string.Empty;
 
-            // Picks the newest message whose role and message type are both "assistant".
+            // Picks the newest assistant reply (message type "output", as the backends write it).
             var lastAssistantMessage = chat.Messages
-                .Where(m => m.Role == "assistant" && m.MessageType == "assistant")
+                .Where(m => m.Role == "assistant" && m.MessageType == "output")
                 .OrderByDescending(m => m.CreatedAt)
                 .FirstOrDefault();
 

@@ -344,8 +344,7 @@ public class TelegramBotsService : IHostedService, IBotsNotifier
                 continue;
             }
 
-            // Only the lookup is locked. The instance is created outside the lock and inserted
-            // below.
+            // Running bots are skipped here; the insert below checks again under the lock.
             lock (_instancesLock)
             {
                 if (_instances.ContainsKey(botId))
@@ -372,9 +371,12 @@ public class TelegramBotsService : IHostedService, IBotsNotifier
             var instance = CreateInstance(botId, config, token);
             lock (_instancesLock)
             {
-                // Registered before StartAsync, so a concurrent start pass skips this id rather
-                // than creating a duplicate.
-                _instances[botId] = instance;
+                // Checked and registered in one step before StartAsync, so a concurrent start pass
+                // (bots.yml's Created and Changed events) skips this id rather than starting it twice.
+                if (!_instances.TryAdd(botId, instance))
+                {
+                    continue;
+                }
             }
 
             // The instance is registered and started even when it fails to reach Telegram;
