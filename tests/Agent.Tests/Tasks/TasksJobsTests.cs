@@ -3,6 +3,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
+using Agent.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
 
@@ -138,6 +140,22 @@ public class TasksJobsTests(ServerFixture server)
         Assert.Equal("Warning", build.GetProperty("status").GetString());
         Assert.Equal(1, build.GetProperty("warningCount").GetInt32());
         Assert.Contains("Unknown key 'colour'", build.GetProperty("warnings").GetString());
+    }
+
+    [Fact]
+    public async Task A_prompt_build_shows_the_errors_and_output_of_its_chat_answer()
+    {
+        using var client = await server.CreateAuthorizedClientAsync();
+        Backends1.StandIns.UseFakeClis();
+        await server.Factory.Services.GetRequiredService<SettingsService>().SetSettingAsync("selectedModel", Backends1.StandIns.NewModel(server, "AGENT_BACKEND=claude-code"));
+        File.WriteAllText(ConfigPath("build.parser"), "[ERROR]\n{{error [A-Z]+\\d+:}}\n[/ERROR]\n");
+        File.WriteAllText(ConfigPath("build.yml"), "build:\n  check:\n    prompt: 'r.c(3): error R1: missing check'\n    timeout: 60\n");
+        await WaitFor(async () => (await client.GetAsync("/api/build/status/check")).IsSuccessStatusCode ? "ok" : null);
+
+        (await client.PostAsync("/api/build/trigger/check", null)).EnsureSuccessStatusCode();
+        var build = (JsonElement)await WaitFor(async () => await client.GetFromJsonAsync<JsonElement>("/api/build/status/check") is var b && b.GetProperty("errorCount").GetInt32() > 0 ? (object)b : null, 60);
+        Assert.EndsWith("r.c(3): error R1: missing check", build.GetProperty("errors").GetString());
+        Assert.Contains("r.c(3): error R1: missing check", (await client.GetFromJsonAsync<JsonElement>("/api/build/output/check")).GetProperty("content").GetString());
     }
 
     [Fact]

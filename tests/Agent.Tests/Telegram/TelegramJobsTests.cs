@@ -264,6 +264,9 @@ public class TelegramJobsTests(ServerFixture server, TelegramFixture tg) : IClas
         var block = await tg.WaitFor("2001:deskbot", since, c => Method(c) == "sendMessage" && Text(c) == "Hello <b>there</b>");
         Assert.Equal("Html", block.GetProperty("params").GetProperty("parse_mode").GetString(), ignoreCase: true);
         Assert.DoesNotContain(await tg.Sent("2001:deskbot", since), c => Text(c).Contains("You asked"));
+        // The new file's Created and Changed events start the bot once: one message, one answer.
+        await Task.Delay(2000);
+        Assert.Single(await tg.Sent("2001:deskbot", since), c => Method(c) == "sendMessage" && Text(c) == "Hello <b>there</b>");
         Assert.Matches(@"chatId: [1-9]", File.ReadAllText(ConfigPath("bots.yml")));
 
         // A second bot starts from the file alone.
