@@ -24,8 +24,11 @@ namespace Agent.Controllers
 				var startDate = DateTime.UtcNow.AddDays(-days).Date;
 				startDate = DateTime.SpecifyKind(startDate, DateTimeKind.Utc);
 
-				// Query costs by chat (grouping by a constant to group all chats together for totals)
-				var costs = await _context.Chats
+				// Query costs by chat (grouping by a constant to group all chats together for totals).
+				// Over no chats the aggregate row holds NULLs, which the sums below cannot take, so the
+				// query runs only when a chat is in range.
+				var inRange = await _context.Chats.AnyAsync(c => c.UpdatedAt >= startDate);
+				var costs = !inRange ? null : await _context.Chats
 					.Where(c => c.UpdatedAt >= startDate)
 					.GroupBy(c => 1) // Group all chats together
 					.Select(g => new
@@ -44,9 +47,8 @@ namespace Agent.Controllers
 					.OrderBy(x => 1)
 					.FirstOrDefaultAsync();
 
-				// Grouping by a constant yields one row when chats match and none when nothing
-				// does, so a null here means no chats in range; the fallback keeps the same field
-				// names with zeros.
+				// A null here means no chats in range; the fallback keeps the same field names with
+				// zeros.
 				return Ok(costs ?? new
 				{
 					TotalCost = 0.0,

@@ -125,6 +125,15 @@ public class AnalyticsViewsTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task Costs_of_a_window_without_chats_are_zeros()
+    {
+        using var client = await server.CreateAuthorizedClientAsync();
+        // A window that starts tomorrow holds no chat.
+        var costs = await client.GetJsonAsync("costs?days=-1");
+        Assert.Equal((0, 0.0), (costs.GetProperty("chatCount").GetInt32(), costs.GetProperty("totalCost").GetDouble()));
+    }
+
+    [Fact]
     public async Task Recent_window_views_count_a_chat_updated_now()
     {
         using var client = await server.CreateAuthorizedClientAsync();
