@@ -563,10 +563,10 @@ public partial class AnalyticsController : ControllerBase
                 _ => sortOrder.ToLower() == "desc" ? query.OrderByDescending(c => c.UpdatedAt) : query.OrderBy(c => c.UpdatedAt)
             };
 
-            var allChats = await query.ToListAsync();
+            var pageChats = await query.Skip((page - 1) * pageSize).Take(pageSize).ToListAsync();
 
             // subagentCount is always sent as 0 from this endpoint.
-            var chatDetails = allChats.Select(c => new
+            var chatDetails = pageChats.Select(c => new
             {
                 id = c.Id,
                 title = c.Title,

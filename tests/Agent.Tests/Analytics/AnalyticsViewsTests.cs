@@ -125,6 +125,15 @@ public class AnalyticsViewsTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task Recent_chats_answer_the_page_asked_for()
+    {
+        using var client = await ArrangeAsync();
+        var page = await client.GetJsonAsync("recent-chats?" + Range + "&sortBy=totalCost&sortOrder=asc&page=2&pageSize=1");
+        Assert.Equal(new[] { 2.0 }, page.GetProperty("chats").EnumerateArray().Select(c => c.GetProperty("totalCost").GetDouble()));
+        Assert.Equal(3, page.GetProperty("pagination").GetProperty("totalPages").GetInt32());
+    }
+
+    [Fact]
     public async Task Costs_of_a_window_without_chats_are_zeros()
     {
         using var client = await server.CreateAuthorizedClientAsync();
