@@ -344,6 +344,11 @@ public partial class ChatService
         // every backend's tool vocabulary is persisted in the shared canonical
         // vocabulary (Agent.md 20.4 point 9). Non-tool content is untouched.
         CanonicalizeToolContent(message);
+        // A tool call keeps its tool's name in ToolCalls, which the analytics count tool calls by.
+        if (message.Content is ToolUseContent toolUse)
+        {
+            message.ToolCalls = toolUse.Name;
+        }
 
         _logger.LogInformation("Adding message to chat {ChatId}, type: {MessageType}",
             chatId, message.MessageType);

@@ -771,6 +771,7 @@ public class SubagentImportService
                                                 Role = "assistant",
                                                 MessageType = "toolUse",
                                                 Content = toolUseContent,
+                                                ToolCalls = toolName,
                                                 SessionId = null,
                                                 Raw = line,
                                                 CreatedAt = assistantTs,

@@ -1,5 +1,8 @@
 using System.Net;
 using System.Text.Json;
+using Agent.Data;
+using Agent.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static Agent.Tests.Analytics.AnalyticsStand;
 
@@ -131,6 +134,20 @@ public class AnalyticsViewsTests(ServerFixture server)
         var page = await client.GetJsonAsync("recent-chats?" + Range + "&sortBy=totalCost&sortOrder=asc&page=2&pageSize=1");
         Assert.Equal(new[] { 2.0 }, page.GetProperty("chats").EnumerateArray().Select(c => c.GetProperty("totalCost").GetDouble()));
         Assert.Equal(3, page.GetProperty("pagination").GetProperty("totalPages").GetInt32());
+    }
+
+    [Fact]
+    public async Task Overview_counts_the_tool_calls_of_saved_messages()
+    {
+        var day = new DateTime(2018, 7, 10, 12, 0, 0, DateTimeKind.Utc);
+        var chat = NewChat(day, 0.1, 10, 1);
+        await AddAsync(server, chat);
+        var chats = server.Factory.Services.GetRequiredService<ChatService>();
+        foreach (var tool in new[] { "bash", "read", "bash" })
+            chats.AddMessageToChat(new ChatMessage { Role = "assistant", MessageType = "toolUse", CreatedAt = day, Content = new ToolUseContent { Name = tool } }, chat.Id);
+
+        using var client = await server.CreateAuthorizedClientAsync();
+        Assert.Equal(3, (await client.GetJsonAsync("overview?startDate=2018-07-10&endDate=2018-07-10")).GetProperty("totalTools").GetInt64());
     }
 
     [Fact]
