@@ -114,8 +114,13 @@ public partial class ChatService
                                         continue;
                                     }
 
-                                    // Extract tokens from Raw JSON if available
+                                    // Extract tokens from Raw JSON if available; where the raw holds none (a mini
+                                    // output row keeps an empty Raw), the stored tokens and cost stay.
                                     var (inputTokens, outputTokens, cacheWriteTokens, cacheReadTokens) = ExtractTokenUsageFromRawJson(msg.Raw);
+                                    if (inputTokens == 0 && outputTokens == 0 && cacheWriteTokens == 0 && cacheReadTokens == 0)
+                                    {
+                                        continue;
+                                    }
                                     msg.InputTokens = inputTokens;
                                     msg.OutputTokens = outputTokens;
                                     msg.CacheWriteTokens = cacheWriteTokens;

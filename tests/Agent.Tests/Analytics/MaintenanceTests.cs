@@ -71,4 +71,21 @@ public class MaintenanceTests(ServerFixture server)
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.False((await client.GetJsonAsync("migrate-from-sqlite-status")).GetProperty("running").GetBoolean());
     }
+
+    [Fact]
+    public async Task Recalculate_stats_keeps_the_tokens_of_a_message_whose_raw_holds_none()
+    {
+        var chat = NewChat(new DateTime(2020, 5, 3, 12, 0, 0, DateTimeKind.Utc), 0.5, 2131, 40, messages: 1);
+        await AddAsync(server, chat);
+        var output = new ChatMessage { ChatId = chat.Id, Role = "assistant", MessageType = "output", InputTokens = 2131, OutputTokens = 40, Cost = 0.5 };
+        output.Content = new AssistantMessageContent { Content = "done" };
+        await AddAsync(server, output);
+        using var client = await server.CreateAuthorizedClientAsync();
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/analytics/recalculate-stats", null)).StatusCode);
+        await WaitForAsync(async () => !(await client.GetJsonAsync("recalculate-stats-status")).GetProperty("running").GetBoolean());
+
+        var stored = Query(server, db => db.ChatsNoCache.Single(c => c.Id == chat.Id));
+        Assert.Equal((0.5, 2131L, 40L), (stored.TotalCost, stored.TotalInputTokens, stored.TotalOutputTokens));
+    }
 }
