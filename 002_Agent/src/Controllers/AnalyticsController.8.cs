@@ -10,20 +10,8 @@ using Microsoft.Extensions.Configuration;
 
 namespace Agent.Controllers
 {
-    [ApiController]
-    [Route("api/analytics")]
-    [Authorize]
-    public class AnalyticsController : ControllerBase
+    public partial class AnalyticsController : ControllerBase
     {
-        private readonly AppDbContext _db;
-        private readonly IConfiguration _configuration;
-
-        public AnalyticsController(AppDbContext db, IConfiguration configuration)
-        {
-            _db = db;
-            _configuration = configuration;
-        }
-
         /// <summary>Returns daily breakdown statistics for the given month.</summary>
         [HttpGet("daily")]
         public IActionResult GetDailyStats([FromQuery] int year, [FromQuery] int month)
@@ -40,7 +28,7 @@ namespace Agent.Controllers
             var startDate = new DateTime(year, month, 1, 0, 0, 0, DateTimeKind.Utc);
             var endDate = startDate.AddMonths(1);
 
-            var session = _db.session;
+            var session = _context.Session;
             // Only days that have at least one chat appear; days with no chats are absent from
             // dailyBreakdown rather than reported as zero.
             var dailyRows = session.Query<Chat>()
@@ -53,7 +41,6 @@ namespace Agent.Controllers
                     g.Key.Day,
                     ChatsCreated = g.Count(),
                     MessagesSent = g.Sum(c => c.MessageCount),
-                    ToolsUsed = g.Sum(c => c.TotalToolUses),
                     Cost = g.Sum(c => c.TotalCost),
                     ProcessingTimeMs = g.Sum(c => c.TotalProcessingTimeMs)
                 })
@@ -68,11 +55,20 @@ namespace Agent.Controllers
             // counts once on each of those days.
             var sessionsByDay = session.Query<Chat>()
                 .Where(c => c.CreatedAt >= startDate && c.CreatedAt < endDate
-                    && c.ClaudeSessionId != null && c.ClaudeSessionId != "")
-                .Select(c => new { c.CreatedAt.Year, c.CreatedAt.Month, c.CreatedAt.Day, c.ClaudeSessionId })
+                    && c.SessionId != null && c.SessionId != "")
+                .Select(c => new { c.CreatedAt.Year, c.CreatedAt.Month, c.CreatedAt.Day, c.SessionId })
                 .Distinct()
                 .ToList()
                 .ToLookup(c => (c.Year, c.Month, c.Day));
+
+            // Tools used are the messages that name a tool, counted on the day their chat was
+            // created.
+            var toolsByDay = session.Query<ChatMessage>()
+                .Where(m => m.Chat.CreatedAt >= startDate && m.Chat.CreatedAt < endDate
+                    && m.ToolCalls != null && m.ToolCalls != "")
+                .Select(m => new { m.Chat.CreatedAt.Year, m.Chat.CreatedAt.Month, m.Chat.CreatedAt.Day })
+                .ToList()
+                .ToLookup(m => (m.Year, m.Month, m.Day));
 
             // The lookup returns an empty sequence for a day with no sessions, so ActiveSessions
             // is 0 there rather than throwing.
@@ -84,7 +80,7 @@ namespace Agent.Controllers
                     d.Day,
                     ChatsCreated = (long)d.ChatsCreated,
                     MessagesSent = (long)d.MessagesSent,
-                    ToolsUsed = (long)d.ToolsUsed,
+                    ToolsUsed = (long)toolsByDay[(d.Year, d.Month, d.Day)].Count(),
                     d.Cost,
                     ProcessingTimeMs = (long)d.ProcessingTimeMs,
                     ActiveSessions = (long)sessionsByDay[(d.Year, d.Month, d.Day)].Count()
@@ -108,6 +104,7 @@ namespace Agent.Controllers
             });
         }
 
+#if HOURS_WINDOW_REPEATS // repeats hourly-tokens, which AnalyticsController.cs serves; kept out of the build
         /// <summary>Returns hourly token usage for the last N hours.</summary>
         [HttpGet("hourly-tokens")]
         public IActionResult GetHourlyTokens([FromQuery] int hours = 24)
@@ -157,6 +154,7 @@ namespace Agent.Controllers
                 hourlyData = groupedData
             });
         }
+#endif
 
         /// <summary>Returns hour-of-day token patterns for the last N hours.</summary>
         [HttpGet("hourly-tokens-by-hour")]
@@ -167,7 +165,7 @@ namespace Agent.Controllers
 
             var cutoff = DateTime.UtcNow.AddHours(-hours);
 
-            var session = _db.session;
+            var session = _context.Session;
             var rawByHour = session.Query<Chat>()
                 .Where(c => c.UpdatedAt >= cutoff)
                 .Select(c => new
@@ -207,6 +205,7 @@ namespace Agent.Controllers
             });
         }
 
+#if HOURS_WINDOW_REPEATS // repeats hourly-messages, which AnalyticsController.15.cs serves; kept out of the build
         /// <summary>Returns hourly message count for the last N hours.</summary>
         [HttpGet("hourly-messages")]
         public IActionResult GetHourlyMessages([FromQuery] int hours = 24)
@@ -252,6 +251,7 @@ namespace Agent.Controllers
                 hourlyData = groupedData
             });
         }
+#endif
 
         /// <summary>Returns hour-of-day message count patterns for the last N hours.</summary>
         [HttpGet("messages-by-hour")]
@@ -262,7 +262,7 @@ namespace Agent.Controllers
 
             var cutoff = DateTime.UtcNow.AddHours(-hours);
 
-            var session = _db.session;
+            var session = _context.Session;
             var rawData = session.Query<Chat>()
                 .Where(c => c.UpdatedAt >= cutoff)
                 .Select(c => new
@@ -295,6 +295,7 @@ namespace Agent.Controllers
             });
         }
 
+#if HOURS_WINDOW_REPEATS // repeats tokens-by-day-of-week, which AnalyticsController.23.cs serves; kept out of the build
         /// <summary>Returns day-of-week token usage patterns for the last N hours.</summary>
         [HttpGet("tokens-by-day-of-week")]
         public IActionResult GetTokensByDayOfWeek([FromQuery] int hours = 720)
@@ -341,6 +342,7 @@ namespace Agent.Controllers
                 weeklyData = groupedData
             });
         }
+#endif
 
         /// <summary>Returns day-of-week message count patterns for the last N hours.</summary>
         [HttpGet("messages-by-day-of-week")]
@@ -351,7 +353,7 @@ namespace Agent.Controllers
 
             var cutoff = DateTime.UtcNow.AddHours(-hours);
 
-            var session = _db.session;
+            var session = _context.Session;
             var rawData = session.Query<Chat>()
                 .Where(c => c.UpdatedAt >= cutoff)
                 .Select(c => new
@@ -394,7 +396,7 @@ namespace Agent.Controllers
             // Any granularity other than exactly "hourly", including null, unknown values or
             // different casing, falls back to daily; the value echoed back is the effective one.
             var effectiveGranularity = granularity ?? "daily";
-            var session = _db.session;
+            var session = _context.Session;
             var cutoff = DateTime.UtcNow.AddHours(-hours);
 
             if (effectiveGranularity == "hourly")
@@ -415,7 +417,7 @@ namespace Agent.Controllers
                     .ToList();
 
                 var groupedData = hourlyRows
-                    .Select(r => new TotalTokensByGranularityData
+                    .Select(r => new
                     {
                         Date = new DateTime(r.Year, r.Month, r.Day, r.Hour, 0, 0, DateTimeKind.Utc),
                         TotalInputTokens = r.TotalInputTokens,
@@ -450,7 +452,7 @@ namespace Agent.Controllers
                     .ToList();
 
                 var groupedData = dailyRows
-                    .Select(r => new TotalTokensByGranularityData
+                    .Select(r => new
                     {
                         Date = new DateTime(r.Year, r.Month, r.Day, 0, 0, 0, DateTimeKind.Utc),
                         TotalInputTokens = r.TotalInputTokens,
@@ -468,6 +470,7 @@ namespace Agent.Controllers
             }
         }
 
+#if HOURS_WINDOW_REPEATS // repeats hourly-cost, which AnalyticsController.2.cs serves; kept out of the build
         /// <summary>Returns hourly cost breakdown for the last N hours.</summary>
         [HttpGet("hourly-cost")]
         public IActionResult GetHourlyCost([FromQuery] int hours = 24)
@@ -502,6 +505,7 @@ namespace Agent.Controllers
                 hourlyData = groupedData
             });
         }
+#endif
 
         /// <summary>Returns hourly commit count for the last N hours.</summary>
         [HttpGet("hourly-commits")]
@@ -512,10 +516,9 @@ namespace Agent.Controllers
 
             var cutoff = DateTime.UtcNow.AddHours(-hours);
 
-            // Chats whose CommitOutputs is null or exactly "[]" are excluded in the query; other
-            // empty forms still reach CountCommits and yield zero.
-            var chatData = _db.QueryOver<Chat>()
-                .Where(c => c.UpdatedAt >= cutoff && c.CommitOutputs != null && c.CommitOutputs != "[]")
+            // Only chats with commits are loaded.
+            var chatData = _context.Session.QueryOver<Chat>()
+                .Where(c => c.UpdatedAt >= cutoff && c.Commits > 0)
                 .List<Chat>();
 
             // Group chats by hour (UTC) to match other hourly endpoints
@@ -523,13 +526,12 @@ namespace Agent.Controllers
                 .GroupBy(c => new { c.UpdatedAt.Year, c.UpdatedAt.Month, c.UpdatedAt.Day, c.UpdatedAt.Hour })
                 .Select(g =>
                 {
-                    // Commit counts are derived per chat from the stored text, so grouping happens
-                    // in memory after the whole Chat rows are loaded.
-                    var totalCommits = g.Sum(c => CountCommits(c.CommitOutputs));
+                    // Grouping happens in memory after the whole Chat rows are loaded.
+                    var totalCommits = g.Sum(c => c.Commits);
                     return new HourlyCommitsData
                     {
                         Hour = new DateTime(g.Key.Year, g.Key.Month, g.Key.Day, g.Key.Hour, 0, 0, DateTimeKind.Utc),
-                        CommitCount = totalCommits
+                        Commits = totalCommits
                     };
                 })
                 .OrderBy(d => d.Hour)
@@ -540,23 +542,6 @@ namespace Agent.Controllers
                 hours = hours,
                 hourlyData = groupedData
             });
-        }
-
-        // Helper to count commits from a commit_outputs string.
-        private static int CountCommits(string commitOutputs)
-        {
-            // Null, empty and "[]" all mean no commits and short-circuit before the regex runs.
-            if (string.IsNullOrEmpty(commitOutputs))
-                return 0;
-            if (commitOutputs == "[]")
-                return 0;
-
-            // Counts one commit per match of the pattern; Singleline lets ".*?" span newlines, and
-            // the lazy quantifiers make each match stop at the first following "</tr>", so
-            // adjacent rows are counted separately.
-            return System.Text.RegularExpressions.Regex
-                .Matches(commitOutputs, @"<t class='stable'.*?>.*?</t>.*?</tr>", System.Text.RegularExpressions.RegexOptions.Singleline)
-                .Count();
         }
     }
 }

@@ -177,6 +177,40 @@ public class AnalyticsViewsTests(ServerFixture server)
         Assert.Equal(100.0, breakdown.GetProperty("items").EnumerateArray().Sum(i => i.GetProperty("percentage").GetDouble()), 6);
     }
 
+    [Fact]
+    public async Task Routes_over_the_last_hours_and_over_a_month_count_the_chats()
+    {
+        using var client = await server.CreateAuthorizedClientAsync();
+        var at = DateTime.UtcNow.AddHours(-30);
+        var hour = new DateTime(at.Year, at.Month, at.Day, at.Hour, 0, 0, DateTimeKind.Utc);
+        async Task<long[]> FiguresAsync()
+        {
+            static long Sum(JsonElement list, Func<JsonElement, bool> match, string field) => list.EnumerateArray().Where(match).Sum(b => b.GetProperty(field).GetInt64());
+            return new[]
+            {
+                Sum((await client.GetJsonAsync("hourly-tokens-by-hour?hours=48")).GetProperty("hourlyData"), b => b.GetProperty("hour").GetInt32() == hour.Hour, "totalTokens"),
+                Sum((await client.GetJsonAsync("messages-by-hour?hours=48")).GetProperty("hourlyData"), b => b.GetProperty("hour").GetInt32() == hour.Hour, "totalMessages"),
+                Sum((await client.GetJsonAsync("messages-by-day-of-week?hours=48")).GetProperty("weeklyData"), b => b.GetProperty("dayOfWeek").GetInt32() == (int)hour.DayOfWeek, "totalMessages"),
+                Sum((await client.GetJsonAsync("total-tokens?hours=48&granularity=hourly")).GetProperty("timeSeries"), b => b.GetProperty("date").GetDateTime().ToUniversalTime() == hour, "totalInputTokens"),
+                Sum((await client.GetJsonAsync("hourly-commits?hours=48")).GetProperty("hourlyData"), b => b.GetProperty("hour").GetDateTime().ToUniversalTime() == hour, "commits"),
+            };
+        }
+        var before = await FiguresAsync();
+
+        var a = NewChat(hour.AddMinutes(10), 1.0, 1000, 200, cacheRead: 300, cacheWrite: 50, messages: 6, commits: 1, sessionId: "june-a");
+        var b = NewChat(hour.AddMinutes(10), 2.0, 500, 100, messages: 4, commits: 2, sessionId: "june-b");
+        a.CreatedAt = b.CreatedAt = new DateTime(2022, 6, 15, 9, 0, 0, DateTimeKind.Utc);
+        await AddAsync(server, a, b);
+        var tool = new ChatMessage { ChatId = a.Id, Role = "assistant", MessageType = "toolUse", ToolCalls = "bash" };
+        tool.Content = new ToolUseContent { Name = "bash" };
+        await AddAsync(server, tool);
+
+        Assert.Equal(new long[] { 2150, 10, 10, 1500, 3 }, (await FiguresAsync()).Zip(before, (x, y) => x - y));
+        var day = Assert.Single((await client.GetJsonAsync("daily?year=2022&month=6")).GetProperty("dailyBreakdown").EnumerateArray());
+        Assert.Equal(("2022-06-15", 2L, 10L, 1L, 2L, 3.0), (day.GetProperty("date").GetString(), day.GetProperty("chatsCreated").GetInt64(),
+            day.GetProperty("messagesSent").GetInt64(), day.GetProperty("toolsUsed").GetInt64(), day.GetProperty("activeSessions").GetInt64(), day.GetProperty("cost").GetDouble()));
+    }
+
     [Theory]
     [InlineData("overview")]
     [InlineData("overview?startDate=2021-03-01")]
