@@ -27,7 +27,7 @@ public class ChatTurnTests(ServerFixture server)
 
         await Manager.SendMessageAsync(chatId, "please run `echo marker-$((6*7))`");
 
-        Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("output").Count > 0 && hub.Of("toolUse").Count > 0
+        Assert.True(await ServerFixture.WaitUntilAsync(() => hub.Of("output").Count > 0 && hub.Of("toolUse").Count > 0
             && hub.Of("toolResult").Count > 0 && !Manager.IsProcessing(chatId)));
         var toolUse = Assert.Single(hub.Of("toolUse"));
         Assert.Contains("echo marker-", toolUse.GetProperty("toolData").GetRawText());
@@ -52,7 +52,7 @@ public class ChatTurnTests(ServerFixture server)
         await Manager.SendMessageAsync(chatId, "second", sessionId);
 
         Assert.False(string.IsNullOrEmpty(sessionId));
-        Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("output").Count == 2));
+        Assert.True(await ServerFixture.WaitUntilAsync(() => hub.Of("output").Count == 2));
         Assert.All(hub.Of("output"), row => Assert.Equal(sessionId, row.GetProperty("sessionId").GetString()));
     }
 
@@ -72,7 +72,7 @@ public class ChatTurnTests(ServerFixture server)
 
             await Manager.SendMessageAsync(chatId, "hello");
 
-            Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("error-message").Count > 0));
+            Assert.True(await ServerFixture.WaitUntilAsync(() => hub.Of("error-message").Count > 0));
             Assert.Contains("Invalid API key", hub.Of("error-message")[0].GetProperty("content").GetString());
             Assert.Empty(hub.Of("output"));
         }
@@ -100,7 +100,7 @@ public class ChatTurnTests(ServerFixture server)
             var chatId = StandIns.NewChat(server, "AGENT_BACKEND=opencode", "MODEL=stub/echo");
             await Manager.SendMessageAsync(chatId, "hello");
 
-            Assert.True(await StandIns.WaitUntilAsync(() => Chats.GetChatWithMessages(chatId)!.Messages
+            Assert.True(await ServerFixture.WaitUntilAsync(() => Chats.GetChatWithMessages(chatId)!.Messages
                 .Any(m => m.Content is AssistantMessageContent { Content: "burst done" }), 15));
         }
         finally
@@ -122,7 +122,7 @@ public class ChatTurnTests(ServerFixture server)
         // The fake CLI waits a minute after asking; only the backend's stop ends the turn sooner.
         await Manager.SendMessageAsync(chatId, "Deploy now? ask me first");
 
-        Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("toolUse").Count > 0 && !Manager.IsProcessing(chatId), 15));
+        Assert.True(await ServerFixture.WaitUntilAsync(() => hub.Of("toolUse").Count > 0 && !Manager.IsProcessing(chatId), 15));
         Assert.Contains("AskUserQuestion", hub.Of("toolUse")[0].GetProperty("toolData").GetRawText());
         await Task.Delay(500);
         Assert.Empty(hub.Of("error-message"));
@@ -137,10 +137,10 @@ public class ChatTurnTests(ServerFixture server)
         await using var hub = await HubRows.JoinAsync(server, chatId);
 
         await Manager.SendMessageAsync(chatId, "run `sleep 30`");
-        Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("toolUse").Count > 0));
+        Assert.True(await ServerFixture.WaitUntilAsync(() => hub.Of("toolUse").Count > 0));
         await Manager.StopInstanceAsync(chatId);
 
-        Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("error-message").Count > 0, 5));
+        Assert.True(await ServerFixture.WaitUntilAsync(() => hub.Of("error-message").Count > 0, 5));
         Assert.Equal("Codex was manually stopped", hub.Of("error-message")[0].GetProperty("content").GetString());
         Assert.False(Manager.IsProcessing(chatId));
         Assert.Empty(hub.Of("output"));
@@ -160,7 +160,7 @@ public class ChatTurnTests(ServerFixture server)
             // The fake CLI quotes the prompt's first line, so its first answer is Chinese.
             await Manager.SendMessageAsync(chatId, "你好，世界");
 
-            Assert.True(await StandIns.WaitUntilAsync(() => hub.Of("output").Count >= 2 && !Manager.IsProcessing(chatId)));
+            Assert.True(await ServerFixture.WaitUntilAsync(() => hub.Of("output").Count >= 2 && !Manager.IsProcessing(chatId)));
             var outputs = hub.Of("output").Select(r => r.GetProperty("content").GetString()).ToList();
             Assert.Equal("[Translating to English...]", outputs[0]);
             Assert.Contains("Please reason and respond in English only", outputs.Last());

@@ -25,7 +25,7 @@ public class LoginTests(ServerFixture server)
 
         await client.PostAsJsonAsync("/api/claude-auth/login/code", new { code = "pasted-code#state" });
         JsonElement status = default;
-        Assert.True(await StandIns.WaitUntilAsync(() =>
+        Assert.True(await ServerFixture.WaitUntilAsync(() =>
         {
             status = client.GetFromJsonAsync<JsonElement>("/api/claude-auth/login/status").Result;
             return status.GetProperty("completed").GetBoolean();
@@ -66,7 +66,7 @@ public class LoginTests(ServerFixture server)
         Assert.Equal("https://auth.openai.com/codex/device", start.GetProperty("deviceUrl").GetString());
         Assert.Equal(900, start.GetProperty("expiresInSec").GetInt32());
 
-        Assert.True(await StandIns.WaitUntilAsync(() =>
+        Assert.True(await ServerFixture.WaitUntilAsync(() =>
             client.GetFromJsonAsync<JsonElement>("/api/codex-quota/login/status").Result.GetProperty("completed").GetBoolean(), 10));
         Assert.True(File.Exists(Path.Combine(server.ProjectPath, ".cyririo", "codex", "auth.json")));
     }

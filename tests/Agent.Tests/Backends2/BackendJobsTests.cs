@@ -41,7 +41,7 @@ public class BackendJobsTests(ServerFixture server)
 
         await Manager.SendMessageAsync(chatId, "please run `echo marker-$((6*7))`");
 
-        Assert.True(await Stand.WaitUntilAsync(() => !Manager.IsProcessing(chatId) && hub.Of("toolUse").Count > 0 && hub.Of("toolResult").Count > 0
+        Assert.True(await ServerFixture.WaitUntilAsync(() => !Manager.IsProcessing(chatId) && hub.Of("toolUse").Count > 0 && hub.Of("toolResult").Count > 0
             && !string.IsNullOrEmpty(Chats.GetChatById(chatId)!.SessionId)
             && Rows(chatId).Any(m => m.MessageType == "output" && Text(m).Contains("marker-42") && m.OutputTokens > 0)));
         Assert.Contains("echo marker-", Assert.Single(hub.Of("toolUse")).GetProperty("toolData").GetRawText());
@@ -67,12 +67,12 @@ public class BackendJobsTests(ServerFixture server)
         await using var hub = await HubRows.JoinAsync(server, chatId);
 
         _ = Manager.SendMessageAsync(chatId, $"please run `sleep 60; echo {marker}`");
-        Assert.True(await Stand.WaitUntilAsync(() => hub.Of("toolUse").Count > 0));
+        Assert.True(await ServerFixture.WaitUntilAsync(() => hub.Of("toolUse").Count > 0));
         Assert.True(ProcessesMentioning(marker) > 0);
 
         await Manager.StopInstanceAsync(chatId);
 
-        Assert.True(await Stand.WaitUntilAsync(() => ProcessesMentioning(marker) == 0));
+        Assert.True(await ServerFixture.WaitUntilAsync(() => ProcessesMentioning(marker) == 0));
         Assert.False(Manager.IsProcessing(chatId));
         Assert.EndsWith("was manually stopped", Text(Rows(chatId).Last()));
     }
@@ -92,7 +92,7 @@ public class BackendJobsTests(ServerFixture server)
 
         var deleted = await Manager.ResumeFromMessageAsync(chatId, first.Id);
 
-        Assert.True(await Stand.WaitUntilAsync(() => Rows(chatId).Any(m => Text(m).StartsWith("You said: first (0 earlier")) && !Manager.IsProcessing(chatId)));
+        Assert.True(await ServerFixture.WaitUntilAsync(() => Rows(chatId).Any(m => Text(m).StartsWith("You said: first (0 earlier")) && !Manager.IsProcessing(chatId)));
         Assert.Equal(before - Rows(chatId).Count(m => m.Id < first.Id), deleted);
         var rows = Rows(chatId);
         Assert.Equal(new[] { "first" }, rows.Where(m => m.MessageType == "userInput").Select(Text));
@@ -121,7 +121,7 @@ public class BackendJobsTests(ServerFixture server)
     {
         var outputs = Rows(chatId).Count(m => m.MessageType == "output");
         await Manager.SendMessageAsync(chatId, prompt);
-        Assert.True(await Stand.WaitUntilAsync(() => !Manager.IsProcessing(chatId) && Rows(chatId).Count(m => m.MessageType == "output") > outputs));
+        Assert.True(await ServerFixture.WaitUntilAsync(() => !Manager.IsProcessing(chatId) && Rows(chatId).Count(m => m.MessageType == "output") > outputs));
     }
 
     private static int ProcessesMentioning(string marker) => Processes("cmdline", marker);

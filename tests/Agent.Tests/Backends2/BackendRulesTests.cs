@@ -65,7 +65,7 @@ for line in sys.stdin:
 
         await Manager.ResumeFromMessageAsync(chatId, answer.Id);
 
-        Assert.True(await Stand.WaitUntilAsync(() => !Manager.IsProcessing(chatId) && Rows(chatId).Any(m =>
+        Assert.True(await ServerFixture.WaitUntilAsync(() => !Manager.IsProcessing(chatId) && Rows(chatId).Any(m =>
             m.Content is AssistantMessageContent a && a.Content.StartsWith("You said: Continue the conversation from this point. (1 earlier"))));
         Assert.Equal(new[] { "first", ResumeFromPlanner.ContinuationPrompt },
             Rows(chatId).Where(m => m.MessageType == "userInput").Select(m => ((UserInputMessageContent)m.Content!).Text));
@@ -83,7 +83,7 @@ for line in sys.stdin:
 
         await Manager.SendMessageAsync(chatId, "please run `ls /no-such-dir`");
 
-        Assert.True(await Stand.WaitUntilAsync(() => Result()?.IsError == true));
+        Assert.True(await ServerFixture.WaitUntilAsync(() => Result()?.IsError == true));
         Assert.Contains("No such file", Result()!.Content);
     }
 
@@ -134,6 +134,6 @@ for line in sys.stdin:
     {
         var outputs = Rows(chatId).Count(m => m.MessageType == "output");
         await Manager.SendMessageAsync(chatId, prompt);
-        Assert.True(await Stand.WaitUntilAsync(() => !Manager.IsProcessing(chatId) && Rows(chatId).Count(m => m.MessageType == "output") > outputs));
+        Assert.True(await ServerFixture.WaitUntilAsync(() => !Manager.IsProcessing(chatId) && Rows(chatId).Count(m => m.MessageType == "output") > outputs));
     }
 }

@@ -1,7 +1,5 @@
-using System.Text.Json;
 using Agent.Data;
 using Agent.Services;
-using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Agent.Tests.Backends2;
@@ -43,51 +41,4 @@ public static class Stand
             new List<string> { "AGENT_BACKEND=" + backend, "MODEL=stub/model", "DEEPSEEK_API_KEY=stub-key" }, null);
         return server.Factory.Services.GetRequiredService<ChatService>().CreateChat(new Chat { Title = name, Model = name });
     }
-
-    public static async Task<bool> WaitUntilAsync(Func<bool> condition, int seconds = 60)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (DateTime.UtcNow < deadline)
-        {
-            if (condition()) return true;
-            await Task.Delay(100);
-        }
-        return condition();
-    }
-}
-
-/// <summary>The rows a chat's hub group receives as messageUpdate events.</summary>
-public sealed class HubRows : IAsyncDisposable
-{
-    private readonly HubConnection _connection;
-    private readonly List<JsonElement> _rows = new();
-
-    private HubRows(HubConnection connection) => _connection = connection;
-
-    public static async Task<HubRows> JoinAsync(ServerFixture server, int chatId)
-    {
-        var token = await server.GetTokenAsync();
-        var connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(server.Factory.Server.BaseAddress, "/svelteChatHub"), options =>
-            {
-                options.HttpMessageHandlerFactory = _ => server.Factory.Server.CreateHandler();
-                options.AccessTokenProvider = () => Task.FromResult<string?>(token);
-            })
-            .Build();
-        var rows = new HubRows(connection);
-        connection.On<JsonElement>("messageUpdate", update =>
-        {
-            lock (rows._rows) rows._rows.Add(update.GetProperty("message"));
-        });
-        await connection.StartAsync();
-        await connection.InvokeAsync("JoinChat", chatId);
-        return rows;
-    }
-
-    public List<JsonElement> Of(string messageType)
-    {
-        lock (_rows) return _rows.Where(r => r.GetProperty("messageType").GetString() == messageType).ToList();
-    }
-
-    public ValueTask DisposeAsync() => _connection.DisposeAsync();
 }

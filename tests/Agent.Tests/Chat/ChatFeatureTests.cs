@@ -7,6 +7,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static Agent.Tests.Chats.ChatStand;
+using static Agent.Tests.ServerFixture;
 
 namespace Agent.Tests.Chats;
 

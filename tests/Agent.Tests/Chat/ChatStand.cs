@@ -81,34 +81,15 @@ public static class ChatStand
         return status.GetProperty("status").GetString()!;
     }
 
-    public static async Task<bool> WaitUntilAsync(Func<Task<bool>> condition, int seconds = 30)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (DateTime.UtcNow < deadline)
-        {
-            if (await condition()) return true;
-            await Task.Delay(200);
-        }
-        return await condition();
-    }
-
     /// <summary>A hub connection in the chat's group, collecting the messageUpdate rows.</summary>
     public static async Task<(HubConnection Connection, List<JsonElement> Rows)> JoinAsync(ServerFixture server, int chatId)
     {
-        var token = await server.GetTokenAsync();
-        var connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(server.Factory.Server.BaseAddress, "/svelteChatHub"), options =>
-            {
-                options.HttpMessageHandlerFactory = _ => server.Factory.Server.CreateHandler();
-                options.AccessTokenProvider = () => Task.FromResult<string?>(token);
-            })
-            .Build();
+        var connection = await server.ConnectHubAsync();
         var rows = new List<JsonElement>();
         connection.On<JsonElement>("messageUpdate", update =>
         {
             lock (rows) if (update.GetProperty("chatId").GetInt32() == chatId) rows.Add(update.GetProperty("message"));
         });
-        await connection.StartAsync();
         await connection.InvokeAsync("JoinChat", chatId);
         return (connection, rows);
     }

@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Xunit;
 using static Agent.Tests.Chats.ChatStand;
+using static Agent.Tests.ServerFixture;
 
 namespace Agent.Tests.Chats;
 

@@ -44,15 +44,7 @@ public class StartTests(ServerFixture server)
     [Fact]
     public async Task The_hub_accepts_a_client_with_a_token()
     {
-        var token = await server.GetTokenAsync();
-        var connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(server.Factory.Server.BaseAddress, "/svelteChatHub"), options =>
-            {
-                options.HttpMessageHandlerFactory = _ => server.Factory.Server.CreateHandler();
-                options.AccessTokenProvider = () => Task.FromResult<string?>(token);
-            })
-            .Build();
-        await connection.StartAsync();
+        var connection = await server.ConnectHubAsync();
         await connection.InvokeAsync("JoinChat", 1);
         Assert.Equal(HubConnectionState.Connected, connection.State);
         await connection.DisposeAsync();

@@ -128,14 +128,7 @@ public class IntegrationJobsTests(ServerFixture server)
         }
         var pcm = ToPcm16k(StandIns.Speak("One two three. Four five six.").Wav);
 
-        var token = await server.GetTokenAsync();
-        var connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(server.Factory.Server.BaseAddress, "/svelteChatHub"), options =>
-            {
-                options.HttpMessageHandlerFactory = _ => server.Factory.Server.CreateHandler();
-                options.AccessTokenProvider = () => Task.FromResult<string?>(token);
-            })
-            .Build();
+        var connection = await server.ConnectHubAsync();
         var finalText = "";
         var done = new TaskCompletionSource();
         connection.On<JsonElement>("speechStreamResult", result =>
@@ -143,7 +136,6 @@ public class IntegrationJobsTests(ServerFixture server)
             finalText += result.GetProperty("finalDelta").GetString();
             if (result.GetProperty("isFinal").GetBoolean()) done.TrySetResult();
         });
-        await connection.StartAsync();
 
         var streamId = await connection.InvokeAsync<string?>("StartSpeechStream", "en", "ggml-base.bin");
         Assert.NotNull(streamId);

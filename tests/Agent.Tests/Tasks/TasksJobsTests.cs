@@ -100,21 +100,13 @@ public class TasksJobsTests(ServerFixture server)
         File.WriteAllText(ConfigPath("build.yml"), "build:\n  compile:\n    command: 'echo \"a.cs(1,1): error CS1002: ; expected\"; echo \"b.cs(2,2): warning CS0168: unused\"'\n    soundVolume: 0.5\n");
         await WaitFor(async () => (await client.GetAsync("/api/build/status/compile")).IsSuccessStatusCode ? "ok" : null);
 
-        var token = await server.GetTokenAsync();
-        await using var hub = new HubConnectionBuilder()
-            .WithUrl(new Uri(server.Factory.Server.BaseAddress, "/svelteChatHub"), o =>
-            {
-                o.HttpMessageHandlerFactory = _ => server.Factory.Server.CreateHandler();
-                o.AccessTokenProvider = () => Task.FromResult<string?>(token);
-            })
-            .Build();
+        await using var hub = await server.ConnectHubAsync();
         var finished = new TaskCompletionSource<JsonElement>();
         hub.On<JsonElement>("buildStatusUpdate", update =>
         {
             if (update.GetProperty("eventType").GetString() != "buildStarted")
                 finished.TrySetResult(update);
         });
-        await hub.StartAsync();
 
         (await client.PostAsync("/api/build/trigger/compile", null)).EnsureSuccessStatusCode();
         var message = await finished.Task.WaitAsync(TimeSpan.FromSeconds(20));

@@ -203,17 +203,9 @@ public class ConfigTests(ServerFixture server)
     [Fact]
     public async Task A_changed_models_file_is_announced_on_the_hub()
     {
-        var token = await server.GetTokenAsync();
-        var connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(server.Factory.Server.BaseAddress, "/svelteChatHub"), options =>
-            {
-                options.HttpMessageHandlerFactory = _ => server.Factory.Server.CreateHandler();
-                options.AccessTokenProvider = () => Task.FromResult<string?>(token);
-            })
-            .Build();
+        var connection = await server.ConnectHubAsync();
         var updated = new TaskCompletionSource();
         connection.On("modelUpdated", () => updated.TrySetResult());
-        await connection.StartAsync();
 
         var path = ConfigPath("models.yml");
         var original = File.Exists(path) ? File.ReadAllText(path) : null;

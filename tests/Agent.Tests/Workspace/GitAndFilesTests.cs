@@ -91,21 +91,13 @@ public class GitAndFilesTests(ServerFixture server)
     public async Task A_file_changed_on_disk_is_announced_with_the_new_status()
     {
         EnsureRepository();
-        var token = await server.GetTokenAsync();
-        var connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(server.Factory.Server.BaseAddress, "/svelteChatHub"), options =>
-            {
-                options.HttpMessageHandlerFactory = _ => server.Factory.Server.CreateHandler();
-                options.AccessTokenProvider = () => Task.FromResult<string?>(token);
-            })
-            .Build();
+        var connection = await server.ConnectHubAsync();
         var announced = new TaskCompletionSource<JsonElement>();
         connection.On<JsonElement>("gitStatusUpdated", e =>
         {
             if (e.GetProperty("action").GetString() == "fileChanged" && Files(e.GetProperty("status")).Any(f => f.Path == "watched.txt"))
                 announced.TrySetResult(e);
         });
-        await connection.StartAsync();
 
         File.WriteAllText(Path.Combine(server.ProjectPath, "watched.txt"), "x");
         Assert.Same(announced.Task, await Task.WhenAny(announced.Task, Task.Delay(TimeSpan.FromSeconds(15))));
