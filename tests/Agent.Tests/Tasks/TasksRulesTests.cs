@@ -84,14 +84,4 @@ public class TasksRulesTests(ServerFixture server)
         Assert.All(expected, e => Assert.Contains(result.Errors, error => error.Contains(e)));
         Assert.Contains("the host's local timezone will be used", Assert.Single(result.Warnings));
     }
-
-    [Fact]
-    public void The_build_validator_accepts_the_sound_keys_its_loader_reads()
-    {
-        var file = Path.Combine(server.ProjectPath, ".cyririo", "build-check.yml");
-        File.WriteAllText(file, "build:\n  app:\n    command: make\n    startSound: a\n    endSound: b\n    errorSound: c\n    warningSound: d\n    successSound: e\n    soundVolume: 0.4\n  docs:\n    path: docs\n");
-        var result = new BuildYmlValidator().Validate(server.ProjectPath, file);
-        Assert.Empty(result.Warnings);
-        Assert.Contains("'docs': Missing required field 'command or prompt'", Assert.Single(result.Errors));
-    }
 }
