@@ -3,7 +3,10 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
+using Agent.Data;
+using Agent.Services;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Agent.Tests.Tasks;
@@ -162,9 +165,32 @@ public class TasksJobsTests(ServerFixture server)
     public async Task Autofix_can_be_switched_on_and_off()
     {
         using var client = await server.CreateAuthorizedClientAsync();
+        var error = $"c.cs(3,3): error CS0103: autofix-{Guid.NewGuid():N}";
+        File.WriteAllText(ConfigPath("build.parser"), "[ERROR]\n{{error [A-Z]+\\d+:}}\n[/ERROR]\n");
+        // Written again until it is read: right after the server starts its config watcher may not be running yet.
+        await WaitFor(async () =>
+        {
+            if ((await client.GetAsync("/api/build/status/fixme")).IsSuccessStatusCode) return "ok";
+            File.WriteAllText(ConfigPath("build.yml"), $"build:\n  fixme:\n    command: 'echo \"{error}\"'\n");
+            return null;
+        });
+        (await client.PostAsync("/api/build/trigger/fixme", null)).EnsureSuccessStatusCode();
+        await WaitFor(async () => (await client.GetFromJsonAsync<JsonElement>("/api/build/status/fixme")).GetProperty("status").GetString() == "Failed" ? "ok" : null);
+        // Autofix posts the errors into the most recently updated chat.
+        var chatId = await Chats.ChatStand.RemoteChatAsync(server, null);
+
         (await client.PostAsJsonAsync("/api/autofix/toggle", true)).EnsureSuccessStatusCode();
-        Assert.True((await client.GetFromJsonAsync<JsonElement>("/api/autofix/status")).GetProperty("enabled").GetBoolean());
-        (await client.PostAsJsonAsync("/api/autofix/toggle", false)).EnsureSuccessStatusCode();
+        try
+        {
+            Assert.True((await client.GetFromJsonAsync<JsonElement>("/api/autofix/status")).GetProperty("enabled").GetBoolean());
+            var chats = server.Factory.Services.GetRequiredService<ChatService>();
+            Assert.True(await ServerFixture.WaitUntilAsync(() => chats.GetChatWithMessages(chatId)!.Messages
+                .Any(m => m.Content is UserInputMessageContent u && u.Text == "```build.log\n" + error + "\n```")));
+        }
+        finally
+        {
+            (await client.PostAsJsonAsync("/api/autofix/toggle", false)).EnsureSuccessStatusCode();
+        }
         Assert.False((await client.GetFromJsonAsync<JsonElement>("/api/autofix/status")).GetProperty("enabled").GetBoolean());
     }
 
