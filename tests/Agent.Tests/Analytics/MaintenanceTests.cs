@@ -44,8 +44,20 @@ public class MaintenanceTests(ServerFixture server)
         Assert.True(skills.GetProperty("chatsUpdated").GetInt32() >= 1);
         Assert.Equal("reviewer", Query(server, db => db.ChatsNoCache.Where(c => c.Id == chat.Id).Select(c => c.Skill).Single()));
 
-        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/analytics/reassign-commits", null)).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/analytics/recalculate-commits?repo=project", null)).StatusCode);
+        Workspace.GitAndFilesTests.EnsureRepository(server);
+        foreach (var route in new[] { "reassign-commits", "recalculate-commits?repo=project" })
+        {
+            // A commit whose message is a chat's title, made within a day of the chat, is linked to it.
+            var titled = NewChat(DateTime.UtcNow, 0, 0, 0);
+            titled.Title = "maintenance " + Guid.NewGuid().ToString("N")[..12];
+            await AddAsync(server, titled);
+            Workspace.GitAndFilesTests.Git(server.ProjectPath, "commit", "-q", "--allow-empty", "-m", titled.Title);
+            var hash = Workspace.GitAndFilesTests.Git(server.ProjectPath, "rev-parse", "HEAD").Trim();
+
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/analytics/" + route, null)).StatusCode);
+            await WaitForAsync(async () => (await client.GetFromJsonAsync<JsonElement>($"/api/commits/chat/{titled.Id}"))
+                .GetProperty("commits").EnumerateArray().Any(c => c.GetProperty("hash").GetString() == hash));
+        }
     }
 
     [Fact]

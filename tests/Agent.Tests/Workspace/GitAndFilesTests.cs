@@ -28,7 +28,7 @@ public class GitAndFilesTests(ServerFixture server)
     /// <summary>
     /// Makes the project a repository with one commit pushed to a bare origin (once per run).
     /// </summary>
-    private string EnsureRepository()
+    internal static string EnsureRepository(ServerFixture server)
     {
         var origin = Path.Combine(Path.GetTempPath(), "agent-origin-" + Path.GetFileName(server.ProjectPath) + ".git");
         if (!Directory.Exists(Path.Combine(server.ProjectPath, ".git")))
@@ -62,7 +62,7 @@ public class GitAndFilesTests(ServerFixture server)
     [Fact]
     public async Task A_saved_file_shows_in_status_and_is_committed_and_pushed_to_origin()
     {
-        var origin = EnsureRepository();
+        var origin = EnsureRepository(server);
         using var client = await server.CreateAuthorizedClientAsync();
 
         var save = await client.PostAsJsonAsync("/api/files/save", new { path = "docs/notes.md", content = "hello world\n" });
@@ -90,7 +90,7 @@ public class GitAndFilesTests(ServerFixture server)
     [Fact]
     public async Task A_file_changed_on_disk_is_announced_with_the_new_status()
     {
-        EnsureRepository();
+        EnsureRepository(server);
         var connection = await server.ConnectHubAsync();
         var announced = new TaskCompletionSource<JsonElement>();
         connection.On<JsonElement>("gitStatusUpdated", e =>
@@ -108,7 +108,7 @@ public class GitAndFilesTests(ServerFixture server)
     [Fact]
     public async Task Staging_unstaging_and_discarding_a_change_follow_the_index()
     {
-        EnsureRepository();
+        EnsureRepository(server);
         using var client = await server.CreateAuthorizedClientAsync();
         var path = Path.Combine(server.ProjectPath, "tracked.txt");
         File.WriteAllText(path, "one\n");
@@ -133,7 +133,7 @@ public class GitAndFilesTests(ServerFixture server)
     [Fact]
     public async Task Branches_can_be_created_listed_merged_and_deleted()
     {
-        EnsureRepository();
+        EnsureRepository(server);
         using var client = await server.CreateAuthorizedClientAsync();
         (await client.PostAsJsonAsync("/api/git/create-branch", new { name = " feature " })).EnsureSuccessStatusCode();
         File.WriteAllText(Path.Combine(server.ProjectPath, "feature.txt"), "x\n");
@@ -157,7 +157,7 @@ public class GitAndFilesTests(ServerFixture server)
     [Fact]
     public async Task Pull_brings_in_a_commit_pushed_from_another_clone()
     {
-        var origin = EnsureRepository();
+        var origin = EnsureRepository(server);
         // Commits other tests left unpushed would make the histories diverge.
         Git(server.ProjectPath, "push", "-q", "origin", "main");
         var other = Path.Combine(Directory.CreateTempSubdirectory("agent-clone-").FullName, "clone");
@@ -176,7 +176,7 @@ public class GitAndFilesTests(ServerFixture server)
     [Fact]
     public async Task Stash_keeps_a_change_until_it_is_popped()
     {
-        EnsureRepository();
+        EnsureRepository(server);
         using var client = await server.CreateAuthorizedClientAsync();
         var path = Path.Combine(server.ProjectPath, ".gitignore");
         var original = File.ReadAllText(path);
