@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using Agent.Data;
 using Agent.Services;
+using Agent.Services.AgentBackends;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -176,7 +177,11 @@ public class TasksJobsTests(ServerFixture server)
         });
         (await client.PostAsync("/api/build/trigger/fixme", null)).EnsureSuccessStatusCode();
         await WaitFor(async () => (await client.GetFromJsonAsync<JsonElement>("/api/build/status/fixme")).GetProperty("status").GetString() == "Failed" ? "ok" : null);
-        // Autofix posts the errors into the most recently updated chat.
+        // Autofix waits while any agent process runs: end those earlier tests left idle (a DeepSeek
+        // harness runtime stays up between turns). It posts into the most recently updated chat.
+        var agents = server.Factory.Services.GetRequiredService<AgentBackendManager>();
+        foreach (var running in agents.GetActiveChatIds().Where(agents.IsProcessActuallyRunning))
+            (await client.PostAsync($"/api/chat/{running}/stop", null)).EnsureSuccessStatusCode();
         var chatId = await Chats.ChatStand.RemoteChatAsync(server, null);
 
         (await client.PostAsJsonAsync("/api/autofix/toggle", true)).EnsureSuccessStatusCode();
