@@ -3,9 +3,11 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
+using Agent.Data;
 using Agent.Services;
-using Microsoft.Extensions.DependencyInjection;
+using Agent.Services.AgentBackends;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Agent.Tests.Tasks;
@@ -102,21 +104,13 @@ public class TasksJobsTests(ServerFixture server)
         File.WriteAllText(ConfigPath("build.yml"), "build:\n  compile:\n    command: 'echo \"a.cs(1,1): error CS1002: ; expected\"; echo \"b.cs(2,2): warning CS0168: unused\"'\n    soundVolume: 0.5\n");
         await WaitFor(async () => (await client.GetAsync("/api/build/status/compile")).IsSuccessStatusCode ? "ok" : null);
 
-        var token = await server.GetTokenAsync();
-        await using var hub = new HubConnectionBuilder()
-            .WithUrl(new Uri(server.Factory.Server.BaseAddress, "/svelteChatHub"), o =>
-            {
-                o.HttpMessageHandlerFactory = _ => server.Factory.Server.CreateHandler();
-                o.AccessTokenProvider = () => Task.FromResult<string?>(token);
-            })
-            .Build();
+        await using var hub = await server.ConnectHubAsync();
         var finished = new TaskCompletionSource<JsonElement>();
         hub.On<JsonElement>("buildStatusUpdate", update =>
         {
             if (update.GetProperty("eventType").GetString() != "buildStarted")
                 finished.TrySetResult(update);
         });
-        await hub.StartAsync();
 
         (await client.PostAsync("/api/build/trigger/compile", null)).EnsureSuccessStatusCode();
         var message = await finished.Task.WaitAsync(TimeSpan.FromSeconds(20));
@@ -149,8 +143,12 @@ public class TasksJobsTests(ServerFixture server)
         Backends1.StandIns.UseFakeClis();
         await server.Factory.Services.GetRequiredService<SettingsService>().SetSettingAsync("selectedModel", Backends1.StandIns.NewModel(server, "AGENT_BACKEND=claude-code"));
         File.WriteAllText(ConfigPath("build.parser"), "[ERROR]\n{{error [A-Z]+\\d+:}}\n[/ERROR]\n");
-        File.WriteAllText(ConfigPath("build.yml"), "build:\n  check:\n    prompt: 'r.c(3): error R1: missing check'\n    timeout: 60\n");
-        await WaitFor(async () => (await client.GetAsync("/api/build/status/check")).IsSuccessStatusCode ? "ok" : null);
+        await WaitFor(async () =>
+        {
+            if ((await client.GetAsync("/api/build/status/check")).IsSuccessStatusCode) return "ok";
+            File.WriteAllText(ConfigPath("build.yml"), "build:\n  check:\n    prompt: 'r.c(3): error R1: missing check'\n    timeout: 60\n");
+            return null;
+        });
 
         (await client.PostAsync("/api/build/trigger/check", null)).EnsureSuccessStatusCode();
         var build = (JsonElement)await WaitFor(async () => await client.GetFromJsonAsync<JsonElement>("/api/build/status/check") is var b && b.GetProperty("errorCount").GetInt32() > 0 ? (object)b : null, 60);
@@ -188,9 +186,36 @@ public class TasksJobsTests(ServerFixture server)
     public async Task Autofix_can_be_switched_on_and_off()
     {
         using var client = await server.CreateAuthorizedClientAsync();
+        var error = $"c.cs(3,3): error CS0103: autofix-{Guid.NewGuid():N}";
+        File.WriteAllText(ConfigPath("build.parser"), "[ERROR]\n{{error [A-Z]+\\d+:}}\n[/ERROR]\n");
+        // Written again until it is read: right after the server starts its config watcher may not be running yet.
+        await WaitFor(async () =>
+        {
+            if ((await client.GetAsync("/api/build/status/fixme")).IsSuccessStatusCode) return "ok";
+            File.WriteAllText(ConfigPath("build.yml"), $"build:\n  fixme:\n    command: 'echo \"{error}\"'\n");
+            return null;
+        });
+        (await client.PostAsync("/api/build/trigger/fixme", null)).EnsureSuccessStatusCode();
+        await WaitFor(async () => (await client.GetFromJsonAsync<JsonElement>("/api/build/status/fixme")).GetProperty("status").GetString() == "Failed" ? "ok" : null);
+        // Autofix waits while any agent process runs: end those earlier tests left idle (a DeepSeek
+        // harness runtime stays up between turns). It posts into the most recently updated chat.
+        var agents = server.Factory.Services.GetRequiredService<AgentBackendManager>();
+        foreach (var running in agents.GetActiveChatIds().Where(agents.IsProcessActuallyRunning))
+            (await client.PostAsync($"/api/chat/{running}/stop", null)).EnsureSuccessStatusCode();
+        var chatId = await Chats.ChatStand.RemoteChatAsync(server, null);
+
         (await client.PostAsJsonAsync("/api/autofix/toggle", true)).EnsureSuccessStatusCode();
-        Assert.True((await client.GetFromJsonAsync<JsonElement>("/api/autofix/status")).GetProperty("enabled").GetBoolean());
-        (await client.PostAsJsonAsync("/api/autofix/toggle", false)).EnsureSuccessStatusCode();
+        try
+        {
+            Assert.True((await client.GetFromJsonAsync<JsonElement>("/api/autofix/status")).GetProperty("enabled").GetBoolean());
+            var chats = server.Factory.Services.GetRequiredService<ChatService>();
+            Assert.True(await ServerFixture.WaitUntilAsync(() => chats.GetChatWithMessages(chatId)!.Messages
+                .Any(m => m.Content is UserInputMessageContent u && u.Text == "```build.log\n" + error + "\n```")));
+        }
+        finally
+        {
+            (await client.PostAsJsonAsync("/api/autofix/toggle", false)).EnsureSuccessStatusCode();
+        }
         Assert.False((await client.GetFromJsonAsync<JsonElement>("/api/autofix/status")).GetProperty("enabled").GetBoolean());
     }
 
