@@ -95,16 +95,8 @@ public class ChatBuildService
             var completionTcs = new TaskCompletionSource<bool>();
             var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, cts.Token);
             
-            await _claudeCodeInstanceManager.SendMessageAsync(
-                chatId, 
-                resolvedPrompt, 
-                null, 
-                null, 
-                null,
-                () => Task.CompletedTask);
-            
-            // The handler is attached only after SendMessageAsync returns, so a state change
-            // raised before that point is not seen and the wait falls to the timeout.
+            // The handler is attached before the message is sent: SendMessageAsync may return only
+            // after the turn has ended and its state change has been raised.
             void OnProcessingStateChangedHandler(int id, bool isProcessing)
             {
                 if (id == chatId && !isProcessing)
@@ -116,6 +108,14 @@ public class ChatBuildService
             _claudeCodeInstanceManager.OnProcessingStateChanged += OnProcessingStateChangedHandler;
             try
             {
+                await _claudeCodeInstanceManager.SendMessageAsync(
+                    chatId, 
+                    resolvedPrompt, 
+                    null, 
+                    null, 
+                    null,
+                    () => Task.CompletedTask);
+
                 // Timeout is in seconds; an unset timeout (0) waits without limit. Cancelling the
                 // linked token faults the delay task, which makes WhenAny return it and is then
                 // treated the same as a timeout.
