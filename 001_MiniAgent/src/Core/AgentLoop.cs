@@ -50,11 +50,14 @@ internal sealed class AgentLoop
                 StreamAssistantAsync()
                     .ConfigureAwait(false);
 
-            // A length stop with no tool calls means the reply was cut off before anything usable,
-            // so it is turned into an error that tells the user how to raise the limit.
+            // A length stop with no text and no tool calls means the reply was cut off before
+            // anything usable, so it is turned into an error that tells the user how to raise the limit.
             if (assistant.StopReason == StopReason.Length
                 && !assistant.Content
                     .OfType<ToolCallContent>()
+                    .Any()
+                && !assistant.Content
+                    .OfType<TextContent>()
                     .Any())
             {
                 assistant.StopReason = StopReason.Error;
