@@ -120,8 +120,13 @@ internal static class ContextRepair
                  result--)
             {
                 if (list[result] is not ToolResultMessage toolResult
-                    || keptIds.Contains(
-                        toolResult.ToolCallId))
+                    || (keptIds.Contains(
+                            toolResult.ToolCallId)
+                        && !list
+                            .Skip(resultStart)
+                            .Take(result - resultStart)
+                            .OfType<ToolResultMessage>()
+                            .Any(earlier => earlier.ToolCallId == toolResult.ToolCallId)))
                 {
                     continue;
                 }
