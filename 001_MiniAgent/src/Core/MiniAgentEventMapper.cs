@@ -387,7 +387,8 @@ internal sealed class MiniAgentEventMapper
             return;
         }
 
-        if (segmentStartTime != default)
+        if (carrier.ProcessingTimeMs == 0
+            && segmentStartTime != default)
         {
             carrier.ProcessingTimeMs =
                 (int)(DateTime.UtcNow - segmentStartTime)
