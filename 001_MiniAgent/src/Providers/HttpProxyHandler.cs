@@ -82,7 +82,7 @@ public static class HttpProxyHandler
     }
 
     /// <summary>Regex matching a host itself or any subdomain of it.</summary>
-    private static string BypassPattern(string host) => @"(^|\.)" + Regex.Escape(host) + "$";
+    private static string BypassPattern(string host) => @"^[^:/]+://(.*\.)?\[?" + Regex.Escape(host) + @"\]?(:\d+)?$";
 
     /// <summary>
     /// Reduces one NO_PROXY entry (optional leading dots, ports and bracketed IPv6 allowed) to a bare
