@@ -122,7 +122,7 @@ internal sealed class GrepFileScanner
                         pending.Add((group, contextLines));
                     }
                 }
-                else if (contextLines > 0 && matchCount < maxMatches)
+                if (contextLines > 0 && matchCount < maxMatches)
                 {
                     preceding ??= new Queue<(int Number, string Text)>();
                     // ToString copies the line because the span points into a reused buffer.
