@@ -15,7 +15,7 @@ namespace Agent.Controllers;
 [ApiController]
 [Route("api/analytics")]
 [Authorize]
-public class AnalyticsController(DataContext context, TranslationHelper translationHelper) : ControllerBase
+public partial class AnalyticsController(DataContext context, TranslationHelper translationHelper) : ControllerBase
 {
     private readonly DataContext _context = context;
 
