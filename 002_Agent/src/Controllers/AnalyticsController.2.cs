@@ -124,8 +124,8 @@ public partial class AnalyticsController : ControllerBase
                 .Select(m => m.CreatedAt)
                 .ToListAsync();
 
-            // Messages are counted only for hours that contain at least one updated chat. An hour
-            // with messages but no chat update gets the zero entry, so Messages is 0 there.
+            // Messages are counted per hour. An hour with messages but no chat update gets an
+            // entry with zero prompts and chats, but its message count is still reported.
             var hourlyData = chatData
                 .GroupBy(c => new { c.UpdatedAt.Year, c.UpdatedAt.Month, c.UpdatedAt.Day, c.UpdatedAt.Hour })
                 .Select(g => new HourlyPromptsData
@@ -158,7 +158,11 @@ public partial class AnalyticsController : ControllerBase
                 {
                     Hour = currentHour,
                     Prompts = 0,
-                    Messages = 0,
+                    Messages = messageData.Count(m => 
+                        m.Year == currentHour.Year && 
+                        m.Month == currentHour.Month && 
+                        m.Day == currentHour.Day && 
+                        m.Hour == currentHour.Hour),
                     Chats = 0
                 });
                 
