@@ -110,7 +110,10 @@ public partial class AnalyticsController : ControllerBase
                 return Ok(new { success = true, message = result });
             }
 
-            SetOperationStatus("import-subagent-chats", new SubagentImportStatus { Running = true });
+            if (!TryStartOperation("import-subagent-chats", new SubagentImportStatus { Running = true }, s => s.Running))
+            {
+                return Conflict(new { error = Extensions.Translate("An import is already running.", null, null) });
+            }
 
             // Fire-and-forget: the request returns immediately and results surface only through
             // the status endpoint and the broadcast event, so every outcome inside must end in
@@ -374,8 +377,8 @@ public partial class AnalyticsController : ControllerBase
             return BadRequest(new { error = Extensions.Translate("No SQLite database path provided.", null, null) });
         }
 
-        // Only one migration may run at a time; the check and the later status write are separate
-        // steps, so two requests arriving together can both pass it.
+        // Only one migration may run at a time; TryStartOperation below repeats this check together
+        // with the status write, so of two requests arriving together only one starts.
         var current = GetOperationStatus<MigrateFromSqliteStatus>("migrate-from-sqlite");
         if (current?.Running == true)
         {
@@ -395,20 +398,35 @@ public partial class AnalyticsController : ControllerBase
             return BadRequest(new { error = Extensions.Translate("SQLite database file not found: " + resolvedPath, null, null) });
         }
 
-        SetOperationStatus("migrate-from-sqlite", new MigrateFromSqliteStatus { Running = true });
+        if (!TryStartOperation("migrate-from-sqlite", new MigrateFromSqliteStatus { Running = true }, s => s.Running))
+        {
+            return Conflict(new { error = Extensions.Translate("A migration is already running.", null, null) });
+        }
 
         _ = Task.Run(() =>
         {
+            var progressGate = new object();
+            var finished = false;
             try
             {
                 // Each progress report replaces the whole status, so only the current phase's
                 // count is non-zero while running.
                 var progress = new Progress<DatabaseMigrationService.MigrateProgress>(p =>
                 {
-                    SetOperationStatus("migrate-from-sqlite", BuildMigrateProgressStatus(p));
+                    lock (progressGate)
+                    {
+                        if (!finished)
+                        {
+                            SetOperationStatus("migrate-from-sqlite", BuildMigrateProgressStatus(p));
+                        }
+                    }
                 });
 
                 var result = _migrationService.Migrate(request.SqlitePath, progress);
+                lock (progressGate)
+                {
+                    finished = true;
+                }
 
                 SetOperationStatus("migrate-from-sqlite", new MigrateFromSqliteStatus
                 {
@@ -425,6 +443,10 @@ public partial class AnalyticsController : ControllerBase
             catch (Exception ex)
             {
                 logger.LogError(ex, "SQLite migration failed");
+                lock (progressGate)
+                {
+                    finished = true;
+                }
                 // The full exception text, including stack trace, is stored so the status endpoint
                 // can show why the migration failed.
                 SetOperationStatus("migrate-from-sqlite", new MigrateFromSqliteStatus
@@ -464,6 +486,19 @@ public partial class AnalyticsController : ControllerBase
     /// </summary>
     private static readonly Dictionary<string, object> _operationStatuses = new();
     private static readonly Lock _statusLock = new();
+
+    private static bool TryStartOperation<T>(string key, T runningStatus, Func<T, bool> isRunning) where T : class
+    {
+        lock (_statusLock)
+        {
+            if (_operationStatuses.TryGetValue(key, out var existing) && existing is T typed && isRunning(typed))
+            {
+                return false;
+            }
+            _operationStatuses[key] = runningStatus;
+            return true;
+        }
+    }
 
     /// <summary>
     /// Status records are immutable and replaced whole on each update, so a reader never sees a
