@@ -156,9 +156,9 @@ public partial class AnalyticsController: ControllerBase
         // treated as local time, so the query window can shift by the server's UTC offset. The
         // defaults cover today in UTC from 00:00:00 to 23:59:59.
         DateTime start = startDate?.ToUniversalTime()
-                         ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, DateTime.UtcNow.Day, 0, 0, 0);
+                         ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, DateTime.UtcNow.Day, 0, 0, 0, DateTimeKind.Utc);
         DateTime end = endDate?.ToUniversalTime()
-                       ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, DateTime.UtcNow.Day, 23, 59, 59);
+                       ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, DateTime.UtcNow.Day, 23, 59, 59, DateTimeKind.Utc);
 
         // TIMESTAMP is stored as Unix milliseconds, so the bounds are converted to milliseconds
         // and compared directly. Grouping uses TIMESTAMP / 1000 because the unixepoch modifier
@@ -231,8 +231,8 @@ public partial class AnalyticsController: ControllerBase
     {
         // The default start is midnight UTC seven days ago, and the default end is today at
         // 23:59:59, so the window spans eight calendar days.
-        DateTime start = startDate?.ToUniversalTime() ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, DateTime.UtcNow.Day, 0, 0, 0).AddDays(-7);
-        DateTime end = endDate?.ToUniversalTime() ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, DateTime.UtcNow.Day, 23, 59, 59);
+        DateTime start = startDate?.ToUniversalTime() ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, DateTime.UtcNow.Day, 0, 0, 0, DateTimeKind.Utc).AddDays(-7);
+        DateTime end = endDate?.ToUniversalTime() ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, DateTime.UtcNow.Day, 23, 59, 59, DateTimeKind.Utc);
 
         var data = await (await MiniAgent.GetDatabase())
                         .QueryAsync<(int Year, int Month, int Day, long CacheTokens, long InputTokens,
@@ -425,8 +425,8 @@ public partial class AnalyticsController: ControllerBase
         DateTime? endDate = null,
         CancellationToken cancellationToken = default)
     {
-        DateTime start = startDate?.ToUniversalTime() ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, DateTime.UtcNow.Day, 0, 0, 0);
-        DateTime end = endDate?.ToUniversalTime() ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, DateTime.UtcNow.Day, 23, 59, 59);
+        DateTime start = startDate?.ToUniversalTime() ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, DateTime.UtcNow.Day, 0, 0, 0, DateTimeKind.Utc);
+        DateTime end = endDate?.ToUniversalTime() ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, DateTime.UtcNow.Day, 23, 59, 59, DateTimeKind.Utc);
 
         // TotalMessages and MessageCount are both COUNT(*), so they always hold the same value.
         var data = await (await MiniAgent.GetDatabase())
@@ -784,6 +784,7 @@ public partial class AnalyticsController: ControllerBase
         var result = data.GroupBy(g => g.Day == 0 ? 7 : g.Day)
                         .Select(g => new DayOfWeekMessageData
                         {
+                            Day = GetStringDayOfWeek(g.Key == 7 ? 0 : g.Key),
                             DayOfWeek = g.Key,
                             TotalMessages =
                                 g.Sum(c => c.MessageCount > 0 ? c.MessageCount : 0),
@@ -804,7 +805,7 @@ public partial class AnalyticsController: ControllerBase
         DayOfWeekMessageData? last = result.FirstOrDefault(d => d.DayOfWeek == day);
         if (last == null)
         {
-            // This placeholder fills Day while the rows built from the query leave it unset. The
+            // This placeholder fills Day the same way as the rows built from the query. The
             // placeholder is added after the OrderBy, so it sits at the end of the list rather
             // than in weekday order.
             result.Add(new DayOfWeekMessageData
