@@ -419,7 +419,7 @@ public class BuildController : ControllerBase
         // Fallback: construct the path manually
         // Pattern: transcriptsRoot/chatId.md
         var transcriptsDirectory = ChatService.GetTranscriptsRoot();
-        var transcriptFile = $"{chatId}.md";
+        var transcriptFile = $"{Path.GetFileName(chatId)}.md";
         return Path.Combine(transcriptsDirectory, transcriptFile);
     }
 }
