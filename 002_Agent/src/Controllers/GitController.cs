@@ -664,6 +664,7 @@ public class GitController : ControllerBase
             }
             
             var output = await _gitService.PushInDirectoryAsyncWithRemote(directoryPath, remote, branch);
+            bool pushSucceeded = !output.Contains("fatal:") && !output.Contains("error:");
 
             await _gitService.InvalidateCacheForDirectoryAsync(directoryPath);
 
@@ -674,17 +675,19 @@ public class GitController : ControllerBase
                 type = GitStatusUpdatedEvent,
                 repo = repo,
                 timestamp = DateTime.UtcNow,
-                action = "pushCompleted",
+                action = pushSucceeded ? "pushCompleted" : "pushFailed",
                 remote = remote,
                 branch = branch
             });
 
-            // Push output is returned as-is. Unlike in Commit, it is not scanned for "fatal:" or
-            // "error:", so a 200 here does not prove the push succeeded.
+            // Push output is returned as-is. As in Commit, it is scanned for "fatal:" or
+            // "error:", and the result is carried in success.
             return Ok(new 
             { 
-                success = true, 
-                message = Extensions.Translate("Push completed successfully"), 
+                success = pushSucceeded, 
+                message = pushSucceeded ?
+                    Extensions.Translate("Push completed successfully") :
+                    "Push failed:\n{output}".Translate(null, new Dictionary<string, string> { { "output", output } }), 
                 output = output
             });
         }
@@ -1161,6 +1164,7 @@ public class GitController : ControllerBase
             var directoryPath = GetDirectoryPathForRepo(repo);
             var outputs = new List<string>();
             
+            bool stashed = false;
             // Step 1: Stash local changes
             try
             {
@@ -1172,6 +1176,7 @@ public class GitController : ControllerBase
                 
                 string stashOutput = await _gitService.StashInDirectoryAsync(directoryPath, stashMessage);
                 outputs.Add("Stash:\n{output}".Translate(null, new() { ["output"] = stashOutput }));
+                stashed = true;
                 
             }
             catch (Exception stashEx)
@@ -1186,7 +1191,7 @@ public class GitController : ControllerBase
             
             
             // Step 3: Optionally restore stashed changes
-            if (request?.PopStash == true)
+            if (request?.PopStash == true && stashed)
             {
                 try
                 {
