@@ -331,7 +331,7 @@ public class SentryController : ControllerBase
       // Safari: "at functionName (URL:line:column)" or "functionName@URL:line:column"
       // Firefox: "functionName@URL:line:column"
       System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match( trimmedLine,
-          @"at\s+([^\s]+)\s*\(([^:]+):(\d+):(\d+)\)|at\s+(https?://[^\s]+):(\d+):(\d+)|at\s+([^:]+):(\d+):(\d+)|([^\s]+)@([^:]+):(\d+):(\d+)|<anonymous>\s+(https?://[^:]+):(\d+):(\d+)|(https?://[^:]+):(\d+):(\d+)" );
+          @"at\s+([^\s]+)\s*\((.+):(\d+):(\d+)\)|at\s+(https?://[^\s]+):(\d+):(\d+)|at\s+([^:]+):(\d+):(\d+)|([^\s]+)@(.+):(\d+):(\d+)|<anonymous>\s+(https?://.+):(\d+):(\d+)|(https?://.+):(\d+):(\d+)" );
 
       // Lines matching none of the alternatives, such as the leading "TypeError: x is undefined"
       // line, add no frame.
