@@ -358,8 +358,7 @@ public class DshSessionRenderer
         };
         pending.Content = _assistantContent;
 
-        // Keeps a time already stamped on this row; FlushAssistant recomputes it anyway from the
-        // reset start below.
+        // Keeps a time already stamped on this row; FlushAssistant keeps the time stamped here.
         if (pending.ProcessingTimeMs == 0)
         {
             if (_segmentStartTime != default)
@@ -539,7 +538,7 @@ public class DshSessionRenderer
         {
             return;
         }
-        if (_segmentStartTime != default)
+        if (_segmentStartTime != default && pending.ProcessingTimeMs == 0)
         {
             // The time runs from the turn start, or from the last usage frame, up to this flush.
             pending.ProcessingTimeMs = (int)(DateTime.UtcNow - _segmentStartTime).TotalMilliseconds;
