@@ -27,7 +27,7 @@ namespace Agent.Services
     public static class AgentButtonParser
     {
         private static readonly Regex ButtonTagRegex = new(
-            @"<agent\.button\s+(.*?)\s*/?\s*>",
+            @"<agent\.button\s+((?>""[^""]*""|'[^']*'|“[\s\S]*?”|‘[\s\S]*?’|«[\s\S]*?»|„[\s\S]*?”|‚[\s\S]*?’|[^>])*?)\s*/?\s*>",
             RegexOptions.Compiled | RegexOptions.Singleline);
 
         private static readonly Regex AttributeRegex = new(
