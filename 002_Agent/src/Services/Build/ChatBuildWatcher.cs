@@ -31,9 +31,10 @@ public class ChatBuildWatcher : IDisposable, Microsoft.Extensions.Hosting.IHoste
     private const int CleanStateCheckIntervalMs = 3000; // 3 seconds
     /// <summary>
     /// Volatile because timer ticks run on thread-pool threads and completion events can arrive
-    /// from other threads; it is the only guard against starting a second timer.
+    /// from other threads; it is read and written under _chatWatchTimerLock with the timer itself.
     /// </summary>
     private volatile bool _chatWatchTimerActive;
+    private readonly object _chatWatchTimerLock = new object();
 
     public ChatBuildWatcher(
         BuildService buildService,
@@ -155,22 +156,25 @@ public class ChatBuildWatcher : IDisposable, Microsoft.Extensions.Hosting.IHoste
     /// </summary>
     private void StartChatWatchTimer()
     {
-        // A second completion while the timer is already running does not reset or restart it; the
-        // running timer keeps its original schedule.
-        if (_chatWatchTimerActive)
+        lock (_chatWatchTimerLock)
         {
-            _logger.LogDebug("Chat watch timer already active, skipping start");
-            return;
-        }
+            // A second completion while the timer is already running does not reset or restart it; the
+            // running timer keeps its original schedule.
+            if (_chatWatchTimerActive)
+            {
+                _logger.LogDebug("Chat watch timer already active, skipping start");
+                return;
+            }
 
-        _chatWatchTimerActive = true;
-        _chatWatchTimer = new System.Timers.Timer(CleanStateCheckIntervalMs);
-        _chatWatchTimer.Elapsed += OnChatWatchTimerElapsed;
-        // AutoReset keeps the timer firing every interval until a clean state is seen, and it is
-        // stopped then.
-        _chatWatchTimer.AutoReset = true;
-        _logger.LogInformation("Chat watch timer started (interval: {Interval}ms)", CleanStateCheckIntervalMs);
-        _chatWatchTimer.Start();
+            _chatWatchTimerActive = true;
+            _chatWatchTimer = new System.Timers.Timer(CleanStateCheckIntervalMs);
+            _chatWatchTimer.Elapsed += OnChatWatchTimerElapsed;
+            // AutoReset keeps the timer firing every interval until a clean state is seen, and it is
+            // stopped then.
+            _chatWatchTimer.AutoReset = true;
+            _logger.LogInformation("Chat watch timer started (interval: {Interval}ms)", CleanStateCheckIntervalMs);
+            _chatWatchTimer.Start();
+        }
     }
 
     /// <summary>
@@ -178,18 +182,21 @@ public class ChatBuildWatcher : IDisposable, Microsoft.Extensions.Hosting.IHoste
     /// </summary>
     private void StopChatWatchTimer()
     {
-        if (!_chatWatchTimerActive)
+        lock (_chatWatchTimerLock)
         {
-            return;
-        }
+            if (!_chatWatchTimerActive)
+            {
+                return;
+            }
 
-        // The flag is cleared before the timer is disposed, so a later completion can start a
-        // fresh timer at once.
-        _chatWatchTimerActive = false;
-        _chatWatchTimer?.Stop();
-        _chatWatchTimer?.Dispose();
-        _chatWatchTimer = null;
-        _logger.LogInformation("Chat watch timer stopped");
+            // The flag is cleared together with the timer under the lock, so a later completion can
+            // start a fresh timer once this returns.
+            _chatWatchTimerActive = false;
+            _chatWatchTimer?.Stop();
+            _chatWatchTimer?.Dispose();
+            _chatWatchTimer = null;
+            _logger.LogInformation("Chat watch timer stopped");
+        }
     }
 
     /// <summary>
