@@ -99,10 +99,11 @@ public class YamlConfigValidator : IConfigValidator
             {
                 case MappingStart:
                 {
-                    // A mapping with no resolved schema inherits its parent's schema, and the
+                    // A mapping with no resolved schema inherits its parent's schema only as a
+                    // sequence item; a value under an unresolved key goes unchecked, and the
                     // top-level mapping falls back to the schema root.
-                    var schema = pending ?? (stack.Count > 0 ? stack.Peek() : _schema.Root);
-                    stack.Push(schema);
+                    var schema = pending ?? (stack.Count == 0 ? _schema.Root : expectingKey ? stack.Peek() : null);
+                    stack.Push(schema!);
                     // Key matching is case-insensitive, so "Name" satisfies a required "name",
                     // although the unknown-key check in AllowedKeys keeps its own comparer.
                     presentKeys.Push(new HashSet<string>(StringComparer.OrdinalIgnoreCase));
@@ -179,6 +180,13 @@ public class YamlConfigValidator : IConfigValidator
                     expectingKey = true;
                     break;
                 }
+                case AnchorAlias:
+                {
+                    // An alias fills a key or value slot just like a scalar.
+                    pending = null;
+                    expectingKey = !expectingKey;
+                    break;
+                }
                 case Scalar scalar:
                 {
                     var line = (int)scalar.Start.Line;
@@ -214,7 +222,7 @@ public class YamlConfigValidator : IConfigValidator
                         else
                         {
                             // A value under an unknown key gets no schema, so a mapping beneath it
-                            // falls back to the parent's schema through the Peek in MappingStart.
+                            // goes unchecked.
                             pending = null;
                         }
 
