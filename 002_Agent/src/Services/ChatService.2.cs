@@ -564,7 +564,7 @@ public partial class ChatService
             dbChat.TotalCost += message.Cost;
 
             // Update chat cost breakdown components
-            if (message.Cost > 0.0 && hasAccumulatedValues)
+            if (message.Cost > 0.0 && (message.InputTokens > 0 || message.OutputTokens > 0 || message.CacheWriteTokens > 0 || message.CacheReadTokens > 0))
             {
                 var costBreakdown = CalculateCostBreakdownFromTokens(
                     message.InputTokens,
