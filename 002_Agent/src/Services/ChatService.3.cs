@@ -93,8 +93,8 @@ public partial class ChatService
         _logger.LogInformation("Recalculating totals for chat {ChatId}", chat.Id);
 
         // Every total is reset before summing, so calling this again on the same chat gives the
-        // same result instead of doubling the totals. Commits is also reset here and is not
-        // rebuilt from the messages.
+        // same result instead of doubling the totals. Commits is not derived from the messages,
+        // so its recorded value is kept.
         chat.TotalInputTokens = 0;
         chat.TotalOutputTokens = 0;
         chat.TotalCacheWriteTokens = 0;
@@ -107,7 +107,6 @@ public partial class ChatService
         chat.TotalProcessingTimeMs = 0;
         chat.Prompts = 0;
         chat.MessageCount = 0;
-        chat.Commits = 0;
 
         foreach (var msg in chat.Messages)
         {
