@@ -304,6 +304,8 @@ public partial class ChatService
                 var messages = (await context.ChatMessagesNoCache
                     .Where(m => m.ChatId == chat.Id && (m.InputTokens > 0 || m.OutputTokens > 0 || m.CacheWriteTokens > 0 || m.CacheReadTokens > 0))
                     .ToListAsync()).ToList();
+                if (messages.Count == 0)
+                    continue;
                 // The breakdown is rebuilt from zero using per-message token counts priced at the
                 // chat's model. Messages with no tokens in any of the four counts are excluded by
                 // the query above.
@@ -322,8 +324,8 @@ public partial class ChatService
                     chat.TotalCacheWriteCost += costs.CacheWriteCost;
                     chat.TotalCacheReadCost += costs.CacheReadCost;
                 }
-                // TotalCost is replaced by the recomputed sum. If a chat has no tokenised
-                // messages, TotalCost becomes zero here.
+                // TotalCost is replaced by the recomputed sum. A chat with no tokenised
+                // messages is skipped above and keeps its recorded TotalCost.
                 chat.TotalCost = chat.TotalInputCost + chat.TotalOutputCost + chat.TotalCacheWriteCost + chat.TotalCacheReadCost;
             }
 
