@@ -199,6 +199,7 @@ public partial class ChatService
 
         void DeleteThenMove()
         {
+            var copied = false;
             try
             {
                 foreach (var file in Directory.EnumerateFiles(sourceDir, "*", SearchOption.AllDirectories))
@@ -211,23 +212,27 @@ public partial class ChatService
                     }
                     File.Copy(file, target);
                 }
+                copied = true;
 
-                // The source is deleted only after every file has been copied, so a failure part
-                // way leaves the originals in place.
+                // The source is deleted only after every file has been copied, so a copy failure
+                // part way leaves the originals in place.
                 Directory.Delete(sourceDir, true);
             }
             catch
             {
-                // On any copy or delete failure the partly written target is removed and the error
-                // is rethrown, so the caller skips this folder and the next start tries it again
-                // from scratch.
-                try
+                // On a copy failure the partly written target is removed and the error is
+                // rethrown, so the caller skips this folder and the next start tries it again
+                // from scratch. On a delete failure the complete copy is kept.
+                if (!copied)
                 {
-                    Directory.Delete(targetDir, true);
-                }
-                catch
-                {
-                    // ignored
+                    try
+                    {
+                        Directory.Delete(targetDir, true);
+                    }
+                    catch
+                    {
+                        // ignored
+                    }
                 }
                 throw;
             }
