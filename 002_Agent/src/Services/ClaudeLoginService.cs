@@ -139,7 +139,21 @@ public class ClaudeLoginService
                     LoginTimeout, Timeout.InfiniteTimeSpan);
             }
 
-            process.Start();
+            try
+            {
+                process.Start();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Failed to start the Claude login process");
+                lock (_stateLock)
+                {
+                    _inFlight = false;
+                    _error = ex.Message;
+                    TryDisposeProcessLocked();
+                }
+                throw;
+            }
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
         }
