@@ -31,7 +31,14 @@ public class ClickHouseAnalyticsService : IClickHouseAnalyticsService
     {
         get
         {
-            _client ??= new ClickHouseClient(_settings.ConnectionString);
+            if (_client == null)
+            {
+                var databaseName = GetDatabaseName();
+                var connStr = string.IsNullOrEmpty(databaseName)
+                    ? _settings.ConnectionString
+                    : GetDefaultDatabaseConnectionString().TrimEnd(';') + ";Database=" + databaseName;
+                _client = new ClickHouseClient(connStr);
+            }
             return _client;
         }
     }
