@@ -132,6 +132,14 @@ public class CodexLoginService {
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
         }
+        catch (Exception ex) {
+            lock (_stateLock) {
+                _inFlight = false;
+                TryDisposeProcess();
+                _error = ex.Message;
+            }
+            throw;
+        }
         finally {
             _startLock.Release();
         }
@@ -163,6 +171,10 @@ public class CodexLoginService {
 
     private void OnExitedLocked(Process process, StringBuilder stdout, StringBuilder stderr) {
         lock (_stateLock) {
+            if (_inFlight && !ReferenceEquals(_process, process)) {
+                // A newer run owns the state; this process was already stopped and disposed.
+                return;
+            }
             _inFlight = false;
             _process = null;
 
