@@ -100,7 +100,7 @@ public class CodexQuotaService
 		}
 
 		// Cache miss → block once (allow one 401-refresh-retry) and cache the result.
-		var result = await FetchFromWhamAsync(credentials.AccessToken, accountId, allowRetry: true).ConfigureAwait(false);
+		var result = await FetchFromWhamAsync(credentials.AccessToken, credentials.AccountId, allowRetry: true).ConfigureAwait(false);
 		if (result.NeedsLogin)
 		{
 			NeedsLogin = true;
@@ -131,7 +131,7 @@ public class CodexQuotaService
 
 	private async System.Threading.Tasks.Task FetchAndCacheAsync(string accessToken, string accountId)
 	{
-		var result = await FetchFromWhamAsync(accessToken, accountId, allowRetry: true).ConfigureAwait(false);
+		var result = await FetchFromWhamAsync(accessToken, accountId == "default" ? null : accountId, allowRetry: true).ConfigureAwait(false);
 		// On failure the old entry stays, so readers keep seeing the last good value.
 		if (result.Usage is not null)
 			_cache[accountId] = new CodexQuotaCache { Usage = result.Usage, LastFetchTime = DateTime.UtcNow };
