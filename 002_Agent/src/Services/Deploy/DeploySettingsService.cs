@@ -124,9 +124,8 @@ public class DeploySettingsService(ILogger<DeploySettingsService> logger, Projec
                 SoundVolume = deployment.SoundVolume
             };
 
-            // Method is lowercased with no null guard, so a deployment without a method throws
-            // here.
-            switch (deployment.Method.ToLowerInvariant())
+            // A deployment without a method is treated as debug.
+            switch (deployment.Method?.ToLowerInvariant() ?? "debug")
             {
                 case "debug":
                     config.Path = deployment.Path;
@@ -185,7 +184,7 @@ public class DeploySettingsService(ILogger<DeploySettingsService> logger, Projec
 
             DeployTypeConfiguration config;
 
-            switch (deployment.Method.ToLowerInvariant())
+            switch (deployment.Method?.ToLowerInvariant() ?? "debug")
             {
                 case "debug":
                     config = new DebugDeployConfiguration
