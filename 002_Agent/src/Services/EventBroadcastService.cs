@@ -903,9 +903,9 @@ public class EventBroadcastService : IDisposable
             // Put the buffer back for future use
             lock (_deployOutputBuffers)
             {
-                // After clearing, the buffer object is stored again under the same name, so the
-                // next line for this deploy reuses it.
-                _deployOutputBuffers[kvp.Key] = buffer;
+                // After clearing, the buffer object is stored again under the same name unless a
+                // fresh buffer was created during the send, which is then kept.
+                _deployOutputBuffers.TryAdd(kvp.Key, buffer);
             }
         }
     }
