@@ -60,22 +60,27 @@ public class GitIgnoreParser
                 // skipped without changing the state.
                 if (_directoryRules.TryGetValue(dirPath, out var rules))
                 {
-                    // Apply deny rules first (higher priority)
-                    if (rules.Item2.IsMatch(normalizedPath))
-                    {
-                        // Each pattern is matched against the whole repository-relative path, not
-                        // a path relative to dirPath. A deeper directory's result overwrites a
-                        // shallower one's, and within one directory a deny match wins over an
-                        // accept match.
-                        ignored = true;
-                        _logger.LogDebug("File {FilePath} matched deny pattern from directory {DirPath}", 
-                            filePath, dirPath);
-                    }
-                    // Then apply accept rules (can override earlier ignored state)
-                    else if (rules.Item1.IsMatch(normalizedPath))
+                    var depth = dirPath == "" ? 0 : dirPath.Split('/').Length;
+                    // Keeps the leading slash the parser's patterns expect and a directory's
+                    // trailing slash.
+                    var relativePath = "/" + string.Join("/", pathSegments, depth, pathSegments.Length - depth)
+                        + (normalizedPath.EndsWith('/') ? "/" : "");
+
+                    // Apply accept (negation) rules first (higher priority)
+                    if (rules.Item1.IsMatch(relativePath))
                     {
                         ignored = false;
                         _logger.LogDebug("File {FilePath} matched accept pattern from directory {DirPath}", 
+                            filePath, dirPath);
+                    }
+                    // Then apply deny rules
+                    else if (rules.Item2.IsMatch(relativePath))
+                    {
+                        // Each pattern is matched against the path relative to dirPath. A deeper
+                        // directory's result overwrites a shallower one's, and within one
+                        // directory an accept match wins over a deny match.
+                        ignored = true;
+                        _logger.LogDebug("File {FilePath} matched deny pattern from directory {DirPath}", 
                             filePath, dirPath);
                     }
                 }
