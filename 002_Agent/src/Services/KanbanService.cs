@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using Agent.Data;
 using Agent.Data.NHibernate;
@@ -18,6 +19,8 @@ public class KanbanService : IDisposable
     private readonly Timer _monitoringTimer;
     private readonly TimeSpan _monitoringInterval = TimeSpan.FromSeconds(30);
     private readonly IServiceScopeFactory _scopeFactory;
+    private readonly SemaphoreSlim _queueLock = new(1, 1);
+    private readonly ConcurrentDictionary<string, byte> _pendingSends = new();
     
     public KanbanService(AgentBackendManager claudeInstanceManager, ChatService chatService, IServiceScopeFactory scopeFactory)
     {
@@ -57,7 +60,7 @@ public class KanbanService : IDisposable
         {
             // Queue runs before Sent, so a card moved to Sent in this tick is checked for Finished
             // in the same tick.
-            await ProcessQueueColumn();
+            await ProcessQueueAsync();
             await ProcessSentColumn();
         }
         catch
@@ -68,7 +71,15 @@ public class KanbanService : IDisposable
     
     public async Task ProcessQueueAsync()
     {
-        await ProcessQueueColumn();
+        await _queueLock.WaitAsync();
+        try
+        {
+            await ProcessQueueColumn();
+        }
+        finally
+        {
+            _queueLock.Release();
+        }
     }
 
     private async Task ProcessQueueColumn()
@@ -132,11 +143,9 @@ public class KanbanService : IDisposable
         // before the card is linked.
         _chatService.AddMessageToChat(userMessage, chatId);
 
-        // Link the card to the chat
-        firstCard.ChatId = chatId;
         firstCard.UpdatedAt = DateTime.UtcNow;
-        // The link is saved before the move so a failure after this point leaves the card in Queue
-        // with a ChatId, which the check above then skips on every later pass.
+        // The link is saved together with the move below so a failure before then leaves the card
+        // in Queue without a ChatId, to be picked up again on a later pass.
         await context.SaveChangesAsync();
 
         // Move card to "Sent" column
@@ -167,6 +176,8 @@ public class KanbanService : IDisposable
             .Where(c => c.ColumnId == sentColumn.Id)
             .MaxAsync(c => (int?)c.Position) ?? 0;
         
+        // Link the card to the chat
+        firstCard.ChatId = chatId;
         firstCard.ColumnId = sentColumn.Id;
         // Appends to the end of Sent; an empty Sent column gives position 1.
         firstCard.Position = maxPositionInSentColumn + 1;
@@ -174,6 +185,7 @@ public class KanbanService : IDisposable
         await context.SaveChangesAsync();
 
         // Send message to Claude Code (this will start the instance)
+        _pendingSends.TryAdd(chatId.ToString(), 0);
         _ = Task.Run(async () =>
         {
             try
@@ -186,12 +198,16 @@ public class KanbanService : IDisposable
             {
                 // Don't throw - the card is already moved to Sent column
             }
+            finally
+            {
+                _pendingSends.TryRemove(chatId.ToString(), out _);
+            }
         });
     }
 
     /// <summary>
-    /// Moves every Sent card whose chat has neither an instance nor work in progress; a card whose
-    /// send failed or has not yet started an instance also qualifies.
+    /// Moves every Sent card whose chat has neither an instance nor work in progress nor a send still
+    /// under way; a card whose send failed also qualifies once that send has returned.
     /// </summary>
     private async Task ProcessSentColumn()
     {
@@ -217,7 +233,8 @@ public class KanbanService : IDisposable
                 
                 // Check if Claude Code is still working on this chat
                 // If the chat instance is no longer active, move it to Finished
-                if (!_claudeInstanceManager.HasInstance(card.ChatId.Value) && 
+                if (!_pendingSends.ContainsKey(card.ChatId.Value.ToString()) &&
+                    !_claudeInstanceManager.HasInstance(card.ChatId.Value) && 
                     !_claudeInstanceManager.IsProcessing(card.ChatId.Value))
                 {
                     // Find the "Finished" column in the same board
