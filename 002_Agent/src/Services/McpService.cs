@@ -193,12 +193,14 @@ public class McpService : IHostedService
 				return new HashSet<string>();
 			}
 
-			// Both pipes are read only after exit; output large enough to fill a pipe buffer would
-			// block the child before it exits.
+			// Both pipes are read while the child runs, so output that fills a pipe buffer does
+			// not block it before it exits.
+			var outputTask = process.StandardOutput.ReadToEndAsync();
+			var errorTask = process.StandardError.ReadToEndAsync();
 			await process.WaitForExitAsync();
 
-			var output = await process.StandardOutput.ReadToEndAsync();
-			var error = await process.StandardError.ReadToEndAsync();
+			var output = await outputTask;
+			var error = await errorTask;
 
 			_logger.LogDebug("claude mcp list output: {Output}", output);
 
