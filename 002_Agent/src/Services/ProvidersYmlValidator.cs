@@ -205,13 +205,13 @@ namespace Agent.Services
                 Warnings.Add($"variableInfo is missing entry for field env '{field.Env}' ({owner})");
             }
 
-            // A null Type makes the case-insensitive HashSet lookup throw, and so would the Equals
-            // call below.
-            if (!ValidFieldTypes.Contains(field.Type))
+            // A null Type is reported as invalid without a lookup, and the select comparison below
+            // accepts null.
+            if (field.Type == null || !ValidFieldTypes.Contains(field.Type))
                 Errors.Add($"Field '{field.Name}' in {owner} has invalid type '{field.Type}'");
 
             // Select options validation
-            if (field.Type.Equals("select", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(field.Type, "select", StringComparison.OrdinalIgnoreCase))
             {
                 if (field.Options == null || field.Options.Count == 0)
                 {
