@@ -132,6 +132,11 @@ public class DeepSeekProtocolConverter : IProtocolConverter
     /// <summary>Optional HTTP proxy URL for upstream requests</summary>
     public string? HttpProxyUrl { get; set; }
 
+    private static readonly HttpClientHandler SharedHandler = new HttpClientHandler();
+    private static readonly object ProxyHandlerLock = new();
+    private static HttpClientHandler? _proxyHandler;
+    private static string? _proxyHandlerUrl;
+
     /// <summary>Create an HttpClient using IHttpClientFactory or fallback. Optional custom timeout.
     /// Pass Timeout.InfiniteTimeSpan for SSE streams (DeepSeek thinking can exceed 100s).</summary>
     private HttpClient CreateHttpClient(TimeSpan? timeout = null)
@@ -141,18 +146,27 @@ public class DeepSeekProtocolConverter : IProtocolConverter
         // instead of taking it from the factory.
         if (!string.IsNullOrEmpty(HttpProxyUrl))
         {
-            var handler = new HttpClientHandler
+            HttpClientHandler handler;
+            lock (ProxyHandlerLock)
             {
-                Proxy = new System.Net.WebProxy(new System.Uri(HttpProxyUrl)),
-                UseProxy = true
-            };
-            client = new HttpClient(handler);
+                if (_proxyHandler == null || _proxyHandlerUrl != HttpProxyUrl)
+                {
+                    _proxyHandler = new HttpClientHandler
+                    {
+                        Proxy = new System.Net.WebProxy(new System.Uri(HttpProxyUrl)),
+                        UseProxy = true
+                    };
+                    _proxyHandlerUrl = HttpProxyUrl;
+                }
+                handler = _proxyHandler;
+            }
+            client = new HttpClient(handler, disposeHandler: false);
         }
         else
         {
             // Uses the named "ProxyClient" registration when a factory is set, and otherwise falls
             // back to a plain HttpClient.
-            client = HttpClientFactory?.CreateClient("ProxyClient") ?? new HttpClient();
+            client = HttpClientFactory?.CreateClient("ProxyClient") ?? new HttpClient(SharedHandler, disposeHandler: false);
         }
         // With no timeout argument, the client keeps whatever timeout it was created with.
         if (timeout.HasValue)
@@ -643,8 +657,8 @@ public class DeepSeekProtocolConverter : IProtocolConverter
         var isClientStream = IsStreamingRequest(requestBody);
 
         // The response is streamed when either the upstream reports an event stream or the client
-        // asked for stream:true.
-        if (isStream || isClientStream)
+        // asked for stream:true and the upstream answered with a success status.
+        if (isStream || (isClientStream && upstreamResponse.IsSuccessStatusCode))
         {
             // Streaming: pipe SSE chunks with per-chunk processing
             context.Response.ContentType = "text/event-stream; charset=utf-8";
