@@ -161,10 +161,10 @@ public class OpenAiProtocolConverter : IProtocolConverter
 
         // Find the comma following the value, then insert after the comma
         var commerIndex = body.IndexOf(',', afterStream);
-        // With no comma after the flag (it is the last property) the body is returned without
-        // usage injection.
+        // With no comma after the flag (it is the last property) stream_options is appended
+        // directly after the value.
         if (commerIndex < 0)
-            return body;
+            return body.Insert(afterStream, ",\"stream_options\":{\"include_usage\":true}");
 
         // Insert stream_options after the comma with a newline for readability
         return body.Insert(commerIndex + 1,
