@@ -297,7 +297,7 @@ public class ProxyServer : IHostedService, IProxyPortProvider
 
                 // ResponseHeadersRead returns as soon as headers arrive, so a streaming body can
                 // be relayed line by line instead of waiting for the whole reply.
-                using var response = await httpClient.SendAsync(requestMessage, HttpCompletionOption.ResponseHeadersRead);
+                using var response = await httpClient.SendAsync(requestMessage, HttpCompletionOption.ResponseHeadersRead, context.RequestAborted);
 
                 log.StatusCode = (int)response.StatusCode;
 
@@ -315,7 +315,7 @@ public class ProxyServer : IHostedService, IProxyPortProvider
                 }
                 else
                 {
-                    var responseBody = await response.Content.ReadAsStringAsync();
+                    var responseBody = await response.Content.ReadAsStringAsync(context.RequestAborted);
                     log.ResponseBody = responseBody;
                     log.ResponseHeaders = SerializeResponseHeaders(response.Headers, response.Content.Headers);
 
@@ -547,14 +547,14 @@ public class ProxyServer : IHostedService, IProxyPortProvider
     private async Task StreamResponseWithTokenExtraction(HttpResponseMessage response, ProxyRequestLog log, HttpContext context, IProtocolConverter converter)
     {
         var responseBuilder = new System.Text.StringBuilder();
-        await using var responseStream = await response.Content.ReadAsStreamAsync();
+        await using var responseStream = await response.Content.ReadAsStreamAsync(context.RequestAborted);
 
         var reader = new StreamReader(responseStream);
         context.Response.ContentType = "text/event-stream";
 
         while (!reader.EndOfStream)
         {
-            var line = await reader.ReadLineAsync();
+            var line = await reader.ReadLineAsync(context.RequestAborted);
             if (line is null) break;
 
             // The terminal "[DONE]" marker carries no JSON and is passed through without parsing.
