@@ -186,6 +186,8 @@ namespace Agent.Services
                 }
 
                 var current = Scan(token);
+                if (token.IsCancellationRequested)
+                    break;
                 ReportDifferences(previous, current);
                 previous = current;
             }
