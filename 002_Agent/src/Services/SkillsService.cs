@@ -323,12 +323,23 @@ public class SkillsService
             throw new InvalidOperationException($"Skill '{request.Name}' already exists");
         }
 
+        if (request.Files.Any(f => f.Path == "SKILL.md"))
+        {
+            foreach (var file in request.Files)
+            {
+                if (!ValidateSkillFilePath(file.Path))
+                {
+                    throw new ArgumentException($"Invalid file path: {file.Path}");
+                }
+            }
+        }
+
         Directory.CreateDirectory(skillPath);
         var skillMdPath = Path.Combine(skillPath, "SKILL.md");
 
         // When SKILL.md is absent from the request, only the default SKILL.md is written and every
         // other requested file is dropped. When it is present, a path failing validation throws
-        // with the folder and earlier files already on disk.
+        // before the folder is created.
         if (request.Files.Count == 0 || !request.Files.Any(f => f.Path == "SKILL.md"))
         {
             var defaultContent = $"---\nname: {request.Name}\ndescription: New skill\n---\n\n# {request.Name}\n\nDescribe your skill here.";
@@ -374,10 +385,22 @@ public class SkillsService
             throw new DirectoryNotFoundException($"Skill '{name}' not found");
         }
 
-        // Every file on disk that the request does not list is deleted, including hidden ones such
-        // as a .venv tree, which GetSkillAsync never returns. This runs before the request paths
-        // are validated, so a request that later fails can already have removed files.
-        var existingFiles = Directory.GetFiles(skillPath, "*", SearchOption.AllDirectories);
+        foreach (var file in request.Files)
+        {
+            if (!ValidateSkillFilePath(file.Path))
+            {
+                throw new ArgumentException($"Invalid file path: {file.Path}");
+            }
+        }
+
+        // Every visible file on disk that the request does not list is deleted; hidden ones such
+        // as a .venv tree, which GetSkillAsync never returns, are kept. Request paths are
+        // validated first, so a request that fails validation removes nothing.
+        var existingFiles = Directory.GetFiles(skillPath, "*", SearchOption.AllDirectories)
+            .Where(f => !Path.GetRelativePath(skillPath, f)
+                .Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+                .Any(seg => seg.StartsWith(".")))
+            .ToArray();
         // Membership is a plain string compare against Directory.GetFiles output, so a request
         // path written with '/' only matches on platforms where that is the separator; elsewhere
         // the existing file is deleted and then written again.
