@@ -176,6 +176,9 @@ if __name__ == "__main__":
         // this one waited.
         if (IsAlive(modelId)) return true;
 
+        // Taken before the ready gate, in the same order as TranscribeCoreAsync, so a restart
+        // never replaces the sidecar while another caller's request is in flight.
+        await _requestGate.WaitAsync();
         await _readyGate.WaitAsync();
         try
         {
@@ -209,6 +212,7 @@ if __name__ == "__main__":
         finally
         {
             _readyGate.Release();
+            _requestGate.Release();
         }
     }
 
