@@ -396,7 +396,7 @@ public class SpeechStreamService : IDisposable
                 // Advance the cut to the audio the remaining segments describe; when the
                 // whole tail was promoted, cut at the end of the given audio instead.
                 var newCommitted = matched < segments.Count
-                    ? _committedBytes + (int)(segments[matched].StartSeconds * BytesPerSecond)
+                    ? _committedBytes + ((int)(segments[matched].StartSeconds * BytesPerSecond) & ~1)
                     : _committedBytes + tailLength;
 
                 // Math.Max keeps the cut from moving backwards if a segment reports a negative
