@@ -16,6 +16,7 @@ namespace Agent.Services
         private readonly ILogger<SubagentFileWatcherService> _logger;
         private string _watchPath;
         private Dictionary<string, DateTime> _knownFiles = new(); // FilePath -> LastWriteTimeUtc
+        private readonly HashSet<string> _failedFiles = new(); // Keys whose import failed in this scan
 
         public SubagentFileWatcherService(
             SubagentImportService importService,
@@ -148,6 +149,9 @@ namespace Agent.Services
 
                 // The snapshot is replaced rather than merged, so deleted files drop out, and a
                 // file that reappears is imported again as new.
+                foreach (var failedKey in _failedFiles)
+                    currentFiles.Remove(failedKey);
+                _failedFiles.Clear();
                 _knownFiles = currentFiles;
             }
             catch (Exception ex)
@@ -203,6 +207,7 @@ namespace Agent.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error processing agent file {FilePath}", Path.GetFileName(filePath));
+                _failedFiles.Add(GetRelativeKey(filePath));
             }
         }
     }
