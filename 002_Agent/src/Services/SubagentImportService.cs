@@ -654,7 +654,9 @@ public class SubagentImportService
                                         lastToolUseName,
                                         line,
                                         chatId,
-                                        effectiveFallback
+                                        json.TryGetProperty("timestamp", out var trTsProp)
+                                            ? ParseTimestamp(trTsProp.GetString(), effectiveFallback)
+                                            : effectiveFallback
                                     );
                                     if (toolResultMsg != null)
                                     {
@@ -939,8 +941,8 @@ public class SubagentImportService
             SessionId = null,
             Raw = rawJson,
         };
-        // Tool results never use the line's own timestamp; they all take the fallback time. After
-        // sorting by CreatedAt their place therefore depends on that fallback.
+        // Tool results take the time passed in by the caller, which is the line's own timestamp
+        // when it has one and the fallback time otherwise.
         resultMessage.CreatedAt = fallbackTime ?? DateTime.UtcNow;
         resultMessage.InputTokens = 0;
         resultMessage.OutputTokens = 0;
@@ -1681,10 +1683,9 @@ public class SubagentImportService
         // Messages are loaded through the entity's collection, so this count includes every stored
         // message, whatever its type.
         var existingCount = subChat.Messages.Count;
-        // Last-write time is used here, whereas creation time is used on first import. Lines
-        // without a timestamp can therefore get a different CreatedAt and sort into a different
-        // position.
-        var fileModifiedTime = new FileInfo(filePath).LastWriteTimeUtc;
+        // Creation time is used here, as on first import, so lines without a timestamp get the
+        // same CreatedAt and sort into the same position.
+        var fileModifiedTime = new FileInfo(filePath).CreationTimeUtc;
         var agentMessages = ParseAgentMessages(filePath, subChat.Id, fileModifiedTime);
 
         // Sort ALL parsed messages by timestamp
