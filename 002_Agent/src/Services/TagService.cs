@@ -197,12 +197,25 @@ public class TagService
         };
     }
 
+    private async Task<List<TagDto>> LoadDefaultTagsForUpdateAsync()
+    {
+        var (context, scope) = CreateContext();
+        using var _ = scope;
+        var setting = await context.Settings
+            .FirstOrDefaultAsync(s => s.Key == DEFAULT_TAGS_KEY);
+
+        if (setting == null)
+            return GetInitialDefaultTags();
+
+        return JsonSerializer.Deserialize<List<TagDto>>(setting.Value) ?? new List<TagDto>();
+    }
+
     /// <summary>
     /// Read-modify-write with no lock, so concurrent adds or deletes can overwrite each other.
     /// </summary>
     public async Task AddNewTagToDefaultsAsync(TagDto newTag)
     {
-        var tags = await GetDefaultTagsAsync();
+        var tags = await LoadDefaultTagsForUpdateAsync();
         
         // Check if tag already exists (case-insensitive)
         if (!tags.Any(t => t.Name.Equals(newTag.Name, StringComparison.OrdinalIgnoreCase)))
@@ -214,7 +227,7 @@ public class TagService
 
     public async Task DeleteTagFromDefaultsAsync(string tagName)
     {
-        var tags = await GetDefaultTagsAsync();
+        var tags = await LoadDefaultTagsForUpdateAsync();
         // Only the first case-insensitive match is removed.
         var tagToRemove = tags.FirstOrDefault(t => t.Name.Equals(tagName, StringComparison.OrdinalIgnoreCase));
         
