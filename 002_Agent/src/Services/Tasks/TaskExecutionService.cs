@@ -166,7 +166,7 @@ public class TaskExecutionService
                 var localStart = TimeZoneInfo.ConvertTimeFromUtc(startedAtUtc, tz);
                 var chatTitle = $"{task.Title} {localStart:yyyy-MM-dd HH:mm}";
 
-                var promptBody = ComposePrompt(task, ToAbsolutePath(outputLogPath));
+                var promptBody = ComposePrompt(task, task.PassOutputPath ? ToAbsolutePath(outputLogPath) : string.Empty);
 
                 var chat = new Chat
                 {
