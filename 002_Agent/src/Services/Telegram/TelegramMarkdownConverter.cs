@@ -137,8 +137,8 @@ public static class TelegramMarkdownConverter
         html = RegexReplace(html, @"__(.+?)__", "<b>$1</b>");
         // Single asterisk italic, but not part of ** pairs.
         html = RegexReplace(html, @"(?<!\*)\*(?!\*)(.+?)(?<!\*)\*(?!\*)", "<i>$1</i>");
-        // This also matches snake_case identifiers, turning "a_b_c" into a<i>b</i>c.
-        html = RegexReplace(html, @"(?<!_)_(?!_)(.+?)(?<!_)_(?!_)", "<i>$1</i>");
+        // Underscores inside words, as in snake_case identifiers, are left as they are.
+        html = RegexReplace(html, @"(?<!\w)_(?!_)(.+?)(?<!_)_(?!\w)", "<i>$1</i>");
         html = RegexReplace(html, @"~~(.+?)~~", "<s>$1</s>");
         html = RegexReplace(html, @"\|\|(.+?)\|\|", "<tg-spoiler>$1</tg-spoiler>");
         return html;
