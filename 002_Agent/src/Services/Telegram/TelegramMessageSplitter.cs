@@ -237,7 +237,13 @@ public static class TelegramMessageSplitter
 
             if (_committed.Count > 0)
             {
-                parts.Add(Render());
+                var rendered = Render();
+
+                if (!string.IsNullOrWhiteSpace(rendered))
+                {
+                    parts.Add(rendered);
+                }
+
                 _committed.Clear();
             }
 
