@@ -248,7 +248,8 @@ namespace Agent.Services.Telegram
             if (tag == null || !tag.Enabled) return false;
 
             string? text = message.Text;
-            if (string.IsNullOrWhiteSpace(text)) text = message.Caption;
+            var entities = message.Entities;
+            if (string.IsNullOrWhiteSpace(text)) { text = message.Caption; entities = message.CaptionEntities; }
             if (string.IsNullOrWhiteSpace(text)) return false;
 
             var botUsernameLower = string.IsNullOrEmpty(botUsername) ? null : botUsername.ToLowerInvariant();
@@ -257,9 +258,9 @@ namespace Agent.Services.Telegram
                 .ToHashSet(tag.CaseSensitive ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase);
 
             // Native mention / text_mention entities when the bot is mentioned via @username
-            if (message.Entities != null)
+            if (entities != null)
             {
-                foreach (var entity in message.Entities)
+                foreach (var entity in entities)
                 {
                     if (entity.Type == MessageEntityType.Mention)
                     {
