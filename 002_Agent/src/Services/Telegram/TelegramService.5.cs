@@ -323,11 +323,13 @@ public partial class TelegramService : IHostedService, IDisposable
 
             // Update user session active chat
             var userSession = await _database.GetUserSessionAsync(telegramUserId);
-            // Assumes the pressing user already has a saved session; a missing session would throw
-            // here.
-            var session = userSession!;
-            session.ActiveChatId = newChatId;
-            await _database.SaveUserSessionAsync(session);
+            // A user with no saved session has no active chat to update, so the update is skipped.
+            if (userSession != null)
+            {
+                var session = userSession;
+                session.ActiveChatId = newChatId;
+                await _database.SaveUserSessionAsync(session);
+            }
 
             // Enqueue the prompt immediately so the AI starts processing
             await queueService.EnqueueMessageAsync(newChatId, button.Prompt);
