@@ -39,6 +39,7 @@ public class YandexDiskMonitorService : BackgroundService
 
     private Timer? _timer;
     private Timer? _autofixGraceTimer;
+    private int _tickRunning;
     private const int DefaultPollIntervalMs = 10_000;
     private const int AutofixGracePeriodMs = 30_000;
 
@@ -100,7 +101,7 @@ public class YandexDiskMonitorService : BackgroundService
         _eventBroadcastService.OnProcessingStateChanged += OnProcessingStateChanged;
 
         // AutoReset is true, so a tick fires every interval even if the last one is still
-        // awaiting; ProcessStateMachineAsync can run more than once at the same time.
+        // awaiting; OnTimerElapsed skips a tick while the previous one is still running.
         _timer = new Timer(_pollIntervalMs);
         _timer.Elapsed += OnTimerElapsed;
         _timer.AutoReset = true;
@@ -136,6 +137,7 @@ public class YandexDiskMonitorService : BackgroundService
 
     private async void OnTimerElapsed(object? sender, ElapsedEventArgs e)
     {
+        if (Interlocked.Exchange(ref _tickRunning, 1) == 1) return;
         try
         {
             await ProcessStateMachineAsync();
@@ -143,6 +145,10 @@ public class YandexDiskMonitorService : BackgroundService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error in Yandex Disk monitor state machine tick");
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _tickRunning, 0);
         }
     }
 
@@ -249,8 +255,8 @@ public class YandexDiskMonitorService : BackgroundService
 
     private async Task<bool> ScanAllChatSubfoldersAsync(IReadOnlyList<DiskResource> rootListing)
     {
-        // Only directories whose names parse as integers are treated as chat folders; other
-        // folders are skipped.
+        // Only directories whose names parse as integers and are in the folder map are treated
+        // as chat folders; other folders are skipped.
         var chatDirs = rootListing
             .Where(r => r.Type == "dir")
             .OrderByDescending(d => d.Modified) // most recent chat folders first
@@ -259,7 +265,7 @@ public class YandexDiskMonitorService : BackgroundService
         foreach (var dir in chatDirs)
         {
             var chatId = ParseChatIdFromFolderName(dir.Name);
-            if (chatId == null) continue;
+            if (chatId == null || !_chatFolderMap.ContainsKey(chatId.Value)) continue;
 
             try
             {
@@ -459,6 +465,7 @@ public class YandexDiskMonitorService : BackgroundService
 
         var chatFolderPath = _chatFolderMap.GetValueOrDefault(_activeChatId.Value);
         if (chatFolderPath == null) return;
+        if (_pendingTranscripts.ContainsKey(_activeChatId.Value)) return;
 
         try
         {
