@@ -271,7 +271,7 @@ public class YandexDiskService
             // Parse root prefix ("disk:/" or "app:/") and create segments incrementally
             // (disk API requires each ancestor to exist before nesting more)
             var prefix = diskPath.StartsWith("app:/") ? "app:/" : "disk:/";
-            var remainder = diskPath[prefix.Length..].Trim('/');
+            var remainder = (diskPath.StartsWith(prefix) ? diskPath[prefix.Length..] : diskPath).Trim('/');
             var segments = remainder.Split('/');
 
             for (int i = 0; i < segments.Length; i++)
