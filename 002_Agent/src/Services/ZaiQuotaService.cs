@@ -100,8 +100,8 @@ public class ZaiQuotaService
         {
             // Formatted from the DateTime as given, with no time zone conversion or offset, and
             // escaped because the space and colons must survive the query string.
-            var start = startTime.ToString("yyyy-MM-dd HH:mm:ss");
-            var end = endTime.ToString("yyyy-MM-dd HH:mm:ss");
+            var start = startTime.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+            var end = endTime.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             var url = $"{monitorBaseUrl}/api/monitor/usage/model-usage?startTime={Uri.EscapeDataString(start)}&endTime={Uri.EscapeDataString(end)}";
 
             return await FetchFromZaiAsync(apiToken, url);
@@ -121,8 +121,8 @@ public class ZaiQuotaService
 
         try
         {
-            var start = startTime.ToString("yyyy-MM-dd HH:mm:ss");
-            var end = endTime.ToString("yyyy-MM-dd HH:mm:ss");
+            var start = startTime.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+            var end = endTime.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             var url = $"{monitorBaseUrl}/api/monitor/usage/tool-usage?startTime={Uri.EscapeDataString(start)}&endTime={Uri.EscapeDataString(end)}";
 
             return await FetchFromZaiAsync(apiToken, url);
