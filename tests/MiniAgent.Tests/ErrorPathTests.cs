@@ -35,7 +35,7 @@ public sealed class ErrorPathTests(ModelServerFixture server) : IDisposable
     }
 
     [Fact]
-    public async Task Reply_cut_by_the_output_limit_becomes_an_error()
+    public async Task Reply_cut_by_the_output_limit_keeps_its_text()
     {
         var options = ws.Options("anth/plain");
         options.MaxOutputTokens = 3;
@@ -44,7 +44,8 @@ public sealed class ErrorPathTests(ModelServerFixture server) : IDisposable
         var result = await session.PromptAsync("please answer with a sentence that is clearly longer than three tokens");
 
         var reply = (AssistantMessage)result.Messages[^1];
-        Assert.Equal(StopReason.Error, reply.StopReason);
-        Assert.StartsWith("The response hit the output token limit (3 tokens)", reply.ErrorMessage);
+        Assert.Equal(StopReason.Length, reply.StopReason);
+        Assert.Null(reply.ErrorMessage);
+        Assert.StartsWith("You asked:", Workspace.Text(reply));
     }
 }
