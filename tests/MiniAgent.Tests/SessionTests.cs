@@ -38,6 +38,19 @@ public sealed class SessionTests(ModelServerFixture server) : IDisposable
     }
 
     [Fact]
+    public async Task Loopback_model_server_is_reached_directly_when_a_proxy_is_set()
+    {
+        var options = ws.Options();
+        options.Variables["HTTPS_PROXY"] = "http://127.0.0.1:9";
+        using var session = ws.Open(options);
+
+        var result = await session.PromptAsync("hello");
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Empty(ws.Retries);
+    }
+
+    [Fact]
     public async Task Usage_and_cost_are_counted_per_reply()
     {
         var usage = ((AssistantMessage)(await ws.Prompt("hello")).Messages[^1]).Usage;
