@@ -81,6 +81,16 @@ public sealed class ToolTests(ModelServerFixture server) : IDisposable
     }
 
     [Fact]
+    public async Task Grep_context_of_a_match_is_the_lines_right_before_it()
+    {
+        File.WriteAllText(Path.Combine(ws.WorkDir, "a.txt"), "one\ntwo\nhit A\nhit B");
+
+        var results = await RunTools("""grep {"pattern":"hit","path":"a.txt","context":1}""");
+
+        Assert.EndsWith("a.txt-3- hit A\na.txt:4: hit B", Text(results[0]));
+    }
+
+    [Fact]
     public async Task Bad_arguments_come_back_as_tool_errors_and_the_run_goes_on()
     {
         var result = await ws.Prompt("call: read {}\ncall: bash {\"command\":\"true\",\"timeout\":0}\ncall: edit {\"path\":\"none.txt\",\"oldText\":\"a\",\"newText\":\"b\"}");
