@@ -44,6 +44,18 @@ public class ProxyConversionTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task Openai_usage_is_recorded_when_the_stream_flag_is_the_last_property()
+    {
+        var body = JsonSerializer.Serialize(new { model = "m", max_tokens = 200, messages = new[] { new { role = "user", content = "Count my words please" } }, stream = true });
+
+        var (response, log) = await ProxyAsync("openai", body);
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.True(log.GetProperty("promptTokens").GetInt32() > 0);
+        Assert.True(log.GetProperty("completionTokens").GetInt32() > 0);
+    }
+
+    [Fact]
     public async Task Anthropic_deepseek_requests_have_text_after_tool_results_moved_to_a_message_of_its_own()
     {
         var body = JsonSerializer.Serialize(new
