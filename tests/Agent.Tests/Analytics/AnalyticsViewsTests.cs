@@ -151,6 +151,19 @@ public class AnalyticsViewsTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task Hourly_prompts_count_the_messages_of_an_hour_without_a_chat_update()
+    {
+        var updated = new DateTime(2017, 5, 10, 9, 10, 0, DateTimeKind.Utc);
+        var chat = NewChat(updated, 0.1, 10, 1, prompts: 1);
+        await AddAsync(server, chat);
+        await AddAsync(server, new ChatMessage { ChatId = chat.Id, Role = "user", MessageType = "text", CreatedAt = updated.AddHours(5) });
+
+        using var client = await server.CreateAuthorizedClientAsync();
+        var hours = (await client.GetJsonAsync("hourly-prompts?startDate=2017-05-10&endDate=2017-05-10")).EnumerateArray().ToList();
+        Assert.Equal((0L, 1L), (hours[14].GetProperty("chats").GetInt64(), hours[14].GetProperty("messages").GetInt64()));
+    }
+
+    [Fact]
     public async Task Costs_of_a_window_without_chats_are_zeros()
     {
         using var client = await server.CreateAuthorizedClientAsync();
