@@ -174,6 +174,29 @@ public class GitAndFilesTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task A_push_the_remote_rejects_is_reported_as_failed()
+    {
+        EnsureRepository(server);
+        var guarded = Path.Combine(Directory.CreateTempSubdirectory("agent-guarded-").FullName, "guarded.git");
+        Git(Path.GetTempPath(), "init", "-q", "--bare", guarded);
+        var hook = Path.Combine(guarded, "hooks", "pre-receive");
+        File.WriteAllText(hook, "#!/bin/sh\necho closed for pushes\nexit 1\n");
+        File.SetUnixFileMode(hook, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Git(server.ProjectPath, "remote", "add", "guarded", guarded);
+        try
+        {
+            using var client = await server.CreateAuthorizedClientAsync();
+            var push = await client.PostAsJsonAsync("/api/git/push", new { remote = "guarded", branch = "main" });
+            var result = await push.Content.ReadFromJsonAsync<JsonElement>();
+            Assert.False(result.GetProperty("success").GetBoolean(), result.ToString());
+        }
+        finally
+        {
+            Git(server.ProjectPath, "remote", "remove", "guarded");
+        }
+    }
+
+    [Fact]
     public async Task Stash_keeps_a_change_until_it_is_popped()
     {
         EnsureRepository(server);
