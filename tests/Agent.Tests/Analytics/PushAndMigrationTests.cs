@@ -68,6 +68,31 @@ public class PushAndMigrationTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task The_Database_setting_holds_the_pushed_chats_when_the_connection_string_names_none()
+    {
+        var (clickHouse, url) = StartStandIn("ClickHouse/clickhouse_standin.py");
+        try
+        {
+            using var factory = server.Factory.WithWebHostBuilder(b => b
+                .UseSetting("ClickHouse:ConnectionString", $"Host=127.0.0.1;Port={new Uri(url).Port};Username=default;Password=")
+                .UseSetting("ClickHouse:Database", "agent_analytics"));
+            using var client = factory.CreateClient();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await server.GetTokenAsync());
+            await AddAsync(server, NewChat(new DateTime(2016, 2, 3, 4, 5, 6, DateTimeKind.Utc), 0.5, 10, 1));
+
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/analytics/push-to-clickhouse", null)).StatusCode);
+            JsonElement status = default;
+            await WaitForAsync(async () => !(status = await client.GetJsonAsync("push-to-clickhouse-status")).GetProperty("running").GetBoolean());
+            Assert.Equal(JsonValueKind.Null, status.GetProperty("error").ValueKind);
+            Assert.Equal(Query(server, db => db.ChatsNoCache.Count()).ToString(), await TextAsync(url, "SELECT count() FROM chat_analytics"));
+        }
+        finally
+        {
+            clickHouse.Kill();
+        }
+    }
+
+    [Fact]
     public async Task Migration_copies_a_SQLite_database_into_PostgreSQL()
     {
         var dsn = Environment.GetEnvironmentVariable("AGENT_TEST_POSTGRES") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres";
