@@ -77,9 +77,8 @@ public partial class AnalyticsController : ControllerBase
             .Select(m => m.CreatedAt)
             .ToListAsync();
 
-        // Messages are counted per hour by their own CreatedAt, but only for hours that hold at
-        // least one chat by UpdatedAt. A message in an hour with no chat update ends up in a
-        // zero-filled entry.
+        // Messages are counted per hour by their own CreatedAt. An hour with messages but no chat
+        // update gets an entry with zero prompts and chats, but its message count is still reported.
         var hourlyData = chatData
             .GroupBy(c => new { c.UpdatedAt.Year, c.UpdatedAt.Month, c.UpdatedAt.Day, c.UpdatedAt.Hour })
             .Select(g => new HourlyPromptsData
@@ -114,7 +113,11 @@ public partial class AnalyticsController : ControllerBase
             {
                 Hour = currentHour,
                 Prompts = 0,
-                Messages = 0,
+                Messages = messageData.Count(m =>
+                    m.Year == currentHour.Year &&
+                    m.Month == currentHour.Month &&
+                    m.Day == currentHour.Day &&
+                    m.Hour == currentHour.Hour),
                 Chats = 0
             });
 
@@ -135,8 +138,8 @@ public partial class AnalyticsController : ControllerBase
             .Select(m => m.CreatedAt)
             .ToListAsync();
 
-        // Same rule per day: a day's message count appears only when some chat was updated that
-        // day.
+        // Same rule per day: a day's messages are counted whether or not some chat was updated
+        // that day.
         var dailyData = chatData
             .GroupBy(c => new { c.UpdatedAt.Year, c.UpdatedAt.Month, c.UpdatedAt.Day })
             .Select(g => new HourlyPromptsData
@@ -166,7 +169,10 @@ public partial class AnalyticsController : ControllerBase
             {
                 Hour = currentDay,
                 Prompts = 0,
-                Messages = 0,
+                Messages = messageData.Count(m =>
+                    m.Year == currentDay.Year &&
+                    m.Month == currentDay.Month &&
+                    m.Day == currentDay.Day),
                 Chats = 0
             });
 
