@@ -70,10 +70,11 @@ public partial class AnalyticsController : ControllerBase
                     System.Globalization.ISOWeek.GetYear(d.Hour) == System.Globalization.ISOWeek.GetYear(currentWeek) &&
                     System.Globalization.ISOWeek.GetWeekOfYear(d.Hour) == System.Globalization.ISOWeek.GetWeekOfYear(currentWeek));
 
-                // Weeks with no chat activity become zero rows, so the series has one row per week
-                // even where messages exist without chats; such messages are dropped because
-                // counts only attach to chat groups.
-                allData.Add(existingData ?? new HourlyPromptsData { Hour = currentWeek, Prompts = 0, Messages = 0, Chats = 0 });
+                // Weeks with no chat activity become rows with zero prompts and chats, so the series
+                // has one row per week; messages of such a week are still counted.
+                allData.Add(existingData ?? new HourlyPromptsData { Hour = currentWeek, Prompts = 0, Messages = messageData.Count(m =>
+                    System.Globalization.ISOWeek.GetYear(m) == System.Globalization.ISOWeek.GetYear(currentWeek) &&
+                    System.Globalization.ISOWeek.GetWeekOfYear(m) == System.Globalization.ISOWeek.GetWeekOfYear(currentWeek)), Chats = 0 });
             }
             currentWeek = currentWeek.AddDays(7);
         }
@@ -126,12 +127,14 @@ public partial class AnalyticsController : ControllerBase
                 .FirstOrDefault(d => d.Hour.Year == currentMonth.Year && 
                                    d.Hour.Month == currentMonth.Month);
 
-            // Missing months become zero rows, so a range of 15 Jan to 15 Mar yields three rows:
-            // January, February and March.
+            // Missing months become rows with zero prompts and chats, so a range of 15 Jan to 15
+            // Mar yields three rows: January, February and March.
             allData.Add(existingData ?? new HourlyPromptsData { 
                 Hour = currentMonth,
                 Prompts = 0,
-                Messages = 0,
+                Messages = messageData.Count(m => 
+                    m.Year == currentMonth.Year && 
+                    m.Month == currentMonth.Month),
                 Chats = 0
             });
 
