@@ -84,4 +84,14 @@ public class TasksRulesTests(ServerFixture server)
         Assert.All(expected, e => Assert.Contains(result.Errors, error => error.Contains(e)));
         Assert.Contains("the host's local timezone will be used", Assert.Single(result.Warnings));
     }
+
+    [Fact]
+    public void A_valid_deploy_file_with_a_map_value_and_an_alias_gives_no_warnings()
+    {
+        var file = Path.Combine(server.ProjectPath, ".cyririo", "deploy-check.yml");
+        File.WriteAllText(file, "deploy:\n  web:\n    method: &m docker\n    buildargs:\n      VERSION: '1'\n    imagename: web\n  api:\n    method: *m\n    imagename: api\n    containername: api\n");
+        var result = new DeployYmlValidator().Validate(server.ProjectPath, file);
+        Assert.Empty(result.Errors);
+        Assert.Empty(result.Warnings);
+    }
 }
