@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Agent.Data;
+using Agent.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static Agent.Tests.Analytics.AnalyticsStand;
 
@@ -99,5 +101,32 @@ public class MaintenanceTests(ServerFixture server)
 
         var stored = Query(server, db => db.ChatsNoCache.Single(c => c.Id == chat.Id));
         Assert.Equal((0.5, 2131L, 40L), (stored.TotalCost, stored.TotalInputTokens, stored.TotalOutputTokens));
+    }
+
+    [Fact]
+    public async Task Rebuilding_the_totals_of_a_loaded_chat_keeps_its_commits()
+    {
+        var chat = NewChat(new DateTime(2020, 5, 4, 12, 0, 0, DateTimeKind.Utc), 0, 0, 0, messages: 1, commits: 3);
+        await AddAsync(server, chat);
+        var output = new ChatMessage { ChatId = chat.Id, Role = "assistant", MessageType = "output", InputTokens = 100, OutputTokens = 10, Cost = 0.01 };
+        output.Content = new AssistantMessageContent { Content = "done" };
+        await AddAsync(server, output);
+
+        server.Factory.Services.GetRequiredService<ChatService>().GetChatById(chat.Id);
+
+        var stored = Query(server, db => db.ChatsNoCache.Single(c => c.Id == chat.Id));
+        Assert.Equal((100L, 3), (stored.TotalInputTokens, stored.Commits));
+    }
+
+    [Fact]
+    public async Task The_cost_backfill_keeps_the_total_of_a_chat_without_token_counts()
+    {
+        var chat = NewChat(new DateTime(2020, 5, 5, 12, 0, 0, DateTimeKind.Utc), 2.0, 0, 0);
+        chat.TotalInputCost = chat.TotalOutputCost = chat.TotalCacheWriteCost = chat.TotalCacheReadCost = 0;
+        await AddAsync(server, chat);
+
+        await server.Factory.Services.GetRequiredService<ChatService>().BackfillCostBreakdownsAsync();
+
+        Assert.Equal(2.0, Query(server, db => db.ChatsNoCache.Single(c => c.Id == chat.Id)).TotalCost);
     }
 }
