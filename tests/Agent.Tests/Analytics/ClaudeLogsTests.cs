@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Agent.Data;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static Agent.Tests.Analytics.AnalyticsStand;
 
@@ -74,5 +75,18 @@ public class ClaudeLogsTests(ServerFixture server)
 
         var backfill = await (await client.PostAsync("/api/analytics/subagent-backfill", null)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(Query(server, db => db.ChatsNoCache.Count(c => c.ParentChatId != null && c.TotalInputTokens == 0)), backfill.GetProperty("totalScanned").GetInt32());
+    }
+
+    [Fact]
+    public void A_sub_agent_tool_result_takes_the_time_of_its_own_line()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("agent-log-").FullName, "agent-a2.jsonl");
+        File.WriteAllText(file,
+            Line(new { type = "assistant", timestamp = "2026-01-01T10:00:02Z", message = new { id = "m1", role = "assistant",
+                content = new object[] { new { type = "tool_use", id = "tu1", name = "Bash", input = new { command = "ls" } } } } }) +
+            Line(new { type = "user", timestamp = "2026-01-01T10:00:03Z", message = new { role = "user", content = new object[] { new { type = "tool_result", tool_use_id = "tu1", content = "a.py" } } } }));
+        var messages = server.Factory.Services.GetRequiredService<Agent.Services.SubagentImportService>()
+            .ParseAgentMessages(file, 0, new DateTime(2026, 2, 1, 0, 0, 0, DateTimeKind.Utc));
+        Assert.Equal(new DateTime(2026, 1, 1, 10, 0, 3, DateTimeKind.Utc), messages.Single(m => m.MessageType == "toolResult").CreatedAt);
     }
 }
