@@ -177,6 +177,27 @@ public class ConfigTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task A_provider_field_with_an_empty_type_is_reported_and_the_providers_still_load()
+    {
+        using var client = await server.CreateAuthorizedClientAsync();
+        var path = ConfigPath("providers.yml");
+        var original = File.ReadAllText(path);
+        try
+        {
+            File.WriteAllText(path, "version: 2\nharnesses:\n  - name: mini\nproviders:\n  - name: p\n    harnesses: [mini]\n    fields:\n      - name: key\n        type:\n");
+            File.SetLastWriteTime(path, DateTime.Now.AddSeconds(2));
+            var providers = await client.GetFromJsonAsync<JsonElement>("/api/models/providers");
+            Assert.Equal(JsonValueKind.Null, providers.GetProperty("parseError").ValueKind);
+            Assert.Contains("Field 'key' in provider 'p' has invalid type ''", providers.GetProperty("validationErrors").EnumerateArray().Select(e => e.GetString()));
+        }
+        finally
+        {
+            File.WriteAllText(path, original);
+            File.SetLastWriteTime(path, DateTime.Now.AddSeconds(4));
+        }
+    }
+
+    [Fact]
     public async Task Icons_manifest_and_translations_answer()
     {
         using var client = await server.CreateAuthorizedClientAsync();
