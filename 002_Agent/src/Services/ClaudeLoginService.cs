@@ -247,6 +247,8 @@ public class ClaudeLoginService
     {
         lock (_stateLock)
         {
+            // A newer run owns the state; this process was already stopped and disposed.
+            if (_inFlight && !ReferenceEquals(_process, process)) return;
             _inFlight = false;
             _awaitingCode = false;
             _process = null;
