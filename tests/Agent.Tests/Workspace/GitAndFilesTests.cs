@@ -295,4 +295,18 @@ public class GitIgnoreParserTests
         Assert.False(parser.ShouldIgnoreFile("notes.txt"));
         Directory.Delete(root, true);
     }
+
+    [Fact]
+    public void A_folder_gitignore_anchors_at_its_folder_and_a_re_include_beats_a_broader_ignore()
+    {
+        var root = Directory.CreateTempSubdirectory("gitignore-").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "web"));
+        File.WriteAllText(Path.Combine(root, ".gitignore"), "*.log\n!keep.log\n");
+        File.WriteAllText(Path.Combine(root, "web", ".gitignore"), "/dist\n");
+        var parser = new Agent.Services.GitIgnoreParser(root, Microsoft.Extensions.Logging.Abstractions.NullLogger<Agent.Services.GitIgnoreParser>.Instance);
+
+        Assert.False(parser.ShouldIgnoreFile("keep.log"));
+        Assert.True(parser.ShouldIgnoreFile("web/dist/app.js"));
+        Directory.Delete(root, true);
+    }
 }
