@@ -71,6 +71,28 @@ public class LoginTests(ServerFixture server)
         Assert.True(File.Exists(Path.Combine(server.ProjectPath, ".cyririo", "codex", "auth.json")));
     }
 
+    [Fact]
+    public async Task Codex_login_without_the_cli_reports_the_error_and_leaves_no_login_in_flight()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        var codexDir = Path.Combine(StandIns.StubsDir, "codex");
+        Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator, path.Split(Path.PathSeparator).Where(d => d != codexDir)));
+        try
+        {
+            using var client = await server.CreateAuthorizedClientAsync();
+            var start = await Post(client, "/api/codex-quota/login/start");
+            Assert.Contains("Codex CLI not found", start.GetProperty("error").GetString());
+
+            var status = await client.GetFromJsonAsync<JsonElement>("/api/codex-quota/login/status");
+            Assert.False(status.GetProperty("inFlight").GetBoolean());
+            Assert.Contains("Codex CLI not found", status.GetProperty("error").GetString());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
     private static async Task<JsonElement> Post(HttpClient client, string url)
     {
         var response = await client.PostAsync(url, null);
