@@ -137,6 +137,18 @@ public class TasksJobsTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task A_deployment_without_a_method_is_listed_as_debug_beside_the_others()
+    {
+        using var client = await server.CreateAuthorizedClientAsync();
+        File.WriteAllText(ConfigPath("deploy.yml"), "deploy:\n  site:\n    method: docker\n    host: 127.0.0.1\n  notes:\n    command: echo hi\n");
+        var deploys = (await client.GetFromJsonAsync<JsonElement>("/api/deploy/status")).GetProperty("deploys").EnumerateArray()
+            .ToDictionary(d => d.GetProperty("name").GetString()!, d => d.GetProperty("type").GetString());
+        Assert.Equal("docker", deploys["site"]);
+        Assert.Equal("debug", deploys["notes"]);
+        File.Delete(ConfigPath("deploy.yml"));
+    }
+
+    [Fact]
     public async Task A_prompt_build_shows_the_errors_and_output_of_its_chat_answer()
     {
         using var client = await server.CreateAuthorizedClientAsync();
