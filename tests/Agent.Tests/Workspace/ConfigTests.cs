@@ -47,6 +47,23 @@ public class ConfigTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task A_skill_saved_back_unchanged_keeps_its_hidden_files()
+    {
+        using var client = await server.CreateAuthorizedClientAsync();
+        var files = new[] { new { path = "SKILL.md", content = "---\nname: keeper\ndescription: Keeps\n---\n# Keeper" } };
+        (await client.PostAsJsonAsync("/api/skills", new { name = "keeper", files })).EnsureSuccessStatusCode();
+        var venv = Path.Combine(server.ProjectPath, ".claude", "skills", "keeper", ".venv", "pyvenv.cfg");
+        Directory.CreateDirectory(Path.GetDirectoryName(venv)!);
+        File.WriteAllText(venv, "home = /usr/bin");
+
+        var skill = await client.GetFromJsonAsync<JsonElement>("/api/skills/keeper");
+        (await client.PutAsJsonAsync("/api/skills/keeper", new { files = skill.GetProperty("files") })).EnsureSuccessStatusCode();
+
+        Assert.True(File.Exists(venv));
+        (await client.DeleteAsync("/api/skills/keeper")).EnsureSuccessStatusCode();
+    }
+
+    [Fact]
     public async Task Skills_settings_writes_need_the_current_md5()
     {
         using var client = await server.CreateAuthorizedClientAsync();
