@@ -24,6 +24,12 @@ public class TelegramRulesTests
     }
 
     [Fact]
+    public void Underscores_inside_a_name_are_kept_and_only_a_wrapped_word_is_italic()
+    {
+        Assert.Equal("open my_test_file.py and <i>this</i>", TelegramMarkdownConverter.ToTelegramHtml("open my_test_file.py and _this_"));
+    }
+
+    [Fact]
     public void Splitting_keeps_every_part_under_the_limit_and_reopens_an_open_code_fence()
     {
         var lines = Enumerable.Range(0, 40).Select(i => $"line {i} with **bold** text");
@@ -72,6 +78,19 @@ public class TelegramRulesTests
         Assert.Equal("stop", rest);
 
         Assert.False(TelegramService.TryExtractTrigger(mention, new TelegramTagConfig { Enabled = false }, "my_bot", 77, out _));
+    }
+
+    [Fact]
+    public void A_photo_caption_mentioning_the_bot_in_its_middle_triggers()
+    {
+        var photo = new Message
+        {
+            Caption = "look at @My_Bot this",
+            CaptionEntities = [new MessageEntity { Type = MessageEntityType.Mention, Offset = 8, Length = 7 }],
+            Chat = new Chat { Id = -5, Type = ChatType.Supergroup }
+        };
+        Assert.True(TelegramService.TryExtractTrigger(photo, Tag(), "my_bot", 77, out var rest));
+        Assert.Equal("look at  this", rest);
     }
 
     [Fact]
