@@ -63,6 +63,25 @@ public class YandexDiskQueueTests(ServerFixture server)
         Assert.Equal(2, logs.GetArrayLength());
     }
 
+    [Fact]
+    public async Task Two_follow_up_prompts_dropped_together_each_get_their_transcript()
+    {
+        using var client = await server.CreateAuthorizedClientAsync();
+        await StandIns.UseStubModelAsync(server, client);
+        await SettleAsync();
+        var before = ChatFolders();
+        File.WriteAllText(Path.Combine(StandIns.DiskFolder, "pair.txt"), "Opening prompt");
+        var folder = await StandIns.WaitForAsync(() => Task.FromResult(NewFolders(before).SingleOrDefault()), what: "the chat");
+        await StandIns.WaitForAsync(() => Task.FromResult(Transcript(folder, "pair.md")), what: "the first transcript");
+        await SettleAsync();
+
+        File.WriteAllText(Path.Combine(folder, "one.txt"), "First follow-up\nslow: 4");
+        File.WriteAllText(Path.Combine(folder, "two.txt"), "Second follow-up");
+
+        Assert.Contains("First follow-up", await StandIns.WaitForAsync(() => Task.FromResult(Transcript(folder, "one.md")), what: "the first follow-up transcript"));
+        Assert.Contains("Second follow-up", await StandIns.WaitForAsync(() => Task.FromResult(Transcript(folder, "two.md")), what: "the second follow-up transcript"));
+    }
+
     public static string[] ChatFolders() =>
         Directory.Exists(StandIns.DiskFolder)
             ? Directory.GetDirectories(StandIns.DiskFolder).Where(d => int.TryParse(Path.GetFileName(d), out _)).Order().ToArray()
