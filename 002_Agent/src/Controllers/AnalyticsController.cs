@@ -260,7 +260,7 @@ public partial class AnalyticsController : ControllerBase
         var monthsDiff = ((lastMonthStart.Year - firstMonthStart.Year) * 12) + lastMonthStart.Month - firstMonthStart.Month + 1;
 
         // Calculate totals
-        // Chat, tool and input-cost totals as the single-query overview (AnalyticsController.22.cs)
+        // Chat, tool and input-cost totals as the single-query overview (AnalyticsController.OverviewRepeat.cs)
         // counted them: tools are the range's messages that carry tool calls.
         overview.TotalChats = chats.Count;
         overview.TotalTools = messages.Count(m => !string.IsNullOrEmpty(m.ToolCalls));

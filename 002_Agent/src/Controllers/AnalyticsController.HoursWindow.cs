@@ -205,7 +205,7 @@ namespace Agent.Controllers
             });
         }
 
-#if HOURS_WINDOW_REPEATS // repeats hourly-messages, which AnalyticsController.15.cs serves; kept out of the build
+#if HOURS_WINDOW_REPEATS // repeats hourly-messages, which AnalyticsController.HeatmapAndHourlyMessages.cs serves; kept out of the build
         /// <summary>Returns hourly message count for the last N hours.</summary>
         [HttpGet("hourly-messages")]
         public IActionResult GetHourlyMessages([FromQuery] int hours = 24)
@@ -295,7 +295,7 @@ namespace Agent.Controllers
             });
         }
 
-#if HOURS_WINDOW_REPEATS // repeats tokens-by-day-of-week, which AnalyticsController.23.cs serves; kept out of the build
+#if HOURS_WINDOW_REPEATS // repeats tokens-by-day-of-week, which AnalyticsController.TokensByHourAndDay.cs serves; kept out of the build
         /// <summary>Returns day-of-week token usage patterns for the last N hours.</summary>
         [HttpGet("tokens-by-day-of-week")]
         public IActionResult GetTokensByDayOfWeek([FromQuery] int hours = 720)
@@ -470,7 +470,7 @@ namespace Agent.Controllers
             }
         }
 
-#if HOURS_WINDOW_REPEATS // repeats hourly-cost, which AnalyticsController.2.cs serves; kept out of the build
+#if HOURS_WINDOW_REPEATS // repeats hourly-cost, which AnalyticsController.ByGranularity.cs serves; kept out of the build
         /// <summary>Returns hourly cost breakdown for the last N hours.</summary>
         [HttpGet("hourly-cost")]
         public IActionResult GetHourlyCost([FromQuery] int hours = 24)
