@@ -1,5 +1,0 @@
-namespace Agent.Services;
-
-public partial class ChatService
-{
-}
