@@ -152,8 +152,8 @@ public class TasksJobsTests(ServerFixture server)
     public async Task A_prompt_build_shows_the_errors_and_output_of_its_chat_answer()
     {
         using var client = await server.CreateAuthorizedClientAsync();
-        Backends1.StandIns.UseFakeClis();
-        await server.Factory.Services.GetRequiredService<SettingsService>().SetSettingAsync("selectedModel", Backends1.StandIns.NewModel(server, "AGENT_BACKEND=claude-code"));
+        Backends.StandIns.UseFakeClis();
+        await server.Factory.Services.GetRequiredService<SettingsService>().SetSettingAsync("selectedModel", Backends.StandIns.NewModel(server, "AGENT_BACKEND=claude-code"));
         File.WriteAllText(ConfigPath("build.parser"), "[ERROR]\n{{error [A-Z]+\\d+:}}\n[/ERROR]\n");
         await WaitFor(async () =>
         {

@@ -2,7 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Xunit;
 
-namespace Agent.Tests.Backends1;
+namespace Agent.Tests.Backends;
 
 /// <summary>
 /// The dashboard logins (claude auth login, codex login --device-auth) against the fake CLIs, and the

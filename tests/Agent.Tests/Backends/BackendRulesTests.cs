@@ -7,7 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
-namespace Agent.Tests.Backends2;
+namespace Agent.Tests.Backends;
 
 /// <summary>The rules the backend jobs rest on: RPC matching, resume forks, tool error flags, rendering, install.</summary>
 [Collection("server")]

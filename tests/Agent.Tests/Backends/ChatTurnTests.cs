@@ -4,7 +4,7 @@ using Agent.Services.AgentBackends;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
-namespace Agent.Tests.Backends1;
+namespace Agent.Tests.Backends;
 
 /// <summary>
 /// Chat turns on the claude-code, codex and opencode backends against the fake CLIs in stubs/.

@@ -2,7 +2,7 @@ using Agent.Data;
 using Agent.Services;
 using Microsoft.Extensions.DependencyInjection;
 
-namespace Agent.Tests.Backends2;
+namespace Agent.Tests.Backends;
 
 /// <summary>
 /// The fake CLIs of this area (stubs/kimi, stubs/cmd, stubs/reasonix, stubs/pi with its omp link, and the

@@ -5,7 +5,7 @@ using Agent.Services.AgentBackends.DeepSeekHarness;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
-namespace Agent.Tests.Backends2;
+namespace Agent.Tests.Backends;
 
 /// <summary>
 /// Chat turns, stop and resume-from-message on the kimi-code, command-code, reasonix, pi, oh-my-pi and

@@ -5,7 +5,7 @@ using Agent.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
-namespace Agent.Tests.Backends1;
+namespace Agent.Tests.Backends;
 
 /// <summary>
 /// The quota views against stubs/quota-server, whose usage grows with the calls it receives.

@@ -4,7 +4,7 @@ using Agent.Data;
 using Agent.Services;
 using Microsoft.Extensions.DependencyInjection;
 
-namespace Agent.Tests.Backends1;
+namespace Agent.Tests.Backends;
 
 /// <summary>
 /// The stand-ins of this area (stubs/claude, stubs/codex, stubs/opencode, stubs/quota-server) and the
