@@ -67,7 +67,7 @@ public class ChatController : ControllerBase
             return Ok(new
             {
                 projectName,
-                workspacePath = _workspaceService.GetWorkspacePathAsync(),
+                workspacePath = _workspaceService.GetWorkspacePath(),
                 skillsPath = _skillsService.GetSkillsPath(),
                 projectPath = _workspaceService.GetCurrentDirectory(),
                 iconUrl,

@@ -86,7 +86,7 @@ public partial class ChatService
                                     // Only the "skills" repo has its own path, under the
                                     // workspace's .claude/skills folder. Every other repo passes
                                     // null to the git service.
-                                    var repoPath = commit.Repo == "skills" ? Path.Combine(_workspaceService.GetWorkspacePathAsync(), ".claude", "skills") : null;
+                                    var repoPath = commit.Repo == "skills" ? Path.Combine(_workspaceService.GetWorkspacePath(), ".claude", "skills") : null;
                                     var branch = await _gitService.GetBranchNameForCommitAsync(commit.Hash!, repoPath);
                                     // If no branch is found, the commit is left with a null
                                     // BranchName and will be retried on the next run.

@@ -83,7 +83,7 @@ public partial class ChatService
         _toolWorkingDirectoryResolved = true;
         try
         {
-            _toolWorkingDirectory = _workspaceService.GetWorkspacePathAsync();
+            _toolWorkingDirectory = _workspaceService.GetWorkspacePath();
         }
         catch (Exception ex)
         {

@@ -70,7 +70,7 @@ public partial class ChatService
         var sources = new[]
         {
             Path.Combine(AgentPaths.Home, BrandService.Current.CurrentBrand.FolderName, "chats", "transcripts"),
-            Path.Combine(BrandService.GetConfigDirectory(_workspaceService.GetWorkspacePathAsync()), "chats", "transcripts"),
+            Path.Combine(BrandService.GetConfigDirectory(_workspaceService.GetWorkspacePath()), "chats", "transcripts"),
             "/chats",
         };
 

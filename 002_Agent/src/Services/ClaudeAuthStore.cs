@@ -29,7 +29,7 @@ public class ClaudeAuthStore
         => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude", ".credentials.json");
 
     private string BrandMirrorPath
-        => Path.Combine(BrandService.GetConfigDirectory(_workspaceService.GetWorkspacePathAsync()), "claude", ".credentials.json");
+        => Path.Combine(BrandService.GetConfigDirectory(_workspaceService.GetWorkspacePath()), "claude", ".credentials.json");
 
     /// <summary>
     /// Idempotent boot-time restore. Safe to call when <c>~/.claude</c> already holds fresh

@@ -56,7 +56,7 @@ public class CodexAuthStore {
 
     /// <summary>Mirrored copy kept in the brand-aware workspace config dir so it survives a wiped HOME tmpfs.</summary>
     private string BrandMirrorPath =>
-        Path.Combine(BrandService.GetConfigDirectory(_workspaceService.GetWorkspacePathAsync()), "codex", "auth.json");
+        Path.Combine(BrandService.GetConfigDirectory(_workspaceService.GetWorkspacePath()), "codex", "auth.json");
 
     /// <summary>
     /// Self-heal: if HOME's auth.json is missing/empty but the mirror has tokens, copy the

@@ -16,7 +16,7 @@ public class GitIgnoreService
         try
         {
             // The returned value is used directly as the workspace path.
-            var currentDirectory = _workspaceService.GetWorkspacePathAsync();
+            var currentDirectory = _workspaceService.GetWorkspacePath();
             var configDirectory = BrandService.GetConfigDirectory(currentDirectory);
             var gitIgnorePath = Path.Combine(configDirectory, ".gitignore");
             
@@ -65,7 +65,7 @@ public class GitIgnoreService
     {
         try
         {
-            var workspacePath = _workspaceService.GetWorkspacePathAsync();
+            var workspacePath = _workspaceService.GetWorkspacePath();
             var claudeDir = Path.Combine(workspacePath, ".claude");
             var claudeGitIgnorePath = Path.Combine(claudeDir, ".gitignore");
 

@@ -12,10 +12,7 @@ public class WorkspaceService
         _projectSettingsService = projectSettingsService;
     }
 
-    /// <summary>
-    /// Synchronous despite the name: callers use the value directly in paths.
-    /// </summary>
-    public string GetWorkspacePathAsync() => _projectSettingsService.GetProjectRoot();
+    public string GetWorkspacePath() => _projectSettingsService.GetProjectRoot();
 
     public string GetCurrentDirectory() => _projectSettingsService.GetProjectRoot();
 }

@@ -784,7 +784,7 @@ public class AgentBackendManager : IDisposable
                 // Resolve absolute path
                 var absolutePath = Path.IsPathRooted(filePath)
                     ? filePath
-                    : Path.Combine(_workspaceService.GetWorkspacePathAsync() ?? Directory.GetCurrentDirectory(), filePath);
+                    : Path.Combine(_workspaceService.GetWorkspacePath() ?? Directory.GetCurrentDirectory(), filePath);
 
                 if (!File.Exists(absolutePath))
                     return $"File not found: {filePath}";

@@ -97,7 +97,7 @@ public class ClaudeCodeBackend : AgentBackendBase
         ClearErrorBuffer();
 
         // If no workspace path is available, the CLI runs in the host's current directory.
-        var workingDirectory = _workspaceService.GetWorkspacePathAsync() ?? Directory.GetCurrentDirectory();
+        var workingDirectory = _workspaceService.GetWorkspacePath() ?? Directory.GetCurrentDirectory();
         var settings = _settingsService.GetAllSettings();
         // Prepare actual message to send with replaced commands and English language instruction using EXISTING settings
         string actualMessage = PrepareMessageWithModes(message, false, false, settings, images);

@@ -270,7 +270,7 @@ public class CodexCliBackend : AgentBackendBase
 
         try
         {
-            var workspacePath = _workspaceService.GetWorkspacePathAsync() ?? Directory.GetCurrentDirectory();
+            var workspacePath = _workspaceService.GetWorkspacePath() ?? Directory.GetCurrentDirectory();
             var resolvedModel = ResolveModel(model);
             var args = BuildCommandArgs(sessionId, resolvedModel, workspacePath);
 

@@ -424,7 +424,7 @@ public class CommandCodeBackend : AgentBackendBase, IResumableFromMessage
 
         try
         {
-            var workingDirectory = _workspaceService.GetWorkspacePathAsync()
+            var workingDirectory = _workspaceService.GetWorkspacePath()
                                    ?? Directory.GetCurrentDirectory();
 
             // An empty session id is stored as null, so CaptureSessionId treats the first id the

@@ -292,7 +292,7 @@ public class KimiCodeBackend : AgentBackendBase
 
         try
         {
-            var workingDirectory = _workspaceService.GetWorkspacePathAsync()
+            var workingDirectory = _workspaceService.GetWorkspacePath()
                                    ?? Directory.GetCurrentDirectory();
 
             // An empty session id is normalized to null so CurrentSessionId checks treat it as not

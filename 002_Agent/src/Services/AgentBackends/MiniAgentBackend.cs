@@ -150,7 +150,7 @@ public class MiniAgentBackend : AgentBackendBase, IResumableFromMessage
 
         try
         {
-            var workingDirectory = _workspaceService.GetWorkspacePathAsync() ?? Directory.GetCurrentDirectory();
+            var workingDirectory = _workspaceService.GetWorkspacePath() ?? Directory.GetCurrentDirectory();
             var vars = ResolveChatVariables();
             // The chat's MINI_PROVIDER variable is the fallback provider for a model string that
             // names none. Composing the parts again gives a normalised pattern, which

@@ -295,7 +295,7 @@ public class OpenCodeBackend : AgentBackendBase
 
         try
         {
-            var workingDirectory = _workspaceService.GetWorkspacePathAsync() ?? Directory.GetCurrentDirectory();
+            var workingDirectory = _workspaceService.GetWorkspacePath() ?? Directory.GetCurrentDirectory();
             var commandArgs = new List<string>(BuildCommandArgs(sessionId, ResolveModel(model), workingDirectory));
             // The "--" ends option parsing, so a prompt that starts with "-" is passed as text and
             // not read as a flag.

@@ -202,7 +202,7 @@ public class PiBackend : AgentBackendBase, IResumableFromMessage
 
         try
         {
-            var workingDirectory = _workspaceService.GetWorkspacePathAsync() ?? Directory.GetCurrentDirectory();
+            var workingDirectory = _workspaceService.GetWorkspacePath() ?? Directory.GetCurrentDirectory();
             var vars = ResolveChatVariables();
 
             // Parse [provider/]model[:thinking]; the provider falls back to the backend's model variable.
@@ -339,7 +339,7 @@ public class PiBackend : AgentBackendBase, IResumableFromMessage
 
         var plan = ResumeFromPlanner.Plan(chat.Messages.OrderBy(m => m.Id).ToList(), messageId);
 
-        var workingDirectory = _workspaceService.GetWorkspacePathAsync() ?? Directory.GetCurrentDirectory();
+        var workingDirectory = _workspaceService.GetWorkspacePath() ?? Directory.GetCurrentDirectory();
         var sessionFile = ResolveSessionFile(null, workingDirectory);
         if (string.IsNullOrEmpty(sessionFile))
             throw new InvalidOperationException($"No {BinaryDisplayName} session file to resume from for chat {_chatId}");

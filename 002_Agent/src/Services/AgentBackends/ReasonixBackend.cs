@@ -858,7 +858,7 @@ public class ReasonixBackend : AgentBackendBase
 
         try
         {
-            var workingDirectory = _workspaceService.GetWorkspacePathAsync() ?? Directory.GetCurrentDirectory();
+            var workingDirectory = _workspaceService.GetWorkspacePath() ?? Directory.GetCurrentDirectory();
 
             // Building the args also seeds the per-chat home through ResolveModel, before
             // ConfigureEnvironment runs.

@@ -600,7 +600,7 @@ public class TelegramBotInstance : IDisposable
             }
             else
             {
-                var path = Path.IsPathRooted(source) ? source : Path.Combine(_workspaceService.GetWorkspacePathAsync(), source);
+                var path = Path.IsPathRooted(source) ? source : Path.Combine(_workspaceService.GetWorkspacePath(), source);
                 if (!System.IO.File.Exists(path))
                 {
                     await SendHtmlAsync(telegramChatId, null, $"⚠️ {"File not found:".Translate()} {source}", null);

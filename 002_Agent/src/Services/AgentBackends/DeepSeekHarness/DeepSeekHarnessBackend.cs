@@ -179,7 +179,7 @@ public class DeepSeekHarnessBackend : AgentBackendBase, IResumableFromMessage
         var resolvedModel = ResolveModel(model, vars);
         // The chat workspace is passed to the runtime as an explicit field; the process cwd is the
         // fallback only when the chat has no configured workspace.
-        var workingDirectory = _workspaceService.GetWorkspacePathAsync() ?? Directory.GetCurrentDirectory();
+        var workingDirectory = _workspaceService.GetWorkspacePath() ?? Directory.GetCurrentDirectory();
 
         // These resets must run before the runtime is touched. A previous stop leaves
         // _stopRequested and DropFurtherChunks set, and both would otherwise swallow this turn's
