@@ -48,7 +48,7 @@ public class PermissionService
     /// <summary>
     /// Get permissions settings from database
     /// </summary>
-    public PermissionSettings GetPermissionsAsync()
+    public PermissionSettings GetPermissions()
     {
         var (context, scope) = CreateContext();
         using var scopeHandle = scope;
@@ -86,7 +86,7 @@ public class PermissionService
     /// <summary>
     /// Remove permission from database
     /// </summary>
-    public void RemovePermissionAsync(string toolName, string? command)
+    public void RemovePermission(string toolName, string? command)
     {
         var (context, scope) = CreateContext();
         using var scopeHandle = scope;
@@ -116,7 +116,7 @@ public class PermissionService
     /// <summary>
     /// Add permission to database
     /// </summary>
-    public void AddPermissionAsync(string toolName, string? command)
+    public void AddPermission(string toolName, string? command)
     {
         var (context, scope) = CreateContext();
         using var scopeHandle = scope;
@@ -313,14 +313,14 @@ public class PermissionService
                 {
                     // Convert exact command to pattern
                     command = GetCommandPattern(cmdStr);
-                    AddPermissionAsync(toolName, command);
+                    AddPermission(toolName, command);
                 }
                 return Task.CompletedTask;
             }
         }
 
         // For non-specific commands or other tools
-        AddPermissionAsync(toolName, "");
+        AddPermission(toolName, "");
         return Task.CompletedTask;
     }
 

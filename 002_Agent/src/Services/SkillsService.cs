@@ -67,7 +67,7 @@ public class SkillsService
                 try
                 {
                     var content = await File.ReadAllTextAsync(skillMdPath);
-                    var metadata = ParseSkillMetadataAsync(content);
+                    var metadata = ParseSkillMetadata(content);
 
                     // Counts files in all subfolders but skips any whose relative path has a
                     // segment starting with '.', matching what EnumerateFilesRecursiveAsync
@@ -124,7 +124,7 @@ public class SkillsService
                 try
                 {
                     var content = await File.ReadAllTextAsync(skillMdPath);
-                    var metadata = ParseSkillMetadataAsync(content);
+                    var metadata = ParseSkillMetadata(content);
 
                     skills.Add(new
                     {
@@ -146,7 +146,7 @@ public class SkillsService
         return skills.OrderBy(s => ((dynamic)s).name).ToList();
     }
 
-    private SkillMetadata ParseSkillMetadataAsync(string skillMdContent)
+    private SkillMetadata ParseSkillMetadata(string skillMdContent)
     {
         var metadata = new SkillMetadata
         {
@@ -298,7 +298,7 @@ public class SkillsService
         }
 
         var content = await File.ReadAllTextAsync(skillMdPath);
-        var metadata = ParseSkillMetadataAsync(content);
+        var metadata = ParseSkillMetadata(content);
         var files = await GetSkillFilesAsync(skillPath);
 
         return new Skill

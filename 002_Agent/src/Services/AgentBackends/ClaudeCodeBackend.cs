@@ -654,11 +654,11 @@ public class ClaudeCodeBackend : AgentBackendBase
             {
                 case "user":
                     // User messages come as containers, process them directly
-                    ProcessUserMessageAsync(jsonData, rawJson);
+                    ProcessUserMessage(jsonData, rawJson);
                     break;
                     
                 case "result":
-                    ProcessResultMessageAsync(jsonData, rawJson);
+                    ProcessResultMessage(jsonData, rawJson);
                     break;
                     
                 case "permission":
@@ -1051,7 +1051,7 @@ public class ClaudeCodeBackend : AgentBackendBase
         }
     }
     
-    private void ProcessUserMessageAsync(JsonElement jsonData, string rawJson)
+    private void ProcessUserMessage(JsonElement jsonData, string rawJson)
     {
         // New user turn — arm token attachment for the next first assistant output
         _isFirstAssistantOutputInTurn = true;
@@ -1193,7 +1193,7 @@ public class ClaudeCodeBackend : AgentBackendBase
         }
     }
     
-    private void ProcessResultMessageAsync(JsonElement jsonData, string rawJson)
+    private void ProcessResultMessage(JsonElement jsonData, string rawJson)
     {
         // Check if cancellation was requested - ignore all data after cancellation
         if (_cancellationTokenSource?.Token.IsCancellationRequested == true)
