@@ -82,7 +82,7 @@ namespace Agent.Controllers
                     MessagesSent = (long)d.MessagesSent,
                     ToolsUsed = (long)toolsByDay[(d.Year, d.Month, d.Day)].Count(),
                     d.Cost,
-                    ProcessingTimeMs = (long)d.ProcessingTimeMs,
+                    ProcessingTimeMs = d.ProcessingTimeMs,
                     ActiveSessions = (long)sessionsByDay[(d.Year, d.Month, d.Day)].Count()
                 })
                 .Select(item => new DailyStats

@@ -161,7 +161,7 @@ namespace Agent.Services
 
                 // Only tabs of this chat receive the update; without a chat, all clients do.
                 var target = chatId > 0
-                    ? (IClientProxy)_hubContext.Clients.Group(chatId.ToString())
+                    ? _hubContext.Clients.Group(chatId.ToString())
                     : _hubContext.Clients.All;
                 await target.SendAsync(GitStatusUpdatedEvent, eventData);
             }

@@ -269,7 +269,7 @@ public static class ToolCanonicalizer
         }
         if (!d.TryGetValue("todos", out var todosValue)) return;
         if (ReadArray(todosValue) is not { } arr) return;
-        d["todos"] = arr.Select(t => (object)(ReadObject(t) is { } todoObj ? NormalizeTodoEntry(todoObj) : (object)t)).ToList();
+        d["todos"] = arr.Select(t => ReadObject(t) is { } todoObj ? NormalizeTodoEntry(todoObj) : (object)t).ToList();
     }
 
     private static Dictionary<string, object> NormalizeTodoEntry(Dictionary<string, object> e)
