@@ -595,8 +595,7 @@ public class KanbanController : ControllerBase
     [HttpGet("tags")]
     public async Task<ActionResult<List<TagDto>>> GetTags()
     {
-        var tags = await _tagService.GetDefaultTagsAsync();
-        return tags;
+        return await _tagService.GetDefaultTagsAsync();
     }
 
     [HttpPost("tags")]
@@ -605,32 +604,28 @@ public class KanbanController : ControllerBase
         // The list is read back after saving so the response shows what the tag service actually
         // stored.
         await _tagService.SaveDefaultTagsAsync(request.Tags);
-        var tags = await _tagService.GetDefaultTagsAsync();
-        return tags;
+        return await _tagService.GetDefaultTagsAsync();
     }
 
     [HttpPost("tags/add")]
     public async Task<ActionResult<List<TagDto>>> AddTag([FromBody] TagDto tag)
     {
         await _tagService.AddNewTagToDefaultsAsync(tag);
-        var tags = await _tagService.GetDefaultTagsAsync();
-        return tags;
+        return await _tagService.GetDefaultTagsAsync();
     }
 
     [HttpDelete("tags/{tagName}")]
     public async Task<ActionResult<List<TagDto>>> DeleteTag(string tagName)
     {
         await _tagService.DeleteTagFromDefaultsAsync(tagName);
-        var tags = await _tagService.GetDefaultTagsAsync();
-        return tags;
+        return await _tagService.GetDefaultTagsAsync();
     }
 
     [HttpPost("tags/reset")]
     public async Task<ActionResult<List<TagDto>>> ResetTags()
     {
         await _tagService.ResetTagsToDefaultsAsync();
-        var tags = await _tagService.GetDefaultTagsAsync();
-        return tags;
+        return await _tagService.GetDefaultTagsAsync();
     }
 
     [HttpGet("cards/{cardId}/tags")]
@@ -642,8 +637,7 @@ public class KanbanController : ControllerBase
             return NotFound();
         }
 
-        var tags = await _tagService.GetTagsForCardAsync(card.Tags ?? "");
-        return tags;
+        return await _tagService.GetTagsForCardAsync(card.Tags ?? "");
     }
 
     // Process queue if cards are waiting

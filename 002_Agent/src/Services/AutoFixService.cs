@@ -116,8 +116,7 @@ namespace Agent.Services
         {
             try
             {
-                var setting = await _settingsService.GetBoolSettingAsync("autoFixMode", false);
-                return setting;
+                return await _settingsService.GetBoolSettingAsync("autoFixMode", false);
             }
             catch (Exception ex)
             {
@@ -825,8 +824,7 @@ namespace Agent.Services
 
         public async Task<bool> GetStatusAsync()
         {
-            var isEnabled = await IsAutomationEnabled();
-            return isEnabled;
+            return await IsAutomationEnabled();
         }
 
         public async Task ManualTriggerProcessing()

@@ -65,8 +65,7 @@ public class OpenCodeGoQuotaService
         }
 
         // No cached data - fetch on demand (first call after startup)
-        var fetched = await FetchAndCacheAsync(apiToken);
-        return fetched;
+        return await FetchAndCacheAsync(apiToken);
     }
 
     private async Task<OpenCodeUsagePlanResponse?> FetchAndCacheAsync(string apiToken)
@@ -142,7 +141,6 @@ public class OpenCodeGoQuotaService
             return null;
         }
 
-        var content = await response.Content.ReadAsStringAsync();
-        return content;
+        return await response.Content.ReadAsStringAsync();
     }
 }

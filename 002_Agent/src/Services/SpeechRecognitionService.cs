@@ -756,8 +756,7 @@ public class SpeechRecognitionService
                         }
                     }
 
-                    var finalResult = string.Join(" ", transcription).Trim();
-                    return finalResult;
+                    return string.Join(" ", transcription).Trim();
                 }
                 finally
                 {
@@ -787,8 +786,7 @@ public class SpeechRecognitionService
             // Rewinding keeps the stream usable by the whisper.net fallback if faster-whisper
             // fails or returns null.
             wavStream.Position = 0;
-            var text = await _fasterWhisper.TranscribeAsync(ms.ToArray(), modelName, language);
-            return text;
+            return await _fasterWhisper.TranscribeAsync(ms.ToArray(), modelName, language);
         }
         catch (Exception ex)
         {
@@ -805,8 +803,7 @@ public class SpeechRecognitionService
             var ffmpegAvailable = await _ffmpeg.EnsureAvailableAsync();
             if (ffmpegAvailable)
             {
-                var ffmpegResult = await _ffmpeg.ConvertToWav16kAsync(webmStream);
-                return ffmpegResult;
+                return await _ffmpeg.ConvertToWav16kAsync(webmStream);
             }
 
             // Create temporary files for the conversion process

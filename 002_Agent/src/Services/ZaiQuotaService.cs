@@ -51,8 +51,7 @@ public class ZaiQuotaService
         }
 
         // No cache — await first fetch
-        var result = await FetchAndCacheAsync(apiToken, monitorBaseUrl);
-        return result;
+        return await FetchAndCacheAsync(apiToken, monitorBaseUrl);
     }
 
     private async Task<ZaiQuotaLimitResponse?> FetchAndCacheAsync(string apiToken, string monitorBaseUrl)
@@ -176,8 +175,7 @@ public class ZaiQuotaService
             return null;
         }
 
-        var json = await response.Content.ReadAsStringAsync();
-        return json;
+        return await response.Content.ReadAsStringAsync();
     }
 
     private sealed class ZaiQuotaCache

@@ -522,8 +522,7 @@ public class DockerDeployMethod : DeployMethod
 				else
 				{
 					// File is small enough, read it completely
-					var content = await File.ReadAllTextAsync(_outputLogFile);
-					return content;
+					return await File.ReadAllTextAsync(_outputLogFile);
 				}
 			}
 		}
