@@ -53,7 +53,7 @@ public class ModelDefinition
     /// Default maximum output tokens per call, as resolved by the loop. The same limit is
     /// sent on the wire per provider in each provider package.
     /// </summary>
-    public int MaxTokens { get; set; } = 131072;
+    public int MaxTokens { get; set; } = DefaultMaxTokens;
 
     /// <summary>
     /// Per-million-token reference prices: Input, Output, CacheRead, CacheWrite.
