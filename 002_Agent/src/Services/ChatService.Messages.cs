@@ -18,7 +18,7 @@ public partial class ChatService
     /// <summary>
     /// Canonicalizes tool-call and tool-result content before it is stored, so
     /// every backend's tool vocabulary is persisted in the shared canonical
-    /// vocabulary (Agent.md 20.4 point 9). Only <see cref="ToolUseContent"/> and
+    /// vocabulary. Only <see cref="ToolUseContent"/> and
     /// <see cref="ToolResultContent"/> are touched; no message kind is filtered
     /// out. Failures leave the raw content in place.
     /// </summary>
@@ -119,7 +119,7 @@ public partial class ChatService
     /// streamed turn added after the initial, mid-stream pass) and, when the
     /// output carries agent commands, asks the client to continue. Fires on
     /// the natural-end path only - a cancelled or killed turn gets no
-    /// commands (Agent.md 24.9.1, 24.9.4). Fire-and-forget.
+    /// commands. Fire-and-forget.
     /// </summary>
     public void HandleNaturalTurnEnd(int chatId)
     {
@@ -196,7 +196,7 @@ public partial class ChatService
 
     /// <summary>
     /// Keeps the auto-generated <c>[question]</c> label in step with the
-    /// assistant output of a saved or edited message (Agent.md 24.8.4.1): it
+    /// assistant output of a saved or edited message: it
     /// is assigned on the first question tag and only cleared when the output
     /// no longer carries any question. Fire-and-forget.
     /// </summary>
@@ -256,9 +256,9 @@ public partial class ChatService
 
     /// <summary>
     /// Reacts to a persisted assistant output: a delivered turn clears the
-    /// auto-generated <c>[error]</c> label (Agent.md 24.8.4.1), and the
+    /// auto-generated <c>[error]</c> label, and the
     /// auto-generated <c>[question]</c> label tracks the output's interactive
-    /// controls (24.8.4.1). The error clear is awaited first, so the label
+    /// controls. The error clear is awaited first, so the label
     /// list reads error, question.
     /// </summary>
     private async Task UpdateLabelsFromOutputAsync(int chatId, AssistantMessageContent? output)
@@ -278,7 +278,7 @@ public partial class ChatService
 
     /// <summary>
     /// Records the skill a chat loaded when one of its tool calls is a Skill
-    /// load (Agent.md 20.3) - the backends emit both the same canonical Skill
+    /// load - the backends emit both the same canonical Skill
     /// tool for Claude and Codex - so the PDF footer can name the skill even
     /// when the user spelled it differently from its frontmatter name, aliased
     /// it, or pointed at it through a symlink. Skill files are shared, so there
@@ -342,7 +342,7 @@ public partial class ChatService
     {
         // Canonicalize tool-call and tool-result content before it is stored, so
         // every backend's tool vocabulary is persisted in the shared canonical
-        // vocabulary (Agent.md 20.4 point 9). Non-tool content is untouched.
+        // vocabulary. Non-tool content is untouched.
         CanonicalizeToolContent(message);
         // A tool call keeps its tool's name in ToolCalls, which the analytics count tool calls by.
         if (message.Content is ToolUseContent toolUse)
@@ -370,7 +370,7 @@ public partial class ChatService
 
             // Keep the auto-generated error label in step with the turn: an
             // error message assigns it, any message of a delivered turn clears
-            // it (Agent.md 24.8.4.1). Outputs are deferred to the awaited
+            // it. Outputs are deferred to the awaited
             // clear path below so error/question ordering is deterministic.
             if (message.MessageType == "error")
             {
@@ -714,7 +714,7 @@ public partial class ChatService
             // Keep the auto-generated error/question labels in step with the
             // question card shown in the chat bubble: an edited output can add
             // or remove its question, and the correction can clear a stale
-            // [error] (Agent.md 24.8.4.1). Fire-and-forget, and skipped when a
+            // [error]. Fire-and-forget, and skipped when a
             // newer message exists - the newest output owns the labels.
             if (dbMessage.Role == "assistant" && dbMessage.MessageType == "output")
             {
@@ -747,7 +747,7 @@ public partial class ChatService
     /// Updates only the message's token usage, cost and processing time and its chat's running
     /// totals (and broadcasts), without touching the message count or performing a full message update.
     /// Used to incrementally persist streaming output token counts so they survive a crash
-    /// or termination of the claude process before it finishes (Agent.md 24.6.11).
+    /// or termination of the claude process before it finishes.
     /// </summary>
     public void UpdateMessageTokens(ChatMessage message, int chatId)
     {
