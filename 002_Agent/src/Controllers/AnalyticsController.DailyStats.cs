@@ -37,7 +37,7 @@ public partial class AnalyticsController : ControllerBase
                     g.Key.Day,
                     ChatsCreated = (long)g.Count(),
                     MessagesSent = g.Sum(c => (long?)c.MessageCount) ?? 0L,
-                    ToolsUsed = g.Sum(c => (long?)c.MessageCount) ?? 0L,
+                    ToolsUsed = g.Sum(c => (long?)c.Messages.Count(m => m.ToolCalls != null && m.ToolCalls != "")) ?? 0L,
                     Cost = g.Sum(c => c.TotalCost),
                     ProcessingTimeMs = g.Sum(c => (long?)c.TotalProcessingTimeMs) ?? 0L,
                     ActiveSessions = (long)g.Select(c => c.SessionId).Distinct().Count()

@@ -178,7 +178,10 @@ public class AnalyticsViewsTests(ServerFixture server)
         using var client = await server.CreateAuthorizedClientAsync();
         var before = await client.GetJsonAsync("costs?days=1");
         var beforeDaily = (await client.GetJsonAsync("daily-stats?days=3")).EnumerateArray().Last();
-        await AddAsync(server, NewChat(DateTime.UtcNow, 2.0, 100, 10, prompts: 3, messages: 5));
+        var beforeStats = (await client.GetJsonAsync("stats/daily?days=0")).EnumerateArray().LastOrDefault();
+        var chat = NewChat(DateTime.UtcNow, 2.0, 100, 10, prompts: 3, messages: 5);
+        await AddAsync(server, chat);
+        await AddAsync(server, new ChatMessage { ChatId = chat.Id, Role = "assistant", MessageType = "toolUse", ToolCalls = "bash", Content = new ToolUseContent { Name = "bash" } });
 
         var after = await client.GetJsonAsync("costs?days=1");
         Assert.Equal(before.GetProperty("chatCount").GetInt32() + 1, after.GetProperty("chatCount").GetInt32());
@@ -186,6 +189,9 @@ public class AnalyticsViewsTests(ServerFixture server)
         var daily = (await client.GetJsonAsync("daily-stats?days=3")).EnumerateArray().ToList();
         Assert.Equal(3, daily.Count);
         Assert.Equal(beforeDaily.GetProperty("prompts").GetInt64() + 3, daily[2].GetProperty("prompts").GetInt64());
+        static long Figure(JsonElement day, string name) => day.ValueKind == JsonValueKind.Undefined ? 0 : day.GetProperty(name).GetInt64();
+        var stats = (await client.GetJsonAsync("stats/daily?days=0")).EnumerateArray().Last();
+        Assert.Equal((Figure(beforeStats, "messagesSent") + 5, Figure(beforeStats, "toolsUsed") + 1), (Figure(stats, "messagesSent"), Figure(stats, "toolsUsed")));
         var breakdown = await client.GetJsonAsync("cost-breakdown?days=1");
         Assert.Equal(100.0, breakdown.GetProperty("items").EnumerateArray().Sum(i => i.GetProperty("percentage").GetDouble()), 6);
     }
