@@ -129,17 +129,13 @@ namespace Agent.Services
             }
 
             // A zero timeout makes this a non-blocking try, so a second caller fails at once
-            // instead of queuing behind an order that may wait indefinitely for validation.
+            // instead of queuing behind a request or validation that is running.
             var acquired = await _requestLock.WaitAsync(0);
             if (!acquired)
             {
                 throw new InvalidOperationException("A certificate request is already in progress");
             }
 
-            // Set only once an order is ready for validation. While true, the finally block leaves
-            // the lock held and _isRequesting set, and ValidateAndFinalize's finally releases
-            // them.
-            var handedOff = false;
             try
             {
                 _isRequesting = true;
@@ -170,7 +166,6 @@ namespace Agent.Services
                 await SendProgress("validating", "Waiting for validation...");
 
                 // Return success - client will call validate-certificate when ready
-                handedOff = true;
                 return new SslRequestResult
                 {
                     Success = true,
@@ -189,12 +184,10 @@ namespace Agent.Services
             }
             finally
             {
-                // The lock stays held only while an order awaits validation
-                if (!handedOff)
-                {
-                    _isRequesting = false;
-                    _requestLock.Release();
-                }
+                // The lock is not held while the order awaits validation, so a request whose
+                // validation never comes does not block later ones.
+                _isRequesting = false;
+                _requestLock.Release();
             }
         }
 
@@ -212,8 +205,14 @@ namespace Agent.Services
                 };
             }
 
+            if (!await _requestLock.WaitAsync(0))
+            {
+                throw new InvalidOperationException("A certificate request is already in progress");
+            }
+
             try
             {
+                _isRequesting = true;
                 await SendProgress("validating", "Validating domain ownership...");
 
                 // Trigger validation (server will verify the challenge)
@@ -322,8 +321,6 @@ namespace Agent.Services
             }
             finally
             {
-                // This releases the lock that RequestCertificate left held when it handed off the
-                // order.
                 _isRequesting = false;
                 _requestLock.Release();
             }

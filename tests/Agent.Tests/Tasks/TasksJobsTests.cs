@@ -261,6 +261,9 @@ public class TasksJobsTests(ServerFixture server)
             Environment.SetEnvironmentVariable("CERTES_ACME_DIRECTORY", $"http://127.0.0.1:{acmePort}/directory");
             var request = await client.PostAsJsonAsync("/api/ssl/request", new { domain = "localhost", email = "ops@example.com" });
             Assert.Equal(HttpStatusCode.OK, request.StatusCode);
+            // A request left without its validation does not block the next one.
+            request = await client.PostAsJsonAsync("/api/ssl/request", new { domain = "localhost", email = "ops@example.com" });
+            Assert.Equal(HttpStatusCode.OK, request.StatusCode);
             var validate = await client.PostAsJsonAsync("/api/ssl/request/validate", new { domain = "localhost" });
             Assert.Equal(HttpStatusCode.OK, validate.StatusCode);
 
