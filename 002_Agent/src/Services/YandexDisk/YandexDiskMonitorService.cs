@@ -415,12 +415,15 @@ public class YandexDiskMonitorService : BackgroundService
         // Move .txt into chat subfolder, stripping queue prefix (e.g. "01-hello.txt" → "hello.txt")
         var strippedName = StripQueuePrefix(sourceFileName);
         var destTxtPath = chatFolderPath + "/" + strippedName;
-        // A failed move is only logged: the chat exists and state still moves to ProcessingChat,
-        // and the source file stays in the root folder.
+        // On a failed move the state stays Idle and the source file stays in the root folder, so a
+        // later tick dequeues it again; the chat created here is left without a prompt.
         var movedOk = await _diskService.MoveTextFileAsync(sourceDiskPath, destTxtPath);
         if (!movedOk)
+        {
             _logger.LogError("Failed to move {Source} to {Dest} — chat {ChatId} created but file not moved",
                 sourceFileName, strippedName, chatId);
+            return;
+        }
 
         // Set state
         lock (_stateLock)
