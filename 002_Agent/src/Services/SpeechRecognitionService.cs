@@ -478,8 +478,7 @@ public class SpeechRecognitionService
     }
 
     /// <summary>
-    /// Matching is by substring and in this order. For example, "turbo" matches none of the cases
-    /// and falls back to Base.
+    /// Matching is by substring and in this order, so "turbo" is tested before "large".
     /// </summary>
     private GgmlType GetGgmlType(string modelName)
     {
@@ -489,6 +488,7 @@ public class SpeechRecognitionService
         if (name.Contains("base")) return GgmlType.Base;
         if (name.Contains("small")) return GgmlType.Small;
         if (name.Contains("medium")) return GgmlType.Medium;
+        if (name.Contains("turbo")) return GgmlType.LargeV3Turbo;
         if (name.Contains("large")) return GgmlType.LargeV3;
         
         return GgmlType.Base; // Default fallback
