@@ -16,8 +16,7 @@ public class SpeechRecognitionService
 {
     private readonly ILogger<SpeechRecognitionService> _logger;
     /// <summary>
-    /// The factory, gate and path maps are plain dictionaries. The factory and gate maps are only
-    /// touched under _lockObject; _modelPaths is read and written without it.
+    /// The factory, gate and path maps are plain dictionaries, only touched under _lockObject.
     /// </summary>
     private readonly Dictionary<string, WhisperFactory> _modelFactories = new();
     private readonly Dictionary<string, SemaphoreSlim> _modelLoadGates = new();
@@ -107,7 +106,9 @@ public class SpeechRecognitionService
         try
         {
             // Check if we already have this model path in memory
-            if (_modelPaths.TryGetValue(modelName, out var existingPath) && File.Exists(existingPath) && !forceRedownload)
+            string? existingPath;
+            lock (_lockObject) _modelPaths.TryGetValue(modelName, out existingPath);
+            if (File.Exists(existingPath) && !forceRedownload)
             {
                 // Validate existing model before using it
                 if (await ValidateModelAsync(existingPath))
@@ -119,7 +120,7 @@ public class SpeechRecognitionService
                     // A cached path that fails validation is deleted and forgotten, so the on-disk
                     // check below runs next.
                     await DeleteModelFileAsync(existingPath);
-                    _modelPaths.Remove(modelName);
+                    lock (_lockObject) _modelPaths.Remove(modelName);
                 }
             }
 
@@ -132,7 +133,7 @@ public class SpeechRecognitionService
                 // Validate existing model before using it
                 if (await ValidateModelAsync(modelPath))
                 {
-                    _modelPaths[modelName] = modelPath;
+                    lock (_lockObject) _modelPaths[modelName] = modelPath;
                     return true;
                 }
                 else
@@ -258,7 +259,7 @@ public class SpeechRecognitionService
                     }
                     File.Move(tempDownloadPath, modelPath);
                     
-                    _modelPaths[modelName] = modelPath;
+                    lock (_lockObject) _modelPaths[modelName] = modelPath;
                     
                     return true;
                 }
@@ -547,7 +548,9 @@ public class SpeechRecognitionService
                 return null;
             }
 
-            if (!_modelPaths.TryGetValue(modelName, out var modelPath))
+            string? modelPath;
+            lock (_lockObject) _modelPaths.TryGetValue(modelName, out modelPath);
+            if (modelPath == null)
             {
                 modelPath = Path.Combine(_modelsDirectory, modelName);
                 if (!File.Exists(modelPath))
@@ -596,7 +599,7 @@ public class SpeechRecognitionService
                         await DeleteModelFileAsync(modelPath);
                     }
                     
-                    _modelPaths.Remove(modelName);
+                    lock (_lockObject) _modelPaths.Remove(modelName);
                     
                     // Try to re-download the model
                     var redownloadSuccess = await EnsureModelDownloadedAsync(modelName, forceRedownload: true);
@@ -606,7 +609,8 @@ public class SpeechRecognitionService
                     }
                     
                     // Update model path after re-download
-                    if (!_modelPaths.TryGetValue(modelName, out modelPath))
+                    lock (_lockObject) _modelPaths.TryGetValue(modelName, out modelPath);
+                    if (modelPath == null)
                     {
                         modelPath = Path.Combine(_modelsDirectory, modelName);
                     }
