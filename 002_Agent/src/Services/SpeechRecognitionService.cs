@@ -826,15 +826,14 @@ public class SpeechRecognitionService
                 using var reader = new MediaFoundationReader(tempWebMPath);
                 WaveFileWriter.CreateWaveFile(tempWavPath, reader);
                 
-                // Return the converted WAV as a file stream
-                return new FileStream(tempWavPath, FileMode.Open, FileAccess.Read);
+                // Return the converted WAV in memory, so the temp files can go
+                return new MemoryStream(await File.ReadAllBytesAsync(tempWavPath));
             }
-            catch
+            finally
             {
-                // Clean up temp files if conversion fails
+                // Clean up temp files; the reader is closed by now
                 if (File.Exists(tempWebMPath)) File.Delete(tempWebMPath);
                 if (File.Exists(tempWavPath)) File.Delete(tempWavPath);
-                throw;
             }
         }
         catch (Exception ex)
@@ -887,9 +886,9 @@ public class SpeechRecognitionService
                 // If already 16kHz PCM, return directly
                 if (reader.WaveFormat.SampleRate == 16000)
                 {
-                    // The reader still holds tempInputPath open here. Opening this read-only
-                    // stream depends on the reader's file share mode allowing a second reader.
-                    return new FileStream(tempInputPath, FileMode.Open, FileAccess.Read);
+                    // The reader still holds tempInputPath open here. Reading it depends on the
+                    // reader's file share mode allowing a second reader.
+                    return new MemoryStream(await File.ReadAllBytesAsync(tempInputPath));
                 }
 
                 // If ffmpeg is available (bundled or on PATH), prefer its higher-quality resampler.
@@ -907,15 +906,14 @@ public class SpeechRecognitionService
                 // Write resampled audio to output file
                 WaveFileWriter.CreateWaveFile(tempOutputPath, resampler);
                 
-                // Return the converted file stream
-                return new FileStream(tempOutputPath, FileMode.Open, FileAccess.Read);
+                // Return the converted audio in memory, so the temp files can go
+                return new MemoryStream(await File.ReadAllBytesAsync(tempOutputPath));
             }
-            catch
+            finally
             {
-                // Clean up temp files
+                // Clean up temp files; the reader is closed by now
                 if (File.Exists(tempInputPath)) File.Delete(tempInputPath);
                 if (File.Exists(tempOutputPath)) File.Delete(tempOutputPath);
-                throw;
             }
         }
         catch (Exception ex)
