@@ -195,6 +195,28 @@ public class TasksJobsTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task A_docker_deploy_stopped_while_it_is_starting_leaves_no_container_running()
+    {
+        var log = Path.Combine(server.ProjectPath, "deploy-stopped", "calls.log");
+        Environment.SetEnvironmentVariable("DEPLOY_STUB_LOG", log);
+        if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(Path.Combine(Stubs, "DeployHost", "bin")))
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "DeployHost", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        using var client = await server.CreateAuthorizedClientAsync();
+        await WaitFor(async () =>
+        {
+            if ((await client.GetAsync("/api/deploy/output/api")).IsSuccessStatusCode) return "ok";
+            File.WriteAllText(ConfigPath("deploy.yml"), "deploy:\n  api:\n    method: docker\n    host: 127.0.0.1\n    username: ops\n    imageName: shop/api:1\n    containerName: shop-api\n");
+            return null;
+        });
+
+        (await client.PostAsync("/api/deploy/start/api", null)).EnsureSuccessStatusCode();
+        (await client.PostAsync("/api/deploy/stop/api", null)).EnsureSuccessStatusCode();
+        await Task.Delay(2000);
+        Assert.False(File.Exists(Path.Combine(server.ProjectPath, "deploy-stopped", "containers", "shop-api.json")));
+        Assert.False((await client.GetFromJsonAsync<JsonElement>("/api/deploy/status/api")).GetProperty("isRunning").GetBoolean());
+    }
+
+    [Fact]
     public async Task Autofix_can_be_switched_on_and_off()
     {
         using var client = await server.CreateAuthorizedClientAsync();

@@ -16,6 +16,8 @@ public class DockerDeployMethod : DeployMethod
 	private readonly string _projectRoot;
 	private readonly DeployStateStore? _deployStateStore;
 	private readonly Lock _lock = new();
+	private CancellationTokenSource _cts = new();
+	private Task _commandsDone = Task.CompletedTask;
 
 	public DockerDeployMethod(string name, DockerDeployConfiguration config, string projectRoot,  
 		ILogger logger, Action<string, DeployMethod, string> onStatusUpdated, 
@@ -68,12 +70,15 @@ public class DockerDeployMethod : DeployMethod
 				// be running, even if Agent restarts before the next status poll.
 				_deployStateStore?.WriteRunning(_name);
 
-				// Run the Docker deploy in a background task
+				// Run the Docker deploy in a background task; StopDeploy cancels it and waits until its commands are done
+				var cts = _cts = new CancellationTokenSource();
+				var commandsDone = new TaskCompletionSource();
+				_commandsDone = commandsDone.Task;
 				_ = Task.Run(async () =>
 				{
 					try
 					{
-						await ExecuteDockerDeployAsync();
+						await ExecuteDockerDeployAsync(cts.Token, commandsDone);
 					}
 					catch (Exception ex)
 					{
@@ -133,7 +138,7 @@ public class DockerDeployMethod : DeployMethod
 		}
 	}
 
-	private async Task ExecuteDockerDeployAsync()
+	private async Task ExecuteDockerDeployAsync(CancellationToken token, TaskCompletionSource commandsDone)
 	{
 		var outputBuilder = new StringBuilder();
 
@@ -172,6 +177,7 @@ public class DockerDeployMethod : DeployMethod
 			var commands = new List<string> { stopCommand, runCommand };
 			for (int i = 0; i < commands.Count; i++)
 			{
+				if (token.IsCancellationRequested) return;
 				var command = commands[i];
 				outputBuilder.AppendLine(i == 0 ? "Stopping any existing container..." : "Starting new container...");
 				outputBuilder.AppendLine($"Executing: {command}");
@@ -254,6 +260,7 @@ public class DockerDeployMethod : DeployMethod
 					throw new InvalidOperationException($"Command failed with exit code {process.ExitCode}: {errorBuilder}");
 				}
 			}
+			commandsDone.TrySetResult();
 			
 			// After deployment, check container status
 			await PerformFinalHealthCheck(outputBuilder);
@@ -275,6 +282,7 @@ public class DockerDeployMethod : DeployMethod
 		}
 		catch (Exception ex)
 		{
+			commandsDone.TrySetResult();
 			_logger.LogError(ex, "Docker deploy {Name} failed", _name);
 			
 			// Write error summary to output
@@ -324,6 +332,7 @@ public class DockerDeployMethod : DeployMethod
 		}
 		finally
 		{
+			commandsDone.TrySetResult();
 			// IsRunning stays true after a successful run: the container keeps running until
 			// StopDeploy, which needs it to stop the container.
 			LastTrigger = DateTime.UtcNow;
@@ -432,6 +441,9 @@ public class DockerDeployMethod : DeployMethod
 
 	public override void StopDeploy()
 	{
+		// Let the commands of a deploy in progress end first, so it cannot start the container after this stop
+		_cts.Cancel();
+		_commandsDone.Wait();
 		using (_lock.EnterScope())
 		{
 			if (!IsRunning) return;
